@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.IO;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using Forms = System.Windows.Forms;
+using DrawingColor = System.Drawing.Color;
+using DrawingPoint = System.Drawing.Point;
+
+namespace AIModelStudioWpf
+{
+    /// <summary>
+    /// WPF main window for AI Model Studio.
+    /// </summary>
+    internal sealed partial class MainWindow : Window
+    {
+        private async Task ConfirmStartupUpdateAsync()
+        {
+            try
+            {
+                string baseDir = AppDomain.CurrentDomain.BaseDirectory;
+                // The updater executable must exist before any network check is made.
+                string currentExe = Path.Combine(baseDir, vg.abn.Bf());
+                if (!File.Exists(currentExe))
+                {
+                    Dispatcher.BeginInvoke(new Action(OnUpdaterExecutableMissing));
+                    return;
+                }
+
+                UpdateManifest manifest = await UpdateClient.CheckAsync(vg.abn.Rw());
+                if (manifest != null)
+                {
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        // The manifest is stored on the UI thread before the notice is shown.
+                        _manifest = manifest;
+                        ShowNewVersionReadyNotice();
+                    }));
+                    return;
+                }
+
+                await Dispatcher.InvokeAsync(new Action(ShowNoUpdateStatus));
+            }
+            catch (Exception ex)
+            {
+                // Failures are logged and shown as a status, never rethrown.
+                ApiDebugLogger.Log(vg.abn.RX(), ex.ToString());
+                Dispatcher.BeginInvoke(new Action(ShowUpdateCheckFailedStatus));
+            }
+        }
+
+        private async Task LoginOrRegisterAsync(bool register)
+        {
+            // Stops a second click from starting an overlapping request; the flag is reset in
+            // finally.
+            if (_accountBusy) return;
+            if (_accountLoginBlocked)
+            {
+                SetLoginStatus(string.IsNullOrWhiteSpace(_accountLoginBlockedReason) ? vg.abn.RZ() : _accountLoginBlockedReason);
+            }
+            else
+            {
+                string user = _loginUserBox == null ? vg.abn.a() : _loginUserBox.Text.Trim();
+                string pass = _loginPasswordBox == null ? vg.abn.a() : _loginPasswordBox.Password;
+                if (string.IsNullOrWhiteSpace(user) || string.IsNullOrWhiteSpace(pass))
+                {
+                    SetLoginStatus(vg.abn.Rz());
+                }
+                else if (register && user.Length < 3)
+                {
+                    SetLoginStatus(vg.abn.rA());
+                }
+                else if (register && pass.Length < 6)
+                {
+                    SetLoginStatus(vg.abn.ra());
+                }
+                else
+                {
+                    _accountBusy = true;
+                    SetLoginStatus(register ? vg.abn.rb() : vg.abn.rB());
+                    try
+                    {
+                        AccountSessionResult session;
+                        if (register)
+                        {
+                            // The registration result is unused; the session comes from the login
+                            // that follows.
+                            await AccountClient.RegisterAsync(user, pass, user, GetOrCreateDeviceId(), vg.abn.Rw());
+                            session = await AccountClient.LoginAsync(user, pass, GetOrCreateDeviceId(), vg.abn.Rw());
+                        }
+                        else
+                        {
+                            session = await AccountClient.LoginAsync(user, pass, GetOrCreateDeviceId(), vg.abn.Rw());
+                        }
+                        ApplyAccountSession(session, false);
+                    }
+                    catch (Exception ex)
+                    {
+                        ApiDebugLogger.Log(vg.abn.rC(), ex.ToString());
+                        // Version problems get their own handling; other errors show the exception
+                        // message.
+                        if (!HandleAccountVersionException(ex, vg.abn.rc()))
+                            SetLoginStatus((register ? vg.abn.rd() : vg.abn.rD()) + ex.Message);
+                    }
+                    finally
+                    {
+                        _accountBusy = false;
+                    }
+                }
+            }
+        }
+        private async Task LogoutAccountAsync()
+        {
+            // The token is kept so the server can still be told after local state is cleared and
+            // saved. Sign-out holds even if that call fails, and its errors are ignored.
+            string token = _config.AuthToken;
+            _config.AuthToken = vg.abn.a();
+            _config.AuthUsername = vg.abn.a();
+            _config.ApiKey = vg.abn.a();
+            _config.VideoApiKey = vg.abn.a();
+            _accountImageAvailable = false;
+            _accountVideoAvailable = false;
+            _accountTrial = false;
+            ConfigStore.Save(_config);
+            UpdateAccountBadge();
+            ShowAccountOverlay(vg.abn.rE());
+            try { await AccountClient.LogoutAsync(token); }
+            catch { }
+        }
+
+        private async void LoginButton_Click(object sender, RoutedEventArgs e) { await LoginOrRegisterAsync(false); }
+        private async void RegisterButton_Click(object sender, RoutedEventArgs e) { await LoginOrRegisterAsync(true); }
+
+        private async Task LoadAccountOnStartupAsync()
+        {
+            try
+            {
+                AccountSessionResult session = await AccountClient.MeAsync(_config.AuthToken, GetOrCreateDeviceId(), vg.abn.Rw());
+                Dispatcher.BeginInvoke(new Action(() => ApplyAccountSession(session, true)));
+            }
+            catch (Exception ex)
+            {
+                ApiDebugLogger.Log(vg.abn.Ry(), ex.ToString());
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    // Unless the failure is a version problem, the saved token and keys are
+                    // cleared and saved, so a bad token is not reused. The username is kept.
+                    if (HandleAccountVersionException(ex, vg.abn.Rx())) return;
+                    _config.AuthToken = vg.abn.a();
+                    _config.ApiKey = vg.abn.a();
+                    _config.VideoApiKey = vg.abn.a();
+                    _accountImageAvailable = false;
+                    _accountVideoAvailable = false;
+                    _accountTrial = false;
+                    ConfigStore.Save(_config);
+                    ShowAccountOverlay(vg.abn.RY());
+                }));
+            }
+        }
+
+        private async Task<AccountChargeResult> ChargeForFeatureAsync(string balanceType, string featureName, double amount, string localTaskId)
+        {
+            // Uses the balance type as the credential type and bills one image.
+            return await ChargeForFeatureAsync(balanceType, balanceType, featureName, amount, localTaskId, 1);
+        }
+
+        private async Task<AccountChargeResult> ChargeForFeatureAsync(string balanceType, string credentialType, string featureName, double amount, string localTaskId, int imageCount)
+        {
+            string token = _config.AuthToken;
+            if (string.IsNullOrWhiteSpace(token)) throw new Exception(vg.abn.df());
+            // Each call gets a fresh GUID, so a retried charge carries a new request id. Null
+            // balance or feature names fall back to fixed labels.
+            string requestId = (balanceType ?? vg.abn.EZ()) + vg.abn.ci() + (featureName ?? vg.abn.re()) + vg.abn.ci() + Guid.NewGuid().ToString(vg.abn.BB());
+            AccountChargeResult result = await AccountClient.AuthorizeTaskAsync(token, balanceType, credentialType, featureName, amount, requestId, localTaskId, imageCount, vg.abn.Rw());
+            // A missing result or empty API key counts as a refusal: balances are not updated and
+            // no billing record is written.
+            if (result == null || string.IsNullOrWhiteSpace(result.ApiKey)) throw new Exception(vg.abn.rF());
+            ApplyAccountBalances(result);
+            BillingUsageRecordStore.Add(
+                balanceType,
+                featureName,
+                Math.Abs(result.Amount) > 0d ? result.Amount : result.Trial ? 0d : amount,
+                result.HasBalances ? CurrentBalance(balanceType) : 0d,
+                result.HasBalances,
+                vg.abn.hV(),
+                result.ChargeId);
+            return result;
+        }
+    }
+}
