@@ -1,0 +1,97 @@
+// Stand-in infrastructure: a small HTTP server on 127.0.0.1 that each stand-in for an outside
+// service builds on. It is not part of the program.
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+
+namespace AIModelStudioWpf.StandIns
+{
+    /// <summary>
+    /// Binds 127.0.0.1 on a free port and hands each request to Handle on a pool thread.
+    /// An exception in Handle answers 500 with a JSON error body.
+    /// </summary>
+    public abstract class StandInServer : IDisposable
+    {
+        protected static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        private HttpListener _listener;
+
+        /// <summary>The address with no trailing slash, e.g. http://127.0.0.1:50123.</summary>
+        public string BaseUrl { get; private set; }
+
+        public void Start()
+        {
+            int port = FreePort();
+            BaseUrl = "http://127.0.0.1:" + port;
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(BaseUrl + "/");
+            _listener.Start();
+            new Thread(Loop) { IsBackground = true, Name = GetType().Name }.Start();
+        }
+
+        public void Dispose()
+        {
+            try { if (_listener != null) _listener.Close(); } catch { }
+        }
+
+        protected abstract void Handle(HttpListenerContext context);
+
+        private void Loop()
+        {
+            while (_listener != null && _listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = _listener.GetContext(); }
+                catch { return; }
+                ThreadPool.QueueUserWorkItem(delegate
+                {
+                    try { Handle(context); }
+                    catch (Exception ex)
+                    {
+                        try { WriteJson(context, 500, new { error = ex.Message }); } catch { }
+                    }
+                });
+            }
+        }
+
+        private static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        protected static byte[] ReadBody(HttpListenerContext context)
+        {
+            using (MemoryStream buffer = new MemoryStream())
+            {
+                context.Request.InputStream.CopyTo(buffer);
+                return buffer.ToArray();
+            }
+        }
+
+        protected static string ReadText(HttpListenerContext context)
+        {
+            return Encoding.UTF8.GetString(ReadBody(context));
+        }
+
+        protected static void WriteJson(HttpListenerContext context, int status, object value)
+        {
+            Write(context, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(Json.Serialize(value)));
+        }
+
+        protected static void Write(HttpListenerContext context, int status, string contentType, byte[] body)
+        {
+            context.Response.StatusCode = status;
+            context.Response.ContentType = contentType;
+            context.Response.ContentLength64 = body.Length;
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.OutputStream.Close();
+        }
+    }
+}
