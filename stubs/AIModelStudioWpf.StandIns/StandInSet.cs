@@ -9,10 +9,21 @@ namespace AIModelStudioWpf.StandIns
         /// <summary>Each stand-in's name and its base address.</summary>
         public readonly Dictionary<string, string> Addresses = new Dictionary<string, string>();
 
+        /// <summary>
+        /// Starts every stand-in. The prompt stand-in starts last, so that the bundle it serves
+        /// can point at the others.
+        /// </summary>
         public static StandInSet Start()
         {
             StandInSet set = new StandInSet();
             return set;
+        }
+
+        private T Add<T>(string name, T server) where T : StandInServer
+        {
+            server.Start();
+            Addresses[name] = server.BaseUrl;
+            return server;
         }
     }
 }

@@ -1,0 +1,20 @@
+using System;
+using AIModelStudioWpf.StandIns;
+
+namespace AIModelStudioWpf.Tests
+{
+    /// <summary>
+    /// Hosts the stand-ins once per test run and points the program's settings at them. Call
+    /// Shared before the first use of a program class that reads a setting.
+    /// </summary>
+    internal static class StandIns
+    {
+        private static readonly Lazy<StandInSet> Set = new Lazy<StandInSet>(delegate
+        {
+            StandInSet set = StandInSet.Start();
+            return set;
+        });
+
+        public static StandInSet Shared { get { return Set.Value; } }
+    }
+}
