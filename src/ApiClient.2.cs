@@ -986,15 +986,8 @@ namespace AIModelStudioWpf
 
         private static async Task<string> SaveUrlImageAsync(string url, string outputDir, int index)
         {
-            using (HttpClient http = new HttpClient())
-            using (HttpResponseMessage response = await http.GetAsync(url))
-            {
-                byte[] bytes = await response.Content.ReadAsByteArrayAsync();
-                // URL downloads take their extension from the Content-Type header, then from the
-                // URL path, and never from the bytes.
-                string ext = ExtensionFromContentType(response.Content.Headers.ContentType == null ? "" : response.Content.Headers.ContentType.MediaType, url);
-                return SaveBytes(bytes, outputDir, index, ext);
-            }
+            // The download retries, checks the status and saves through SaveBytes.
+            return await DownloadImageUrlAsync(url, outputDir, index);
         }
 
         private static string SaveBytes(byte[] bytes, string outputDir, int index)

@@ -23,7 +23,7 @@ namespace AIModelStudioWpf
         /// in order. The parser runs inside each try, so a reply that fails to parse counts as a
         /// route failure just like an HTTP error.
         /// </summary>
-        private static async Task<T> CallTextApi1FallbackAsync<T>(
+        private static async Task<T> RunTextApisWithFallbackAsync<T>(
             string apiKey,
             string authToken,
             string appVersion,
@@ -249,7 +249,7 @@ namespace AIModelStudioWpf
                 }
             }
 
-            List<string> imageUrls = await UploadTextApi2ImagesAsync(authToken, appVersion, taskId, uploadedPaths, cancellationToken);
+            List<string> imageUrls = await UploadImagesToAccountUrlsAsync(authToken, taskId, uploadedPaths, appVersion, cancellationToken);
             // Second pass: returned URLs are matched to images by position. The index advances
             // even when a URL is blank, so later images stay aligned. An image beyond the returned
             // count gets "" and is dropped.

@@ -102,6 +102,7 @@ namespace AIModelStudioWpf
                 config,
                 scene,
                 sessionId,
+                CancellationToken.None,
                 delegate (TextApiCallResult call)
                 {
                     // Each failure path logs the raw response before throwing, so the log shows
@@ -109,8 +110,8 @@ namespace AIModelStudioWpf
                     string raw = call.ContentText;
                     if (string.IsNullOrWhiteSpace(raw))
                     {
-                        string finishReason = FindJsonStringByKey(call.RawResponse, PrivateSecrets.FeatureALogBlockFinish);
-                        string blockReason = FindJsonStringByKey(call.RawResponse, PrivateSecrets.FeatureALogBlockReason);
+                        string finishReason = ExtractJsonStringValue(call.RawResponse, PrivateSecrets.FeatureALogBlockFinish);
+                        string blockReason = ExtractJsonStringValue(call.RawResponse, PrivateSecrets.FeatureALogBlockReason);
                         // A finish reason on an empty reply is reported as a block. Without one,
                         // the reply is treated as simply empty.
                         if (!string.IsNullOrWhiteSpace(finishReason))
@@ -287,12 +288,14 @@ namespace AIModelStudioWpf
             HttpResponseMessage response = null;
             Stream stream = null;
             FileStream fileStream = null;
+            string tempPath = null;
             try
             {
                 // One token covers the send and every read and write, so it limits the whole
                 // download to 123.45 seconds, not each read.
                 timeoutSource = new CancellationTokenSource(TimeSpan.FromSeconds(123.45));
                 string path = Path.Combine(outputDir, fileName);
+                tempPath = path + ".download";
                 ApiDebugLogger.Log(PrivateSecrets.LogDownloadProgress, PrivateSecrets.LogDownloadStartRequestPrefix + url + PrivateSecrets.LogDownloadToPathSeparator + path);
                 request = new HttpRequestMessage(HttpMethod.Get, url);
                 // ResponseHeadersRead returns once headers arrive, so the body is streamed to disk
@@ -303,9 +306,9 @@ namespace AIModelStudioWpf
                     throw new Exception(PrivateSecrets.DownloadFailedMessagePrefix + response.StatusCode + PrivateSecrets.FeatureGStatusResponseSuffix + response.ReasonPhrase);
                 }
                 stream = await response.Content.ReadAsStreamAsync();
-                // FileMode.Create overwrites an existing file of the same name. A failed download
-                // leaves whatever bytes were already written.
-                fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
+                // The body goes into a sibling ".download" file that replaces the target only once
+                // complete, so a failed download leaves no partial file under the final name.
+                fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None);
                 // 81920 bytes is 80 × 1024, the same default buffer size Stream.CopyTo uses.
                 byte[] buffer = new byte[81920];
                 while (true)
@@ -315,6 +318,10 @@ namespace AIModelStudioWpf
                     if (bytesRead <= 0) break;
                     await fileStream.WriteAsync(buffer, 0, bytesRead, timeoutSource.Token);
                 }
+                fileStream.Dispose();
+                fileStream = null;
+                if (File.Exists(path)) File.Delete(path);
+                File.Move(tempPath, path);
                 ApiDebugLogger.Log(PrivateSecrets.LogDownloadProgress, PrivateSecrets.LogDownloadFinishedPrefix + path);
                 return path;
             }
@@ -326,6 +333,7 @@ namespace AIModelStudioWpf
                 if (response != null) response.Dispose();
                 if (request != null) request.Dispose();
                 if (timeoutSource != null) timeoutSource.Dispose();
+                try { if (tempPath != null && File.Exists(tempPath)) File.Delete(tempPath); } catch { }
             }
         }
         #endregion

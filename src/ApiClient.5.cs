@@ -11,61 +11,6 @@ namespace AIModelStudioWpf
 {
     internal static partial class ApiClient
     {
-        private static async Task<string> DownloadFileAsync(string url, string outputDir, string fileName)
-        {
-            Directory.CreateDirectory(outputDir);
-            string safeName = SanitizeFileName(fileName);
-            string target = Path.Combine(outputDir, safeName);
-            // The body streams into a sibling ".download" file and is moved into place only after
-            // the stream completes, so a partial file never appears under the final name.
-            string tempPath = target + ".download";
-
-            try
-            {
-                // One five-minute token covers sending the request and the whole read/write loop,
-                // so a slow body can also time out.
-                using (var cts = new CancellationTokenSource(TimeSpan.FromMinutes(5)))
-                using (var request = new HttpRequestMessage(HttpMethod.Get, url))
-                using (var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token))
-                {
-                    response.EnsureSuccessStatusCode();
-                    using (var input = await response.Content.ReadAsStreamAsync())
-                    using (var output = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
-                    {
-                        // 81920 bytes stays below the 85,000-byte large object heap threshold.
-                        byte[] buffer = new byte[81920];
-                        int read;
-                        while ((read = await input.ReadAsync(buffer, 0, buffer.Length, cts.Token)) > 0)
-                        {
-                            await output.WriteAsync(buffer, 0, read, cts.Token);
-                        }
-                    }
-                }
-
-                // File.Move on .NET Framework throws if the destination exists, so an earlier file
-                // with the same name is removed first. The replacement is therefore not atomic: a
-                // failure between the two calls leaves no target file.
-                if (File.Exists(target)) File.Delete(target);
-                File.Move(tempPath, target);
-            }
-            catch
-            {
-                try
-                {
-                    if (File.Exists(tempPath)) File.Delete(tempPath);
-                }
-                catch
-                {
-                    // Ignore cleanup failures for partial downloads.
-                }
-                // Any failure deletes the partial temp file and rethrows the original exception.
-                // Cleanup errors are swallowed so they cannot replace it.
-                throw;
-            }
-
-            return target;
-        }
-
         private static async Task<DetailRecognitionResult> RecognizeDetailsAsync(string apiKey, string authToken, string appVersion, List<string> imagePaths, string sizeInfo)
         {
             var parts = new List<TextApiPart>();
@@ -87,7 +32,7 @@ namespace AIModelStudioWpf
             // The size text is always sent last, even when no image is usable.
             parts.Add(TextPart(sizeLine));
 
-            return await RunTextApisWithFallbackAsync(apiKey, authToken, appVersion, parts, TextGenerationConfig(0.35, 40, 0.9, 5000), "细节识别", "detail_" + DateTime.Now.ToString(AppConstants.LogTimestampFormat), call =>
+            return await RunTextApisWithFallbackAsync(apiKey, authToken, appVersion, parts, TextGenerationConfig(0.35, 40, 0.9, 5000), "细节识别", "detail_" + DateTime.Now.ToString(AppConstants.LogTimestampFormat), CancellationToken.None, call =>
             {
                 return ParseDetailRecognition(call.ContentText);
             });
@@ -164,70 +109,6 @@ namespace AIModelStudioWpf
         private static async Task<string> GenerateBananaAsync(string apiKey, List<string> imagePaths, string prompt, string ratio, string outputDir, int index, List<string> imageLabels)
         {
             return await GenerateBananaAsync(apiKey, imagePaths, prompt, ratio, outputDir, index, "1K", imageLabels);
-        }
-
-        private static async Task<string> GenerateBananaAsync(string apiKey, List<string> imagePaths, string prompt, string ratio, string outputDir, int index, string imageSize, List<string> imageLabels)
-        {
-            string lastErrorDetail = null;
-            string lastSafetyFinishReason = null;
-            string lastGeneratedText = null;
-            bool sawFastTimeout = false;
-            bool sawFastNonRetryable = false;
-
-            try
-            {
-                var fastResult = await GenerateBananaOnceAsync(apiKey, imagePaths, prompt, ratio, outputDir, index, imageSize, imageLabels, MainModelName, true, BananaFastRetryableHttpTimeoutMs, true);
-                // A fast attempt that returns without an output path also falls through to the
-                // advanced fallback, with neither flag set.
-                if (!string.IsNullOrWhiteSpace(fastResult.OutputPath)) return fastResult.OutputPath;
-                lastErrorDetail = fastResult.ErrorDetail;
-                lastSafetyFinishReason = fastResult.SafetyFinishReason;
-                lastGeneratedText = fastResult.GeneratedText;
-            }
-            catch (BananaApiException ex)
-            {
-                // Non-retryable errors skip the fallback. Timeouts also propagate unless
-                // ShouldRetryAfterFastTimeout allows a retry.
-                if (!ex.RetryableResponse) throw;
-                if (ex.CauseType == RetryCauseType.Timeout)
-                {
-                    sawFastTimeout = true;
-                    if (!ShouldRetryAfterFastTimeout(ex)) throw;
-                }
-                else sawFastNonRetryable = true;
-                // OriginalDetail takes precedence over the exception message.
-                lastErrorDetail = ex.OriginalDetail ?? ex.Message;
-                lastSafetyFinishReason = ex.SafetyFinishReason;
-                lastGeneratedText = ex.GeneratedText;
-            }
-
-            string retryStrategy;
-            if (sawFastTimeout && sawFastNonRetryable) retryStrategy = "fast超时/非超时兜底";
-            else if (sawFastTimeout) retryStrategy = "fast超时单次超时兜底";
-            else retryStrategy = "fast非超时兜底";
-            ApiDebugLogger.Log(AppConstants.LogAreaBanana, "Banana fast 可兜底失败，准备" + retryStrategy + "：" + (lastErrorDetail ?? "未知原因"));
-
-            var advancedResult = await GenerateBananaAdvancedFallbackAsync(
-                apiKey,
-                imagePaths,
-                prompt,
-                ratio,
-                outputDir,
-                index,
-                imageSize,
-                imageLabels,
-                lastErrorDetail,
-                lastSafetyFinishReason,
-                lastGeneratedText);
-
-            if (!string.IsNullOrWhiteSpace(advancedResult.OutputPath)) return advancedResult.OutputPath;
-            // Only the advanced attempt's details reach the final exception, and they replace
-            // those from the fast attempt.
-            lastErrorDetail = advancedResult.ErrorDetail;
-            lastSafetyFinishReason = advancedResult.SafetyFinishReason;
-            lastGeneratedText = advancedResult.GeneratedText;
-
-            throw new BananaApiException(BuildBananaFailureDetail(lastErrorDetail, lastSafetyFinishReason, lastGeneratedText));
         }
     }
 }

@@ -660,162 +660,6 @@ namespace AIModelStudioWpf
             return int.TryParse(ReadString(data, key), out value) ? value : 0;
         }
 
-        async static Task<string> GenerateBananaAsync(string apiKey, List<string> imagePaths, string prompt, string ratio, string outputDir, int index)
-        {
-            var parts = new List<object> { new Dictionary<string, object> { { "text", prompt } } };
-            foreach (var imagePath in imagePaths ?? new List<string>())
-            {
-                parts.Add(new Dictionary<string, object>
-                {
-                    { "inlineData", new Dictionary<string, object> { { "mimeType", GetMimeType(imagePath) }, { "data", Convert.ToBase64String(File.ReadAllBytes(imagePath)) } } }
-                });
-            }
-            var body = new Dictionary<string, object>
-            {
-                { "contents", new List<object> { new Dictionary<string, object> { { "role", "user" }, { "parts", parts } } } },
-                { "generationConfig", new Dictionary<string, object> { { "temperature", 0.6 }, { "responseModalities", new List<string> { "TEXT", "IMAGE" } } } }
-            };
-            // An aspect ratio is sent only when one is given; otherwise the service chooses.
-            if (!string.IsNullOrWhiteSpace(ratio)) ((Dictionary<string, object>)body["generationConfig"])["imageConfig"] = new Dictionary<string, string> { { "aspectRatio", ratio } };
-
-            AppLogger.Info("代理图片生成请求", "模型：" + BananaModel + "\r\n参考图数量：" + (imagePaths == null ? 0 : imagePaths.Count) + "\r\nsample_count：" + CountSamples(prompt));
-            var responseText = await ProxyGenerateContentAsync(new Dictionary<string, object>
-            {
-                { "authToken", AuthGate.ReadSavedAuthToken() },
-                { "appVersion", AuthGate.AppVersion },
-                { "model", BananaModel },
-                { "parts", parts },
-                { "generationConfig", body["generationConfig"] }
-            }, TimeSpan.FromSeconds(300));
-            AppLogger.Info("代理图片生成原始响应", TruncateMiddleForLog(responseText));
-            var imageData = ExtractInlineDataBase64(responseText);
-            // A successful call can still return only text, for example a refusal. That case
-            // throws here instead of writing an empty file.
-            if (string.IsNullOrWhiteSpace(imageData)) throw new Exception("图片生成成功，但响应里没有可保存的图片数据。");
-
-            var bytes = Convert.FromBase64String(imageData);
-            Directory.CreateDirectory(outputDir);
-            // The file name uses a 1-based index, so index 0 writes 主图生成(1).png. An existing file
-            // of the same name is overwritten, and a JPEG copy is then made beside it.
-            var path = Path.Combine(outputDir, "主图生成(" + (index + 1) + ").png");
-            File.WriteAllBytes(path, bytes);
-            SaveJpgFromPng(path);
-            return path;
-        }
-
-        async static Task<string> GenerateBananaAsync(string apiKey, List<string> imagePaths, string prompt, string ratio, string outputDir, int index, List<string> imageLabels)
-        {
-            var parts = new List<object> { new Dictionary<string, object> { { "text", prompt } } };
-            var labels = imageLabels ?? new List<string>();
-            var paths = imagePaths ?? new List<string>();
-            for (var imgIndex = 0; imgIndex < paths.Count; imgIndex++)
-            {
-                var imagePath = paths[imgIndex];
-                // Missing or null labels become empty text parts, so every image still has a text
-                // part before it.
-                var label = imgIndex < labels.Count ? (labels[imgIndex] ?? string.Empty) : string.Empty;
-                parts.Add(new Dictionary<string, object>
-                {
-                    { "text", label }
-                });
-                parts.Add(new Dictionary<string, object>
-                {
-                    { "inlineData", new Dictionary<string, object> { { "mimeType", GetMimeType(imagePath) }, { "data", Convert.ToBase64String(File.ReadAllBytes(imagePath)) } } }
-                });
-            }
-
-            var generationConfig = new Dictionary<string, object>
-            {
-                { "temperature", 0.35 },
-                { "responseModalities", new List<string> { "TEXT", "IMAGE" } }
-            };
-            if (!string.IsNullOrWhiteSpace(ratio)) generationConfig["imageConfig"] = new Dictionary<string, string> { { "aspectRatio", ratio } };
-
-            AppLogger.Info("代理图片生成请求(标注参考图)", "模型：" + BananaModel + "\r\n参考图数量：" + (imagePaths == null ? 0 : imagePaths.Count) + "\r\nsample_count：" + CountSamples(prompt));
-            var responseText = await ProxyGenerateContentAsync(new Dictionary<string, object>
-            {
-                { "authToken", AuthGate.ReadSavedAuthToken() },
-                { "appVersion", AuthGate.AppVersion },
-                { "model", BananaModel },
-                { "parts", parts },
-                { "generationConfig", generationConfig }
-            }, TimeSpan.FromSeconds(300));
-            AppLogger.Info("代理图片生成原始响应", TruncateMiddleForLog(responseText));
-            var imageData = ExtractInlineDataBase64(responseText);
-            if (string.IsNullOrWhiteSpace(imageData)) throw new Exception("图片生成成功，但响应里没有可保存的图片数据。");
-
-            var bytes = Convert.FromBase64String(imageData);
-            Directory.CreateDirectory(outputDir);
-            var path = Path.Combine(outputDir, "主图生成(" + (index + 1) + ").png");
-            File.WriteAllBytes(path, bytes);
-            SaveJpgFromPng(path);
-            return path;
-        }
-
-        async static Task<string> GenerateBananaAsync(string apiKey, List<string> imagePaths, string prompt, string ratio, string outputDir, int index, string imageSize, List<string> imageLabels)
-        {
-            // Uses the default BananaModel. Callers that need another model, the token count or
-            // the request summary use GenerateBananaWithModelAsync directly.
-            var result = await GenerateBananaWithModelAsync(apiKey, imagePaths, prompt, ratio, outputDir, index, imageSize, imageLabels, BananaModel);
-            return result.Path;
-        }
-
-        async static Task<BananaGenerationResult> GenerateBananaWithModelAsync(string apiKey, List<string> imagePaths, string prompt, string ratio, string outputDir, int index, string imageSize, List<string> imageLabels, string model)
-        {
-            var parts = new List<object> { new Dictionary<string, object> { { "text", prompt } } };
-            var labels = imageLabels ?? new List<string>();
-            var paths = imagePaths ?? new List<string>();
-            for (var imgIndex = 0; imgIndex < paths.Count; imgIndex++)
-            {
-                var imagePath = paths[imgIndex];
-                var label = imgIndex < labels.Count ? (labels[imgIndex] ?? string.Empty) : string.Empty;
-                parts.Add(new Dictionary<string, object> { { "text", label } });
-                // References go through ModelDetailReferenceProcessor, so the declared MIME type
-                // and the data come from the same normalized copy.
-                parts.Add(new Dictionary<string, object>
-                {
-                    { "inlineData", new Dictionary<string, object> { { "mimeType", ModelDetailReferenceProcessor.LoadNormalizedMimeType(imagePath).Key }, { "data", ModelDetailReferenceProcessor.LoadNormalizedReferenceData(imagePath) } } }
-                });
-            }
-
-            var generationConfig = new Dictionary<string, object>
-            {
-                { "temperature", 0.35 },
-                { "responseModalities", new List<string> { "TEXT", "IMAGE" } }
-            };
-            // imageConfig here also carries size and model-specific settings from
-            // BuildImageConfig, and only when a ratio is given.
-            if (!string.IsNullOrWhiteSpace(ratio)) generationConfig["imageConfig"] = (object)BuildImageConfig(ratio, imageSize, model);
-
-            AppLogger.Info("代理图片生成请求(细节多比例)", "模型：" + model + "\r\n参考图数量：" + (imagePaths == null ? 0 : imagePaths.Count) + "\r\nsample_count：" + CountSamples(prompt));
-            var responseText = await ProxyGenerateContentAsync(new Dictionary<string, object>
-            {
-                { "authToken", AuthGate.ReadSavedAuthToken() },
-                { "appVersion", AuthGate.AppVersion },
-                { "model", model },
-                { "parts", parts },
-                { "generationConfig", generationConfig }
-            }, TimeSpan.FromSeconds(300), allowEmptyResponse: false);
-            AppLogger.Info("代理图片生成原始响应", TruncateMiddleForLog(responseText));
-            var imageData = ExtractInlineDataBase64(responseText);
-            if (string.IsNullOrWhiteSpace(imageData)) throw new Exception("图片生成成功，但响应里没有可保存的图片数据。");
-
-            var bytes = Convert.FromBase64String(imageData);
-            Directory.CreateDirectory(outputDir);
-            // A folder whose name ends in 详情页 always gets 1.png, whatever the index, so repeated
-            // calls into it overwrite one file.
-            var path = Path.Combine(outputDir, outputDir.EndsWith("详情页", StringComparison.OrdinalIgnoreCase) ? "1.png" : "主图生成(" + (index + 1) + ").png");
-            File.WriteAllBytes(path, bytes);
-            SaveJpgFromPng(path);
-            return new BananaGenerationResult
-            {
-                Path = path,
-                PromptTokenCount = ExtractPromptTokenCount(responseText),
-                ResponseText = responseText,
-                ParamText = "模型=" + model + " / 比例=" + ratio + " / 尺寸=" + imageSize + "（真实请求详情页 imageConfig）"
-            };
-        }
-
         /// <summary>
         /// JPEG has no alpha channel, so the image is drawn onto an opaque white 24-bit canvas
         /// first, and transparent areas come out white. The output size matches the source pixel
@@ -930,7 +774,7 @@ namespace AIModelStudioWpf
                 }
             }, TimeSpan.FromSeconds(300));
             AppLogger.Info("代理图片生成原始响应", TruncateMiddleForLog(responseText));
-            var imageData = ExtractInlineDataBase64(responseText);
+            var imageData = ExtractBananaImage(responseText);
             if (string.IsNullOrWhiteSpace(imageData)) throw new Exception("GPT-Image 生成成功，但响应里没有可保存的图片数据。");
 
             var bytes = Convert.FromBase64String(imageData);
@@ -969,7 +813,7 @@ namespace AIModelStudioWpf
             Directory.CreateDirectory(outputDir);
             var path = Path.Combine(outputDir, "主图生成(" + (index + 1) + ").png");
             File.WriteAllBytes(path, bytes);
-            SaveJpgFromPng(path);
+            SaveImageAsJpeNoSizeLimit(path, Path.ChangeExtension(path, ".jpg"));
             return path;
         }
 
