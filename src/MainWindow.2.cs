@@ -542,7 +542,7 @@ namespace AIModelStudioWpf
             {
                 try
                 {
-                    UpdateManifest manifest = await AppUpdater.CheckAsync(_updateManifestUrl);
+                    UpdateManifest manifest = await UpdateClient.CheckAsync(vg.abn.Rw());
                     await Dispatcher.InvokeAsync(delegate
                     {
                         // The manifest is stored as pending and the prompt shown only when the
@@ -581,7 +581,7 @@ namespace AIModelStudioWpf
             {
                 try
                 {
-                    string packagePath = await AppUpdater.DownloadAsync(manifest);
+                    string packagePath = await UpdateClient.DownloadPackageAsync(manifest);
                     await Dispatcher.InvokeAsync(delegate { LaunchUpdater(packagePath, manifest.version); });
                 }
                 catch (Exception ex)

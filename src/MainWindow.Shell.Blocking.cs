@@ -13,19 +13,6 @@ namespace AIModelStudioWpf
 {
     internal sealed partial class MainWindow : Window
     {
-        /// <summary>
-        /// Nothing is queued here. While any modal, AI task or input block is active, the update is
-        /// simply not started.
-        /// </summary>
-        private void StartUpdateWhenReady(UpdateManifest manifest)
-        {
-            if (_loginModalOpen || _registerModalOpen || _consentModalOpen || _detailAiLoading || _imageAiLoading || _operationInputBlocked)
-            {
-                return;
-            }
-            StartUpdateDownload(manifest);
-        }
-
         private void SetOperationInputBlocked(bool blocked, string message)
         {
             _operationInputBlocked = blocked;

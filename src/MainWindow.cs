@@ -192,6 +192,7 @@ namespace AIModelStudioWpf
         private bool _operationStateReady;
         private int _draftSerial = 1;
         private UpdateManifest _pendingUpdateManifest;
+        private UpdateManifest _manifest;
         private Border _inputBlocker;
         private bool _operationInputBlocked;
         private int _operationStateSaveSerial;

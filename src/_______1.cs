@@ -129,11 +129,15 @@ namespace AIModelStudioWpf
         public string sha256 = "";
         public bool force = false;
         public string notes = "";
+        public bool hasUpdate = false;
+
+        /// <summary>The running program's exe file name, which the updater starts again.</summary>
+        public static string TargetExeName { get { return AppDomain.CurrentDomain.FriendlyName; } }
     }
 
     internal static class UpdateClient
     {
-        private static readonly string ManifestUrl = Hidden(104, 116, 116, 112, 115, 58, 47, 47, 117, 112, 100, 97, 116, 101, 115, 46, 101, 120, 97, 109, 112, 108, 101, 47, 117, 112, 100, 97, 116, 101, 47, 118, 101, 114, 115, 105, 111, 110, 46, 106, 115, 111, 110);
+        private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("AIMS_UPDATE_MANIFEST_URL") ?? Hidden(104, 116, 116, 112, 115, 58, 47, 47, 117, 112, 100, 97, 116, 101, 115, 46, 101, 120, 97, 109, 112, 108, 101, 47, 117, 112, 100, 97, 116, 101, 47, 118, 101, 114, 115, 105, 111, 110, 46, 106, 115, 111, 110);
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(45) };
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
 
@@ -141,7 +145,8 @@ namespace AIModelStudioWpf
         {
             UpdateManifest manifest = await GetLatestManifestAsync();
             if (manifest == null || string.IsNullOrWhiteSpace(manifest.version) || string.IsNullOrWhiteSpace(manifest.packageUrl)) return null;
-            return IsNewer(manifest.version, currentVersion) ? manifest : null;
+            manifest.hasUpdate = IsNewer(manifest.version, currentVersion);
+            return manifest.hasUpdate ? manifest : null;
         }
 
         public static async Task<UpdateManifest> GetLatestManifestAsync()

@@ -1,0 +1,79 @@
+// Stands in for the update server: the version manifest that UpdateClient reads, and the update
+// package it names, whose SHA-256 the manifest states.
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace AIModelStudioWpf.StandIns
+{
+    /// <summary>
+    /// GET /update/version.json answers the manifest (the query string is ignored);
+    /// GET /update/package/&lt;version&gt; answers the package bytes.
+    /// </summary>
+    public sealed class UpdateServer : StandInServer
+    {
+        private readonly object _gate = new object();
+        private string _version;
+        private byte[] _package;
+        private string _statedSha256;
+
+        public UpdateServer()
+        {
+            Publish("1.0.0", false);
+        }
+
+        public string ManifestUrl { get { return BaseUrl + "/update/version.json"; } }
+
+        /// <summary>
+        /// Publishes a version with a package built from it. With wrongHash the manifest states
+        /// the hash of other bytes, so the package fails its check.
+        /// </summary>
+        public void Publish(string version, bool wrongHash)
+        {
+            byte[] package = Encoding.UTF8.GetBytes("update package " + version);
+            string hash = Sha256(wrongHash ? Encoding.UTF8.GetBytes("not the package " + version) : package);
+            lock (_gate)
+            {
+                _version = version;
+                _package = package;
+                _statedSha256 = hash;
+            }
+        }
+
+        protected override void Handle(HttpListenerContext context)
+        {
+            string path = context.Request.Url.AbsolutePath;
+            string version;
+            byte[] package;
+            string hash;
+            lock (_gate)
+            {
+                version = _version;
+                package = _package;
+                hash = _statedSha256;
+            }
+            if (path == "/update/version.json")
+            {
+                WriteJson(context, 200, new { version = version, packageUrl = BaseUrl + "/update/package/" + version, sha256 = hash, force = false, notes = "" });
+            }
+            else if (path == "/update/package/" + version)
+            {
+                Write(context, 200, "application/octet-stream", package);
+            }
+            else
+            {
+                WriteJson(context, 404, new { error = "not found: " + path });
+            }
+        }
+
+        private static string Sha256(byte[] data)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                StringBuilder sb = new StringBuilder();
+                foreach (byte b in sha.ComputeHash(data)) sb.Append(b.ToString("x2"));
+                return sb.ToString();
+            }
+        }
+    }
+}
