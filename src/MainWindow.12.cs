@@ -60,7 +60,7 @@ namespace AIModelStudioWpf
 
         private void OnUpdaterExecutableMissing()
         {
-            MessageBox.Show("\u66f4\u65b0\u5668\u6587\u4ef6\u4e0d\u5b58\u5728\uff0c\u65e0\u6cd5\u5b8c\u6210\u81ea\u52a8\u66f4\u65b0\uff0c\u8bf7\u91cd\u65b0\u4e0b\u8f7d\u5b8c\u6574\u5b89\u88c5\u5305\u3002", "\u66f4\u65b0\u5931\u8d25");
+            MessageBox.Show("更新器文件不存在，无法完成自动更新，请重新下载完整安装包。", "更新失败");
         }
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace AIModelStudioWpf
 
         private void ShowUpdateCheckFailedStatus()
         {
-            SetLoginStatus("\u68c0\u67e5\u66f4\u65b0\u5931\u8d25");
+            SetLoginStatus("检查更新失败");
         }
 
         private async Task LoginOrRegisterAsync(bool register)
