@@ -65,7 +65,7 @@ namespace AIModelStudioWpf
 
     internal static class Program
     {
-        internal const string PromptServiceUrl = "https://prompt-service.example";
+        internal static readonly string PromptServiceUrl = Environment.GetEnvironmentVariable("AIMS_PROMPT_SERVICE_URL") ?? "https://prompt-service.example";
         internal static readonly bool SavePromptFiles = false;
 
         [STAThread]

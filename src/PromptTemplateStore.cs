@@ -26,10 +26,10 @@ namespace AIModelStudioWpf
     {
         private static readonly object Gate = new object();
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
+        private static readonly HttpClient Client = new HttpClient { BaseAddress = new Uri(Program.PromptServiceUrl), Timeout = TimeSpan.FromSeconds(20) };
         private static Dictionary<string, string> _templates;
         private static string _version = "";
-        private static readonly byte[] Magic = Encoding.ASCII.GetBytes("AIPB1");
+        private static readonly byte[] Magic = Encoding.ASCII.GetBytes("AIPB");
 
         public static string GetRequired(string key)
         {

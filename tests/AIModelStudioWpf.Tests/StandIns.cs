@@ -12,6 +12,7 @@ namespace AIModelStudioWpf.Tests
         private static readonly Lazy<StandInSet> Set = new Lazy<StandInSet>(delegate
         {
             StandInSet set = StandInSet.Start();
+            Environment.SetEnvironmentVariable("AIMS_PROMPT_SERVICE_URL", set.Prompt.BaseUrl);
             return set;
         });
 
