@@ -13,6 +13,7 @@ namespace AIModelStudioWpf.Tests
         {
             StandInSet set = StandInSet.Start();
             Environment.SetEnvironmentVariable("AIMS_UPDATE_MANIFEST_URL", set.Update.ManifestUrl);
+            Environment.SetEnvironmentVariable("AIMS_PROMPT_SERVICE_URL", set.Prompt.BaseUrl);
             return set;
         });
 
