@@ -193,6 +193,16 @@ namespace AIModelStudioWpf
                 || (msg.IndexOf(Seg.IB(), StringComparison.OrdinalIgnoreCase) >= 0 && msg.IndexOf(Seg.Ib(), StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
+        /// <summary>
+        /// The message the login overlay shows: an aggregate is unwrapped to the exception it
+        /// holds, and the text is trimmed.
+        /// </summary>
+        public static string CleanErrorMessage(Exception ex)
+        {
+            while (ex is AggregateException && ex.InnerException != null) ex = ex.InnerException;
+            return ex == null ? Seg.a() : (ex.Message ?? Seg.a()).Trim();
+        }
+
         public static async Task RegisterAsync(string username, string password, string displayName, string deviceId, string appVersion)
         {
             var body = new Dictionary<string, object>
@@ -703,6 +713,20 @@ namespace AIModelStudioWpf
             object v;
             if (root == null || !root.TryGetValue(key, out v) || v == null) return false;
             try { return Convert.ToBoolean(v); } catch { return false; }
+        }
+    }
+
+    /// <summary>
+    /// Raised when the account service refuses this app version. Detail holds the service's
+    /// Seg.sO() value, blank when it sent none.
+    /// </summary>
+    internal sealed class AccountVersionTooOldException : Exception
+    {
+        public readonly string Detail;
+
+        public AccountVersionTooOldException(string message, string detail) : base(message)
+        {
+            Detail = detail ?? "";
         }
     }
 }

@@ -160,7 +160,7 @@ namespace AIModelStudioWpf
             {
                 try
                 {
-                    AccountSessionResult result = await AccountClient.BootstrapAsync(_config.AuthToken, GetOrCreateDeviceId());
+                    AccountSessionResult result = await AccountClient.MeAsync(_config.AuthToken, GetOrCreateDeviceId(), vg.abn.Rw());
                     await Dispatcher.InvokeAsync(delegate { ApplyAccountSession(result, true); });
                 }
                 catch (Exception ex)
@@ -197,9 +197,8 @@ namespace AIModelStudioWpf
 
             try
             {
-                AccountSessionResult result = register
-                    ? await AccountClient.RegisterAsync(username, password, GetOrCreateDeviceId())
-                    : await AccountClient.LoginAsync(username, password, GetOrCreateDeviceId());
+                if (register) await AccountClient.RegisterAsync(username, password, username, GetOrCreateDeviceId(), vg.abn.Rw());
+                AccountSessionResult result = await AccountClient.LoginAsync(username, password, GetOrCreateDeviceId(), vg.abn.Rw());
                 ApplyAccountSession(result, false);
             }
             catch (Exception ex)
@@ -293,7 +292,7 @@ namespace AIModelStudioWpf
                         // This is checked again after the wait, so a logout during the delay sends
                         // no heartbeat with an empty token.
                         if (String.IsNullOrWhiteSpace(_config.AuthToken)) break;
-                        await AccountClient.HeartbeatAsync(_config.AuthToken);
+                        await AccountClient.HeartbeatAsync(_config.AuthToken, GetOrCreateDeviceId(), vg.abn.Rw());
                     }
                     catch (Exception ex)
                     {
@@ -403,7 +402,7 @@ namespace AIModelStudioWpf
 
             string deviceId = GetOrCreateDeviceId();
             // A null credential type falls back to the balance type.
-            AccountChargeResult result = await AccountClient.ChargeAsync(_config.AuthToken, deviceId, credentialType ?? balanceType, featureName, amount, localTaskId, imageCount);
+            AccountChargeResult result = await AccountClient.ChargeAsync(_config.AuthToken, credentialType ?? balanceType, featureName, amount, Guid.NewGuid().ToString("N"), localTaskId, vg.abn.Rw());
             // A pending result still has any returned balances applied. The shared payment ID is
             // only logged.
             if (result.Pending) ApiDebugLogger.Log("account", "\u626d\u8d39\u5171\u4eab\u7533\u8bf7\u5df2\u63d0\u4ea4\uff0c\u7b49\u5f85\u53e6\u4e00\u53f0\u673a\u5668\u9009\u62e9\uff1a" + featureName + "\uff0c\u7533\u8bf7ID=" + result.SharedPaymentId);
@@ -419,7 +418,7 @@ namespace AIModelStudioWpf
                 throw new Exception("\u672a\u767b\u5f55");
             }
             string deviceId = GetOrCreateDeviceId();
-            AccountChargeResult result = await AccountClient.AuthorizeKeyAsync(_config.AuthToken, deviceId, credentialType, featureName, localTaskId);
+            AccountChargeResult result = await AccountClient.AuthorizeTaskAsync(_config.AuthToken, credentialType, credentialType, featureName, 0, Guid.NewGuid().ToString("N"), localTaskId, 1, vg.abn.Rw());
             if (result.Pending) ApiDebugLogger.Log("account", "\u4efb\u52a1\u67e5\u8be2\u5171\u4eab\u7533\u8bf7\u5df2\u63d0\u4ea4\uff0c\u7b49\u5f85\u53e6\u4e00\u53f0\u673a\u5668\u9009\u62e9\uff1a" + featureName + "\uff0c\u7533\u8bf7ID=" + result.SharedPaymentId);
             ApplyAccountBalances(result);
             return result;
@@ -432,7 +431,7 @@ namespace AIModelStudioWpf
             if (charge == null || charge.Pending || String.IsNullOrWhiteSpace(charge.ChargeId) || String.IsNullOrWhiteSpace(_config.AuthToken)) return;
             try
             {
-                AccountChargeResult result = await AccountClient.RefundAsync(_config.AuthToken, GetOrCreateDeviceId(), charge.ChargeId, featureName, reason);
+                AccountChargeResult result = await AccountClient.RefundAsync(_config.AuthToken, charge.ChargeId, reason, vg.abn.Rw());
                 ApplyAccountBalances(result);
                 ApiDebugLogger.Log("account", "已返还失败任务次数：" + featureName);
             }

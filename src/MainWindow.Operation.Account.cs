@@ -80,7 +80,7 @@ namespace AIModelStudioWpf
             {
                 try
                 {
-                    var result = await AccountClient.GetUsageAsync(token);
+                    var result = await AccountClient.QueryUsageAsync(token, balanceType, AppText.Rrac);
                     // Results come back on a pool thread, so UI state is touched only through the
                     // Dispatcher.
                     Dispatcher.BeginInvoke(new Action(() =>

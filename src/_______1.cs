@@ -251,6 +251,9 @@ namespace AIModelStudioWpf
         public string AuthorizationId = "";
         public string ApiKey = "";
         public string BalanceType = "";
+        // No account response carries a shared payment, so AccountClient leaves these unset.
+        public bool Pending;
+        public string SharedPaymentId = "";
     }
 
     internal sealed class AccountUsageResult
