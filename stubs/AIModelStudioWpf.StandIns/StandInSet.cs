@@ -8,6 +8,7 @@ namespace AIModelStudioWpf.StandIns
     {
         /// <summary>Each stand-in's name and its base address.</summary>
         public readonly Dictionary<string, string> Addresses = new Dictionary<string, string>();
+        public AccountService Account;
 
         /// <summary>
         /// Starts every stand-in. The prompt stand-in starts last, so that the bundle it serves
@@ -16,6 +17,7 @@ namespace AIModelStudioWpf.StandIns
         public static StandInSet Start()
         {
             StandInSet set = new StandInSet();
+            set.Account = set.Add("account", new AccountService());
             return set;
         }
 

@@ -1,0 +1,276 @@
+// Stands in for the account service (sign-in and billing) that AccountClient calls: register,
+// login, session, heartbeat, logout, charges and task authorizations, refunds, usage, signed
+// upload URLs with the files put to them, the config call naming the models, and the one-time
+// video key of VideoKeyManager. Everything lives in memory. The wire names are the values of
+// the program's Seg table.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+
+namespace AIModelStudioWpf.StandIns
+{
+    public sealed class AccountService : StandInServer
+    {
+        private sealed class User
+        {
+            public string Password;
+            public double Image, Video;
+            public readonly List<Dictionary<string, object>> Records = new List<Dictionary<string, object>>();
+        }
+
+        private sealed class Charge
+        {
+            public string Id, Username, Type, Feature, RequestId, ApiKey;
+            public double Amount;
+            public bool Refunded;
+        }
+
+        private readonly object _gate = new object();
+        private readonly Dictionary<string, User> _users = new Dictionary<string, User>();
+        private readonly Dictionary<string, string> _sessions = new Dictionary<string, string>();
+        private readonly Dictionary<string, Charge> _charges = new Dictionary<string, Charge>();
+        private readonly Dictionary<string, string> _keys = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _uploadSlots = new Dictionary<string, string>();
+        private readonly Dictionary<string, KeyValuePair<string, byte[]>> _files = new Dictionary<string, KeyValuePair<string, byte[]>>();
+        private string _minimumVersion = "";
+
+        /// <summary>Model names the config call gives; a blank forced model means none.</summary>
+        public string VideoModel = "standin-video", ForcedBananaModel = "", ForcedPromptModel = "", ForcedGptImageModel = "";
+
+        /// <summary>Adds to a user's image balance, or to the video one for balance type "aW".</summary>
+        public void GiveBalance(string username, string balanceType, double amount)
+        {
+            lock (_gate)
+            {
+                User user = _users[username];
+                if (IsVideo(balanceType)) user.Video += amount; else user.Image += amount;
+            }
+        }
+
+        /// <summary>Clients that send an older app version are refused; blank allows every version.</summary>
+        public void SetMinimumVersion(string version)
+        {
+            lock (_gate) _minimumVersion = version ?? "";
+        }
+
+        /// <summary>True for an API key that a charge, an authorization or a video key request gave out.</summary>
+        public bool IsIssuedKey(string apiKey)
+        {
+            lock (_gate) return !string.IsNullOrEmpty(apiKey) && _keys.ContainsKey(apiKey);
+        }
+
+        protected override void Handle(HttpListenerContext context)
+        {
+            string path = context.Request.Url.AbsolutePath;
+            lock (_gate)
+            {
+                if (context.Request.HttpMethod == "PUT" && _uploadSlots.ContainsKey(path))
+                {
+                    _files[_uploadSlots[path]] = new KeyValuePair<string, byte[]>(context.Request.ContentType ?? "application/octet-stream", ReadBody(context));
+                    WriteJson(context, 200, new Dictionary<string, object>());
+                    return;
+                }
+                if (context.Request.HttpMethod == "GET" && _files.ContainsKey(path))
+                {
+                    Write(context, 200, _files[path].Key, _files[path].Value);
+                    return;
+                }
+                string text = ReadText(context);
+                Dictionary<string, object> body = (string.IsNullOrWhiteSpace(text) ? null : Json.DeserializeObject(text) as Dictionary<string, object>) ?? new Dictionary<string, object>();
+                if (path == "/video-key/verify") VerifyVideoKey(context, body);
+                else if (path == "/SK") WriteJson(context, 200, new Dictionary<string, object> { { "SN", VideoModel }, { "SP", ForcedBananaModel }, { "Sq", ForcedPromptModel }, { "SS", ForcedGptImageModel } });
+                else if (!path.StartsWith("/Cl/")) Fail(context, 404, "not_found", "no such route");
+                else if (body.ContainsKey("Su") && IsOlder(Str(body, "Su"), _minimumVersion)) Fail(context, 426, "hz", "app version too old");
+                else Act(context, path.Substring(4), body);
+            }
+        }
+
+        private void Act(HttpListenerContext context, string action, Dictionary<string, object> body)
+        {
+            string username = Str(body, "Ij");
+            if (action == "SV")
+            {
+                if (username.Trim().Length == 0 || Str(body, "ST").Length == 0) Fail(context, 400, "bad_request", "username and password are required");
+                else if (_users.ContainsKey(username)) Fail(context, 409, "taken", "username already taken");
+                else
+                {
+                    _users[username] = new User { Password = Str(body, "ST") };
+                    WriteJson(context, 200, new Dictionary<string, object> { { "IJ", new Dictionary<string, object> { { "Ij", username } } } });
+                }
+                return;
+            }
+            if (action == "Ih")
+            {
+                User found;
+                if (!_users.TryGetValue(username, out found) || found.Password != Str(body, "ST")) { Fail(context, 401, "bad_login", "wrong username or password"); return; }
+                string newToken = Guid.NewGuid().ToString("N");
+                _sessions[newToken] = username;
+                WriteJson(context, 200, Session(newToken, username));
+                return;
+            }
+            string header = context.Request.Headers["Authorization"] ?? "";
+            string token = header.StartsWith("Bearer ") ? header.Substring(7).Trim() : "";
+            if (!_sessions.TryGetValue(token, out username)) { Fail(context, 401, "no_session", "not signed in"); return; }
+            User user = _users[username];
+            switch (action)
+            {
+                case "II": WriteJson(context, 200, Session(token, username)); break;
+                case "Sv": WriteJson(context, 200, new Dictionary<string, object>()); break;
+                case "SW": _sessions.Remove(token); WriteJson(context, 200, new Dictionary<string, object>()); break;
+                case "hV":
+                case "IE": ChargeAction(context, user, username, body); break;
+                case "Ir": Refund(context, user, username, Str(body, "Im")); break;
+                case "Sy": Usage(context, user, Str(body, "In")); break;
+                case "Sz":
+                case "sa": UploadUrls(context, body); break;
+                default: Fail(context, 404, "not_found", "no such action"); break;
+            }
+        }
+
+        private void ChargeAction(HttpListenerContext context, User user, string username, Dictionary<string, object> body)
+        {
+            string requestId = Str(body, "Sw");
+            Charge charge = _charges.Values.FirstOrDefault(c => c.Username == username && requestId.Length > 0 && c.RequestId == requestId);
+            bool repeated = charge != null;
+            if (charge == null)
+            {
+                double amount = Convert.ToDouble(body.ContainsKey("IN") ? body["IN"] : 0);
+                string refusal = TryCharge(user, username, Str(body, "In"), Str(body, "Iq"), amount, requestId, out charge);
+                if (refusal != null) { Fail(context, amount < 0 ? 400 : 402, "unpaid", refusal); return; }
+            }
+            Dictionary<string, object> answer = ChargeAnswer(charge, user);
+            answer["IO"] = repeated;
+            answer["Io"] = "auth-" + charge.Id;
+            answer["IP"] = charge.ApiKey;
+            answer["IM"] = false;
+            WriteJson(context, 200, answer);
+        }
+
+        /// <summary>Returns the refusal message, or null after the charge is taken and recorded.</summary>
+        private string TryCharge(User user, string username, string type, string feature, double amount, string requestId, out Charge charge)
+        {
+            charge = null;
+            if (amount < 0) return "amount must not be negative";
+            if (amount > (IsVideo(type) ? user.Video : user.Image)) return "insufficient balance";
+            if (IsVideo(type)) user.Video -= amount; else user.Image -= amount;
+            charge = new Charge { Id = Guid.NewGuid().ToString("N"), Username = username, Type = type, Feature = feature, RequestId = requestId, Amount = amount, ApiKey = "sk-" + Guid.NewGuid().ToString("N") };
+            _charges[charge.Id] = charge;
+            _keys[charge.ApiKey] = username;
+            Record(user, charge, "hV", amount);
+            return null;
+        }
+
+        private void Refund(HttpListenerContext context, User user, string username, string chargeId)
+        {
+            Charge charge;
+            if (!_charges.TryGetValue(chargeId, out charge) || charge.Username != username) { Fail(context, 404, "not_found", "charge not found"); return; }
+            if (charge.Refunded) { Fail(context, 409, "refunded", "charge already refunded"); return; }
+            charge.Refunded = true;
+            if (IsVideo(charge.Type)) user.Video += charge.Amount; else user.Image += charge.Amount;
+            Record(user, charge, "Ir", charge.Amount);
+            WriteJson(context, 200, ChargeAnswer(charge, user));
+        }
+
+        private void Usage(HttpListenerContext context, User user, string type)
+        {
+            List<Dictionary<string, object>> rows = user.Records.Where(r => IsVideo((string)r["type"]) == IsVideo(type)).ToList();
+            double used = rows.Sum(r => (string)r["IR"] == "Ir" ? -(double)r["IN"] : (double)r["IN"]);
+            WriteJson(context, 200, new Dictionary<string, object>
+            {
+                { "In", IsVideo(type) ? "aW" : "EZ" },
+                { "Ip", used },
+                { "IK", Balances(user) },
+                { "IQ", rows.Select(r => r.Where(p => p.Key != "type").ToDictionary(p => p.Key, p => p.Value)).ToArray() }
+            });
+        }
+
+        private void UploadUrls(HttpListenerContext context, Dictionary<string, object> body)
+        {
+            object[] extensions = body.ContainsKey("sA") ? body["sA"] as object[] : null;
+            int count = Convert.ToInt32(body.ContainsKey("Qf") ? body["Qf"] : 0);
+            List<Dictionary<string, object>> items = new List<Dictionary<string, object>>();
+            for (int i = 0; i < count; i++)
+            {
+                string id = Guid.NewGuid().ToString("N");
+                string ext = extensions != null && i < extensions.Length ? Convert.ToString(extensions[i]).Trim().TrimStart('.') : "";
+                string publicPath = "/files/" + id + (ext.Length > 0 ? "." + ext : "");
+                _uploadSlots["/upload/" + id] = publicPath;
+                items.Add(new Dictionary<string, object> { { "IG", BaseUrl + "/upload/" + id }, { "Ig", BaseUrl + publicPath }, { "IH", new Dictionary<string, object>() } });
+            }
+            WriteJson(context, 200, new Dictionary<string, object> { { "If", items.ToArray() } });
+        }
+
+        /// <summary>
+        /// VideoKeyManager's request: the token is a key this service issued, and the amount comes
+        /// off its owner's video balance. An unknown key or too little balance answers not_found.
+        /// </summary>
+        private void VerifyVideoKey(HttpListenerContext context, Dictionary<string, object> body)
+        {
+            string username;
+            Charge charge = null;
+            double amount = Convert.ToDouble(body.ContainsKey("amount") ? body["amount"] : 0);
+            if (!_keys.TryGetValue(Str(body, "token"), out username) || TryCharge(_users[username], username, "aW", "video-key", amount, "", out charge) != null)
+            {
+                WriteJson(context, 200, new Dictionary<string, object> { { "error", "not_found" } });
+                return;
+            }
+            WriteJson(context, 200, new Dictionary<string, object> { { "oneTimeKey", charge.ApiKey }, { "deducted", amount }, { "remainingBalance", _users[username].Video } });
+        }
+
+        private Dictionary<string, object> Session(string token, string username)
+        {
+            return new Dictionary<string, object>
+            {
+                { "Ii", token },
+                { "IJ", new Dictionary<string, object> { { "Ij", username } } },
+                { "IK", Balances(_users[username]) },
+                { "Il", new Dictionary<string, object> { { "EZ", true }, { "aW", true }, { "IM", false } } }
+            };
+        }
+
+        private static Dictionary<string, object> ChargeAnswer(Charge charge, User user)
+        {
+            return new Dictionary<string, object>
+            {
+                { "hV", new Dictionary<string, object> { { "Im", charge.Id }, { "IN", charge.Amount }, { "In", charge.Type }, { "IM", false } } },
+                { "IK", Balances(user) }
+            };
+        }
+
+        private static Dictionary<string, object> Balances(User user)
+        {
+            return new Dictionary<string, object> { { "Ik", user.Image }, { "IL", user.Video } };
+        }
+
+        private static void Record(User user, Charge charge, string action, double amount)
+        {
+            user.Records.Add(new Dictionary<string, object> { { "type", charge.Type }, { "IN", amount }, { "Iq", charge.Feature }, { "IR", action }, { "IT", DateTime.Now.ToString("s") } });
+        }
+
+        private static bool IsVideo(string balanceType)
+        {
+            return string.Equals(balanceType, "aW", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Compares as UpdateClient does: as versions when both parse, else as text.</summary>
+        private static bool IsOlder(string version, string minimum)
+        {
+            if (string.IsNullOrWhiteSpace(minimum)) return false;
+            Version v, m;
+            if (Version.TryParse(version.Trim().TrimStart('v', 'V'), out v) && Version.TryParse(minimum.Trim().TrimStart('v', 'V'), out m)) return v < m;
+            return string.Compare(version, minimum, StringComparison.OrdinalIgnoreCase) < 0;
+        }
+
+        private static string Str(Dictionary<string, object> body, string key)
+        {
+            object value;
+            return body.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : "";
+        }
+
+        private static void Fail(HttpListenerContext context, int status, string code, string message)
+        {
+            WriteJson(context, status, new Dictionary<string, object> { { "sn", code }, { "pl", message } });
+        }
+    }
+}
