@@ -58,6 +58,29 @@ namespace AIModelStudioWpf
             }
         }
 
+        private void OnUpdaterExecutableMissing()
+        {
+            MessageBox.Show("更新器文件不存在，无法完成自动更新，请重新下载完整安装包。", "更新失败");
+        }
+
+        /// <summary>
+        /// The stored manifest goes through the same prompt as any other update.
+        /// </summary>
+        private void ShowNewVersionReadyNotice()
+        {
+            PromptForUpdate(_manifest);
+        }
+
+        private void ShowNoUpdateStatus()
+        {
+            SetLoginStatus("");
+        }
+
+        private void ShowUpdateCheckFailedStatus()
+        {
+            SetLoginStatus("检查更新失败");
+        }
+
         private async Task LoginOrRegisterAsync(bool register)
         {
             // Stops a second click from starting an overlapping request; the flag is reset in
