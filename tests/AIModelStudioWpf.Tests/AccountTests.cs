@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using AIModelStudioWpf.StandIns;
+using Xunit;
+
+namespace AIModelStudioWpf.Tests
+{
+    [Collection("Program state")]
+    public class AccountTests
+    {
+        private const string Version = "1.0.83";
+        private readonly AccountService _account = StandIns.Shared.Account;
+
+        private static async Task<AccountSessionResult> NewUserAsync(string password = "secret1")
+        {
+            string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            await AccountClient.RegisterAsync(user, password, user, "dev-1", Version);
+            return await AccountClient.LoginAsync(user, password, "dev-1", Version);
+        }
+
+        [Fact]
+        public async Task RegisterLogInAndKeepTheSessionUntilLogout()
+        {
+            AccountSessionResult session = await NewUserAsync();
+
+            Assert.False(string.IsNullOrWhiteSpace(session.Token));
+            Assert.True(session.ImageAvailable && session.HasBalances);
+            Assert.Equal(session.Username, (await AccountClient.MeAsync(session.Token, "dev-1", Version)).Username);
+            await AccountClient.HeartbeatAsync(session.Token, "dev-1", Version);
+            await AccountClient.LogoutAsync(session.Token);
+            await Assert.ThrowsAsync<Exception>(() => AccountClient.MeAsync(session.Token, "dev-1", Version));
+        }
+
+        [Fact]
+        public async Task WrongPasswordIsRefused()
+        {
+            AccountSessionResult session = await NewUserAsync();
+
+            Exception ex = await Assert.ThrowsAsync<Exception>(() => AccountClient.LoginAsync(session.Username, "wrong-one", "dev-1", Version));
+
+            Assert.Equal("wrong username or password", AccountClient.CleanErrorMessage(ex));
+            Assert.False(AccountClient.IsVersionTooOldException(ex));
+        }
+
+        [Fact]
+        public async Task ChargeNeedsABalanceAndARefundRestoresIt()
+        {
+            AccountSessionResult session = await NewUserAsync();
+            Exception unpaid = await Assert.ThrowsAsync<Exception>(() => AccountClient.AuthorizeTaskAsync(session.Token, Seg.EZ(), "poster", 1.5, "r1", "t1", 1, Version));
+            Assert.Equal("insufficient balance", unpaid.Message);
+
+            _account.GiveBalance(session.Username, Seg.EZ(), 5);
+            AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, Seg.EZ(), "poster", 1.5, "r2", "t1", 1, Version);
+            Assert.True(_account.IsIssuedKey(charge.ApiKey));
+            Assert.Equal(3.5, charge.ImageBalance);
+            AccountChargeResult refund = await AccountClient.RefundAsync(session.Token, charge.ChargeId, "failed", Version);
+            Assert.Equal(5, refund.ImageBalance);
+
+            AccountUsageResult usage = await AccountClient.QueryUsageAsync(session.Token, Seg.EZ(), Version);
+            Assert.Equal(0, usage.UsedAmount);
+            Assert.Equal(new[] { "poster", "poster" + Seg.Ee() }, usage.Records.Select(r => r.ModelName).ToArray());
+        }
+
+        [Fact]
+        public async Task FilePutToASignedUrlIsServedAtItsPublicUrl()
+        {
+            AccountSessionResult session = await NewUserAsync();
+            string path = Path.Combine(Path.GetTempPath(), "aims-upload.png");
+            File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71, 1, 2, 3 });
+
+            AccountUploadUrlItem item = (await AccountClient.CreateVideoShotUploadUrlsAsync(session.Token, "task-1", 1, Version)).Single();
+            await AccountClient.UploadFileToSignedUrlAsync(item, path, "image/png");
+
+            using (HttpClient client = new HttpClient())
+                Assert.Equal(File.ReadAllBytes(path), await client.GetByteArrayAsync(item.PublicUrl));
+        }
+
+        [Fact]
+        public async Task TooOldVersionRaisesItsOwnException()
+        {
+            _account.SetMinimumVersion("1.0.0");
+            try
+            {
+                await Assert.ThrowsAsync<AccountVersionTooOldException>(() => AccountClient.LoginAsync("anyone", "pw", "dev-1", "0.9.5"));
+            }
+            finally
+            {
+                _account.SetMinimumVersion("");
+            }
+        }
+    }
+}
