@@ -8,6 +8,7 @@ namespace AIModelStudioWpf.StandIns
     {
         /// <summary>Each stand-in's name and its base address.</summary>
         public readonly Dictionary<string, string> Addresses = new Dictionary<string, string>();
+        public AccountService Account;
         public UpdateServer Update;
         public PromptService Prompt;
 
@@ -18,6 +19,7 @@ namespace AIModelStudioWpf.StandIns
         public static StandInSet Start()
         {
             StandInSet set = new StandInSet();
+            set.Account = set.Add("account", new AccountService());
             set.Update = set.Add("update", new UpdateServer());
             set.Prompt = set.Add("prompt", new PromptService(set.Addresses));
             return set;
