@@ -60,6 +60,11 @@ namespace AIModelStudioWpf
         }
     }
 
+    /// <summary>An image run that was refused; the window then leaves the card waiting, not failed.</summary>
+    internal sealed class ImageExecutionBlockedException : Exception
+    {
+    }
+
     /// <summary>
     /// The image model tried first. A model that fails or answers slowly hands the first place to
     /// its backup; one that answers fast takes it.

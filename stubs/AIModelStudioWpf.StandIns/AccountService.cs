@@ -60,6 +60,12 @@ namespace AIModelStudioWpf.StandIns
             lock (_gate) return !string.IsNullOrEmpty(apiKey) && _keys.ContainsKey(apiKey);
         }
 
+        /// <summary>True for the token of a signed-in session, which the AI proxy route takes as its key.</summary>
+        public bool IsSession(string token)
+        {
+            lock (_gate) return !string.IsNullOrEmpty(token) && _sessions.ContainsKey(token);
+        }
+
         protected override void Handle(HttpListenerContext context)
         {
             string path = context.Request.Url.AbsolutePath;

@@ -9,6 +9,7 @@ namespace AIModelStudioWpf.StandIns
         /// <summary>Each stand-in's name and its base address.</summary>
         public readonly Dictionary<string, string> Addresses = new Dictionary<string, string>();
         public AccountService Account;
+        public AiService Ai;
         public UpdateServer Update;
         public PromptService Prompt;
 
@@ -20,6 +21,7 @@ namespace AIModelStudioWpf.StandIns
         {
             StandInSet set = new StandInSet();
             set.Account = set.Add("account", new AccountService());
+            set.Ai = set.Add("ai", new AiService(set.Account));
             set.Update = set.Add("update", new UpdateServer());
             set.Prompt = set.Add("prompt", new PromptService(set.Addresses));
             return set;

@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using AIModelStudioWpf.StandIns;
+using Xunit;
+
+namespace AIModelStudioWpf.Tests
+{
+    [Collection("Program state")]
+    public class AiTests
+    {
+        private const string Version = "1.0.83";
+        private readonly StandInSet _set = StandIns.Shared;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-ai-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>A signed-in user's token and the key of a paid charge.</summary>
+        private async Task<string[]> PaidKeyAsync()
+        {
+            string user = "ai" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", Version);
+            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", Version);
+            _set.Account.GiveBalance(user, Seg.EZ(), 10);
+            AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, Seg.EZ(), "ai", 1, Guid.NewGuid().ToString("N"), "t1", 1, Version);
+            return new[] { session.Token, charge.ApiKey };
+        }
+
+        private string Reference(Color color)
+        {
+            Directory.CreateDirectory(_dir);
+            string path = Path.Combine(_dir, "ref-" + Guid.NewGuid().ToString("N") + ".png");
+            using (Bitmap bitmap = new Bitmap(30, 40))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(color);
+                bitmap.Save(path, ImageFormat.Png);
+            }
+            return path;
+        }
+
+        private void AssertImage(string path, int ratioWidth, int ratioHeight)
+        {
+            Assert.Equal(_dir, Path.GetDirectoryName(path));
+            using (Bitmap bitmap = new Bitmap(path))
+                Assert.InRange(bitmap.Width * ratioHeight - bitmap.Height * ratioWidth, -ratioHeight, ratioHeight);
+        }
+
+        [Fact]
+        public async Task PosePlansBecomePrompts()
+        {
+            string[] auth = await PaidKeyAsync();
+            var images = new List<PoseImageInput> { new PoseImageInput { Path = Reference(Color.Navy), Label = "服装正面" } };
+
+            List<PosePlan> plans = await ApiClient.GeneratePosePlansAsync(auth[1], auth[0], Version, images, 3, 1, "女", "25", "", "", "连衣裙", "", "电商", false, false, false);
+            List<PromptItem> prompts = PromptBuilder.BuildFromPlans(plans, 3, 1, "女", "25", "", "", "3:4", "连衣裙", "", "电商", false, false, false);
+
+            Assert.Equal(new[] { "back", "front", "front" }, plans.Select(p => p.view).ToArray());
+            Assert.Equal(new[] { 1, 2, 3 }, prompts.Select(p => p.Index).ToArray());
+            Assert.Contains("front pose 3", prompts[2].Prompt);
+        }
+
+        [Fact]
+        public async Task DetailRecognitionFillsTheResult()
+        {
+            string[] auth = await PaidKeyAsync();
+
+            DetailRecognitionResult result = await ApiClient.RecognizeDetailProductAsync(auth[1], auth[0], Version, new List<string> { Reference(Color.FromArgb(200, 50, 50)) }, "M");
+
+            Assert.Equal("#C83232", result.Color);
+            Assert.Equal("plain", result.Fabric);
+            Assert.Equal("M", result.SizeInfo);
+            Assert.Equal("size M", result.SizeDetail);
+            Assert.StartsWith("style ", result.StyleName);
+        }
+
+        [Fact]
+        public async Task BananaSavesAnImageOfTheRatio()
+        {
+            string[] auth = await PaidKeyAsync();
+
+            string path = await ApiClient.GenerateBananaAsync(auth[1], new List<string> { Reference(Color.Red) }, "red dress on a model", "3:4", _dir, 0, "1K", null);
+
+            AssertImage(path, 3, 4);
+        }
+
+        [Fact]
+        public async Task GptImageRouteSavesAnImageOfTheRatio()
+        {
+            string[] auth = await PaidKeyAsync();
+
+            string path = await ApiClient.GenerateGptImageRouteAsync(auth[1], new List<string> { Reference(Color.Green) }, "main image", "2:3", _dir, 1);
+
+            AssertImage(path, 2, 3);
+        }
+
+        [Fact]
+        public async Task SeedreamRouteSavesTheImageItLinksTo()
+        {
+            string[] auth = await PaidKeyAsync();
+
+            string path = await ApiClient.GenerateSeedreamV5RouteAsync(auth[1], new List<string> { Reference(Color.Blue) }, "physical image", "3:4", _dir, 2);
+
+            AssertImage(path, 3, 4);
+        }
+
+        [Fact]
+        public async Task AKeyTheAccountDidNotIssueIsRefused()
+        {
+            Exception ex = await Assert.ThrowsAsync<Exception>(() => ApiClient.GenerateGptImageRouteAsync("not-issued", new List<string> { Reference(Color.Green) }, "main image", "1:1", _dir, 1));
+
+            Assert.StartsWith("API 返回错误 #401", ex.Message);
+            Assert.False(Directory.GetFiles(_dir).Any(f => !Path.GetFileName(f).StartsWith("ref-")));
+        }
+
+        [Fact]
+        public async Task TextFallsBackToTheSecondRouteWhenTheFirstFails()
+        {
+            string[] auth = await PaidKeyAsync();
+            bool chatFirst = TextApiRouteState.Primary == "TextApi2";
+            string failing = chatFirst ? "chat" : "generateContent";
+            _set.Ai.SetTextRouteFailing(failing, true);
+            try
+            {
+                VideoScriptResult script = await ApiClient.GenerateVideoScriptAsync(auth[1], auth[0], Version, new List<string> { Reference(Color.Gray) }, "夏季连衣裙");
+
+                object[] shots = (object[])new JavaScriptSerializer().DeserializeObject(script.ScriptJson);
+                Assert.Equal(6, shots.Length);
+                Assert.Equal(chatFirst ? "TextApi1" : "TextApi2", TextApiRouteState.Primary);
+            }
+            finally
+            {
+                _set.Ai.SetTextRouteFailing(failing, false);
+            }
+        }
+    }
+}
