@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Media.Effects;
 
 namespace AIModelStudioWpf
 {
@@ -10,6 +11,14 @@ namespace AIModelStudioWpf
         private static string T(string text)
         {
             return text;
+        }
+
+        /// <summary>
+        /// The soft glow round a focused input, in the focus colour.
+        /// </summary>
+        internal static Effect FocusGlow()
+        {
+            return new DropShadowEffect { BlurRadius = 12, ShadowDepth = 0, Opacity = 0.35, Color = Colors.Focus };
         }
     }
 }

@@ -120,6 +120,7 @@ namespace AIModelStudioWpf
         public static readonly System.Windows.Media.Color Success = System.Windows.Media.Color.FromRgb(21, 128, 61); // #15803D
         public static readonly System.Windows.Media.Color Danger = System.Windows.Media.Color.FromRgb(185, 28, 28); // #B91C1C
         public static readonly System.Windows.Media.Color Warning = System.Windows.Media.Color.FromRgb(161, 98, 7);
+        public static readonly System.Windows.Media.Color Focus = System.Windows.Media.Color.FromRgb(214, 172, 92); // #D6AC5C
     }
 
     internal sealed class UpdateManifest
