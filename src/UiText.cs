@@ -3,7 +3,7 @@
 // empty, hold the value their use needs (GUIDE.md, hidden strings).
 namespace AIModelStudioWpf
 {
-    internal static class UiText
+    internal static partial class UiText
     {
         public static string ApiKeyQuery() { return ":generateContent?key="; }
         public static string AspectRatioField() { return "]}],\"generationConfig\":{\"responseModalities\":[\"TEXT\",\"IMAGE\"],\"imageConfig\":{\"aspectRatio\":\""; }
