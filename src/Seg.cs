@@ -58,7 +58,8 @@ namespace AIModelStudioWpf
         public static string Sv() { return "Sv"; }
         public static string SW() { return "SW"; }
         public static string In() { return "In"; }
-        public static string EZ() { return "EZ"; }
+        /// <summary>The image balance type, as BillingUsageRecordStore names it.</summary>
+        public static string EZ() { return "IMAGE"; }
         public static string Iq() { return "Iq"; }
         public static string IN() { return "IN"; }
         public static string Sw() { return "Sw"; }
@@ -74,7 +75,8 @@ namespace AIModelStudioWpf
         public static string Id() { return "Id"; }
         public static string IC() { return "IC"; }
         public static string ID() { return "ID"; }
-        public static string aW() { return "aW"; }
+        /// <summary>The video balance type, as BillingUsageRecordStore names it.</summary>
+        public static string aW() { return "VIDEO"; }
         public static string Sy() { return "Sy"; }
         public static string SZ() { return "SZ"; }
         public static string Qf() { return "Qf"; }

@@ -38,7 +38,7 @@ namespace AIModelStudioWpf.StandIns
         /// <summary>Model names the config call gives; a blank forced model means none.</summary>
         public string VideoModel = "standin-video", ForcedBananaModel = "", ForcedPromptModel = "", ForcedGptImageModel = "";
 
-        /// <summary>Adds to a user's image balance, or to the video one for balance type "aW".</summary>
+        /// <summary>Adds to a user's image balance, or to the video one for balance type "VIDEO".</summary>
         public void GiveBalance(string username, string balanceType, double amount)
         {
             lock (_gate)
@@ -184,7 +184,7 @@ namespace AIModelStudioWpf.StandIns
             double used = rows.Sum(r => (string)r["IR"] == "Ir" ? -(double)r["IN"] : (double)r["IN"]);
             WriteJson(context, 200, new Dictionary<string, object>
             {
-                { "In", IsVideo(type) ? "aW" : "EZ" },
+                { "In", IsVideo(type) ? "VIDEO" : "IMAGE" },
                 { "Ip", used },
                 { "IK", Balances(user) },
                 { "IQ", rows.Select(r => r.Where(p => p.Key != "type").ToDictionary(p => p.Key, p => p.Value)).ToArray() }
@@ -216,7 +216,7 @@ namespace AIModelStudioWpf.StandIns
             string username;
             Charge charge = null;
             double amount = Convert.ToDouble(body.ContainsKey("amount") ? body["amount"] : 0);
-            if (!_keys.TryGetValue(Str(body, "token"), out username) || TryCharge(_users[username], username, "aW", "video-key", amount, "", out charge) != null)
+            if (!_keys.TryGetValue(Str(body, "token"), out username) || TryCharge(_users[username], username, "VIDEO", "video-key", amount, "", out charge) != null)
             {
                 WriteJson(context, 200, new Dictionary<string, object> { { "error", "not_found" } });
                 return;
@@ -231,7 +231,7 @@ namespace AIModelStudioWpf.StandIns
                 { "Ii", token },
                 { "IJ", new Dictionary<string, object> { { "Ij", username } } },
                 { "IK", Balances(_users[username]) },
-                { "Il", new Dictionary<string, object> { { "EZ", true }, { "aW", true }, { "IM", false } } }
+                { "Il", new Dictionary<string, object> { { "IMAGE", true }, { "VIDEO", true }, { "IM", false } } }
             };
         }
 
@@ -256,7 +256,7 @@ namespace AIModelStudioWpf.StandIns
 
         private static bool IsVideo(string balanceType)
         {
-            return string.Equals(balanceType, "aW", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(balanceType, "VIDEO", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Compares as UpdateClient does: as versions when both parse, else as text.</summary>
