@@ -174,9 +174,11 @@ namespace AIModelStudioWpf
             return result;
         }
 
+        /// <summary>The W:H part of a choice such as "9:16 竖屏"; 9:16 when there is none.</summary>
         private static string NormalizeSeedanceAspectRatio(string ratio)
         {
-            return string.IsNullOrWhiteSpace(ratio) ? "9:16" : ratio.Trim();
+            System.Text.RegularExpressions.Match match = System.Text.RegularExpressions.Regex.Match(ratio ?? string.Empty, @"\d+:\d+");
+            return match.Success ? match.Value : "9:16";
         }
 
         private static string ExtractFirstString(string raw, string[] keys)
@@ -197,7 +199,7 @@ namespace AIModelStudioWpf
         private static bool IsVideoTaskFailed(string raw)
         {
             string status = ExtractFirstString(raw, new[] { PrivateSecrets.ApiResponseFieldStatusCamelCase, PrivateSecrets.ApiResponseFieldStatusSnakeCase });
-            return string.Equals(status, "failed", StringComparison.OrdinalIgnoreCase);
+            return string.Equals(status, "failed", StringComparison.OrdinalIgnoreCase) || string.Equals(status, "canceled", StringComparison.OrdinalIgnoreCase);
         }
 
         private static string ExtractVideoTaskError(string raw)

@@ -1,5 +1,7 @@
 // String table of the video and script requests. Each member holds its own name, except the
-// media type, which StringContent must be able to parse (GUIDE.md, hidden strings).
+// media type, which StringContent must be able to parse, the auth scheme the other keyed routes
+// send, the query that carries the task id, and the standard quality, which the window passes as
+// "720P" (GUIDE.md, hidden strings).
 namespace AIModelStudioWpf
 {
     internal static class PrivateSecrets
@@ -27,13 +29,13 @@ namespace AIModelStudioWpf
         public const string VideoRequestParamReferenceImageURLs = "VideoRequestParamReferenceImageURLs";
         public const string VideoRequestParamLength = "VideoRequestParamLength";
         public const string VideoQualityStandard = "VideoQualityStandard";
-        public const string VideoQualityStandardDisplay = "VideoQualityStandardDisplay";
+        public const string VideoQualityStandardDisplay = "720P";
         public const string VideoQualityHighQuality = "VideoQualityHighQuality";
         public const string VideoRequestParamRatio = "VideoRequestParamRatio";
         public const string LogVideoTaskRequest = "LogVideoTaskRequest";
         public const string LogVideoTaskRequestUrlPrefix = "LogVideoTaskRequestUrlPrefix";
         public const string LogVideoTaskRequestBodyPrefix = "LogVideoTaskRequestBodyPrefix";
-        public const string ApiAuthorizationScheme = "ApiAuthorizationScheme";
+        public const string ApiAuthorizationScheme = "Bearer";
         public const string ApiContentTypeJsonUtf8Parameter = "application/json";
         public const string LogVideoTaskCreateResponse = "LogVideoTaskCreateResponse";
         public const string LogApiElapsedPrefix = "LogApiElapsedPrefix";
@@ -46,7 +48,7 @@ namespace AIModelStudioWpf
         public const string ApiResponseFieldTaskIDSnakeCase = "ApiResponseFieldTaskIDSnakeCase";
         public const string LogVideoTaskCreateException = "LogVideoTaskCreateException";
         public const string LogApiExceptionSeparator = "LogApiExceptionSeparator";
-        public const string VideoQueryIDQueryParameter = "VideoQueryIDQueryParameter";
+        public const string VideoQueryIDQueryParameter = "?id=";
         public const string LogVideoTaskQuery = "LogVideoTaskQuery";
         public const string LogVideoTaskQueryMethodSuffix = "LogVideoTaskQueryMethodSuffix";
         public const string LogVideoTaskQueryResponse = "LogVideoTaskQueryResponse";

@@ -59,6 +59,11 @@ namespace AIModelStudioWpf
         public string VideoUrl = "";
         public string RawJson = "";
         public string ErrorMessage = "";
+
+        /// <summary>Done: the query answered with a video to download.</summary>
+        public bool IsSucceeded { get { return !Failed && !string.IsNullOrWhiteSpace(VideoUrl); } }
+        public bool IsCanceled { get { return string.Equals(Status, "canceled", System.StringComparison.OrdinalIgnoreCase); } }
+        public bool IsFailed { get { return Failed && !IsCanceled; } }
     }
 
     /// <summary>

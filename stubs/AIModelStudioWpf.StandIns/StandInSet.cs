@@ -10,6 +10,7 @@ namespace AIModelStudioWpf.StandIns
         public readonly Dictionary<string, string> Addresses = new Dictionary<string, string>();
         public AccountService Account;
         public AiService Ai;
+        public VideoService Video;
         public UpdateServer Update;
         public PromptService Prompt;
 
@@ -23,6 +24,7 @@ namespace AIModelStudioWpf.StandIns
             set.Account = set.Add("account", new AccountService());
             set.Ai = set.Add("ai", new AiService(set.Account));
             set.Update = set.Add("update", new UpdateServer());
+            set.Video = set.Add("video", new VideoService(set.Account));
             set.Prompt = set.Add("prompt", new PromptService(set.Addresses));
             return set;
         }

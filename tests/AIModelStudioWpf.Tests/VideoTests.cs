@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using AIModelStudioWpf.StandIns;
+using Xunit;
+
+namespace AIModelStudioWpf.Tests
+{
+    [Collection("Program state")]
+    public class VideoTests
+    {
+        private const string Version = "1.0.83";
+        private readonly StandInSet _set = StandIns.Shared;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-video-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>A signed-in user's token and the key of a paid video charge.</summary>
+        private async Task<string[]> PaidKeyAsync()
+        {
+            string user = "vd" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", Version);
+            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", Version);
+            _set.Account.GiveBalance(user, Seg.aW(), 50);
+            AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, Seg.aW(), "video", 22.5, Guid.NewGuid().ToString("N"), "t1", 1, Version);
+            return new[] { session.Token, charge.ApiKey };
+        }
+
+        private List<string> Shots(int count)
+        {
+            Directory.CreateDirectory(_dir);
+            var paths = new List<string>();
+            for (int i = 0; i < count; i++)
+            {
+                string path = Path.Combine(_dir, "shot_0" + (i + 1) + ".jpg");
+                using (Bitmap bitmap = new Bitmap(36, 64))
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    g.Clear(Color.FromArgb(40 * i, 90, 160));
+                    bitmap.Save(path, ImageFormat.Jpeg);
+                }
+                paths.Add(path);
+            }
+            return paths;
+        }
+
+        private static async Task<List<VideoTaskResult>> QueryUntilDoneAsync(string apiKey, string taskId)
+        {
+            var answers = new List<VideoTaskResult>();
+            for (int i = 0; i < 5 && (answers.Count == 0 || !(answers.Last().IsSucceeded || answers.Last().Failed)); i++)
+                answers.Add(await ApiClient.QueryVideoTaskAsync(apiKey, taskId));
+            return answers;
+        }
+
+        [Fact]
+        public async Task AScriptFromTwoImagesHasOnePromptPerShot()
+        {
+            string[] auth = await PaidKeyAsync();
+
+            VideoScriptResult script = await ApiClient.GenerateVideoScriptAsync(auth[1], auth[0], Version, Shots(2), "白色连衣裙 海边");
+
+            var shots = ((object[])new JavaScriptSerializer().DeserializeObject(script.ScriptJson)).Cast<Dictionary<string, object>>().ToList();
+            Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, shots.Select(s => (int)s["shot_index"]).ToArray());
+            Assert.All(shots, s => Assert.Contains("白色连衣裙 海边", (string)s["prompt_zh"]));
+            Assert.Contains("白色连衣裙 海边", script.GridPrompt);
+        }
+
+        [Fact]
+        public async Task AGridImageIsSaved()
+        {
+            string[] auth = await PaidKeyAsync();
+            string output = Path.Combine(_dir, "grid", "拼图.jpg");
+            Directory.CreateDirectory(Path.GetDirectoryName(output));
+
+            string path = await ApiClient.GenerateBananaAndDownloadAsync(auth[1], Shots(2), "3x2 storyboard\n[{\"shot_index\":1}]", "9:16", Path.GetDirectoryName(output), output);
+
+            Assert.Equal(output, path);
+            using (Bitmap bitmap = new Bitmap(path))
+            {
+                Assert.Equal(ImageFormat.Jpeg, bitmap.RawFormat);
+                Assert.InRange(bitmap.Width * 16 - bitmap.Height * 9, -16, 16);
+            }
+        }
+
+        [Fact]
+        public async Task ShotsUploadedToSignedUrlsComeBackAsPublicUrls()
+        {
+            string[] auth = await PaidKeyAsync();
+            List<string> shots = Shots(2);
+
+            List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], "", shots, Version, CancellationToken.None);
+
+            Assert.Equal(2, urls.Count);
+            using (var web = new WebClient())
+                for (int i = 0; i < shots.Count; i++) Assert.Equal(File.ReadAllBytes(shots[i]), web.DownloadData(urls[i]));
+        }
+
+        [Fact]
+        public async Task ASubmittedTaskIsQueriedUntilItSucceedsAndItsVideoIsDownloaded()
+        {
+            string[] auth = await PaidKeyAsync();
+            List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], "", Shots(6), Version, CancellationToken.None);
+
+            VideoTaskResult submitted = await ApiClient.SubmitVideoTaskAsync(auth[1], urls, "[{\"shot_index\":1,\"prompt_zh\":\"转身\"}]", "9:16 竖屏", "720P");
+            List<VideoTaskResult> answers = await QueryUntilDoneAsync(auth[1], submitted.TaskId);
+            string video = await ApiClient.DownloadFileAsync(answers.Last().VideoUrl, Path.Combine(_dir, "视频"), "模型视频_" + submitted.TaskId + ".mp4");
+
+            Assert.Equal(new[] { "queued", "running", "succeeded" }, answers.Select(a => a.Status).ToArray());
+            Assert.Equal(Path.Combine(_dir, "视频", "模型视频_" + submitted.TaskId + ".mp4"), video);
+            string content = File.ReadAllText(video);
+            Assert.Contains("ratio=9:16;", content);
+            Assert.Contains("quality=720P;", content);
+            Assert.Contains("images=6;", content);
+        }
+
+        [Fact]
+        public async Task AFailedTaskIsReportedAsFailed()
+        {
+            string[] auth = await PaidKeyAsync();
+            var missing = new List<string> { _set.Account.BaseUrl + "/files/none.jpg" };
+
+            VideoTaskResult submitted = await ApiClient.SubmitVideoTaskAsync(auth[1], missing, "转身", "9:16", "1080P");
+            VideoTaskResult last = (await QueryUntilDoneAsync(auth[1], submitted.TaskId)).Last();
+            VideoTaskResult unknown = await ApiClient.QueryVideoTaskAsync(auth[1], "vt_unknown");
+
+            Assert.True(last.IsFailed);
+            Assert.StartsWith("reference image 1 could not be fetched", last.ErrorMessage);
+            Assert.True(unknown.IsFailed);
+            Assert.False(unknown.IsSucceeded);
+        }
+    }
+}
