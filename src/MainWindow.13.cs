@@ -355,7 +355,7 @@ private sealed class VideoGridJob
             // appended after a separator only when it is not blank.
             string prompt = string.IsNullOrWhiteSpace(owner._videoGridPrompt) ? vg.abn.VA() : owner._videoGridPrompt;
             if (!string.IsNullOrWhiteSpace(improvement)) prompt = prompt + vg.abn.Va() + improvement;
-            string path = await ApiClient.GenerateVideoGridAsync(charge.ApiKey, imagePaths, prompt, script, ratio, output);
+            string path = await ApiClient.GenerateBananaAndDownloadAsync(charge.ApiKey, imagePaths, prompt + "\n" + script, ratio, Path.GetDirectoryName(output), output);
             owner.Dispatcher.BeginInvoke(new Action(() =>
             {
                 owner._videoGridPath = path;

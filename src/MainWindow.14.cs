@@ -230,7 +230,7 @@ namespace AIModelStudioWpf
 								this.SetVideoStatus("前六张图片上传完成，正在调用视频生成接口...此过程时间较长，请耐心等待");
 							}), new object[0]);
 							ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 开始调用视频生成接口");
-							VideoTaskResult submitResult = await ApiClient.SubmitVideoAsync(videoCharge.ApiKey, urls, submitStash.Script, submitStash.Ratio, submitStash.Resolution);
+							VideoTaskResult submitResult = await ApiClient.SubmitVideoTaskAsync(videoCharge.ApiKey, urls, submitStash.Script, submitStash.Ratio, submitStash.Resolution);
 							// An empty provider task ID is treated as a failure and refunded,
 							// because without it the job can never be queried.
 							if (string.IsNullOrWhiteSpace(submitResult.TaskId))
@@ -364,14 +364,14 @@ namespace AIModelStudioWpf
 							{
 								try
 								{
-									VideoTaskResult result = await ApiClient.GetVideoTaskAsync(config.ApiKey, currentRecord.ProviderTaskId);
+									VideoTaskResult result = await ApiClient.QueryVideoTaskAsync(config.ApiKey, currentRecord.ProviderTaskId);
 									if (result.IsSucceeded)
 									{
 										// A download failure keeps the succeeded status and is not
 										// refunded, because generation itself succeeded.
 										try
 										{
-											string outputPath = await ApiClient.DownloadFileFromTaskResultAsync(result, currentRecord.Folder);
+											string outputPath = await ApiClient.DownloadFileAsync(result.VideoUrl, currentRecord.Folder, "模型视频_" + result.TaskId + ".mp4");
 											delivered++;
 											Action action2 = delegate
 											{

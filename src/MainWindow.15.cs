@@ -66,7 +66,7 @@ namespace AIModelStudioWpf {
                             "video-generator-v1",
                             currentRecord.LocalTaskId
                         );
-                        VideoTaskResult result = await ApiClient.QueryVideoAsync(charge.ApiKey, currentRecord.RemoteTaskId);
+                        VideoTaskResult result = await ApiClient.QueryVideoTaskAsync(charge.ApiKey, currentRecord.RemoteTaskId);
                         if (result.Failed) {
                             bool generationRefunded = false;
                             // A refund is attempted only when a billing charge id was recorded. A
@@ -325,7 +325,7 @@ namespace AIModelStudioWpf {
                     AccountChargeResult shotCharge = null;
                     try {
                         shotCharge = await ChargeForFeatureAsync("video", "nano-banana-regular-edit", "video-generate-image-model", 1.2, "video_model_shot_" + (shotIndex + 1), 1);
-                        string shotPath = await ApiClient.RegenerateVideoShotAsync(shotCharge.ApiKey, images, fullPrompt, output);
+                        string shotPath = await ApiClient.GeneratePoseImageToPathAsync(shotCharge.ApiKey, images, fullPrompt, output);
                         Dispatcher.BeginInvoke(new Action(delegate {
                             // Makes sure the path list is long enough before shotIndex is written
                             // into it.
