@@ -96,6 +96,61 @@ private sealed partial class wq
     }
 }
 
+private sealed partial class wq
+{
+    public string keyLabel;
+
+    public string token;
+
+    public string balanceType;
+
+    public MainWindow alu;
+
+    internal sealed class wr
+    {
+        public wq alw;
+        public AccountUsageResult result;
+        /// <summary>
+        /// Runs on the UI thread once the query has answered. The loading flag is cleared only
+        /// after the result is shown, so a new refresh cannot start before it.
+        /// </summary>
+        public void alx()
+        {
+            alw.alu.ApplyAccountUsageResult(alw.keyLabel, result);
+            alw.alu._usageLoading = false;
+        }
+    }
+
+    internal sealed class ws
+    {
+        public wq aly;
+        public Exception ex;
+        /// <summary>
+        /// A failed query shows the local billing records instead, as RefreshUsageAsync does.
+        /// </summary>
+        public void alz()
+        {
+            aly.alu.ApplyBillingUsageResult(aly.keyLabel);
+            aly.alu._usageLoading = false;
+        }
+    }
+
+    internal partial struct wt
+    {
+        public int ama;
+
+        public AsyncTaskMethodBuilder amb;
+
+        public wq amc;
+
+        private wr amd;
+
+        private TaskAwaiter<AccountUsageResult> ame;
+
+        private object amf;
+    }
+}
+
 private sealed class DraftCardRemoval
 {
     public StackPanel list;
@@ -484,6 +539,166 @@ private sealed partial class xl
         private TaskAwaiter<VideoTaskResult> apd;
 
         private TaskAwaiter ape;
+
+        /// <summary>
+        /// State -1 is the first entry, 0 resumes after the upload, 1 after the submit and 2 after
+        /// the refund. The stage closure and the failure closure are made on the first entry only,
+        /// and every finally body runs only when the machine is not suspending (state below 0).
+        /// </summary>
+        void IAsyncStateMachine.MoveNext()
+        {
+            int num = aop;
+            try
+            {
+                if (num < 0 || num > 2)
+                {
+                    apa = new xm();
+                    apa.aoe = aor;
+                    aow = new xn();
+                    aow.aoi = apa;
+                    aow.aoj = aor;
+                    aor.aoc.BeginApiCalls(1);
+                    apa.videoStage = 1;
+                }
+                try
+                {
+                    if (num != 2)
+                    {
+                        try
+                        {
+                            TaskAwaiter<VideoTaskResult> submitAwaiter;
+                            if (num != 1)
+                            {
+                                TaskAwaiter<List<string>> uploadAwaiter;
+                                if (num != 0) aos = CreateVideoTempDir("视频上传");
+                                try
+                                {
+                                    if (num != 0)
+                                    {
+                                        aox = new Action(apa.aof);
+                                        aor.aoc.Dispatcher.BeginInvoke(aox);
+                                        // A complete shot set is copied for upload; otherwise the saved
+                                        // grid is split into six. Any other count ends the submission.
+                                        aot = HasCompleteVideoShotSet(aor.submitStash.ShotPaths, 6) ? CopyVideoShotsForUpload(aor.submitStash.ShotPaths, aos, 6) : aor.aoc.SplitVideoGrid(aor.submitStash.GridPath, aos, 6);
+                                        if (aot == null || aot.Count != 6) throw new Exception("未能获取完整的 6 张视频图片");
+                                        apa.videoStage = 2;
+                                        aoy = new Action(apa.aog);
+                                        aor.aoc.Dispatcher.BeginInvoke(aoy);
+                                        uploadAwaiter = ApiClient.UploadImagesToAccountUrlsAsync(aor.aoc._config.AuthToken, aor.taskId, aot, vg.abn.Rw(), System.Threading.CancellationToken.None).GetAwaiter();
+                                        if (!uploadAwaiter.IsCompleted)
+                                        {
+                                            aop = num = 0;
+                                            apb = uploadAwaiter;
+                                            aoq.AwaitUnsafeOnCompleted(ref uploadAwaiter, ref this);
+                                            return;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        uploadAwaiter = apb;
+                                        apb = default(TaskAwaiter<List<string>>);
+                                        aop = num = -1;
+                                    }
+                                    aou = uploadAwaiter.GetResult();
+                                }
+                                finally
+                                {
+                                    // The upload folder is removed whether preparing or uploading
+                                    // threw, but not while the machine waits for the upload.
+                                    if (num < 0) CleanupDirectoryQuiet(aos);
+                                }
+                                apa.videoStage = 3;
+                                aoz = new Action(apa.aoh);
+                                aor.aoc.Dispatcher.BeginInvoke(aoz);
+                                submitAwaiter = ApiClient.SubmitVideoTaskAsync(aor.videoCharge.ApiKey, aou, aor.submitStash.Script, aor.submitStash.Ratio, aor.submitStash.Resolution).GetAwaiter();
+                                if (!submitAwaiter.IsCompleted)
+                                {
+                                    aop = num = 1;
+                                    apd = submitAwaiter;
+                                    aoq.AwaitUnsafeOnCompleted(ref submitAwaiter, ref this);
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                submitAwaiter = apd;
+                                apd = default(TaskAwaiter<VideoTaskResult>);
+                                aop = num = -1;
+                            }
+                            aov = new xo();
+                            aov.aol = aow;
+                            aov.aom = apa;
+                            aov.aon = aor;
+                            aov.result = submitAwaiter.GetResult();
+                            // Without the service's task id the task could never be queried, so it
+                            // fails and is refunded.
+                            if (string.IsNullOrWhiteSpace(aov.result.TaskId)) throw new Exception("未能获取千问任务ID，视频任务未进入查询队列");
+                            aor.aoc.Dispatcher.BeginInvoke(new Action(aov.aoo));
+                        }
+                        catch (Exception ex)
+                        {
+                            apc = ex;
+                            aow.submissionError = ex;
+                        }
+                    }
+                    if (num == 2 || aow.submissionError != null)
+                    {
+                        try
+                        {
+                            TaskAwaiter refundAwaiter;
+                            if (num != 2)
+                            {
+                                aow.refundSucceeded = false;
+                                refundAwaiter = aor.aoc.RefundChargeAsync(aor.videoCharge, "生成图片", aow.submissionError.Message).GetAwaiter();
+                                if (!refundAwaiter.IsCompleted)
+                                {
+                                    aop = num = 2;
+                                    ape = refundAwaiter;
+                                    aoq.AwaitUnsafeOnCompleted(ref refundAwaiter, ref this);
+                                    return;
+                                }
+                            }
+                            else
+                            {
+                                refundAwaiter = ape;
+                                ape = default(TaskAwaiter);
+                                aop = num = -1;
+                            }
+                            refundAwaiter.GetResult();
+                            aow.refundSucceeded = true;
+                        }
+                        catch (Exception ex)
+                        {
+                            // A refund error is only logged; the failure is still shown.
+                            ApiDebugLogger.Log("退款失败-视频提交", "任务ID=" + aor.taskId + " 错误=" + ex);
+                        }
+                        aor.aoc.Dispatcher.BeginInvoke(new Action(aow.aok));
+                    }
+                }
+                finally
+                {
+                    if (num < 0)
+                    {
+                        aor.aoc.EndApiCall();
+                        CleanupDirectoryQuiet(aor.submitStashDir);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                aop = -2;
+                aoq.SetException(ex);
+                return;
+            }
+            aop = -2;
+            aoq.SetResult();
+        }
+
+        [DebuggerHidden]
+        void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
+        {
+            aoq.SetStateMachine(stateMachine);
+        }
     }
 }
 }

@@ -176,6 +176,10 @@ namespace AIModelStudioWpf
 				// survives a restart during the upload.
 				this._tasks[taskId] = generationState;
 				this.SaveOperationStateSafe();
+				// The closures of the compiled form (MainWindow.13.cs) move the card rows, save the
+				// task record and show a failure.
+				xl submission = new xl { videoCharge = videoCharge, taskId = taskId, folder = folder, savedGridPath = savedGridPath, submitStash = submitStash, submitStashDir = submitStashDir, card = card, aoc = this };
+				xl.xm stage = new xl.xm { aoe = submission };
 				// Runs off the UI thread, so every status or card update goes through
 				// Dispatcher.BeginInvoke.
 				Task.Run(async delegate
@@ -195,6 +199,7 @@ namespace AIModelStudioWpf
 							try
 							{
 								ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 开始上传前六张图片");
+								this.Dispatcher.BeginInvoke(new Action(stage.aof), new object[0]);
 								this.Dispatcher.BeginInvoke(new Action(delegate
 								{
 									this.SetVideoStatus("正在上传前六张图片...");
@@ -210,12 +215,13 @@ namespace AIModelStudioWpf
 								}
 								ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 前六张图片已准备 数量=" + videoShotPaths.Count.ToString());
 								videoStage = 2;
+								this.Dispatcher.BeginInvoke(new Action(stage.aog), new object[0]);
 								this.Dispatcher.BeginInvoke(new Action(delegate
 								{
 									this.SetVideoStatus("前六张图片上传完成，正在准备视频生成...");
 								}), new object[0]);
 								ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 开始清理COS临时文件");
-								urls = await this.UploadVideoShotsToCosAsync(videoShotPaths, taskId);
+								urls = await ApiClient.UploadImagesToAccountUrlsAsync(this._config.AuthToken, taskId, videoShotPaths, vg.abn.Rw(), System.Threading.CancellationToken.None);
 								ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " COS上传完成 数量=" + urls.Count.ToString());
 							}
 							finally
@@ -225,6 +231,7 @@ namespace AIModelStudioWpf
 								MainWindow.CleanupDirectoryQuiet(videoTempDir);
 							}
 							videoStage = 3;
+							this.Dispatcher.BeginInvoke(new Action(stage.aoh), new object[0]);
 							this.Dispatcher.BeginInvoke(new Action(delegate
 							{
 								this.SetVideoStatus("前六张图片上传完成，正在调用视频生成接口...此过程时间较长，请耐心等待");
@@ -240,7 +247,7 @@ namespace AIModelStudioWpf
 							ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 提交成功 阿里任务ID=" + submitResult.TaskId);
 							this.Dispatcher.BeginInvoke(new Action(delegate
 							{
-								this.UpdateVideoTaskQueryRow(submitStash, FixedPricingModel.QueryStatusGenerating, "任务ID=" + submitResult.TaskId, "");
+								new xl.xo { aom = stage, aon = submission, result = submitResult }.aoo();
 							}), new object[0]);
 						}
 						catch (Exception ex3)
@@ -264,8 +271,8 @@ namespace AIModelStudioWpf
 							}
 							this.Dispatcher.BeginInvoke(new Action(delegate
 							{
-								this.CleanupVideoSubmitStashDirectory();
-								this.FinalizeVideoSubmissionFailure(submitStash);
+								MainWindow.CleanupDirectoryQuiet(submitStashDir);
+								new xl.xn { aoi = new xl.xm { aoe = submission, videoStage = videoStage }, aoj = submission, submissionError = submissionError, refundSucceeded = refundSucceeded }.aok();
 							}), new object[0]);
 						}
 					}
@@ -297,9 +304,17 @@ namespace AIModelStudioWpf
 			}
 		}
 
+		/// <summary>
+		/// Refunds the charge a video task record keeps.
+		/// </summary>
+		private Task RefundGenerationEntryAsync(VideoTaskRecord record, string reason)
+		{
+			return this.RefundChargeAsync(new AccountChargeResult { ChargeId = record.BillingChargeId, Amount = record.BillingAmount, BalanceType = FixedPricingModel.FeatureVideoGenerate }, FixedPricingModel.FeatureVideoGenerate, reason);
+		}
+
 		private async Task RefreshVideoTaskQueriesAsync()
 		{
-			List<VideoTaskRecord> records = this.GetActiveVideoTaskRecords();
+			List<VideoTaskRecord> records = VideoTaskRecordStore.LoadPending();
 			// With no active records, nothing is queried and the button state is left untouched.
 			if (records.Count == 0)
 			{
@@ -314,9 +329,9 @@ namespace AIModelStudioWpf
 			}
 			// Disabled to stop overlapping refreshes. The finally at 446 re-enables it even if the
 			// query throws.
-			if (this._btnVideoQueryRefresh != null)
+			if (this._videoQueryAllButton != null)
 			{
-				this._btnVideoQueryRefresh.IsEnabled = false;
+				this._videoQueryAllButton.IsEnabled = false;
 			}
 			try
 			{
@@ -351,7 +366,7 @@ namespace AIModelStudioWpf
 							VideoTaskRecord currentRecord = videoTaskRecord;
 							// Records without a provider task ID are counted as pending and never
 							// sent to the provider.
-							if (string.IsNullOrWhiteSpace(currentRecord.ProviderTaskId))
+							if (string.IsNullOrWhiteSpace(currentRecord.RemoteTaskId))
 							{
 								pending++;
 								Action action = delegate
@@ -364,7 +379,7 @@ namespace AIModelStudioWpf
 							{
 								try
 								{
-									VideoTaskResult result = await ApiClient.QueryVideoTaskAsync(config.ApiKey, currentRecord.ProviderTaskId);
+									VideoTaskResult result = await ApiClient.QueryVideoTaskAsync(config.ApiKey, currentRecord.RemoteTaskId);
 									if (result.IsSucceeded)
 									{
 										// A download failure keeps the succeeded status and is not
@@ -376,7 +391,7 @@ namespace AIModelStudioWpf
 											Action action2 = delegate
 											{
 												this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusSucceeded, "任务ID=" + FixedPricingModel.ValueNotAvailable, outputPath);
-												this.RegisterVideoTaskIdentifier(currentRecord.RowTaskId, currentRecord.ProviderTaskId, currentRecord.Prompt, outputPath, null, 0);
+												currentRecord.Delivered = true; currentRecord.DeliveredAt = DateTime.Now; currentRecord.VideoPath = outputPath; VideoTaskRecordStore.Save(currentRecord);
 											};
 											this.Dispatcher.BeginInvoke(action2, new object[0]);
 										}
@@ -385,7 +400,7 @@ namespace AIModelStudioWpf
 											downloadFailed++;
 											Action action3 = delegate
 											{
-												this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusSucceeded, FixedPricingModel.ValueNotAvailable, "任务ID=" + currentRecord.RowTaskId + "；未下载成功");
+												this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusSucceeded, FixedPricingModel.ValueNotAvailable, "任务ID=" + currentRecord.LocalTaskId + "；未下载成功");
 											};
 											this.Dispatcher.BeginInvoke(action3, new object[0]);
 											Action action4 = delegate
@@ -399,14 +414,14 @@ namespace AIModelStudioWpf
 									{
 										generationFailed++;
 										bool refunded = false;
-										// Only video-generation records with a positive billing
-										// entry are refunded. Refund errors are swallowed and show
-										// up only through the refunded flag.
-										if (currentRecord.FeatureCode == FixedPricingModel.FeatureVideoGenerate && currentRecord.BillingEntryID > 0)
+										// Only records that keep the charge of their submission
+										// are refunded. Refund errors are swallowed and show up
+										// only through the refunded flag.
+										if (!string.IsNullOrWhiteSpace(currentRecord.BillingChargeId))
 										{
 											try
 											{
-												await this.RefundGenerationEntryAsync(currentRecord.BillingEntryID, "视频生成失败：" + result.ErrorMessage);
+												await this.RefundGenerationEntryAsync(currentRecord, "视频生成失败：" + result.ErrorMessage);
 												refunded = true;
 											}
 											catch
@@ -418,7 +433,7 @@ namespace AIModelStudioWpf
 											this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusFailed, "生成失败：" + result.ErrorMessage, "");
 											// Refreshes the billing display after a possible
 											// refund.
-											this.ApplyBillingUsageResult(this._dbBillingResult);
+											this.ApplyBillingUsageResult(vg.abn.dr());
 											System.Windows.MessageBox.Show("视频生成失败：" + result.ErrorMessage + (refunded ? "\n已退款。" : "\n退款未执行或退款失败。"), "视频生成失败");
 										};
 										this.Dispatcher.BeginInvoke(action5, new object[0]);
@@ -427,11 +442,11 @@ namespace AIModelStudioWpf
 									{
 										generationFailed++;
 										bool cancelRefunded = false;
-										if (currentRecord.FeatureCode == FixedPricingModel.FeatureVideoGenerate && currentRecord.BillingEntryID > 0)
+										if (!string.IsNullOrWhiteSpace(currentRecord.BillingChargeId))
 										{
 											try
 											{
-												await this.RefundGenerationEntryAsync(currentRecord.BillingEntryID, "视频生成任务已取消");
+												await this.RefundGenerationEntryAsync(currentRecord, "视频生成任务已取消");
 												cancelRefunded = true;
 											}
 											catch
@@ -441,7 +456,7 @@ namespace AIModelStudioWpf
 										Action action5c = delegate
 										{
 											this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusFailed, FixedPricingModel.ValueTaskCanceled, "");
-											this.ApplyBillingUsageResult(this._dbBillingResult);
+											this.ApplyBillingUsageResult(vg.abn.dr());
 											System.Windows.MessageBox.Show("视频生成任务已取消。" + (cancelRefunded ? "\n已退款。" : "\n退款未执行或退款失败。"), FixedPricingModel.ButtonQueryVideoRefresh);
 										};
 										this.Dispatcher.BeginInvoke(action5c, new object[0]);
@@ -453,7 +468,7 @@ namespace AIModelStudioWpf
 										pending++;
 										Action action6 = delegate
 										{
-											this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusQueued, result.Status + "；任务ID=" + currentRecord.RowTaskId, "");
+											this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusQueued, result.Status + "；任务ID=" + currentRecord.LocalTaskId, "");
 										};
 										this.Dispatcher.BeginInvoke(action6, new object[0]);
 									}
@@ -464,7 +479,7 @@ namespace AIModelStudioWpf
 									queryFailed++;
 									Action action7 = delegate
 									{
-										this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusQueued, "查询失败，段落任务ID=" + currentRecord.RowTaskId + "；" + ex.Message + "；等待下次查询", "");
+										this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusQueued, "查询失败，段落任务ID=" + currentRecord.LocalTaskId + "；" + ex.Message + "；等待下次查询", "");
 									};
 									this.Dispatcher.BeginInvoke(action7, new object[0]);
 								}
@@ -489,9 +504,9 @@ namespace AIModelStudioWpf
 			}
 			finally
 			{
-				if (this._btnVideoQueryRefresh != null)
+				if (this._videoQueryAllButton != null)
 				{
-					this._btnVideoQueryRefresh.IsEnabled = true;
+					this._videoQueryAllButton.IsEnabled = true;
 				}
 			}
 		}

@@ -22,7 +22,7 @@ using WpfOrientation = System.Windows.Controls.Orientation;
 namespace AIModelStudioWpf {
     internal sealed partial class MainWindow : Window {
         /// <summary>
-        /// Polls every stored video task once, in sequence. Each record is closed as failed, left
+        /// Polls every pending video task once, in sequence. Each record is closed as failed, left
         /// pending, or downloaded and closed, and the counters feed the summary shown at the end.
         /// </summary>
         private async Task PollVideoRecordsOnceAsync() {
@@ -30,7 +30,7 @@ namespace AIModelStudioWpf {
             try {
                 // If the store cannot be read, the poll ends silently. No API calls are started
                 // and no summary is shown.
-                records = VideoTaskRecordStore.LoadAll();
+                records = VideoTaskRecordStore.LoadPending();
             } catch (Exception) {
                 return;
             }
@@ -172,7 +172,7 @@ namespace AIModelStudioWpf {
                 }));
             } catch (Exception ex) {
                 Dispatcher.BeginInvoke(new Action(delegate {
-                    _resultText.Text = "视频任务查询失败：" + ex.Message;
+                    SetVideoStatus("视频任务查询失败：" + ex.Message);
                 }));
             }
         }
@@ -456,15 +456,108 @@ namespace AIModelStudioWpf {
         }
 
         /// <summary>
-        /// Reads the text box on the UI thread and blocks the caller until it has been read, so
-        /// background code can use it. A null box gives an empty string.
+        /// The poll's progress shows on row 4 of the task's card, when the task was started in this
+        /// session (UpdateVideoTaskQueryRow).
         /// </summary>
-        private string GetTextOnUi(TextBox box) {
-            string value = "";
-            Dispatcher.Invoke(new Action(delegate {
-                value = box == null ? "" : box.Text;
-            }));
-            return value;
+        private void SetVideoQueryInProgress(string localTaskId) {
+            UpdateVideoTaskQueryRow(new VideoTaskRecord { LocalTaskId = localTaskId }, FixedPricingModel.QueryStatusGenerating, "", "");
+        }
+
+        private void SetVideoRecordPending(VideoTaskRecord record, string message) {
+            UpdateVideoTaskQueryRow(record, FixedPricingModel.QueryStatusQueued, message, "");
+        }
+
+        private void SetVideoRecordDownloading(VideoTaskRecord record) {
+            UpdateVideoTaskQueryRow(record, FixedPricingModel.QueryStatusGenerating, record.VideoUrl, "");
+        }
+
+        private void ShowVideoRecordSuccess(VideoTaskRecord record, string outputPath) {
+            UpdateVideoTaskQueryRow(record, FixedPricingModel.QueryStatusSucceeded, "", outputPath);
+        }
+
+        /// <summary>
+        /// The refund note is added only when the refund went through, and the usage page then shows
+        /// the video balance.
+        /// </summary>
+        private void ShowVideoRecordFailure(VideoTaskRecord record, string error, bool refunded) {
+            UpdateVideoTaskQueryRow(record, FixedPricingModel.QueryStatusFailed, error + (refunded ? vg.abn.rQ() : ""), "");
+            ApplyBillingUsageResult(vg.abn.dr());
+        }
+
+        /// <summary>
+        /// A failed download keeps the succeeded status, since the video was made; a failed query
+        /// leaves the task waiting for the next poll.
+        /// </summary>
+        private void ShowVideoRecordError(VideoTaskRecord record, string error, bool downloadFailed) {
+            UpdateVideoTaskQueryRow(record, downloadFailed ? FixedPricingModel.QueryStatusSucceeded : FixedPricingModel.QueryStatusQueued, error, "");
+        }
+
+        private void ShowFeatureWorkSummary(string feature, int delivered, int pending, int generationFailed, int downloadFailed, int queryFailed) {
+            SetVideoStatus(feature + "：已回执=" + delivered + "，生成中/待回执=" + pending + "，下载失败=" + downloadFailed + "，生成失败=" + generationFailed + "，查询失败=" + queryFailed);
+            SaveOperationStateSafe();
+        }
+
+        /// <summary>
+        /// Shows the shot next to the edited one, when there is one with a file on disk.
+        /// </summary>
+        private void SetPreviewSlotPath(ImageSlot slot, string currentShot, int shotIndex) {
+            EnsureVideoShotPathCount();
+            if (shotIndex >= 0 && shotIndex < _videoShotPaths.Count) slot.TrySetPath(_videoShotPaths[shotIndex]);
+        }
+
+        /// <summary>
+        /// The dialogs' buttons: "secondary" gives the plain style, anything else the primary one.
+        /// </summary>
+        private static Button MakeButton(string text, string kind) {
+            return GlassButton(text, 0, 0, 150, 38, kind != "secondary");
+        }
+
+        /// <summary>
+        /// The select button of a shot. A shot of the current grid opens the edit dialog; an empty
+        /// shot lets the user choose its image.
+        /// </summary>
+        private void SelectVideoShotImage(int shotIndex) {
+            EnsureVideoShotPathCount();
+            if (shotIndex < 0 || shotIndex >= _videoPreviewSlots.Count) return;
+            string currentShot = _videoShotPaths[shotIndex];
+            if (string.IsNullOrWhiteSpace(currentShot) || !File.Exists(currentShot)) {
+                OpenFileDialog dialog = new OpenFileDialog { Filter = "Images|*.png;*.jpg;*.jpeg;*.webp;*.bmp;*.gif" };
+                if (dialog.ShowDialog() == true) _videoPreviewSlots[shotIndex].SetPath(dialog.FileName);
+                return;
+            }
+            if (!IsVideoGridForCurrentScript()) {
+                MessageBox.Show("当前拼图已失效，请先重新生成拼图", "当前拼图已失效");
+                return;
+            }
+            ShowVideoShotEditDialog(currentShot, shotIndex);
+        }
+
+        /// <summary>
+        /// One video of the engine's per-shot path, made with the task's key. The remote task id
+        /// is added to taskPath when submitted. RunIndices counts one API call per video task
+        /// index and leaves it to end here.
+        /// </summary>
+        private async Task DownloadVideoBackupAsync(SeedanceVideoService service, GenerationState state, int index, int duration, string prompt, string taskPath, string taskId, string target) {
+            try {
+                Dispatcher.Invoke(new Action(delegate { state.Card.UpdateRow(index, FixedPricingModel.QueryStatusGenerating, "", ""); }));
+                string path = await service.GenerateAsync(state.ApiKey, state.ImagePaths, prompt, state.Ratio, taskId, target, delegate(string id) {
+                    File.AppendAllText(taskPath, index + "\t" + id + Environment.NewLine);
+                });
+                Dispatcher.Invoke(new Action(delegate { state.Card.UpdateRow(index, FixedPricingModel.QueryStatusSucceeded, "", path); }));
+            } finally {
+                EndApiCall();
+            }
+        }
+
+        private static string VideoFileName(GenerationState state, int index, string extension) {
+            return "模型视频_" + state.TaskId + "_" + (index + 1).ToString("00") + "." + extension;
+        }
+
+        /// <summary>
+        /// Shows a video task's progress on the status line; callable from worker threads.
+        /// </summary>
+        private Task SetVideoTaskStatusAsync(string taskId, string text) {
+            return Dispatcher.BeginInvoke(new Action(delegate { SetVideoStatus(text); })).Task;
         }
 
         /// <summary>

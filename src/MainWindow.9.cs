@@ -65,8 +65,8 @@ namespace AIModelStudioWpf {
             RestoreDetailSlotPaths(_videoSlots, draft.MaterialImages);
             SetInputText(_videoRequirementText, draft.Requirement);
             // A blank saved value falls back to a default selection.
-            SelectCombo(_videoRatioBox, string.IsNullOrWhiteSpace(draft.Ratio) ? T("") : draft.Ratio);
-            SelectCombo(_videoResolutionBox, string.IsNullOrWhiteSpace(draft.Resolution) ? T("") : draft.Resolution);
+            SelectCombo(_videoRatioBox, string.IsNullOrWhiteSpace(draft.Ratio) ? vg.abn.bB() : draft.Ratio);
+            SelectCombo(_videoResolutionBox, string.IsNullOrWhiteSpace(draft.Resolution) ? vg.abn.CY() : draft.Resolution);
             SetInputText(_videoScriptText, draft.ScriptText);
             SetInputText(_videoScriptImproveText, draft.ScriptImprove);
             SetInputText(_videoGridImproveText, draft.GridImprove);
@@ -89,7 +89,7 @@ namespace AIModelStudioWpf {
                 if (_videoGridSlot != null) _videoGridSlot.ClearPath();
                 if (!HasAnyVideoShotPath()) ClearVideoShotPreviews();
             }
-            SetVideoScriptState(string.IsNullOrWhiteSpace(draft.ScriptText) && string.IsNullOrWhiteSpace(draft.ScriptJson) ? T("") : T(""));
+            SetVideoScriptState(string.IsNullOrWhiteSpace(draft.ScriptText) && string.IsNullOrWhiteSpace(draft.ScriptJson) ? vg.abn.aA() : vg.abn.FT());
             // The status text is overwritten only when the draft actually saved one.
             if (_videoStatusText != null && !string.IsNullOrWhiteSpace(draft.StatusText)) _videoStatusText.Text = draft.StatusText;
         }
@@ -317,38 +317,10 @@ namespace AIModelStudioWpf {
             string previousScriptForRevision = revise ? BuildVideoScriptRevisionSource() : T("");
             SetVideoScriptState(T(""));
             SetVideoStatus(revise ? T("...") : T("..."));
-            // Every input is read on the UI thread before the work starts. The worker touches
-            // controls only through Dispatcher.Invoke.
-            Task.Run(async delegate {
-                try {
-                    ScriptResult r = revise
-                        ? await client.GenerateScriptRevisionAsync(config, requirement, improvement, previousScriptForRevision, images)
-                        : await client.GenerateScriptAsync(config, requirement, improvement, images);
-                    // This is read on the worker thread. The new version records the version it
-                    // was made from.
-                    string sourceId = _videoScriptVersionId ?? T("");
-                    string newId = VideoScriptVersionStore.Create(SelectedVideoScriptSku(), r.PromptId, r.ScriptText, r.ScriptJson, revise ? VideoScriptSourceType.Revision : VideoScriptSourceType.Initial, sourceId, SelectedVideoScriptSkuName()).Id;
-                    Dispatcher.Invoke(delegate {
-                        SetInputText(_videoScriptText, r.ScriptText);
-                        // A new script makes any existing grid stale. The grid's script version is
-                        // cleared and the grid state reset, so IsVideoGridForCurrentScript fails
-                        // until a grid is made for this version.
-                        _videoScriptVersionId = newId;
-                        _videoGridScriptVersionId = T("");
-                        ClearVideoGridResultState();
-                        SetVideoShotStatus(T(""));
-                        SetVideoScriptState(string.IsNullOrWhiteSpace(r.ScriptJson) ? T("") : T(""));
-                        SetVideoStatus(revise ? T("") : T(""));
-                    });
-                } catch (Exception ex) {
-                    Dispatcher.Invoke(delegate {
-                        // The script box is read inside Invoke because this catch runs on the
-                        // worker thread.
-                        SetVideoScriptState(string.IsNullOrWhiteSpace(_videoScriptText.Text) ? T("") : T(""));
-                        SetVideoStatus(revise ? T("") + ex.Message : T("") + ex.Message);
-                    });
-                }
-            });
+            // Every input is read on the UI thread before the work starts. The job charges, writes
+            // the script and refunds on failure, and touches controls only through the dispatcher.
+            VideoScriptJob job = new VideoScriptJob { config = config, imagePaths = images, requirement = requirement, improvement = improvement, previousScriptForRevision = previousScriptForRevision, owner = this };
+            Task.Run(new Func<Task>(job.RunAsync));
         }
 
         private void GenerateVideoGridFromUi(bool revise) {
@@ -363,67 +335,23 @@ namespace AIModelStudioWpf {
             string improvement = revise ? GetInputText(_videoGridImproveText) : T("");
             string outputDir = CreateVideoTempDir(T("grid_"));
             Directory.CreateDirectory(outputDir);
-            string outputPath = Path.Combine(outputDir, T(""));
+            string outputPath = Path.Combine(outputDir, "grid.jpg");
             string ratio = VideoGridRatio();
             SetVideoStatus(revise ? T("...") : T("..."));
-            Task.Run(async delegate {
-                try {
-                    GenerateResult r = revise
-                        ? await client.GenerateGridRevisionAsync(config, script, scriptVersionId, improvement, _videoGridPrompt, images, outputPath, ratio)
-                        : await client.GenerateGridAsync(config, script, scriptVersionId, images, outputPath, ratio);
-                    Dispatcher.Invoke(delegate {
-                        if (_videoGridSlot != null) _videoGridSlot.SetPath(r.Path);
-                        _videoGridPath = r.Path;
-                        _videoGridPrompt = r.Prompt;
-                        // The grid is tagged with the script version captured before the request,
-                        // not the current one. If the script changed meanwhile,
-                        // IsVideoGridForCurrentScript will reject this grid.
-                        _videoGridScriptVersionId = scriptVersionId;
-                        UpdateVideoPreviewSlots(r.Path);
-                        // A new grid invalidates every per-shot edit made from the previous grid.
-                        ClearVideoShotResultState();
-                        SetVideoShotStatus(T(""));
-                        SetVideoStatus(T("") + r.Path);
-                    });
-                } catch (Exception ex) {
-                    Dispatcher.Invoke(delegate { SetVideoStatus((revise ? T("") : T("")) + ex.Message); });
-                }
-            });
+            // The job charges, makes the grid for the script version captured here and refunds on
+            // failure. If the script changes meanwhile, IsVideoGridForCurrentScript rejects the grid.
+            VideoGridJob job = new VideoGridJob { imagePaths = images, script = script, scriptVersionId = scriptVersionId, improvement = improvement, output = outputPath, ratio = ratio, owner = this };
+            Task.Run(new Func<Task>(job.RunAsync));
         }
 
-        /// <summary>
-        /// async void: every exception from the awaited call is caught below, because one escaping
-        /// here would not reach any caller. The continuation resumes on the UI context.
-        /// </summary>
-        private async void SubmitConfirmedVideo() {
+        private void SubmitConfirmedVideo() {
             AppConfig config = CurrentConfig();
             if (string.IsNullOrWhiteSpace(_config.AuthToken)) { MessageBox.Show(T(""), T("")); return; }
             string gridPath = _videoGridPath;
             if (string.IsNullOrWhiteSpace(gridPath) || !File.Exists(gridPath)) { MessageBox.Show(T(""), T("")); return; }
-            string scriptVersionId = EnsureVideoScriptVersionId();
-            string videoOutputDir = CreateVideoTempDir(T("video_"));
-            Directory.CreateDirectory(videoOutputDir);
-            string outputPath = Path.Combine(videoOutputDir, T(""));
-            string savePath = DefaultVideoDownloadPath();
-            string localTaskId = NewTaskId(T(""));
-            // A null result blocks submission entirely, and nothing is marked running.
-            if (TaskQueueStore.StartDeterministic(localTaskId, T("")) == null) {
-                MessageBox.Show(T(""), T(""));
-                SetVideoStatus(T(""));
-                return;
-            }
-            // The task is marked running before the await, so the queue shows it even while the
-            // upload is still in progress.
-            TaskQueueStore.MarkRunning(localTaskId, T(""));
-            SetVideoStatus(T(""));
-            try {
-                string result = await client.SubmitVideoFromGridAsync(config, scriptVersionId, gridPath, outputPath, savePath, localTaskId);
-                TaskQueueStore.MarkSuccess(localTaskId, T(""), result, string.Empty);
-                Dispatcher.Invoke(delegate { SetVideoStatus(T("") + result); });
-            } catch (Exception ex) {
-                TaskQueueStore.MarkFailure(localTaskId, T(""), ex.Message, T(""));
-                Dispatcher.Invoke(delegate { SetVideoStatus(ex.Message); });
-            }
+            // SubmitVideoAsync checks the rest, charges, uploads the shots, submits the task and
+            // saves its record, and refunds on failure.
+            SubmitVideoAsync();
         }
 
         private void QueryVideoTaskFromUi() {
@@ -439,52 +367,9 @@ namespace AIModelStudioWpf {
                 return;
             }
             SetVideoStatus(T("") + records.Count + T(""));
-            Task.Run(async delegate {
-                int pending = 0;
-                int done = 0;
-                int outputs = 0;
-                int failed = 0;
-                int errors = 0;
-                // Records are queried one at a time. A failure on one record is counted and saved,
-                // and the loop goes on to the next.
-                foreach (VideoTaskRecord record in records) {
-                    VideoTaskRecord current = record;
-                    try {
-                        VideoTaskStatusResult status = await client.GetVideoTaskAsync(config, current.UpstreamTaskId);
-                        List<string> savedFiles = new List<string>();
-                        if (status.IsSuccessful) {
-                            savedFiles = await client.SaveVideoOutputsAsync(config, status, current.DownloadDir);
-                            status.Outputs = savedFiles;
-                            if (savedFiles.Count > 0) outputs++;
-                        }
-                        // Outputs were replaced with the local saved files above, so the record
-                        // stores local paths. `current` is reassigned here, and the synchronous
-                        // Dispatcher.Invoke below reads the updated record.
-                        current = VideoTaskRecordStore.UpsertFromStatus(current, status);
-                        Dispatcher.Invoke(delegate {
-                            UpdateVideoTaskQueryRow(current, status.FriendlyStatus, status.Error, savedFiles.Count > 0 ? savedFiles[0] : T(""));
-                        });
-                        if (status.IsTerminal) done++;
-                        else pending++;
-                        // Failures are counted on their own, so a failed terminal task appears in
-                        // both the done and failed totals.
-                        if (status.IsFailure) failed++;
-                    } catch (Exception ex) {
-                        // An exception keeps the record pending. Only the error message is saved,
-                        // and it counts under errors, not pending.
-                        current.LastErrorMessage = ex.Message;
-                        VideoTaskRecordStore.Save(current);
-                        Dispatcher.Invoke(delegate {
-                            UpdateVideoTaskQueryRow(current, T(""), ex.Message, T(""));
-                        });
-                        errors++;
-                    }
-                }
-                Dispatcher.Invoke(delegate {
-                    // The summary order is pending / done / saved outputs / failed / errors.
-                    SetVideoStatus(T("") + pending + T(" / ") + done + T(" / ") + outputs + T(" / ") + failed + T(" / ") + errors);
-                });
-            });
+            // Each pending record is queried once; a finished video is downloaded into its folder and
+            // a failed task is refunded.
+            Task poll = PollVideoRecordsOnceAsync();
         }
 
         private void UpdateVideoTaskQueryRow(VideoTaskRecord record, string status, string error, string path) {
@@ -493,7 +378,7 @@ namespace AIModelStudioWpf {
             // Only tasks registered in _tasks with a card are updated. Records from tasks not
             // started in this session are skipped without notice.
             if (!_tasks.TryGetValue(record.LocalTaskId, out state) || state == null || state.Card == null) return;
-            state.Card.UpdateRow(3, status, error, path);
+            state.Card.UpdateRow(4, status, error, path);
         }
 
         private void SetVideoScriptState(string state) {
@@ -502,16 +387,18 @@ namespace AIModelStudioWpf {
             _videoScriptState = string.IsNullOrWhiteSpace(state) ? T("") : state;
             if (_videoScriptStatusButton != null) {
                 _videoScriptStatusButton.Content = _videoScriptState;
-                _videoScriptStatusButton.IsEnabled = _videoScriptState == T("");
+                // Enabled in the state the script job sets on success, the one in which the click
+                // opens the editor.
+                _videoScriptStatusButton.IsEnabled = _videoScriptState == vg.abn.FT();
                 _videoScriptStatusButton.Opacity = _videoScriptStatusButton.IsEnabled ? 1.0 : 0.72;
             }
             if (_videoScriptProgressFill != null) {
                 // Any state not matched here leaves the progress bar at zero width.
                 if (_videoScriptState == T("")) _videoScriptProgressFill.Width = 238;
-                else if (_videoScriptState == T("")) _videoScriptProgressFill.Width = 478;
-                else if (_videoScriptState == T("")) _videoScriptProgressFill.Width = 478;
+                else if (_videoScriptState == vg.abn.FT()) _videoScriptProgressFill.Width = 478;
+                else if (_videoScriptState == vg.abn.FS()) _videoScriptProgressFill.Width = 478;
                 else _videoScriptProgressFill.Width = 0;
-                _videoScriptProgressFill.Background = _videoScriptState == T("") ? (Brush)new SolidColorBrush(Color.FromRgb(232, 119, 92)) : DiagonalBrush(Color.FromRgb(241, 211, 143), Colors.Primary, Color.FromRgb(184, 135, 57));
+                _videoScriptProgressFill.Background = _videoScriptState == vg.abn.FS() ? (Brush)new SolidColorBrush(Color.FromRgb(232, 119, 92)) : DiagonalBrush(Color.FromRgb(241, 211, 143), Colors.Primary, Color.FromRgb(184, 135, 57));
             }
         }
 
@@ -546,11 +433,19 @@ namespace AIModelStudioWpf {
                 if (string.IsNullOrWhiteSpace(editor.Text)) { MessageBox.Show(T(""), T("")); return; }
                 // A hand-edited script no longer matches the structured JSON, so the JSON is
                 // dropped and shot results based on the old script are cleared.
+                string oldScript = GetTextOnUi(_videoScriptText);
                 _videoScriptJson = T("");
                 SetInputText(_videoScriptText, editor.Text);
-                ClearVideoShotResultState();
-                SetVideoShotStatus(T(""));
-                SetVideoScriptState(T(""));
+                // A changed script gets a new version, which drops the grid and shots built for the
+                // old one; the editor stays available in the script job's state.
+                if (!string.Equals(oldScript ?? "", editor.Text ?? "", StringComparison.Ordinal)) {
+                    _videoGridPrompt = T("");
+                    MarkVideoScriptChanged();
+                }
+                ClearVideoShotPreviews();
+                SetVideoStatus(T(""));
+                SetVideoScriptState(vg.abn.FT());
+                SaveOperationStateSafe();
                 _operationPage.Children.Remove(overlay);
             };
         }
@@ -616,15 +511,15 @@ namespace AIModelStudioWpf {
                 // The file name uses the 1-based shot number padded to two digits: shot index 4
                 // gives "05".
                 string outputPath = Path.Combine(outputDir, T("") + (shotIndex + 1).ToString(T("00")) + T(""));
-                string mediaRefs = BuildVideoShotEditMediaRefs(shotIndex, refPaths);
+                List<string> mediaRefs = BuildVideoShotEditMediaRefs(shotIndex, refPaths);
                 run.IsEnabled = false;
                 run.Content = T("...");
                 status.Text = T("...") + (shotIndex + 1);
                 Task.Run(async delegate {
                     try {
-                        // _videoGridPath is read on the worker thread when this call runs, so it
-                        // is whatever grid is current at that moment.
-                        await client.EditGridShotAsync(config, _videoGridPath, prompt, mediaRefs, refs.Count, outputPath);
+                        // The image model edits the shot with the references and saves it to
+                        // outputPath.
+                        await ApiClient.GeneratePoseImageToPathAsync(config.ApiKey, mediaRefs, prompt, outputPath);
                         bool verified = await VerifyVideoShotResultAsync(outputPath, IsVideoGridForCurrentScript, 30);
                         Dispatcher.Invoke(delegate {
                             if (shotIndex >= 0 && shotIndex < _videoPreviewSlots.Count) {
@@ -636,7 +531,7 @@ namespace AIModelStudioWpf {
                             if (shotIndex == 0 && _videoGridSlot != null) _videoGridSlot.SetPath(outputPath);
                             // The result is applied whether or not verification passed. Only the
                             // status wording differs.
-                            SetVideoShotStatus(verified ? T("") : T(""));
+                            SetVideoStatus(verified ? T("") : T(""));
                             SetVideoStatus(verified ? T("") + (shotIndex + 1) : T("") + (shotIndex + 1));
                             _operationPage.Children.Remove(overlay);
                         });
@@ -675,6 +570,32 @@ namespace AIModelStudioWpf {
                 return T("\n") + (_videoGridPrompt ?? T("")) + T("\n\n") + (_videoScriptJson ?? T("")) + T("\n");
             }
             return GetTextOnUi(_videoScriptText);
+        }
+
+        private static List<string> CollectPresentSlotPaths(List<ImageSlot> slots) {
+            List<string> paths = new List<string>();
+            foreach (ImageSlot slot in slots) AddIfPresent(paths, slot.PathValue);
+            return paths;
+        }
+
+        /// <summary>
+        /// The images a shot edit sends: the shot itself first, then the reference images.
+        /// </summary>
+        private List<string> BuildVideoShotEditMediaRefs(int shotIndex, List<string> refPaths) {
+            List<string> images = new List<string>();
+            AddIfPresent(images, shotIndex < _videoShotPaths.Count ? _videoShotPaths[shotIndex] : T(""));
+            images.AddRange(refPaths);
+            return images;
+        }
+
+        /// <summary>
+        /// Waits up to timeoutSeconds for the edited shot to appear; it counts only while the grid
+        /// still belongs to the current script.
+        /// </summary>
+        private static async Task<bool> VerifyVideoShotResultAsync(string path, Func<bool> isStillCurrent, int timeoutSeconds) {
+            DateTime end = DateTime.Now.AddSeconds(timeoutSeconds);
+            while (!File.Exists(path) && DateTime.Now < end) await Task.Delay(500);
+            return File.Exists(path) && isStillCurrent();
         }
 
         private List<string> BuildVideoMaterialImages() {

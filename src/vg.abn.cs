@@ -49,12 +49,15 @@ namespace vg
         public static string Va() { return "Va"; }
         public static string uY() { return "uY"; }
         public static string uy() { return "uy"; }
-        public static string Fq() { return "Fq"; }
+        // A status of the video card's rows, which TaskProgressCard compares with its own texts.
+        public static string Fq() { return "生成中..."; }
         public static string VB() { return "VB"; }
-        public static string hL() { return "hL"; }
+        // A status of the video card's rows, which TaskProgressCard compares with its own texts.
+        public static string hL() { return "生成成功"; }
         public static string Vb() { return "Vb"; }
         public static string VC() { return "VC"; }
-        public static string gC() { return "gC"; }
+        // A status of the video card's rows, which TaskProgressCard compares with its own texts.
+        public static string gC() { return "生成失败"; }
         public static string Vc() { return "Vc"; }
         public static string VD() { return "VD"; }
         public static string Vd() { return "Vd"; }
@@ -62,7 +65,8 @@ namespace vg
         public static string Ve() { return "Ve"; }
         public static string rQ() { return "rQ"; }
         public static string dr() { return "dr"; }
-        public static string Gz() { return "Gz"; }
+        // A status of the video card's rows, which TaskProgressCard compares with its own texts.
+        public static string Gz() { return "提交成功..."; }
         public static string VF() { return "VF"; }
         public static string Vf() { return "Vf"; }
         public static string Ct() { return "Ct"; }

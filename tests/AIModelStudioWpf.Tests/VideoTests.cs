@@ -119,6 +119,53 @@ namespace AIModelStudioWpf.Tests
         }
 
         [Fact]
+        public void TaskRecordsAreSavedListedAndUpdated()
+        {
+            string first = "视频-" + Guid.NewGuid().ToString("N"), second = "视频-" + Guid.NewGuid().ToString("N");
+            VideoTaskRecordStore.Save(new VideoTaskRecord { LocalTaskId = first, RemoteTaskId = "vt_1", Folder = _dir, BillingChargeId = "c1", BillingAmount = 22.5 });
+            VideoTaskRecordStore.Save(new VideoTaskRecord { LocalTaskId = second, RemoteTaskId = "vt_2", Folder = _dir });
+
+            VideoTaskRecord record = VideoTaskRecordStore.LoadPending().Single(r => r.LocalTaskId == first);
+            record.Delivered = true;
+            record.VideoPath = Path.Combine(_dir, "v.mp4");
+            VideoTaskRecordStore.Save(record);
+
+            Assert.Equal(new[] { second }, VideoTaskRecordStore.LoadPending().Select(r => r.LocalTaskId).Where(id => id == first || id == second).ToArray());
+            VideoTaskRecord saved = VideoTaskRecordStore.LoadAll().Single(r => r.LocalTaskId == first);
+            Assert.Equal("vt_1", saved.RemoteTaskId);
+            Assert.Equal(22.5, saved.BillingAmount);
+            Assert.Equal(Path.Combine(_dir, "v.mp4"), saved.VideoPath);
+        }
+
+        /// <summary>
+        /// The submission as the window runs it: the stash written before the upload is what is
+        /// submitted, the record saved after it is what the poll reads, and the delivered video
+        /// closes the record.
+        /// </summary>
+        [Fact]
+        public async Task AStashedSubmissionIsRecordedAndPolledUntilDelivered()
+        {
+            string[] auth = await PaidKeyAsync();
+            string taskId = "视频-" + Guid.NewGuid().ToString("N");
+            string stashPath = Path.Combine(_dir, "submission.json");
+            List<string> shots = Shots(6);
+            File.WriteAllText(stashPath, new JavaScriptSerializer().Serialize(new VideoSubmitStash { TaskId = taskId, Folder = Path.Combine(_dir, "视频"), Ratio = "9:16 竖屏", Resolution = "1080P", Script = "转身", ShotPaths = shots }));
+
+            VideoSubmitStash stash = new JavaScriptSerializer().Deserialize<VideoSubmitStash>(File.ReadAllText(stashPath));
+            List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], stash.TaskId, stash.ShotPaths, Version, CancellationToken.None);
+            VideoTaskResult submitted = await ApiClient.SubmitVideoTaskAsync(auth[1], urls, stash.Script, stash.Ratio, stash.Resolution);
+            VideoTaskRecordStore.Save(new VideoTaskRecord { LocalTaskId = stash.TaskId, RemoteTaskId = submitted.TaskId, Folder = stash.Folder, Resolution = stash.Resolution });
+            VideoTaskRecord record = VideoTaskRecordStore.LoadPending().Single(r => r.LocalTaskId == taskId);
+            VideoTaskResult done = (await QueryUntilDoneAsync(auth[1], record.RemoteTaskId)).Last();
+            record.VideoPath = await ApiClient.DownloadFileAsync(done.VideoUrl, record.Folder, "模型视频_" + record.RemoteTaskId + ".mp4");
+            record.Delivered = true;
+            VideoTaskRecordStore.Save(record);
+
+            Assert.Contains("quality=VideoQualityHighQuality;", File.ReadAllText(record.VideoPath));
+            Assert.DoesNotContain(VideoTaskRecordStore.LoadPending(), r => r.LocalTaskId == taskId);
+        }
+
+        [Fact]
         public async Task AFailedTaskIsReportedAsFailed()
         {
             string[] auth = await PaidKeyAsync();
