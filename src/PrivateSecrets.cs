@@ -35,7 +35,7 @@ namespace AIModelStudioWpf
         public const string LogVideoTaskRequest = "LogVideoTaskRequest";
         public const string LogVideoTaskRequestUrlPrefix = "LogVideoTaskRequestUrlPrefix";
         public const string LogVideoTaskRequestBodyPrefix = "LogVideoTaskRequestBodyPrefix";
-        public const string ApiAuthorizationScheme = "Bearer";
+        public const string ApiAuthorizationScheme = "ApiAuthorizationScheme";
         public const string ApiContentTypeJsonUtf8Parameter = "application/json";
         public const string LogVideoTaskCreateResponse = "LogVideoTaskCreateResponse";
         public const string LogApiElapsedPrefix = "LogApiElapsedPrefix";

@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 namespace AIModelStudioWpf.StandIns
 {
     /// <summary>
-    /// POST /v1/video/submit and GET /v1/video/query?id= (Bearer key); GET /videos/&lt;id&gt;.mp4
+    /// POST /v1/video/submit and GET /v1/video/query?id= (key after the auth scheme); GET /videos/&lt;id&gt;.mp4
     /// serves the finished videos.
     /// </summary>
     public sealed class VideoService : StandInServer
@@ -47,7 +47,9 @@ namespace AIModelStudioWpf.StandIns
                 Write(context, 200, "video/mp4", file);
                 return;
             }
-            string bearer = (request.Headers["Authorization"] ?? "").Replace("Bearer ", "").Trim();
+            // The key follows the client's auth scheme, whatever that scheme is named.
+            string authorization = (request.Headers["Authorization"] ?? "").Trim();
+            string bearer = authorization.Substring(authorization.IndexOf(' ') + 1);
             if (path != "/v1/video/submit" && path != "/v1/video/query")
                 WriteJson(context, 404, new { error = "not found: " + path });
             else if (!_accounts.IsIssuedKey(bearer))
