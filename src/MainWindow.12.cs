@@ -86,7 +86,11 @@ namespace AIModelStudioWpf
             // Stops a second click from starting an overlapping request; the flag is reset in
             // finally.
             if (_accountBusy) return;
-            if (_accountLoginBlocked)
+            if (!AccountClient.IsConfigured())
+            {
+                SetLoginStatus("\u767b\u5f55\u529f\u80fd\u7591\u4f3c\u51fa\u73b0\u95ee\u9898\uff0c\u8bf7\u5c1d\u8bd5\u66f4\u65b0\u8f6f\u4ef6\uff0c\u5982\u8fd8\u6709\u95ee\u9898\u8054\u7cfb\u548c\u738b\u8001\u5e08\u6c9f\u901a");
+            }
+            else if (_accountLoginBlocked)
             {
                 SetLoginStatus(string.IsNullOrWhiteSpace(_accountLoginBlockedReason) ? vg.abn.RZ() : _accountLoginBlockedReason);
             }
@@ -141,25 +145,6 @@ namespace AIModelStudioWpf
                 }
             }
         }
-        private async Task LogoutAccountAsync()
-        {
-            // The token is kept so the server can still be told after local state is cleared and
-            // saved. Sign-out holds even if that call fails, and its errors are ignored.
-            string token = _config.AuthToken;
-            _config.AuthToken = vg.abn.a();
-            _config.AuthUsername = vg.abn.a();
-            _config.ApiKey = vg.abn.a();
-            _config.VideoApiKey = vg.abn.a();
-            _accountImageAvailable = false;
-            _accountVideoAvailable = false;
-            _accountTrial = false;
-            ConfigStore.Save(_config);
-            UpdateAccountBadge();
-            ShowAccountOverlay(vg.abn.rE());
-            try { await AccountClient.LogoutAsync(token); }
-            catch { }
-        }
-
         private async void LoginButton_Click(object sender, RoutedEventArgs e) { await LoginOrRegisterAsync(false); }
         private async void RegisterButton_Click(object sender, RoutedEventArgs e) { await LoginOrRegisterAsync(true); }
 
@@ -199,11 +184,18 @@ namespace AIModelStudioWpf
         private async Task<AccountChargeResult> ChargeForFeatureAsync(string balanceType, string credentialType, string featureName, double amount, string localTaskId, int imageCount)
         {
             string token = _config.AuthToken;
-            if (string.IsNullOrWhiteSpace(token)) throw new Exception(vg.abn.df());
+            // The overlay is shown and an exception is thrown, so callers stop before making any
+            // API call.
+            if (string.IsNullOrWhiteSpace(token))
+            {
+                ShowAccountOverlay("\u8bf7\u5148\u767b\u5f55\u6216\u6ce8\u518c\uff0c\u53d1\u8d77API\u64cd\u4f5c\u524d\u9700\u8981\u5148\u6263\u6b21\u3002");
+                throw new Exception(vg.abn.df());
+            }
             // Each call gets a fresh GUID, so a retried charge carries a new request id. Null
             // balance or feature names fall back to fixed labels.
             string requestId = (balanceType ?? vg.abn.EZ()) + vg.abn.ci() + (featureName ?? vg.abn.re()) + vg.abn.ci() + Guid.NewGuid().ToString(vg.abn.BB());
             AccountChargeResult result = await AccountClient.AuthorizeTaskAsync(token, balanceType, credentialType, featureName, amount, requestId, localTaskId, imageCount, vg.abn.Rw());
+            if (result != null && result.Pending) ApiDebugLogger.Log("account", "\u626d\u8d39\u5171\u4eab\u7533\u8bf7\u5df2\u63d0\u4ea4\uff0c\u7b49\u5f85\u53e6\u4e00\u53f0\u673a\u5668\u9009\u62e9\uff1a" + featureName + "\uff0c\u7533\u8bf7ID=" + result.SharedPaymentId);
             // A missing result or empty API key counts as a refusal: balances are not updated and
             // no billing record is written.
             if (result == null || string.IsNullOrWhiteSpace(result.ApiKey)) throw new Exception(vg.abn.rF());

@@ -221,9 +221,10 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
-        /// Counts the comma-separated parts that exactly equal the marker string. Parts are not
-        /// trimmed, so a part with surrounding spaces does not count. A null or blank string
-        /// reports 12, but a non-blank string with no match reports 0.
+        /// Counts the comma-separated parts that exactly equal "1", the mark DetailBoardEnabledText
+        /// stores for an enabled board. Parts are not trimmed, so a part with surrounding spaces
+        /// does not count. A null or blank string reports 12, but a non-blank string with no match
+        /// reports 0.
         /// </summary>
         private static int CountEnabled(string text)
         {
@@ -231,7 +232,7 @@ namespace AIModelStudioWpf
             int n = 0;
             foreach (string part in text.Split(','))
             {
-                if (part == "\u5DF2\u542F\u7528") n++;
+                if (part == "1") n++;
             }
             return n;
         }

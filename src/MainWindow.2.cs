@@ -177,40 +177,6 @@ namespace AIModelStudioWpf
             });
         }
 
-        private async Task LoginOrRegisterAsync(bool register)
-        {
-            if (!AccountClient.IsConfigured())
-            {
-                SetLoginStatus("\u767b\u5f55\u529f\u80fd\u7591\u4f3c\u51fa\u73b0\u95ee\u9898\uff0c\u8bf7\u5c1d\u8bd5\u66f4\u65b0\u8f6f\u4ef6\uff0c\u5982\u8fd8\u6709\u95ee\u9898\u8054\u7cfb\u548c\u738b\u8001\u5e08\u6c9f\u901a");
-                return;
-            }
-
-            // These reads are null-safe. The username is trimmed but the password is used exactly
-            // as typed.
-            string username = _loginUserBox == null ? "" : _loginUserBox.Text.Trim();
-            string password = _loginPasswordBox == null ? "" : _loginPasswordBox.Password ?? "";
-            string remember = _rememberLoginToggle != null && _rememberLoginToggle.IsChecked == true ? "1" : "0";
-            SetLoginStatus(register ? "\u6b63\u5728\u6ce8\u518c..." : "\u6b63\u5728\u767b\u5f55...");
-            // The log records the username but only whether a password was entered, never the
-            // password itself.
-            ApiDebugLogger.Log("account", (register ? "\u5f00\u59cb\u6ce8\u518c" : "\u5f00\u59cb\u767b\u5f55") + "\uff1a\u8bb0\u4f4f\u5bc6\u7801=" + remember + "\uff0c\u8d26\u53f7=" + (username.Length == 0 ? "\u7a7a" : username) + "\uff0c\u5bc6\u7801=" + (String.IsNullOrEmpty(password) ? "\u7a7a" : "\u5df2\u586b\u5199"));
-
-            try
-            {
-                if (register) await AccountClient.RegisterAsync(username, password, username, GetOrCreateDeviceId(), vg.abn.Rw());
-                AccountSessionResult result = await AccountClient.LoginAsync(username, password, GetOrCreateDeviceId(), vg.abn.Rw());
-                ApplyAccountSession(result, false);
-            }
-            catch (Exception ex)
-            {
-                // A version-too-old error returns here, leaving the blocked message in place of
-                // the generic error.
-                if (HandleAccountVersionException(ex, "\u5f53\u524d\u7248\u672c\u8fc7\u53e4\uff0c\u8bf7\u4e0b\u8f7d\u6700\u65b0\u7248\u540e\u518d\u767b\u5f55\u3002")) return;
-                string message = AccountClient.CleanErrorMessage(ex);
-                ApiDebugLogger.Log("account", message);
-                SetLoginStatus(message);
-            }
-        }
 
         private async Task LogoutAccountAsync()
         {
@@ -223,6 +189,9 @@ namespace AIModelStudioWpf
             _config.ApiKey = "";
             _config.VideoApiKey = "";
             _config.HasAccountBalances = false;
+            _accountImageAvailable = false;
+            _accountVideoAvailable = false;
+            _accountTrial = false;
             ConfigStore.Save(_config);
             UpdateAccountBadge();
             ShowAccountOverlay("已退出登录。");
@@ -343,6 +312,14 @@ namespace AIModelStudioWpf
             if (_accountOverlay != null) _accountOverlay.Visibility = Visibility.Collapsed;
         }
 
+        /// <summary>
+        /// Lets the login button act again: a click while login is blocked shows the reason.
+        /// </summary>
+        private void ResetLoginButton()
+        {
+            _accountBusy = false;
+        }
+
         private void SetLoginStatus(string message)
         {
             if (_loginStatusText != null) _loginStatusText.Text = message ?? "";
@@ -381,33 +358,6 @@ namespace AIModelStudioWpf
             // Any type other than "video", compared case-insensitively and including null, reads
             // the image balance.
             return String.Equals(balanceType, "video", StringComparison.OrdinalIgnoreCase) ? _config.VideoBalance : _config.ImageBalance;
-        }
-
-        private async Task<AccountChargeResult> ChargeForFeatureAsync(string balanceType, string featureName, double amount, string localTaskId)
-        {
-            // Only the exact, case-sensitive string "video" is charged as video. Every other value
-            // is charged as "image", with imageCount 0.
-            return await ChargeForFeatureAsync(balanceType, balanceType == "video" ? "video" : "image", featureName, amount, localTaskId, 0);
-        }
-
-        private async Task<AccountChargeResult> ChargeForFeatureAsync(string balanceType, string credentialType, string featureName, double amount, string localTaskId, int imageCount)
-        {
-            // The overlay is shown and an exception is thrown, so callers stop before making any
-            // API call.
-            if (String.IsNullOrWhiteSpace(_config.AuthToken))
-            {
-                ShowAccountOverlay("\u8bf7\u5148\u767b\u5f55\u6216\u6ce8\u518c\uff0c\u53d1\u8d77API\u64cd\u4f5c\u524d\u9700\u8981\u5148\u6263\u6b21\u3002");
-                throw new Exception("\u672a\u767b\u5f55");
-            }
-
-            string deviceId = GetOrCreateDeviceId();
-            // A null credential type falls back to the balance type.
-            AccountChargeResult result = await AccountClient.ChargeAsync(_config.AuthToken, credentialType ?? balanceType, featureName, amount, Guid.NewGuid().ToString("N"), localTaskId, vg.abn.Rw());
-            // A pending result still has any returned balances applied. The shared payment ID is
-            // only logged.
-            if (result.Pending) ApiDebugLogger.Log("account", "\u626d\u8d39\u5171\u4eab\u7533\u8bf7\u5df2\u63d0\u4ea4\uff0c\u7b49\u5f85\u53e6\u4e00\u53f0\u673a\u5668\u9009\u62e9\uff1a" + featureName + "\uff0c\u7533\u8bf7ID=" + result.SharedPaymentId);
-            ApplyAccountBalances(result);
-            return result;
         }
 
         private async Task<AccountChargeResult> AuthorizeForQueryAsync(string credentialType, string featureName, string localTaskId)

@@ -355,6 +355,41 @@ namespace AIModelStudioWpf
             _mainImageGeneratorCenter.Children.Add(start);
         }
         private static readonly string mainImageGenerateCopyTemplate = "\u751f\u6210\u56fe\u7247";
+        // The generator pages' labels and items hidden in the window's string table: each is its
+        // own name, except the generator names (the vocabulary of _activeGenerator), the ratio
+        // items (the "W:H" that TryParseRatio, the image routes and the main-image ratio menu
+        // read, taken from the settings' ratio list), the item ClearOperationInputs selects, and
+        // the empty text that the Clear*Inputs methods also give the boxes.
+        private const string NormalTemplate = "Detail", MainImageTemplate = "MainImage", PhysicalImageTemplate = "PhysicalImage", VideoTemplate = "Video";
+        private const string Square = "1:1", Portrait = "9:16", Landscape = "16:9", PhysicalTwo = "4:5", PhysicalThree = "3:4", PhysicalFour = "3:2";
+        private const string FemaleTemplate = "\u5973", NoneTemplate = "";
+        private const string AgeTemplate = "AgeTemplate", AiConfigTemplate = "AiConfigTemplate", BackupApi = "BackupApi";
+        private const string BoyTemplate = "BoyTemplate", ClearCompletedTemplate = "ClearCompletedTemplate";
+        private const string DazhongTemplate = "DazhongTemplate", DefaultStyleTemplate = "DefaultStyleTemplate";
+        private const string DetailColorGroupsTemplate = "DetailColorGroupsTemplate";
+        private const string DetailEightTemplate = "DetailEightTemplate", DetailEnabledTemplate = "DetailEnabledTemplate";
+        private const string DetailFiveTemplate = "DetailFiveTemplate", DetailFourTemplate = "DetailFourTemplate";
+        private const string DetailHighlightsTemplate = "DetailHighlightsTemplate";
+        private const string DetailNineTemplate = "DetailNineTemplate", DetailOneTemplate = "DetailOneTemplate";
+        private const string DetailOneTemplateTemplate = "DetailOneTemplateTemplate";
+        private const string DetailSevenTemplate = "DetailSevenTemplate", DetailSixTemplate = "DetailSixTemplate";
+        private const string DetailTemplate = "DetailTemplate", DetailTenTemplate = "DetailTenTemplate";
+        private const string DetailThreeTemplate = "DetailThreeTemplate", DetailTwoTemplate = "DetailTwoTemplate";
+        private const string DetailTwoTemplateTemplate = "DetailTwoTemplateTemplate";
+        private const string FabricPositionTemplate = "FabricPositionTemplate", GenerateOneTemplate = "GenerateOneTemplate";
+        private const string GirlTemplate = "GirlTemplate", ImportantDetailsTemplate = "ImportantDetailsTemplate";
+        private const string MainImageCountTemplate = "MainImageCountTemplate", MaleTemplate = "MaleTemplate";
+        private const string NegativePromptNoneTemplate = "NegativePromptNoneTemplate";
+        private const string NegativePromptTemplate = "NegativePromptTemplate", NewTaskTemplate = "NewTaskTemplate";
+        private const string NextApi = "NextApi", PackageApi = "PackageApi", PersonTemplate = "PersonTemplate";
+        private const string PhysicalModelSkuTemplate = "PhysicalModelSkuTemplate", ProductTemplate = "ProductTemplate";
+        private const string RequiredReferencesTemplate = "RequiredReferencesTemplate";
+        private const string ShootingSceneTemplate = "ShootingSceneTemplate", SingleModelTemplate = "SingleModelTemplate";
+        private const string SizeGroupTemplate = "SizeGroupTemplate", StartTemplate = "StartTemplate";
+        private const string StyleNameTemplate = "StyleNameTemplate", TargetModelTypeTemplate = "TargetModelTypeTemplate";
+        private const string TaskLibraryTemplate = "TaskLibraryTemplate", TwoModelTemplate = "TwoModelTemplate";
+        private const string VariableTemplatesTemplate = "VariableTemplatesTemplate";
+        private const string detailAiRecognition = "detailAiRecognition";
 
         private void AddMainImageSlot(string label, double x, double y)
         {

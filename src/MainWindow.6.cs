@@ -451,7 +451,7 @@ namespace AIModelStudioWpf
                     DetailRecognitionResult result = await RequestDetailRecognition(cfg, images, sizeInfo);
                     // The result is applied before the overlay is hidden and state is saved, so
                     // the saved state includes the recognised fields.
-                    PostToUi(delegate() { ApplyDetailRecognition(result); SetDetailAiLoading(false); SaveState(); });
+                    PostToUi(delegate() { ApplyDetailRecognition(result); SetDetailAiLoading(false); SaveOperationStateSafe(); });
                 }
                 catch (Exception ex)
                 {
@@ -541,6 +541,25 @@ namespace AIModelStudioWpf
             save.Click += delegate { SaveSettings(); };
             _settingsPage.Children.Add(save);
             UpdateAccountBadge();
+        }
+
+        /// <summary>
+        /// The settings page's logout: the page closes, and LogoutAccountAsync ends the session
+        /// and shows the login overlay.
+        /// </summary>
+        private async Task LogoutAndExit()
+        {
+            ShowSettings(false);
+            await LogoutAccountAsync();
+        }
+
+        /// <summary>
+        /// Runs the action on the UI thread without waiting for it; used by work that ends on the
+        /// thread pool.
+        /// </summary>
+        private void PostToUi(Action action)
+        {
+            Dispatcher.BeginInvoke(action);
         }
     }
 }

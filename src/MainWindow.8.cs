@@ -105,7 +105,7 @@ namespace AIModelStudioWpf
             {
                 try
                 {
-                    AccountUsageResult result = await AccountUsageClient.FetchByTokenAsync(token, balanceType);
+                    AccountUsageResult result = await AccountClient.QueryUsageAsync(token, balanceType, vg.abn.Rw());
                     // The result is marshalled back to the dispatcher because it writes WPF
                     // controls and _config.
                     Dispatcher.BeginInvoke(new Action(delegate
@@ -948,7 +948,7 @@ namespace AIModelStudioWpf
             // 1000 or more print in full.
             draft.Title = Tx.Txt(UiText.ModelDraftTitle) + _draftSerial.ToString("000");
             DraftCard card = null;
-            WrapPanel list = _modelDraftList ?? _draftList;
+            StackPanel list = _modelDraftList ?? _draftList;
             DraftCard existingCard = FindMatchingModelDraftCard(draft);
             if (existingCard != null)
             {
@@ -963,7 +963,7 @@ namespace AIModelStudioWpf
             _draftSerial++;
             // card is assigned before the delete delegate can run, so the closure deletes this
             // exact card.
-            card = new DraftCard(draft, RestoreDraftFromCard, delegate { DeleteDraftCard(card); });
+            card = new DraftCard(draft, RestoreDraftFromCard, delegate { new DraftCardRemoval { list = list, card = card, owner = this }.RemoveCard(); });
             if (list != null)
             {
                 list.Children.Add(card);
@@ -998,7 +998,7 @@ namespace AIModelStudioWpf
             draft.Title = Tx.Txt(UiText.DetailGeneratorTitle) + _draftSerial.ToString("000");
             draft.CreatedAt = DateTime.Now;
             DetailDraftCard card = null;
-            WrapPanel list = _detailDraftList ?? _draftList;
+            StackPanel list = _detailDraftList ?? _draftList;
             DetailDraftCard existingCard = FindMatchingDetailDraftCard(draft);
             if (existingCard != null)
             {
@@ -1011,7 +1011,7 @@ namespace AIModelStudioWpf
                 return;
             }
             _draftSerial++;
-            card = new DetailDraftCard(draft, RestoreDetailDraftFromCard, delegate { DeleteDetailDraftCard(card); });
+            card = new DetailDraftCard(draft, RestoreDetailDraftFromCard, delegate { new DetailDraftCardRemoval { list = list, card = card, owner = this }.RemoveCard(); });
             if (list != null)
             {
                 list.Children.Add(card);
@@ -1036,9 +1036,9 @@ namespace AIModelStudioWpf
             draft.Title = Tx.Txt(UiText.MainImageDraftTitle) + _draftSerial.ToString("000");
             draft.CreatedAt = DateTime.Now;
             MainImageDraftCard card = null;
-            WrapPanel list = _mainImageDraftList ?? _draftList;
+            StackPanel list = _mainImageDraftList ?? _draftList;
             _draftSerial++;
-            card = new MainImageDraftCard(draft, RestoreMainImageDraftFromCard, delegate { DeleteMainImageDraftCard(card); });
+            card = new MainImageDraftCard(draft, RestoreMainImageDraftFromCard, delegate { new MainImageDraftCardRemoval { list = list, card = card, owner = this }.RemoveCard(); });
             if (list != null)
             {
                 list.Children.Add(card);

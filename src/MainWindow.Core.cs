@@ -41,7 +41,7 @@ namespace AIModelStudioWpf
             // delegate reads the variable only when it runs, and by then it holds the card.
             card = new PhysicalImageDraftCard(draft,
                 delegate(PhysicalImageDraft d) { RestorePhysicalImageDraftFromCard(d); },
-                delegate { RemoveDraftCard(card); });
+                delegate { new PhysicalImageDraftCardRemoval { list = list, card = card, owner = this }.RemoveCard(); });
             if (list != null) list.Children.Add(card);
             ClearPhysicalImageInputs();
             SaveOperationStateSafe();
@@ -80,7 +80,7 @@ namespace AIModelStudioWpf
             _draftSerial++;
             card = new VideoDraftCard(draft,
                 delegate(VideoDraft d) { RestoreVideoDraftFromCard(d); },
-                delegate { RemoveDraftCard(card); });
+                delegate { new VideoDraftCardRemoval { list = list, card = card, owner = this }.RemoveCard(); });
             if (list != null) list.Children.Add(card);
             ClearVideoInputs();
             SaveOperationStateSafe();

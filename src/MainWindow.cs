@@ -440,14 +440,14 @@ namespace AIModelStudioWpf
                 // precedence.
                 if (String.IsNullOrWhiteSpace(loginBlockedReason) && _config != null)
                     loginBlockedReason = BackendClient.ValidateLocal(_config);
-                EnsureDefaultFolders();
+                DraftFolder.EnsureDefaults(_config.SaveDir);
                 // A throwaway draft is used to test that the output directory can be created and
                 // written. Its folder is removed straight after, and SaveDir is captured before
                 // removal for the message.
-                var probeDraft = NewDraft(vg.abn.t());
-                var outputTest = await EnsureOutputDirectory(probeDraft);
+                var probeDraft = DraftFolder.New(_config.SaveDir, vg.abn.t());
+                var outputTest = await probeDraft.EnsureAsync();
                 var outputDir = probeDraft.SaveDir ?? String.Empty;
-                RemoveInvalidDraftFolder(probeDraft);
+                probeDraft.Remove();
                 var imageUrlTest = await BackendClient.ValidateImageUrlAsync();
                 // The output-directory result blocks login only when both earlier checks passed
                 // and the code is 20. The message then shows the directory path on its own line.
@@ -467,6 +467,10 @@ namespace AIModelStudioWpf
                         ShowAccountOverlay(_accountLoginBlockedReason);
                     }
                 });
+                // Once the checks pass, the update check runs, then a remembered login is restored.
+                if (!String.IsNullOrWhiteSpace(loginBlockedReason)) return;
+                await ConfirmStartupUpdateAsync();
+                if (_config.AuthRememberLogin && !String.IsNullOrWhiteSpace(_config.AuthToken)) await LoadAccountOnStartupAsync();
             });
         }
 

@@ -455,7 +455,8 @@ namespace AIModelStudioWpf
                 {
                     foreach (DraftTask draft in state.Drafts)
                     {
-                        var card = new DraftCard(draft, RestoreDraftFromCard, delegate { ClearTaskLogs(); });
+                        var removal = new DraftCardRemoval { list = _modelDraftList, owner = this };
+                        var card = removal.card = new DraftCard(draft, RestoreDraftFromCard, removal.RemoveCard);
                         _modelDraftList.Children.Add(card);
                     }
                 }
@@ -463,7 +464,8 @@ namespace AIModelStudioWpf
                 {
                     foreach (MainImageDraft draft in state.MainImageDrafts)
                     {
-                        var card = new MainImageDraftCard(draft, RestoreMainImageDraftFromCard, delegate { ClearTaskLogs(); });
+                        var removal = new MainImageDraftCardRemoval { list = _mainImageDraftList, owner = this };
+                        var card = removal.card = new MainImageDraftCard(draft, RestoreMainImageDraftFromCard, removal.RemoveCard);
                         _mainImageDraftList.Children.Add(card);
                     }
                 }
@@ -471,7 +473,8 @@ namespace AIModelStudioWpf
                 {
                     foreach (PhysicalImageDraft draft in state.PhysicalImageDrafts)
                     {
-                        var card = new PhysicalImageDraftCard(draft, RestorePhysicalImageDraftFromCard, delegate { ClearTaskLogs(); });
+                        var removal = new PhysicalImageDraftCardRemoval { list = _physicalImageDraftList, owner = this };
+                        var card = removal.card = new PhysicalImageDraftCard(draft, RestorePhysicalImageDraftFromCard, removal.RemoveCard);
                         _physicalImageDraftList.Children.Add(card);
                     }
                 }
@@ -479,7 +482,8 @@ namespace AIModelStudioWpf
                 {
                     foreach (DetailDraft draft in state.DetailDrafts)
                     {
-                        var card = new DetailDraftCard(draft, RestoreDetailDraftFromCard, delegate { ClearTaskLogs(); });
+                        var removal = new DetailDraftCardRemoval { list = _detailDraftList, owner = this };
+                        var card = removal.card = new DetailDraftCard(draft, RestoreDetailDraftFromCard, removal.RemoveCard);
                         _detailDraftList.Children.Add(card);
                     }
                 }
@@ -487,7 +491,8 @@ namespace AIModelStudioWpf
                 {
                     foreach (VideoDraft draft in state.VideoDrafts)
                     {
-                        var card = new VideoDraftCard(draft, RestoreVideoDraftFromCard, delegate { ClearTaskLogs(); });
+                        var removal = new VideoDraftCardRemoval { list = _videoDraftList, owner = this };
+                        var card = removal.card = new VideoDraftCard(draft, RestoreVideoDraftFromCard, removal.RemoveCard);
                         _videoDraftList.Children.Add(card);
                     }
                 }
@@ -618,9 +623,9 @@ namespace AIModelStudioWpf
                 {
                     continue;
                 }
-                // Row 3 still "生成中" at restart is treated as already submitted. It becomes a
-                // waiting row with its path cleared.
-                if (isVideo && row.Index == 3 && row.Status == "生成中")
+                // Row 3 still "生成中" (or the card's running text "生成中...") at restart is treated as
+                // already submitted. It becomes a waiting row with its path cleared.
+                if (isVideo && row.Index == 3 && (row.Status == "生成中" || row.Status == "生成中..."))
                 {
                     row.Status = "等待返回视频";
                     row.Error = "软件重启后沿用已提交的视频任务并继续等待结果，不会重复提交。";
@@ -631,16 +636,17 @@ namespace AIModelStudioWpf
                 // the user at a retry that only resends the push.
                 if (isVideo && row.Index == 3 && row.Status == "正在推送视频")
                 {
-                    row.Status = "失败";
+                    row.Status = "生成失败";
                     row.Error = "软件重启后中断了视频推送。若已提交任务，请使用视频任务重试只重发推送请求，不会重复生成视频。";
                     row.Path = "";
                     continue;
                 }
                 // Any other row left in progress at restart fails with an empty path so the retry
-                // buttons apply. Finished and failed rows are left as they are.
-                if (row.Status == "生成中" || row.Status == "等待返回视频")
+                // buttons apply: "生成失败" is the failure text the card counts and retries. Finished
+                // and failed rows are left as they are.
+                if (row.Status == "生成中" || row.Status == "生成中..." || row.Status == "等待返回视频")
                 {
-                    row.Status = "失败";
+                    row.Status = "生成失败";
                     row.Error = "软件重启或弹窗关闭后中断，可点击重试再次生成。";
                     row.Path = "";
                 }

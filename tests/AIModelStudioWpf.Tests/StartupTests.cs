@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace AIModelStudioWpf.Tests
+{
+    [Collection("Program state")]
+    public class StartupTests
+    {
+        [Fact]
+        public void ConfigOnDiskWithAnApiButNoKeyBlocksLogin()
+        {
+            ConfigStore.Save(new AppConfig { Api = "route-b" });
+            Assert.Contains("route-b", ConfigDiskValidator.ValidateApiKeysOnDisk());
+
+            ConfigStore.Save(new AppConfig { Api = "route-b", Key = "k-1" });
+            Assert.Equal("", ConfigDiskValidator.ValidateApiKeysOnDisk());
+        }
+
+        [Fact]
+        public void UnreadableConfigOnDiskBlocksLogin()
+        {
+            File.WriteAllText(Path.Combine(ConfigStore.ConfigDir, "config.json"), "{not json");
+            try
+            {
+                Assert.NotEqual("", ConfigDiskValidator.ValidateApiKeysOnDisk());
+            }
+            finally
+            {
+                ConfigStore.Save(new AppConfig());
+            }
+        }
+
+        [Fact]
+        public void ASaveFolderThatIsNoFullPathBlocksLogin()
+        {
+            Assert.NotEqual("", BackendClient.ValidateLocal(new AppConfig { SaveDir = "out" }));
+            Assert.Equal("", BackendClient.ValidateLocal(new AppConfig { SaveDir = Path.GetTempPath() }));
+        }
+
+        [Fact]
+        public async Task TheBundleGivesTheImageRoutesWebAddresses()
+        {
+            Assert.NotNull(StandIns.Shared);
+
+            Assert.True(await BackendClient.ValidateImageUrlAsync());
+        }
+
+        [Fact]
+        public async Task TheProbeFolderIsWrittenAndOnlyRemovedWhenTheTryMadeIt()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "aims-" + Guid.NewGuid().ToString("N"));
+            DraftFolder made = await DraftFolder.New(root, "probe").EnsureAsync();
+            Directory.CreateDirectory(Path.Combine(root, "kept"));
+            DraftFolder kept = await DraftFolder.New(root, "kept").EnsureAsync();
+
+            made.Remove();
+            kept.Remove();
+
+            Assert.Equal(0, made.Code + kept.Code);
+            Assert.False(Directory.Exists(made.SaveDir));
+            Assert.True(Directory.Exists(kept.SaveDir));
+        }
+
+        [Fact]
+        public async Task AFolderThatCannotBeMadeGivesCode20()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "aims-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(file, "a file, not a folder");
+
+            DraftFolder probe = await DraftFolder.New(file, "probe").EnsureAsync();
+
+            Assert.Equal(DraftFolder.NotWritable, probe.Code);
+            Assert.NotEqual("", probe.Message);
+        }
+
+        [Fact]
+        public async Task TheUsagePageKeyTypesQueryTheirOwnBalance()
+        {
+            string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", "1.0.83");
+            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", "1.0.83");
+            StandIns.Shared.Account.GiveBalance(user, "VIDEO", 3);
+            await AccountClient.AuthorizeTaskAsync(session.Token, Seg.aW(), "clip", 1, "r1", "t1", 1, "1.0.83");
+            // RefreshUsageAsync's mapping from the key-type combo item to the balance type.
+            string video = Localization.UsageKeyOptionSession == Tx.Txt(UiText.VideoKeyType) ? Tx.T327680() : Tx.T393216();
+
+            AccountUsageResult videoUsage = await AccountClient.QueryUsageAsync(session.Token, video, "1.0.83");
+            AccountUsageResult imageUsage = await AccountClient.QueryUsageAsync(session.Token, Tx.T393216(), "1.0.83");
+
+            Assert.Equal(new[] { "clip" }, videoUsage.Records.Select(r => r.ModelName).ToArray());
+            Assert.Empty(imageUsage.Records);
+        }
+    }
+}
