@@ -900,9 +900,10 @@ namespace AIModelStudioWpf
             _config.DefaultCount = config.DefaultCount;
             _config.RememberConfig = config.RememberConfig;
             _config.EnableSound = config.EnableSound;
-            // The operation page combos follow the new defaults immediately.
+            // The operation page combos follow the new defaults immediately; the ratio combo holds
+            // the "W:H" that leads each settings item, such as "9:16" of "9:16 竖版".
             SelectCombo(_apiBox, Convert.ToString(_defaultApiBox.SelectedItem));
-            SelectCombo(_ratioBox, Convert.ToString(_defaultRatioBox.SelectedItem));
+            SelectCombo(_ratioBox, Convert.ToString(_defaultRatioBox.SelectedItem).Split(' ')[0]);
             MessageBox.Show(Tx.Txt(UiText.SettingsSaved), Tx.Txt(UiText.AppTitle));
         }
 
