@@ -41,7 +41,7 @@ namespace AIModelStudioWpf
             // delegate reads the variable only when it runs, and by then it holds the card.
             card = new PhysicalImageDraftCard(draft,
                 delegate(PhysicalImageDraft d) { RestorePhysicalImageDraftFromCard(d); },
-                delegate { RemoveDraftCard(card); });
+                delegate { new PhysicalImageDraftCardRemoval { list = list, card = card, owner = this }.RemoveCard(); });
             if (list != null) list.Children.Add(card);
             ClearPhysicalImageInputs();
             SaveOperationStateSafe();
@@ -80,7 +80,7 @@ namespace AIModelStudioWpf
             _draftSerial++;
             card = new VideoDraftCard(draft,
                 delegate(VideoDraft d) { RestoreVideoDraftFromCard(d); },
-                delegate { RemoveDraftCard(card); });
+                delegate { new VideoDraftCardRemoval { list = list, card = card, owner = this }.RemoveCard(); });
             if (list != null) list.Children.Add(card);
             ClearVideoInputs();
             SaveOperationStateSafe();
@@ -380,7 +380,7 @@ namespace AIModelStudioWpf
             // The count is reset to at least 1, even when the configured default is 0 or negative.
             _countBox.Text = Math.Max(1, _config.DefaultCount).ToString();
             _backCountBox.Text = "0";
-            SelectCombo(_ratioBox, _config.DefaultRatio);
+            SelectCombo(_ratioBox, (_config.DefaultRatio ?? "").Split(' ')[0]);
             SelectCombo(_apiBox, _config.DefaultApi);
             SelectCombo(_styleBox, "纯色墙面背景、结合实景");
             if (_modelSkuBox != null) _modelSkuBox.Text = "";
