@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -210,8 +211,18 @@ namespace AIModelStudioWpf
         /// </summary>
         public static void SaveJpegUnderLimit(Bitmap bitmap, string path, long maxBytes)
         {
+            long savedBytes, startBytes, limit;
+            SaveJpegHighQualityThenCompressIfNeeded(bitmap, path, maxBytes, out savedBytes, out startBytes, out limit);
+        }
+
+        /// <summary>
+        /// The same steps, telling the size written, the size at the first quality and the limit.
+        /// </summary>
+        public static void SaveJpegHighQualityThenCompressIfNeeded(Bitmap bitmap, string path, long maxBytes, out long savedBytes, out long startBytes, out long limit)
+        {
             ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
             byte[] bytes = null;
+            startBytes = 0;
             for (long quality = 95; quality >= 30; quality -= 5)
             {
                 using (MemoryStream ms = new MemoryStream())
@@ -221,9 +232,45 @@ namespace AIModelStudioWpf
                     bitmap.Save(ms, codec, parameters);
                     bytes = ms.ToArray();
                 }
+                if (startBytes == 0) startBytes = bytes.Length;
                 if (bytes.Length <= maxBytes) break;
             }
             File.WriteAllBytes(path, bytes);
+            savedBytes = bytes.Length;
+            limit = maxBytes;
+        }
+
+        /// <summary>
+        /// Puts the model page's detail photos side by side, each scaled to one height, on white,
+        /// and saves them as one JPEG reference of at most 10 MB at jpgPath.
+        /// </summary>
+        public static string Build(List<string> paths, string jpgPath)
+        {
+            List<Bitmap> images = new List<Bitmap>();
+            try
+            {
+                foreach (string path in paths) images.Add(new Bitmap(path));
+                int height = Math.Min(1536, images.Max(b => b.Height));
+                int[] widths = images.Select(b => Math.Max(1, (int)Math.Round(b.Width * (double)height / b.Height))).ToArray();
+                using (Bitmap board = new Bitmap(widths.Sum(), height, PixelFormat.Format24bppRgb))
+                using (Graphics g = Graphics.FromImage(board))
+                {
+                    g.Clear(Color.White);
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    int x = 0;
+                    for (int i = 0; i < images.Count; i++)
+                    {
+                        g.DrawImage(images[i], new Rectangle(x, 0, widths[i], height));
+                        x += widths[i];
+                    }
+                    SaveJpegUnderLimit(board, jpgPath, 10L * 1024 * 1024);
+                }
+                return jpgPath;
+            }
+            finally
+            {
+                foreach (Bitmap image in images) image.Dispose();
+            }
         }
     }
 }

@@ -70,7 +70,7 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
-        /// Each token's first &lt;&lt;&lt;[n]&gt;&gt;&gt; selects ReferenceImages[n-1]. Numbers
+        /// Each token's first number, as in the rows' "Image n", selects ReferenceImages[n-1]. Numbers
         /// past the list end and missing files are skipped. If nothing usable remains, up to three
         /// existing files from allImages are used instead.
         /// </summary>
@@ -80,7 +80,7 @@ namespace AIModelStudioWpf
             string[] tokens = (mode ?? "").Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string token in tokens)
             {
-                Match match = Regex.Match(token, @"<<<\[(\d+)\]>>>");
+                Match match = Regex.Match(token, @"(\d+)");
                 if (!match.Success) continue;
                 int number;
                 if (!int.TryParse(match.Groups[1].Value, out number)) continue;

@@ -153,6 +153,7 @@ namespace AIModelStudioWpf
             Border queue = Glass(1098, 136, 308, 1100, 24); _operationPage.Children.Add(queue);
             Text(_operationPage, TaskLibraryTemplate, 1126, 162, 140, 28, 17, FontWeights.Bold, Colors.Text);
             Button refreshTaskButton = GlassButton("↻", 1346, 150, 44, 44, false);
+            refreshTaskButton.Click += delegate { RefreshTaskList(); };
             _operationPage.Children.Add(refreshTaskButton);
             _taskScroller = HiddenScroller(260, 932);
             Canvas.SetLeft(_taskScroller, 1122);

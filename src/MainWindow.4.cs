@@ -57,7 +57,7 @@ namespace AIModelStudioWpf
                     // row before clearing, so edits that exist only in the controls are not lost
                     // when the rows change.
                     SyncMainImageRowTags();
-                    ClearMainImageRow(rowDataIndex);
+                    RemoveMainImageRow(rowDataIndex);
                 };
                 _mainImageRowsCanvas.Children.Add(reset);
 
@@ -87,10 +87,10 @@ namespace AIModelStudioWpf
                 _mainImageRowsCanvas.Children.Add(row.ReferenceButton);
                 UpdateMainImageReferenceButtonText(row.ReferenceButton);
 
-                row.RatioButton = GlassButton("9:16", ratioX, cardY, 102, 34, false);
+                row.RatioButton = GlassButton("3:4", ratioX, cardY, 102, 34, false);
                 row.RatioButton.FontSize = 12;
-                // A row with no saved ratio starts at 9:16.
-                row.RatioButton.Tag = row.RatioTag ?? "9:16";
+                // A row with no saved ratio starts at 3:4.
+                row.RatioButton.Tag = row.RatioTag ?? "3:4";
                 row.RatioButton.Click += (sender, _) =>
                 {
                     var btn = sender as Button;
@@ -205,7 +205,7 @@ namespace AIModelStudioWpf
 
         /// <summary>
         /// Keeps at most 3 entries. They follow slot order, not the order they were picked, and are
-        /// joined with "; ". Empty or whitespace input gives "".
+        /// joined with ";", so the tag reads back the same. Empty or whitespace input gives "".
         /// </summary>
         private string NormalizeMainImageReferenceTag(string text)
         {
@@ -220,7 +220,7 @@ namespace AIModelStudioWpf
                 kept.Add(option);
                 if (kept.Count >= 3) break;
             }
-            return kept.Count == 0 ? "" : string.Join("; ", kept.ToArray());
+            return kept.Count == 0 ? "" : string.Join(";", kept.ToArray());
         }
 
         private void UpdateMainImageReferenceButtonText(Button button)
@@ -242,7 +242,8 @@ namespace AIModelStudioWpf
         {
             if (button == null) return;
             var selected = new HashSet<string>((Convert.ToString(button.Tag) ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
-            string[] options = new string[] { "9:16", "3:4", "1:1" };
+            // The ratios MainImagePromptBuilder, the image route and the archive folders know.
+            string[] options = new string[] { "2:3", "3:4", "1:1" };
 
             var menu = new ContextMenu();
             for (int i = 0; i < options.Length; i++)
@@ -275,6 +276,38 @@ namespace AIModelStudioWpf
             string value = Convert.ToString(button.Tag) ?? "";
             string[] values = value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             button.Content = values.Length == 0 ? "Choisissez" : string.Join("; ", values);
+        }
+
+        /// <summary>
+        /// Adds the option to a ';'-separated choice, or takes it out when it is there already. An
+        /// option past the limit is not added. The result is joined with ';' alone, the form
+        /// MainImagePromptBuilder reads.
+        /// </summary>
+        private static string ToggleMainImageMenuChoice(string tag, string option, int limit)
+        {
+            List<string> values = new List<string>();
+            foreach (string value in (tag ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                if (value.Trim().Length > 0 && !values.Contains(value.Trim())) values.Add(value.Trim());
+            if (values.Contains(option)) values.Remove(option);
+            else if (values.Count < limit) values.Add(option);
+            return string.Join(";", values.ToArray());
+        }
+
+        /// <summary>
+        /// Sums up what the rows will make in the rows area's tooltip (rows, images, rows with
+        /// copy), and keeps the change in the session.
+        /// </summary>
+        private void UpdateOptionsSummaryText()
+        {
+            int images = 0, copies = 0;
+            foreach (var row in _mainImageRows)
+            {
+                if (row == null) continue;
+                images += Convert.ToString(row.RatioButton == null ? row.RatioTag : row.RatioButton.Tag).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Length;
+                if (row.AiCopy || !string.IsNullOrWhiteSpace(row.CopyText)) copies++;
+            }
+            if (_mainImageRowsCanvas != null) _mainImageRowsCanvas.ToolTip = _mainImageRows.Count + " 行，" + images + " 张图，" + copies + " 行带文案";
+            SaveOperationStateSafe();
         }
 
         private void SyncMainImageRowTags()
@@ -539,7 +572,8 @@ namespace AIModelStudioWpf
         {
             if (button == null) return;
             string selected = NormalizePhysicalImageRatio(Convert.ToString(button.Tag));
-            string[] options = new string[] { "9:16", "3:4", "1:1" };
+            // The ratios PhysicalImagePromptBuilder and the image route know.
+            string[] options = new string[] { "2:3", "3:4", "1:1" };
             var menu = new ContextMenu();
             for (int i = 0; i < options.Length; i++)
             {
@@ -568,7 +602,7 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
-        /// Only the first ';' entry is kept, so a multi-ratio tag such as "1:1; 9:16" becomes
+        /// Only the first ';' entry is kept, so a multi-ratio tag such as "1:1; 2:3" becomes
         /// "1:1". Empty, whitespace or unknown values become "3:4".
         /// </summary>
         private static string NormalizePhysicalImageRatio(string text)
@@ -576,7 +610,7 @@ namespace AIModelStudioWpf
             if (string.IsNullOrWhiteSpace(text)) return "3:4";
             string[] parts = text.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
             string value = parts.Length > 0 ? parts[0].Trim() : text.Trim();
-            if (value == "9:16" || value == "3:4" || value == "1:1") return value;
+            if (value == "2:3" || value == "3:4" || value == "1:1") return value;
             return "3:4";
         }
 

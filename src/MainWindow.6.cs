@@ -462,6 +462,25 @@ namespace AIModelStudioWpf
             });
         }
 
+        /// <summary>
+        /// Charges the recognition, then asks ApiClient with the key the charge gave. A failed
+        /// request is refunded and its error passed on to the caller's message.
+        /// </summary>
+        private async Task<DetailRecognitionResult> RequestDetailRecognition(AppConfig cfg, List<string> images, string sizeInfo)
+        {
+            AccountChargeResult charge = null;
+            try
+            {
+                charge = await ChargeForFeatureAsync(Tx.T393216(), "详情页AI识别", 0.2, Guid.NewGuid().ToString("N"));
+                return await ApiClient.RecognizeDetailProductAsync(charge.ApiKey, _config.AuthToken, vg.abn.Rw(), images, sizeInfo);
+            }
+            catch (Exception ex)
+            {
+                RefundChargeQuiet(charge, "详情页AI识别", ex.Message);
+                throw;
+            }
+        }
+
         private void ApplyDetailRecognition(DetailRecognitionResult result)
         {
             if (result == null) return;

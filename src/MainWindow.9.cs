@@ -178,7 +178,7 @@ namespace AIModelStudioWpf {
             // The folder name is a timestamp, "_", then the first 7 hex digits of a GUID in "N"
             // format (32 digits, no hyphens). For example, "…_3f2a9c1" keeps two runs started
             // within the same timestamp apart.
-            string outputDir = Path.Combine(productFolder, T(""), T("") + DateTime.Now.ToString(T("")) + T("_") + Guid.NewGuid().ToString(T("N")).Substring(0, 7));
+            string outputDir = Path.Combine(productFolder, T(""), T("") + DateTime.Now.ToString(T("yyyyMMdd_HHmmss")) + T("_") + Guid.NewGuid().ToString(T("N")).Substring(0, 7));
             Directory.CreateDirectory(outputDir);
             List<PromptItem> prompts = MainImagePromptBuilder.Build(draft, BuildMainImageAllImages());
             // When no prompts are built, no card or task is registered.
@@ -226,7 +226,7 @@ namespace AIModelStudioWpf {
             // The first row's SKU names the product folder for the whole batch.
             string firstSku = PhysicalImagePromptBuilder.FirstSku(draft);
             string productFolder = ProductRoot(config.SaveDir, firstSku);
-            string outputDir = Path.Combine(productFolder, T(""), T("") + DateTime.Now.ToString(T("")) + T("_") + Guid.NewGuid().ToString(T("N")).Substring(0, 7));
+            string outputDir = Path.Combine(productFolder, T(""), T("") + DateTime.Now.ToString(T("yyyyMMdd_HHmmss")) + T("_") + Guid.NewGuid().ToString(T("N")).Substring(0, 7));
             Directory.CreateDirectory(outputDir);
             List<PromptItem> prompts = PhysicalImagePromptBuilder.Build(draft);
             if (prompts.Count == 0) {
@@ -275,7 +275,7 @@ namespace AIModelStudioWpf {
             DetailDraft draft = CaptureDetailDraft();
             string taskId = NewTaskId(T(""));
             string productFolder = ProductRoot(config.SaveDir, draft.Sku);
-            string outputDir = Path.Combine(productFolder, T(""), T("") + DateTime.Now.ToString(T("")) + T("_") + Guid.NewGuid().ToString(T("N")).Substring(0, 7));
+            string outputDir = Path.Combine(productFolder, T(""), T("") + DateTime.Now.ToString(T("yyyyMMdd_HHmmss")) + T("_") + Guid.NewGuid().ToString(T("N")).Substring(0, 7));
             Directory.CreateDirectory(outputDir);
             List<string> allImages = BuildDetailAllImages();
             List<string> clothingImages = BuildDetailClothingImages();

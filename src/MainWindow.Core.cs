@@ -583,14 +583,17 @@ namespace AIModelStudioWpf
                 Card = card,
                 HasPromptPlan = promptOffset > 0,
                 IsDetail = false,
-                AllowForcedGptModelImage = true
+                AllowForcedGptModelImage = true,
+                ClothingText = outfit,
+                ExtraText = extra,
+                PhotoStyle = photoStyle
             };
             // The state is registered and saved before any index is started, so the run below and
             // the card's retry callbacks work against a task already in the map.
             _tasks[taskId] = state;
             SaveOperationStateSafe();
 
-            if (promptOffset > 0) card.UpdateRow(promptOffset, "正在生成...", "", "");
+            if (promptOffset > 0) card.UpdateRow(promptOffset, "生成中...", "", "");
             List<int> postParallel = new List<int>();
             // Prompt indices are 1-based. With n > 0, index 1 is the scene prompt, 2..n+1 are the
             // model prompts and the special prompts start at n+2. With n = 0 there is no plan and

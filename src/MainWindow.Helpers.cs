@@ -351,15 +351,30 @@ namespace AIModelStudioWpf
             {
                 try
                 {
-                    AppConfig config = CurrentConfig();
-                    List<string> apiPaths = new List<string>(stash.ApiImagePaths);
-                    List<PromptItem> promptItems = BuildModelPromptItems(count, backCount, backUsesFrontReference, gender, age, gender2, age2, ratio, clothingText, extraText, photoStyle, hasScene, hasSecondModel);
+                    // The settings are read on the UI thread, which owns their controls.
+                    AppConfig config = Dispatcher.Invoke(new Func<AppConfig>(CurrentConfig));
+                    List<string> apiPaths = new List<string>(stash.DefaultGenerationImages);
+                    // The pose plans are charged like every AI call, and refunded when the plan fails.
+                    AccountChargeResult planCharge = await ChargeForFeatureAsync(Tx.T393216(), "模特图提示词规划", 0.2, state.TaskId);
+                    List<PosePlan> plans;
+                    try
+                    {
+                        plans = await ApiClient.GeneratePosePlansAsync(planCharge.ApiKey, config.AuthToken, vg.abn.Rw(), poseImages, count, backCount, gender, age, gender2, age2, clothingText, extraText, photoStyle, hasScene, hasSecondModel, !backUsesFrontReference);
+                    }
+                    catch (Exception planEx)
+                    {
+                        RefundChargeQuiet(planCharge, "模特图提示词规划", planEx.Message);
+                        throw;
+                    }
+                    config.ApiKey = planCharge.ApiKey;
+                    RememberModelOutfitFromPlans(plans, stash);
+                    List<PromptItem> promptItems = BuildModelPromptItems(plans, stash, count, backCount, backUsesFrontReference, gender, age, gender2, age2, ratio, clothingText, extraText, photoStyle, hasScene, hasSecondModel);
                     string modelSummary = ModelListSummary(hasSecondModel, ModelDisplayText(gender, age), ModelDisplayText(gender2, age2));
                     string referenceSummary = ReferenceListSummary(apiPaths, stash.ClothingFront, stash.ClothingBack, hasSecondModel);
                     Dispatcher.Invoke(new Action(delegate
                     {
                         ApiDebugLogger.Log("帮我生成：任务开始", "TaskId=" + state.TaskId + " API=" + state.ApiName + " 生图参考人数=" + promptItems.Count + " TXT提示词模型数=" + count + " 背面使用正面参考=" + (backUsesFrontReference ? "是" : "否") + " 排版参考图数量=" + apiPaths.Count + " 第二模特=" + (hasSecondModel ? "是" : "否") + Environment.NewLine + "模特：" + modelSummary + Environment.NewLine + "API参考图：" + referenceSummary + Environment.NewLine + "额外要求：" + extraText);
-                        state.Card.SetWaiting(0);
+                        state.Card.SetWaiting(1);
                         SaveOperationStateSafe();
                     }));
 
@@ -371,6 +386,8 @@ namespace AIModelStudioWpf
                         item.Description = FormatFluxModelPrompt(item.Description, true, clothingText, extraText, photoStyle, hasSecondModel);
                         item.Prompt = item.Description;
                     }
+                    // The plan's prompts go into the task's model rows; the steps below may replace them.
+                    await SafeSavePromptTaskAsync(state, promptItems);
                     // This may fire off the UI thread. BeginInvoke posts the update without
                     // blocking the translation.
                     PromptGenService.TranslationProgressHandler translationProgress = delegate(int finished, int total, string phase)
@@ -378,7 +395,7 @@ namespace AIModelStudioWpf
                         Dispatcher.BeginInvoke(new Action(delegate
                         {
                             string label = string.IsNullOrWhiteSpace(phase) ? "TXT翻译" : phase;
-                            state.ReportProgress(0, "分镜图参考图生成中，" + label + " " + finished + "/" + total + "...");
+                            state.ReportProgress(1, "分镜图参考图生成中，" + label + " " + finished + "/" + total + "...");
                             state.ReferencePhase = "分镜图参考图生成完成 -> " + label + " " + finished + "/" + total;
                             SaveOperationStateSafe();
                         }));
@@ -391,7 +408,7 @@ namespace AIModelStudioWpf
                     {
                         Dispatcher.Invoke(new Action(delegate
                         {
-                            state.Card.SetWaiting(0, "正在生成分镜图...");
+                            state.Card.SetWaiting(1, "正在生成分镜图...");
                             state.ReferencePhase = "分镜图参考图生成中：4宫格参考图请求";
                             SaveOperationStateSafe();
                         }));
@@ -444,14 +461,14 @@ namespace AIModelStudioWpf
                         {
                             if (fluxRefResult != null && fluxRefResult.RequestAccepted)
                             {
-                                state.Card.SetWaiting(0);
+                                state.Card.SetWaiting(1);
                                 state.Card.SetMessage("分镜图参考图已生成");
                                 state.ReferencePhase = "分镜图参考图生成完成";
                                 SaveOperationStateSafe();
                             }
                             else
                             {
-                                state.Card.SetResult(0, false, null, "分镜图参考图生成失败");
+                                state.Card.SetResult(1, false, null, "分镜图参考图生成失败");
                                 state.Card.SetPromptPlanFailed(fluxRefResult == null ? "分镜图参考图生成失败" : fluxRefResult.ErrorMessage);
                                 state.ReferencePhase = "分镜图参考图生成失败/已中断后续翻译与生图";
                                 SaveOperationStateSafe();
@@ -483,8 +500,8 @@ namespace AIModelStudioWpf
                             await SafeSavePromptTaskAsync(state, promptItems);
                             Dispatcher.Invoke(new Action(delegate
                             {
-                                state.Card.SetWaiting(0);
-                                state.ReportProgress(0, "TT已翻译，正在保存...");
+                                state.Card.SetWaiting(1);
+                                state.ReportProgress(1, "TT已翻译，正在保存...");
                                 state.ReferencePhase = "分镜图参考图生成完成 -> TT英文翻译已完成，已保存参考图与提示词";
                                 SaveOperationStateSafe();
                             }));
@@ -562,6 +579,17 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
+        /// The task list's ↻: video tasks are asked for their state again; the other pages show
+        /// their own list from the top.
+        /// </summary>
+        private void RefreshTaskList()
+        {
+            if (_activeGenerator == Tx.T327680()) QueryAllSubmittedVideoTasks();
+            SwitchOperationSidebars(_activeGenerator);
+            if (_taskScroller != null) _taskScroller.ScrollToTop();
+        }
+
+        /// <summary>
         /// Task flags can overlap, so each page excludes the higher-priority kinds. An unrecognised
         /// generator name falls through to the model page, which takes tasks with none of the four
         /// flags.
@@ -600,8 +628,8 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
-        /// Indices run one after another. The first exception ends the remaining indices, and the
-        /// card then shows failure on item 0.
+        /// Indices run one after another. A failed image lands on its own row; an exception outside
+        /// the images ends the remaining indices, whose rows then show the failure.
         /// </summary>
         private void RunIndices(GenerationState state, List<int> indices)
         {
@@ -610,29 +638,32 @@ namespace AIModelStudioWpf
             BeginApiCalls(indices.Count);
             Task.Run(async delegate
             {
+                // Each index ends its own API call once it has run; a batch cut short ends the rest.
+                int ended = 0;
                 try
                 {
                     if (state.IsDetail)
                     {
-                        NanoImageService nanoService = new NanoImageService(CurrentConfig());
                         foreach (int index in indices)
                         {
                             List<string> pageLines;
                             List<PromptItem> pagePrompts = PromptsForDetailGeneration(state, out pageLines);
-                            // Index is 0-based. Too few prompts throws and ends the whole batch.
-                            if (pagePrompts == null || pagePrompts.Count <= index)
-                                throw new Exception("详情页提示词数量不足，无法生成第 " + (index + 1) + " 页。");
-                            PromptItem pagePrompt = pagePrompts[index];
-                            string pageLine = pageLines != null && pageLines.Count > index && !string.IsNullOrWhiteSpace(pageLines[index])
-                                ? pageLines[index]
+                            // Index is 1-based like the card rows. Too few prompts throws and ends
+                            // the whole batch.
+                            if (pagePrompts == null || pagePrompts.Count < index)
+                                throw new Exception("详情页提示词数量不足，无法生成第 " + index + " 页。");
+                            PromptItem pagePrompt = pagePrompts[index - 1];
+                            string pageLine = pageLines != null && pageLines.Count >= index && !string.IsNullOrWhiteSpace(pageLines[index - 1])
+                                ? pageLines[index - 1]
                                 : (pagePrompt == null ? string.Empty : pagePrompt.Prompt);
                             string target = Path.Combine(state.OutputDir, ImageFileName(state, index, "jpg"));
                             List<string> localInputPaths = new List<string>();
-                            if (state.DetailInputPaths != null)
+                            // The board's own references, as ProductDetailPromptBuilder picked them.
+                            if (pagePrompt.ImagePaths != null)
                             {
-                                for (int i = 0; i < state.DetailInputPaths.Count; i++)
+                                for (int i = 0; i < pagePrompt.ImagePaths.Count; i++)
                                 {
-                                    string item = state.DetailInputPaths[i];
+                                    string item = pagePrompt.ImagePaths[i];
                                     if (!string.IsNullOrWhiteSpace(item))
                                         localInputPaths.Add(item.Trim());
                                 }
@@ -649,8 +680,10 @@ namespace AIModelStudioWpf
                             List<string> inputSummaryParts = new List<string>();
                             for (int i = 0; i < actualInputPaths.Count; i++)
                                 inputSummaryParts.Add("API参考图" + (i + 1) + "=" + actualInputPaths[i]);
-                            ApiDebugLogger.Log("详情页生成：开始请求", "TaskId=" + state.TaskId + " Index=" + (index + 1) + " API=" + state.ApiName + " Model=" + state.Model + " 来源=本地宫格自动裁切" + " 开图=" + (string.IsNullOrWhiteSpace(pagePrompt.Label) ? "详情页第" + (index + 1) + "页" : pagePrompt.Label) + " 单图提示词长度=" + (pagePrompt.Prompt == null ? 0 : pagePrompt.Prompt.Length) + " 实际输入图=" + string.Join("；", inputSummaryParts.ToArray()));
-                            await ExecuteDetailGenerationWithTimeoutRetryAsync(state, index, pageLine, pagePrompt, nanoService, target, actualInputPaths);
+                            ApiDebugLogger.Log("详情页生成：开始请求", "TaskId=" + state.TaskId + " Index=" + index + " API=" + state.ApiName + " Model=" + state.Model + " 来源=本地宫格自动裁切" + " 开图=" + (string.IsNullOrWhiteSpace(pagePrompt.Label) ? "详情页第" + index + "页" : pagePrompt.Label) + " 单图提示词长度=" + (pagePrompt.Prompt == null ? 0 : pagePrompt.Prompt.Length) + " 实际输入图=" + string.Join("；", inputSummaryParts.ToArray()));
+                            await ExecuteDetailGenerationWithTimeoutRetryAsync(state, index, pageLine, pagePrompt, target, actualInputPaths);
+                            ended++;
+                            EndApiCall();
                         }
                     }
                     else if (state.IsVideo)
@@ -671,7 +704,6 @@ namespace AIModelStudioWpf
                     }
                     else
                     {
-                        ImageGenService service = new ImageGenService(CurrentConfig());
                         foreach (int index in indices)
                         {
                             // A local plan item is cloned so the changes below do not alter the
@@ -788,11 +820,12 @@ namespace AIModelStudioWpf
                                 if (string.IsNullOrWhiteSpace(item.ApiName) && IsDashScopeApiName(state.ApiName)) item.ApiName = state.ApiName;
                                 if (useFluxTemplate) item.Description = requirement;
                                 item.Prompt = requirement;
-                                item.Prompt = item.Description;
-                                item.ImagePaths = new List<string>();
-                                item.ImageLabels = new List<string>();
+                                // An item that brings its own references (clothing, rows, boards)
+                                // keeps them; a plan item without any gets the model photo.
+                                item.ImagePaths = item.ImagePaths ?? new List<string>();
+                                item.ImageLabels = item.ImageLabels ?? new List<string>();
                                 string flexibleModelPath = string.IsNullOrWhiteSpace(state.ModelImagePath) ? item.Primary : state.ModelImagePath;
-                                if (!replaceAnotherModel && !string.IsNullOrWhiteSpace(flexibleModelPath))
+                                if (!replaceAnotherModel && item.ImagePaths.Count == 0 && !string.IsNullOrWhiteSpace(flexibleModelPath))
                                 {
                                     item.ImagePaths.Add(flexibleModelPath);
                                     item.ImageLabels.Add("模特参考此图，保持面部一致");
@@ -910,7 +943,7 @@ namespace AIModelStudioWpf
                             }
                 await ExecuteImageGenerationWithTimeoutRetryAsync(state, index, delegate(string targetPath)
                             {
-                                return SafeGenerateImageForTaskAsync(service, state, actualPrompt, actualInputPaths, effectivePixelSize, effectiveRatio, targetPath, true, item.Index, effectiveApiName, forceLocalReferenceMode, item);
+                                return SafeGenerateImageForTaskAsync(state, actualPrompt, actualInputPaths, effectivePixelSize, effectiveRatio, targetPath, true, item.Index, effectiveApiName, forceLocalReferenceMode, item);
                             }, target, delegate(string resultPath)
                             {
                                 // A result already at the target is returned as is. Otherwise it
@@ -923,11 +956,13 @@ namespace AIModelStudioWpf
                                     attempts.Add(target);
                                 if (!string.IsNullOrWhiteSpace(resultPath) && !string.Equals(resultPath, target, StringComparison.OrdinalIgnoreCase))
                                     attempts.Add(resultPath);
-                                string finalized = PromptGenService.ConvertImagePathToJpgMaxSize(resultPath, target, 10L * 1024 * 1024, attempts);
-                                if (!PromptGenService.PathsEqual(resultPath, finalized))
+                                string finalized = ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
+                                if (!SamePath(resultPath, finalized))
                                     CleanupGeneratedTempFile(state, resultPath, finalized);
                                 return finalized;
                             });
+                            ended++;
+                            EndApiCall();
                         }
                     }
                     // Runs after all indices have finished. The completion sound plays only when
@@ -935,8 +970,6 @@ namespace AIModelStudioWpf
                     Dispatcher.Invoke(new Action(delegate
                     {
                         bool allSuccess = state != null && state.Card != null && state.Card.AllSuccess();
-                        if (!state.IsVideo)
-                            EndApiCall();
                         if (allSuccess)
                         {
                             MaybePlayCompletionSound(state);
@@ -955,20 +988,19 @@ namespace AIModelStudioWpf
                     ApiDebugLogger.Log("生图：任务失败", "TaskId=" + state.TaskId + " Index=" + string.Join(",", indices.ToArray()) + " API=" + state.ApiName + " Exception=" + ex.GetType().FullName + " Message=" + ex.Message + " 已看日志=AI_MODEL_STUDIO_API.txt");
                     Dispatcher.Invoke(new Action(delegate
                     {
-                        // A blocked execution shows "已拦截" and leaves the card waiting instead of
+                        // A blocked execution shows "已拦截" and leaves the rows waiting instead of
                         // failed.
                         if (blockedEx != null)
                         {
-                            state.Card.SetWaiting(0);
+                            state.Card.SetWaiting(indices);
                             state.Card.SetStatus("已拦截");
                         }
                         else
                         {
-                            state.Card.SetResult(0, false, null, "生图失败");
                             Fail(state, ex.Message);
                         }
                         if (!state.IsVideo)
-                            EndApiCall();
+                            for (int i = ended; i < indices.Count; i++) EndApiCall();
                         SaveOperationStateSafe();
                         ApiDebugLogger.Log("生图：界面收尾完成", "TaskId=" + state.TaskId + " 已释放API运行状态并恢复操作按钮");
                     }));
@@ -998,7 +1030,12 @@ namespace AIModelStudioWpf
                 Spec = item.Spec,
                 Color = item.Color,
                 ImagePaths = item.ImagePaths == null ? null : new List<string>(item.ImagePaths),
-                ImageLabels = item.ImageLabels == null ? null : new List<string>(item.ImageLabels)
+                ImageLabels = item.ImageLabels == null ? null : new List<string>(item.ImageLabels),
+                Primary = item.Primary,
+                Description = item.Description,
+                Gender = item.Gender,
+                Age = item.Age,
+                Label = item.Label
             };
         }
 
@@ -1038,6 +1075,314 @@ namespace AIModelStudioWpf
             catch (Exception ex)
             {
                 ApiDebugLogger.Log("生图：清理临时文件失败", "TaskId=" + (state == null ? string.Empty : state.TaskId) + " 文件=" + tempPath + " 原因=" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// One prompt per model photo, planned from the pose plans. The description keeps the
+        /// plan's prompt for the formatting that follows; each photo goes out with the task's
+        /// references, whose back image is named as such for a back view.
+        /// </summary>
+        private static List<PromptItem> BuildModelPromptItems(List<PosePlan> plans, ModelTaskStash stash, int count, int backCount, bool backUsesFrontReference, string gender, string age, string gender2, string age2, string ratio, string clothingText, string extraText, string photoStyle, bool hasScene, bool hasSecondModel)
+        {
+            List<PromptItem> items = PromptBuilder.BuildFromPlans(plans, count, backCount, gender, age, gender2, age2, ratio, clothingText, extraText, photoStyle, hasScene, hasSecondModel, backUsesFrontReference);
+            foreach (PromptItem item in items)
+            {
+                bool isBack = item.Index <= backCount;
+                item.Description = item.Prompt;
+                item.Ratio = ratio;
+                item.Gender = gender;
+                item.Age = age;
+                item.ImagePaths = stash.GenerationImages(isBack);
+                item.ImageLabels = stash.GenerationImageLabels(isBack);
+            }
+            return items;
+        }
+
+        private static string ModelDisplayText(string gender, string age)
+        {
+            string text = ComposeModelDescription(gender, age);
+            return string.IsNullOrWhiteSpace(text) ? "未指定" : text;
+        }
+
+        private static string ModelListSummary(bool hasSecondModel, string first, string second)
+        {
+            return hasSecondModel ? first + "；" + second : first;
+        }
+
+        private static string ReferenceListSummary(List<string> paths, string clothingFront, string clothingBack, bool hasSecondModel)
+        {
+            return string.Join("；", (paths ?? new List<string>()).ToArray()) + " 服装正面=" + clothingFront + " 服装背面=" + clothingBack + (hasSecondModel ? " 含第二模特" : "");
+        }
+
+        /// <summary>"25 女": the age and gender that are given, in that order.</summary>
+        private static string ComposeModelDescription(string gender, string age)
+        {
+            List<string> parts = new List<string>();
+            if (!string.IsNullOrWhiteSpace(age)) parts.Add(age.Trim());
+            if (!string.IsNullOrWhiteSpace(gender)) parts.Add(gender.Trim());
+            return string.Join(" ", parts.ToArray());
+        }
+
+        private static bool IsModelReferenceInput(string label)
+        {
+            return (label ?? "").IndexOf("模特", StringComparison.Ordinal) >= 0;
+        }
+
+        private static string FluxExtraRequirementForReference(string extraText, bool hasSecondModel)
+        {
+            return (extraText ?? "").Trim();
+        }
+
+        /// <summary>
+        /// The prompt of a model photo: the description, followed by the clothing, the extra
+        /// requirement and the style where the description does not hold them yet. The view and
+        /// the second model are in the description already.
+        /// </summary>
+        private static string FormatFluxModelPrompt(string description, bool front, string clothingText, string extraText, string photoStyle, bool hasSecondModel)
+        {
+            string prompt = (description ?? "").Trim();
+            foreach (string part in new[] { clothingText, extraText, photoStyle })
+                if (!string.IsNullOrWhiteSpace(part) && prompt.IndexOf(part.Trim(), StringComparison.Ordinal) < 0) prompt = ApiPromptBuilder.AppendRequirement(prompt, part);
+            return prompt;
+        }
+
+        private static string FormatFluxReplaceModelPrompt(string requirement, string photoStyle, bool front)
+        {
+            return FormatFluxModelPrompt(requirement, front, "", "", photoStyle, false);
+        }
+
+        private static string FormatFluxPhysicalPrompt(string boardPath, string productTitle, string extraText, string photoStyle, bool hasSecondModel)
+        {
+            return FormatFluxModelPrompt(productTitle, true, "", extraText, photoStyle, hasSecondModel);
+        }
+
+        private static PromptItem BuildFluxLocalTemplateItem(bool front, string clothingText, string extraText, string photoStyle, bool hasSecondModel)
+        {
+            string prompt = FormatFluxModelPrompt("", front, clothingText, extraText, photoStyle, hasSecondModel);
+            return new PromptItem { Prompt = prompt, Description = prompt };
+        }
+
+        private static PromptItem BuildTTLocalTemplateItem(string clothingText, string extraText, bool hasSecondModel)
+        {
+            return BuildFluxLocalTemplateItem(true, clothingText, extraText, "", hasSecondModel);
+        }
+
+        /// <summary>The single prompt that the reference image's prompt makes of the whole plan.</summary>
+        private static PromptItem CreateTTPromptItem(GenerationState state, string prompt)
+        {
+            return new PromptItem { Index = 2, Prompt = prompt, Description = prompt, ApiName = state.ApiName, Ratio = state.Ratio, Title = "", Background = "", IsResultPrompt = true };
+        }
+
+        /// <summary>
+        /// Puts the planned prompts into the model rows (2, 3, ...) of the task, on the UI thread
+        /// that reads them, and writes them to the task's prompt file. A failed write is logged and
+        /// the plan goes on.
+        /// </summary>
+        private async Task SafeSavePromptTaskAsync(GenerationState state, List<PromptItem> items)
+        {
+            try
+            {
+                Dispatcher.Invoke(new Action(delegate
+                {
+                    for (int i = 0; i < items.Count && i + 1 < state.Prompts.Count; i++)
+                    {
+                        items[i].Index = i + 2;
+                        state.Prompts[i + 1] = items[i];
+                    }
+                }));
+                await Task.Run(delegate { PromptTask.Save(state.PromptWorkbookPath, items); });
+            }
+            catch (Exception ex)
+            {
+                ApiDebugLogger.Log("帮我生成：提示词保存失败", "TaskId=" + state.TaskId + " 原因=" + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Starts the model photos (rows 2 to count+1) once the plan is ready. It runs once: the
+        /// task's stash is taken here, and a plan that failed starts nothing.
+        /// </summary>
+        private void MaybeRunPromptPlan(GenerationState state)
+        {
+            ModelTaskStash stash;
+            if (state == null || !_modelTaskStashes.TryGetValue(state.TaskId, out stash) || state.Card.IsPromptPlanFailed()) return;
+            _modelTaskStashes.Remove(state.TaskId);
+            List<int> indices = new List<int>();
+            for (int i = 2; i <= stash.Count + 1 && i <= state.Prompts.Count; i++) indices.Add(i);
+            state.Card.SetWaiting(indices);
+            SaveOperationStateSafe();
+            RunIndices(state, indices);
+        }
+
+        /// <summary>Every row of the task still waiting or running fails with the message, for Retry to take up.</summary>
+        private void Fail(GenerationState state, string message)
+        {
+            if (state != null && state.Card != null) state.Card.FailUnfinished(message);
+        }
+
+        /// <summary>The task's own prompt for the 1-based index, or null while it has none (a model row whose plan has not come).</summary>
+        private static PromptItem BuildLocalApiPromptItem(GenerationState state, int index)
+        {
+            if (state.Prompts == null || index < 1 || index > state.Prompts.Count) return null;
+            PromptItem item = state.Prompts[index - 1];
+            return item == null || string.IsNullOrWhiteSpace(item.Prompt) ? null : item;
+        }
+
+        private static bool IsDashScopeApiName(string apiName)
+        {
+            return (apiName ?? "").IndexOf("DashScope", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        // The kinds below are tasks built on a model board or a product photo of the whole task;
+        // tasks whose items bring their own references (rows, boards) are not among them.
+        private static bool IsMainImageTask(GenerationState state)
+        {
+            return state.IsMainImage && !string.IsNullOrWhiteSpace(state.ModelBoardImagePath);
+        }
+
+        private static bool IsDetailTask(GenerationState state)
+        {
+            return state.IsDetail;
+        }
+
+        private static bool IsFrontBackClothingClosureTask(GenerationState state)
+        {
+            return state.HasPromptPlan && !state.IsMainImage && !string.IsNullOrWhiteSpace(state.ModelBoardImagePath);
+        }
+
+        private static bool IsPhysicalImageTask(GenerationState state)
+        {
+            return state.IsPhysicalImage && !string.IsNullOrWhiteSpace(state.PhysicalInputPath);
+        }
+
+        private static bool IsReplaceAnotherModelTask(GenerationState state)
+        {
+            return !string.IsNullOrWhiteSpace(state.ReplaceTargetImagePath);
+        }
+
+        private static bool IsFrontDetailReferenceRow(PromptItem item, int index)
+        {
+            return (item.Title ?? "").IndexOf("正面", StringComparison.Ordinal) >= 0;
+        }
+
+        private static bool IsBackDetailReferenceRow(PromptItem item, int index)
+        {
+            return (item.Title ?? "").IndexOf("背面", StringComparison.Ordinal) >= 0;
+        }
+
+        private static string GetModelBoardReferencePath(GenerationState state)
+        {
+            return state.ModelBoardImagePath ?? "";
+        }
+
+        private static string GetPrimaryModelPath(GenerationState state)
+        {
+            return state.Primary;
+        }
+
+        private static void AppendScopedModelDescription(PromptItem item, string gender, string age)
+        {
+            string model = ComposeModelDescription(gender, age);
+            if (model.Length > 0 && (item.Description ?? "").IndexOf(model, StringComparison.Ordinal) < 0) item.Description = ApiPromptBuilder.AppendRequirement(item.Description, model);
+        }
+
+        private static string BuildModelPrompt(string modelDescription, string extraText, string photoStyle, bool front, string promptImagePath)
+        {
+            return FormatFluxModelPrompt(modelDescription, front, "", extraText, photoStyle, false);
+        }
+
+        /// <summary>The extension of the task's image files: the given one, else JPEG, which the results are saved as.</summary>
+        private static string ReusablePromptFile(string taskId, int index, string extension)
+        {
+            return string.IsNullOrWhiteSpace(extension) ? "jpg" : extension.Trim().TrimStart('.');
+        }
+
+        private static string ImageFileName(GenerationState state, int index, string extension)
+        {
+            return SanitizeFolderName(state.TaskId) + "_" + index.ToString("00") + "." + (extension ?? "jpg").TrimStart('.');
+        }
+
+        private static List<string> CollectFluxReferencePaths(PromptItem item)
+        {
+            List<string> paths = new List<string>();
+            List<string> candidates = new List<string> { item.Primary, item.ExtraPrimary };
+            if (item.ImagePaths != null) candidates.AddRange(item.ImagePaths);
+            foreach (string path in candidates) if (!string.IsNullOrWhiteSpace(path) && !paths.Contains(path)) paths.Add(path);
+            return paths;
+        }
+
+        private static List<PromptItem> PromptsForDetailGeneration(GenerationState state, out List<string> lines)
+        {
+            List<PromptItem> prompts = state.Prompts ?? new List<PromptItem>();
+            lines = new List<string>();
+            foreach (PromptItem item in prompts) lines.Add(item == null ? "" : item.Prompt);
+            return prompts;
+        }
+
+        /// <summary>
+        /// Runs one image on its row: the row shows it running, a request that timed out is sent
+        /// once more, and the result is finalised at the target and archived into the SKU folders.
+        /// A failure lands on the row, where Retry takes it up; it is not thrown.
+        /// </summary>
+        private async Task ExecuteImageGenerationWithTimeoutRetryAsync(GenerationState state, int index, Func<string, Task<string>> generate, string target, Func<string, string> finalize)
+        {
+            for (int attempt = 1; ; attempt++)
+            {
+                Dispatcher.Invoke(new Action(delegate { state.Card.UpdateRow(index, "生成中...", attempt > 1 ? "请求超时，正在重试" : "", ""); }));
+                try
+                {
+                    string finalPath = finalize(await generate(target));
+                    PromptItem item = state.Prompts != null && index >= 1 && index <= state.Prompts.Count ? state.Prompts[index - 1] : null;
+                    string archived = ArchiveGeneratedImage(state, item, finalPath, index, item != null && !string.IsNullOrWhiteSpace(item.Ratio) ? item.Ratio : state.Ratio);
+                    Dispatcher.Invoke(new Action(delegate { state.Card.SetResult(index, true, archived, ""); SaveOperationStateSafe(); }));
+                    return;
+                }
+                catch (Exception ex)
+                {
+                    bool timedOut = ex is TimeoutException || ex is TaskCanceledException || ex.InnerException is TaskCanceledException;
+                    ApiDebugLogger.Log("生图：单图失败", "TaskId=" + state.TaskId + " Index=" + index + " 第" + attempt + "次 超时=" + timedOut + " 原因=" + ex.Message);
+                    if (timedOut && attempt == 1) continue;
+                    Dispatcher.Invoke(new Action(delegate { state.Card.UpdateRow(index, attempt > 1 ? "重试失败" : "生成失败", ex.Message, ""); SaveOperationStateSafe(); }));
+                    return;
+                }
+            }
+        }
+
+        private Task ExecuteDetailGenerationWithTimeoutRetryAsync(GenerationState state, int index, string pageLine, PromptItem pagePrompt, string target, List<string> inputPaths)
+        {
+            return ExecuteImageGenerationWithTimeoutRetryAsync(state, index, delegate(string targetPath)
+            {
+                return SafeGenerateImageForTaskAsync(state, pageLine, inputPaths, pagePrompt.PixelSize, pagePrompt.Ratio, targetPath, true, index, pagePrompt.ApiName, false, pagePrompt);
+            }, target, delegate(string resultPath)
+            {
+                return SamePath(resultPath, target) ? target : ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
+            });
+        }
+
+        /// <summary>
+        /// Charges the image, then makes it through the ApiClient route its API name names (gpt
+        /// image, Seedream, else banana) with the key the charge gave. A failed image is refunded
+        /// and its error passed on.
+        /// </summary>
+        private async Task<string> SafeGenerateImageForTaskAsync(GenerationState state, string prompt, List<string> inputPaths, string pixelSize, string ratio, string targetPath, bool archive, int index, string apiName, bool forceLocalReferenceMode, PromptItem item)
+        {
+            string feature = ImageGenerationFeatureName(apiName);
+            AccountChargeResult charge = await ChargeForFeatureAsync(Tx.T393216(), feature, ImageGenerationCost(apiName), state.TaskId);
+            try
+            {
+                string outputDir = Path.GetDirectoryName(targetPath);
+                string name = apiName ?? "";
+                if (name.IndexOf("gpt", StringComparison.OrdinalIgnoreCase) >= 0)
+                    return await ApiClient.GenerateGptImageRouteAsync(charge.ApiKey, inputPaths, prompt, ratio, outputDir, index, pixelSize, item == null ? "" : item.Background, item == null ? "" : item.ResponseFormat, state.AllowForcedGptModelImage);
+                if (name.IndexOf("seedream", StringComparison.OrdinalIgnoreCase) >= 0)
+                    return await ApiClient.GenerateSeedreamV5RouteAsync(charge.ApiKey, inputPaths, prompt, ratio, outputDir, index, pixelSize);
+                return await ApiClient.GenerateBananaAsync(charge.ApiKey, inputPaths, prompt, ratio, outputDir, index, "", item == null ? null : item.ImageLabels);
+            }
+            catch (Exception ex)
+            {
+                RefundChargeQuiet(charge, feature, ex.Message);
+                throw;
             }
         }
     }

@@ -34,6 +34,9 @@ namespace AIModelStudioWpf
         public List<PoseImageInput> PoseImages = new List<PoseImageInput>();
         public bool UserProvidedOutfitText;
         public bool LowerBodyMode;
+        // The labels the clothing photos go out with, as GenerationImageLabels names them.
+        public string ClothingFrontLabel = "衣物正面图";
+        public string ClothingBackLabel = "衣物背面图";
 
         /// <summary>
         /// The order is model front, model side, clothing front, back, detail, scene. LowerBodyMode

@@ -33,6 +33,18 @@ namespace AIModelStudioWpf
         public string Color;
         public List<string> ImagePaths;
         public List<string> ImageLabels;
+        // Read by the image engine: the reference paths it picks, the plan's description and
+        // model, and the flags of a fixed or result prompt.
+        public string Primary;
+        public string Secondary;
+        public string ExtraPrimary;
+        public string ExtraSecondary;
+        public string Description;
+        public string Gender;
+        public string Age;
+        public string Label;
+        public bool IsResultPrompt;
+        public bool FixedPrompt;
     }
 
     internal sealed class DetailBoardSelection

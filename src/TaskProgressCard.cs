@@ -138,6 +138,20 @@ namespace AIModelStudioWpf
         /// Clears each row's error and path along with resetting its status.
         /// </summary>
         public void SetWaiting(IEnumerable<int> indices) { foreach (int i in indices) { _statuses[i] = "等待生成..."; if (_rows.ContainsKey(i)) _rows[i].Update("等待生成...", "", ""); } Refresh(); }
+        public void SetWaiting(int index) { SetWaiting(index, ""); }
+        /// <summary>Puts one row back to waiting, with the message as its note.</summary>
+        public void SetWaiting(int index, string message) { UpdateRow(index, "等待生成...", message, ""); }
+        /// <summary>A success shows the result path; a failure shows the error and can be retried.</summary>
+        public void SetResult(int index, bool success, string path, string error) { UpdateRow(index, success ? "生成成功" : "生成失败", success ? "" : error, success ? path : ""); }
+        /// <summary>Row 1 is the prompt plan of a model task: ready shows the file the prompts went to.</summary>
+        public void SetPromptPlanReady(bool ready, string path) { if (ready) SetResult(1, true, path, ""); else SetWaiting(1); }
+        public void SetPromptPlanFailed(string error) { SetResult(1, false, "", error); }
+        /// <summary>A task-wide note, shown when the pointer rests on the card.</summary>
+        public void SetMessage(string message) { ToolTip = message; }
+        /// <summary>Shows a word in the pill until the next row update recounts it.</summary>
+        public void SetStatus(string status) { _statusText.Text = status; }
+        /// <summary>Every row still waiting or running fails with the error, so Retry takes it up.</summary>
+        public void FailUnfinished(string error) { foreach (int i in new List<int>(_statuses.Keys)) if (_statuses[i] == "等待生成..." || _statuses[i] == "生成中...") SetResult(i, false, "", error); }
         public List<int> FailedIndices() { List<int> values = new List<int>(); foreach (KeyValuePair<int,string> kv in _statuses) if (IsFailureStatus(kv.Value)) values.Add(kv.Key); return values; }
         /// <summary>
         /// With no statuses, for example when total is 0, this returns true, and so does
