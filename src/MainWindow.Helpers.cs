@@ -1215,10 +1215,13 @@ namespace AIModelStudioWpf
             RunIndices(state, indices);
         }
 
-        /// <summary>Every row of the task still waiting or running fails with the message, for Retry to take up.</summary>
+        /// <summary>
+        /// Every row of the task still waiting fails with the message, for Retry to take up. A run
+        /// cut short stops before its next image starts, so its rows are the waiting ones.
+        /// </summary>
         private void Fail(GenerationState state, string message)
         {
-            if (state != null && state.Card != null) state.Card.FailUnfinished(message);
+            if (state != null && state.Card != null) state.Card.FailWaiting(message);
         }
 
         /// <summary>The task's own prompt for the 1-based index, or null while it has none (a model row whose plan has not come).</summary>
@@ -1356,7 +1359,10 @@ namespace AIModelStudioWpf
                 return SafeGenerateImageForTaskAsync(state, pageLine, inputPaths, pagePrompt.PixelSize, pagePrompt.Ratio, targetPath, true, index, pagePrompt.ApiName, false, pagePrompt);
             }, target, delegate(string resultPath)
             {
-                return SamePath(resultPath, target) ? target : ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
+                if (SamePath(resultPath, target)) return target;
+                string finalized = ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
+                CleanupGeneratedTempFile(state, resultPath, finalized);
+                return finalized;
             });
         }
 

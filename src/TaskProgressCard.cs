@@ -150,8 +150,8 @@ namespace AIModelStudioWpf
         public void SetMessage(string message) { ToolTip = message; }
         /// <summary>Shows a word in the pill until the next row update recounts it.</summary>
         public void SetStatus(string status) { _statusText.Text = status; }
-        /// <summary>Every row still waiting or running fails with the error, so Retry takes it up.</summary>
-        public void FailUnfinished(string error) { foreach (int i in new List<int>(_statuses.Keys)) if (_statuses[i] == "等待生成..." || _statuses[i] == "生成中...") SetResult(i, false, "", error); }
+        /// <summary>Every row still waiting fails with the error, so Retry takes it up; running rows finish on their own.</summary>
+        public void FailWaiting(string error) { foreach (int i in new List<int>(_statuses.Keys)) if (_statuses[i] == "等待生成...") SetResult(i, false, "", error); }
         public List<int> FailedIndices() { List<int> values = new List<int>(); foreach (KeyValuePair<int,string> kv in _statuses) if (IsFailureStatus(kv.Value)) values.Add(kv.Key); return values; }
         /// <summary>
         /// With no statuses, for example when total is 0, this returns true, and so does
