@@ -39,10 +39,7 @@ namespace AIModelStudioWpf
 
     internal sealed class ImageApiRequest
     {
-        public string ApiName;
         public string Prompt;
-        public string PrimaryPath;
-        public string BackupPath;
     }
 
     internal static class ApiPromptBuilder
@@ -98,13 +95,7 @@ namespace AIModelStudioWpf
         /// <summary>The prompt with the clothing and the extra requirement added, as the image route gets it.</summary>
         public static ImageApiRequest BuildFluxRequestForApi(string apiName, string prompt, string primaryPath, string apiKey, string model, string outputDir, int timeoutSeconds, string extraText, string backupPath, string promptModel, string title, string background, string clothingText, int index, PromptItem item)
         {
-            return new ImageApiRequest
-            {
-                ApiName = apiName,
-                Prompt = ApiPromptBuilder.AppendRequirement(ApiPromptBuilder.AppendRequirement(prompt, clothingText), extraText),
-                PrimaryPath = primaryPath,
-                BackupPath = backupPath
-            };
+            return new ImageApiRequest { Prompt = ApiPromptBuilder.AppendRequirement(ApiPromptBuilder.AppendRequirement(prompt, clothingText), extraText) };
         }
     }
 
