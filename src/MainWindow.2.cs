@@ -243,14 +243,18 @@ namespace AIModelStudioWpf
             ApiDebugLogger.Log("account", "恢复任务改为使用服务器档案中的通用 Key，KieAiService 会按任务图片/视频类型使用对应余额。");
         }
 
+        private int _heartbeatRound;
+
         private void StartAccountHeartbeat()
         {
             string token = _config.AuthToken;
             if (String.IsNullOrWhiteSpace(token)) return;
+            // Each applied session starts a new round; an older loop sees the round change and ends.
+            int round = ++_heartbeatRound;
             Task.Run(async delegate
             {
                 // The loop re-reads the token every round and ends once logout or
-                // ForceClearAccountSession blanks it.
+                // ForceClearAccountSession blanks it, or a later session starts its own loop.
                 while (!String.IsNullOrWhiteSpace(_config.AuthToken))
                 {
                     try
@@ -260,7 +264,7 @@ namespace AIModelStudioWpf
                         await Task.Delay(5 * 60 * 1000);
                         // This is checked again after the wait, so a logout during the delay sends
                         // no heartbeat with an empty token.
-                        if (String.IsNullOrWhiteSpace(_config.AuthToken)) break;
+                        if (round != _heartbeatRound || String.IsNullOrWhiteSpace(_config.AuthToken)) break;
                         await AccountClient.HeartbeatAsync(_config.AuthToken, GetOrCreateDeviceId(), vg.abn.Rw());
                     }
                     catch (Exception ex)
