@@ -76,6 +76,8 @@ namespace AIModelStudioWpf
                 return;
             }
             GenerationState state = _tasks[taskId];
+            // A video task is submitted again, not rerun row by row: RetryFailed says so.
+            if (state.IsVideo) { RetryFailed(taskId); return; }
             // The index is 1-based. Out-of-range values and unknown task ids are ignored silently.
             if (index < 1 || index > state.Prompts.Count)
             {
