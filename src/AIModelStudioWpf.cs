@@ -106,25 +106,26 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
-        /// Colours are chosen from the raw status before DisplayStatus maps it. Unknown statuses
-        /// fall to the muted style. A null error is stored as "".
+        /// Colours are chosen from the raw status before DisplayStatus maps it: the row's own words
+        /// and the texts TaskProgressCard writes. Unknown statuses fall to the muted style. A null
+        /// error is stored as "".
         /// </summary>
         public void Update(string status, string error, string path)
         {
             _status.Text = DisplayStatus(status);
             _errorText = error ?? "";
             _error.Text = String.IsNullOrWhiteSpace(error) ? "" : error;
-            if (status == "成功")
+            if (status == "成功" || status == "生成成功")
             {
                 _status.Foreground = new SolidColorBrush(Colors.Success);
                 _statusPill.Background = new SolidColorBrush(Color.FromRgb(220, 252, 231));
             }
-            else if (status == "失败" || status == "取消")
+            else if (status == "失败" || status == "取消" || status == "生成失败" || status == "重试失败")
             {
                 _status.Foreground = new SolidColorBrush(Colors.Danger);
                 _statusPill.Background = new SolidColorBrush(Color.FromRgb(254, 226, 226));
             }
-            else if (status == "运行" || status == "提交" || status == "排队")
+            else if (status == "运行" || status == "提交" || status == "排队" || status == "生成中..." || status == "提交成功..." || status == "等待生成..." || status == "等待重试下载...")
             {
                 _status.Foreground = new SolidColorBrush(Colors.Warning);
                 _statusPill.Background = new SolidColorBrush(Color.FromRgb(254, 249, 195));

@@ -86,8 +86,10 @@ namespace AIModelStudioWpf
         {
             if (item == null) return false;
             string title = (item.Title ?? "").Trim();
+            // "Front" and "Back" are the titles the model page gives its white-background items.
             return title.IndexOf("白底", StringComparison.OrdinalIgnoreCase) >= 0
-                || title.IndexOf("纯白", StringComparison.OrdinalIgnoreCase) >= 0;
+                || title.IndexOf("纯白", StringComparison.OrdinalIgnoreCase) >= 0
+                || title == "Front" || title == "Back";
         }
 
         /// <summary>

@@ -1374,6 +1374,7 @@ namespace AIModelStudioWpf
         private async Task<string> SafeGenerateImageForTaskAsync(GenerationState state, string prompt, List<string> inputPaths, string pixelSize, string ratio, string targetPath, bool archive, int index, string apiName, bool forceLocalReferenceMode, PromptItem item)
         {
             string feature = ImageGenerationFeatureName(apiName);
+            ratio = RouteRatio(ratio, pixelSize, state.Ratio);
             AccountChargeResult charge = await ChargeForFeatureAsync(Tx.T393216(), feature, ImageGenerationCost(apiName), state.TaskId);
             try
             {
@@ -1390,6 +1391,20 @@ namespace AIModelStudioWpf
                 RefundChargeQuiet(charge, feature, ex.Message);
                 throw;
             }
+        }
+
+        /// <summary>
+        /// The W:H the routes read. A ratio that is none (a detail board's empty one, a fixed
+        /// placeholder) gives way to the W:H of a size text such as "全图 1328×1328", else the task's.
+        /// </summary>
+        private static string RouteRatio(string ratio, string pixelSize, string taskRatio)
+        {
+            if (System.Text.RegularExpressions.Regex.IsMatch(ratio ?? "", @"^\s*\d+\s*:\s*\d+\s*$")) return ratio.Trim();
+            System.Text.RegularExpressions.Match size = System.Text.RegularExpressions.Regex.Match(pixelSize ?? "", @"(\d+)\s*[x×]\s*(\d+)");
+            if (!size.Success) return taskRatio;
+            int width = int.Parse(size.Groups[1].Value), height = int.Parse(size.Groups[2].Value), divisor = width, rest = height;
+            while (rest != 0) { int next = divisor % rest; divisor = rest; rest = next; }
+            return width / divisor + ":" + height / divisor;
         }
     }
 }

@@ -763,9 +763,9 @@ namespace AIModelStudioWpf
                     {
                         string whiteDir = ProductSubfolder(root, "主图");
                         Directory.CreateDirectory(whiteDir);
-                        // A title containing "背面图" saves as the back image. Any other title,
-                        // including a blank one, saves as the front image.
-                        string prefix = (item.Title ?? "").IndexOf("背面图", StringComparison.OrdinalIgnoreCase) >= 0 ? "背面图" : "正面图";
+                        // A title containing "背面图", or the model page's "Back", saves as the back
+                        // image. Any other title, including a blank one, saves as the front image.
+                        string prefix = (item.Title ?? "").IndexOf("背面图", StringComparison.OrdinalIgnoreCase) >= 0 || item.Title == "Back" ? "背面图" : "正面图";
                         string whitePath = Path.Combine(whiteDir, prefix + ".jpg");
                         SaveWhiteJpe800(sourcePath, whitePath);
                         ValidateFinalGeneratedImage(whitePath, state.TaskId, index, "白底图JPG最终保存");

@@ -112,10 +112,10 @@ namespace AIModelStudioWpf
             if (rows == null) return;
             foreach (SubTaskSnapshot row in rows)
             {
-                // Null snapshots and indices outside 1.._total are ignored. A blank status falls
-                // back to waiting.
+                // Null snapshots and indices outside 1.._total are ignored. A blank status, or
+                // the "等待中" a row that never left its queue saves, falls back to waiting.
                 if (row == null || row.Index < 1 || row.Index > _total) continue;
-                string status = string.IsNullOrWhiteSpace(row.Status) ? "等待生成..." : row.Status;
+                string status = string.IsNullOrWhiteSpace(row.Status) || row.Status == "等待中" ? "等待生成..." : row.Status;
                 _statuses[row.Index] = status;
                 if (_rows.ContainsKey(row.Index)) _rows[row.Index].Update(status, row.Error, row.Path);
             }
