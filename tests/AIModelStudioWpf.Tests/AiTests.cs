@@ -18,16 +18,6 @@ namespace AIModelStudioWpf.Tests
         private readonly StandInSet _set = StandIns.Shared;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-ai-" + Guid.NewGuid().ToString("N"));
 
-        /// <summary>A signed-in user's token and the key of a paid charge.</summary>
-        private async Task<string[]> PaidKeyAsync()
-        {
-            string user = "ai" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", Version);
-            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", Version);
-            _set.Account.GiveBalance(user, Seg.EZ(), 10);
-            AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, Seg.EZ(), "ai", 1, Guid.NewGuid().ToString("N"), "t1", 1, Version);
-            return new[] { session.Token, charge.ApiKey };
-        }
 
         private string Reference(Color color)
         {
@@ -52,7 +42,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task PosePlansBecomePrompts()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);
             var images = new List<PoseImageInput> { new PoseImageInput { Path = Reference(Color.Navy), Label = "服装正面" } };
 
             List<PosePlan> plans = await ApiClient.GeneratePosePlansAsync(auth[1], auth[0], Version, images, 3, 1, "女", "25", "", "", "连衣裙", "", "电商", false, false, false);
@@ -66,7 +56,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task DetailRecognitionFillsTheResult()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);
 
             DetailRecognitionResult result = await ApiClient.RecognizeDetailProductAsync(auth[1], auth[0], Version, new List<string> { Reference(Color.FromArgb(200, 50, 50)) }, "M");
 
@@ -80,7 +70,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task BananaSavesAnImageOfTheRatio()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);
 
             string path = await ApiClient.GenerateBananaAsync(auth[1], new List<string> { Reference(Color.Red) }, "red dress on a model", "3:4", _dir, 0, "1K", null);
 
@@ -90,7 +80,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task GptImageRouteSavesAnImageOfTheRatio()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);
 
             string path = await ApiClient.GenerateGptImageRouteAsync(auth[1], new List<string> { Reference(Color.Green) }, "main image", "2:3", _dir, 1);
 
@@ -100,7 +90,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task SeedreamRouteSavesTheImageItLinksTo()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);
 
             string path = await ApiClient.GenerateSeedreamV5RouteAsync(auth[1], new List<string> { Reference(Color.Blue) }, "physical image", "3:4", _dir, 2);
 
@@ -119,7 +109,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task TextFallsBackToTheSecondRouteWhenTheFirstFails()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);
             bool chatFirst = TextApiRouteState.Primary == "TextApi2";
             string failing = chatFirst ? "chat" : "generateContent";
             _set.Ai.SetTextRouteFailing(failing, true);

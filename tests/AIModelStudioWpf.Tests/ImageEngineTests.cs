@@ -130,15 +130,11 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task StoryboardReferenceIsMadeWithTheChargedKeyAndRefusedWithoutOne()
         {
-            string user = "eng" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", AuthGate.AppVersion);
-            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", AuthGate.AppVersion);
-            _set.Account.GiveBalance(user, Seg.EZ(), 10);
-            AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, Seg.EZ(), "ai", 1, Guid.NewGuid().ToString("N"), "t1", 1, AuthGate.AppVersion);
+            string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);
             string clothing = Plain(Color.Navy);
             var front = new PromptItem { Prompt = "front prompt" };
 
-            GeneratedReferenceImageResult made = await new PromptGenService(new AppConfig { ApiKey = charge.ApiKey }).GenerateFluxReferenceImageFullAsync(
+            GeneratedReferenceImageResult made = await new PromptGenService(new AppConfig { ApiKey = auth[1] }).GenerateFluxReferenceImageFullAsync(
                 PromptGenService.Make4ViewReferenceInstruction(true), "", "", "", _dir, "ref", "3:4", "连衣裙", "", "", clothing, "", "", "", "", "", "", null, new List<string>(), null, front, null, null);
             GeneratedReferenceImageResult refused = await new PromptGenService(new AppConfig { ApiKey = "not-issued" }).GenerateFluxReferenceImageFullAsync(
                 "", "", "", "", _dir, "ref2", "3:4", "连衣裙", "", "", clothing, "", "", "", "", "", "", null, null, null, front, null, null);

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using AIModelStudioWpf.StandIns;
 
 namespace AIModelStudioWpf.Tests
@@ -18,5 +19,19 @@ namespace AIModelStudioWpf.Tests
         });
 
         public static StandInSet Shared { get { return Set.Value; } }
+
+        /// <summary>
+        /// Registers and logs in a new user, gives it a balance of that type and charges amount
+        /// of it for feature: the session token and the key of the paid charge.
+        /// </summary>
+        public static async Task<string[]> PaidKeyAsync(string balanceType, double balance, string feature, double amount)
+        {
+            string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", AuthGate.AppVersion);
+            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", AuthGate.AppVersion);
+            Shared.Account.GiveBalance(user, balanceType, balance);
+            AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, balanceType, feature, amount, Guid.NewGuid().ToString("N"), "t1", 1, AuthGate.AppVersion);
+            return new[] { session.Token, charge.ApiKey };
+        }
     }
 }

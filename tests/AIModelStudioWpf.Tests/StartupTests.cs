@@ -79,16 +79,12 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task TheUsagePageKeyTypesQueryTheirOwnBalance()
         {
-            string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", "1.0.83");
-            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", "1.0.83");
-            StandIns.Shared.Account.GiveBalance(user, "VIDEO", 3);
-            await AccountClient.AuthorizeTaskAsync(session.Token, Seg.aW(), "clip", 1, "r1", "t1", 1, "1.0.83");
+            string token = (await StandIns.PaidKeyAsync(Seg.aW(), 3, "clip", 1))[0];
             // RefreshUsageAsync's mapping from the key-type combo item to the balance type.
             string video = Localization.UsageKeyOptionSession == Tx.Txt(UiText.VideoKeyType) ? Tx.T327680() : Tx.T393216();
 
-            AccountUsageResult videoUsage = await AccountClient.QueryUsageAsync(session.Token, video, "1.0.83");
-            AccountUsageResult imageUsage = await AccountClient.QueryUsageAsync(session.Token, Tx.T393216(), "1.0.83");
+            AccountUsageResult videoUsage = await AccountClient.QueryUsageAsync(token, video, "1.0.83");
+            AccountUsageResult imageUsage = await AccountClient.QueryUsageAsync(token, Tx.T393216(), "1.0.83");
 
             Assert.Equal(new[] { "clip" }, videoUsage.Records.Select(r => r.ModelName).ToArray());
             Assert.Empty(imageUsage.Records);

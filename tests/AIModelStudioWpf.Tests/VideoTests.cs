@@ -20,16 +20,6 @@ namespace AIModelStudioWpf.Tests
         private readonly StandInSet _set = StandIns.Shared;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-video-" + Guid.NewGuid().ToString("N"));
 
-        /// <summary>A signed-in user's token and the key of a paid video charge.</summary>
-        private async Task<string[]> PaidKeyAsync()
-        {
-            string user = "vd" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", Version);
-            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", Version);
-            _set.Account.GiveBalance(user, Seg.aW(), 50);
-            AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, Seg.aW(), "video", 22.5, Guid.NewGuid().ToString("N"), "t1", 1, Version);
-            return new[] { session.Token, charge.ApiKey };
-        }
 
         private List<string> Shots(int count)
         {
@@ -60,7 +50,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task AScriptFromTwoImagesHasOnePromptPerShot()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
 
             VideoScriptResult script = await ApiClient.GenerateVideoScriptAsync(auth[1], auth[0], Version, Shots(2), "白色连衣裙 海边");
 
@@ -73,7 +63,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task AGridImageIsSaved()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
             string output = Path.Combine(_dir, "grid", "拼图.jpg");
             Directory.CreateDirectory(Path.GetDirectoryName(output));
 
@@ -90,7 +80,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task ShotsUploadedToSignedUrlsComeBackAsPublicUrls()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
             List<string> shots = Shots(2);
 
             List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], "", shots, Version, CancellationToken.None);
@@ -103,7 +93,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task ASubmittedTaskIsQueriedUntilItSucceedsAndItsVideoIsDownloaded()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
             List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], "", Shots(6), Version, CancellationToken.None);
 
             VideoTaskResult submitted = await ApiClient.SubmitVideoTaskAsync(auth[1], urls, "[{\"shot_index\":1,\"prompt_zh\":\"转身\"}]", "9:16 竖屏", "720P");
@@ -145,7 +135,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task AStashedSubmissionIsRecordedAndPolledUntilDelivered()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
             string taskId = "视频-" + Guid.NewGuid().ToString("N");
             string stashPath = Path.Combine(_dir, "submission.json");
             List<string> shots = Shots(6);
@@ -168,7 +158,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task AFailedTaskIsReportedAsFailed()
         {
-            string[] auth = await PaidKeyAsync();
+            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
             var missing = new List<string> { _set.Account.BaseUrl + "/files/none.jpg" };
 
             VideoTaskResult submitted = await ApiClient.SubmitVideoTaskAsync(auth[1], missing, "转身", "9:16", "1080P");
