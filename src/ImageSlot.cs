@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 
 namespace AIModelStudioWpf
 {
@@ -99,13 +98,7 @@ namespace AIModelStudioWpf
             {
                 try
                 {
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit();
-                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.UriSource = new Uri(System.IO.Path.GetFullPath(_path), UriKind.Absolute);
-                    bitmap.EndInit();
-                    bitmap.Freeze();
-                    Child = new Image { Source = bitmap, Stretch = Stretch.Uniform, Margin = new Thickness(4) };
+                    Child = new Image { Source = MainWindow.LoadFileImage(System.IO.Path.GetFullPath(_path)), Stretch = Stretch.Uniform, Margin = new Thickness(4) };
                     _hasImage = true;
                     return;
                 }

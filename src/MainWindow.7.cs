@@ -331,7 +331,7 @@ namespace AIModelStudioWpf
             catch { return null; }
         }
 
-        private static BitmapImage LoadFileImage(string path)
+        internal static BitmapImage LoadFileImage(string path)
         {
             var bi = new BitmapImage();
             bi.BeginInit();
