@@ -52,7 +52,7 @@ namespace AIModelStudioWpf.StandIns
                 Write(context, 200, "image/png", file);
                 return;
             }
-            string bearer = (request.Headers["Authorization"] ?? "").Replace("Bearer ", "").Trim();
+            string bearer = AuthorizationKey(request);
             if (path == "/proxy/generateContent")
             {
                 var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;

@@ -66,6 +66,13 @@ namespace AIModelStudioWpf.StandIns
             return port;
         }
 
+        /// <summary>The key of the Authorization header: what follows the auth scheme, whatever that scheme is named.</summary>
+        protected static string AuthorizationKey(HttpListenerRequest request)
+        {
+            string authorization = (request.Headers["Authorization"] ?? "").Trim();
+            return authorization.Substring(authorization.IndexOf(' ') + 1);
+        }
+
         protected static byte[] ReadBody(HttpListenerContext context)
         {
             using (MemoryStream buffer = new MemoryStream())

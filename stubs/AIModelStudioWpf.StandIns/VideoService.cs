@@ -47,9 +47,7 @@ namespace AIModelStudioWpf.StandIns
                 Write(context, 200, "video/mp4", file);
                 return;
             }
-            // The key follows the client's auth scheme, whatever that scheme is named.
-            string authorization = (request.Headers["Authorization"] ?? "").Trim();
-            string bearer = authorization.Substring(authorization.IndexOf(' ') + 1);
+            string bearer = AuthorizationKey(request);
             if (path != "/v1/video/submit" && path != "/v1/video/query")
                 WriteJson(context, 404, new { error = "not found: " + path });
             else if (!_accounts.IsIssuedKey(bearer))
