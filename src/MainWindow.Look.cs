@@ -18,7 +18,7 @@ namespace AIModelStudioWpf
         /// WPF tries these families in order, so each glyph comes from the first installed family
         /// that has it.
         /// </summary>
-        private static readonly System.Windows.Media.FontFamily AppleChineseFont =
+        internal static readonly System.Windows.Media.FontFamily AppleChineseFont =
             new System.Windows.Media.FontFamily("PingFang SC, Hiragino Sans GB, Heiti SC, Microsoft YaHei UI, Microsoft YaHei, Segoe UI");
         /// <summary>
         /// Does nothing unless the button's RenderTransform is already a ScaleTransform. A new
@@ -174,7 +174,7 @@ namespace AIModelStudioWpf
     {
         public static string Ui()
         {
-            return "PingFang SC, Hiragino Sans GB, Heiti SC, Microsoft YaHei UI, Microsoft YaHei, Segoe UI";
+            return MainWindow.AppleChineseFont.Source;
         }
     }
 }
