@@ -16,7 +16,6 @@ namespace AIModelStudioWpf
     {
         private readonly string _caption;
         private string _path = "";
-        private bool _hasImage;
 
         /// <summary>Raised after the path has changed, whether by a click or by code.</summary>
         public event EventHandler PathChanged;
@@ -48,7 +47,7 @@ namespace AIModelStudioWpf
         public string Path { get { return _path; } }
 
         /// <summary>True while the slot shows a loaded image.</summary>
-        public bool HasImage { get { return _hasImage; } }
+        public bool HasImage { get { return Child is Image; } }
 
         /// <summary>
         /// Null counts as empty. PathChanged is raised only when the path really changes.
@@ -93,13 +92,11 @@ namespace AIModelStudioWpf
         /// </summary>
         private void ShowPath()
         {
-            _hasImage = false;
             if (!string.IsNullOrWhiteSpace(_path) && File.Exists(_path))
             {
                 try
                 {
                     Child = new Image { Source = MainWindow.LoadFileImage(System.IO.Path.GetFullPath(_path)), Stretch = Stretch.Uniform, Margin = new Thickness(4) };
-                    _hasImage = true;
                     return;
                 }
                 catch { }
