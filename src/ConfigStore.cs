@@ -36,11 +36,6 @@ namespace AIModelStudioWpf
         {
             ExtraApis = new List<ExtraApiEntry>();
         }
-
-        public string GetApiKey()
-        {
-            return ApiKey ?? "";
-        }
     }
 
     /// <summary>One more API route in the settings, picked by its model name.</summary>
