@@ -56,16 +56,19 @@ namespace AIModelStudioWpf
     /// <summary>The prompt file of a model task: one line per planned image.</summary>
     internal static class PromptTask
     {
+        private const string Header = "序号\t标题\t提示词";
+
         public static void EnsureSheet(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            if (!File.Exists(path)) File.WriteAllText(path, "序号\t标题\t提示词" + Environment.NewLine);
+            if (!File.Exists(path)) File.WriteAllText(path, Header + Environment.NewLine);
         }
 
+        /// <summary>Writes the whole sheet, header first, over any earlier one.</summary>
         public static void Save(string path, List<PromptItem> items)
         {
-            EnsureSheet(path);
-            List<string> lines = new List<string> { "序号\t标题\t提示词" };
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            List<string> lines = new List<string> { Header };
             foreach (PromptItem item in items ?? new List<PromptItem>())
                 if (item != null) lines.Add(item.Index + "\t" + (item.Title ?? "") + "\t" + (item.Prompt ?? "").Replace("\r", " ").Replace("\n", " "));
             File.WriteAllLines(path, lines.ToArray());
