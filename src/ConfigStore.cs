@@ -59,7 +59,7 @@ namespace AIModelStudioWpf
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AIModelStudioWpf"); }
         }
 
-        private static string ConfigPath { get { return Path.Combine(ConfigDir, "config.json"); } }
+        internal static string ConfigPath { get { return Path.Combine(ConfigDir, "config.json"); } }
 
         /// <summary>A missing or unreadable file gives the default settings.</summary>
         public static AppConfig Load()

@@ -20,7 +20,7 @@ namespace AIModelStudioWpf
         /// </summary>
         public static string ValidateApiKeysOnDisk()
         {
-            string path = Path.Combine(ConfigStore.ConfigDir, "config.json");
+            string path = ConfigStore.ConfigPath;
             try
             {
                 if (!File.Exists(path)) return "";
