@@ -275,7 +275,8 @@ namespace AIModelStudioWpf
             return value.StartsWith("<!doctype html", StringComparison.OrdinalIgnoreCase) || value.StartsWith("<html", StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool LooksLikeImageUrl(string text)
+        /// <summary>An absolute http or https address.</summary>
+        internal static bool LooksLikeImageUrl(string text)
         {
             Uri uri;
             return !string.IsNullOrWhiteSpace(text) && Uri.TryCreate(text.Trim(), UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);

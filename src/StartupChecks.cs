@@ -61,15 +61,9 @@ namespace AIModelStudioWpf
         {
             return Task.Run(delegate
             {
-                try { return IsWebAddress(PromptTemplateStore.Get("AI_BANANA_BASE_URL")) && IsWebAddress(PromptTemplateStore.Get("AI_GPT_IMAGE_URL")); }
+                try { return ApiClient.LooksLikeImageUrl(PromptTemplateStore.Get("AI_BANANA_BASE_URL")) && ApiClient.LooksLikeImageUrl(PromptTemplateStore.Get("AI_GPT_IMAGE_URL")); }
                 catch (Exception ex) { ApiDebugLogger.Log("startup", "图片接口地址检查失败：" + ex.Message); return false; }
             });
-        }
-
-        private static bool IsWebAddress(string value)
-        {
-            Uri uri;
-            return Uri.TryCreate((value ?? "").Trim(), UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
         }
     }
 
