@@ -946,20 +946,7 @@ namespace AIModelStudioWpf
                                 return SafeGenerateImageForTaskAsync(state, actualPrompt, actualInputPaths, effectivePixelSize, effectiveRatio, targetPath, true, item.Index, effectiveApiName, forceLocalReferenceMode, item);
                             }, target, delegate(string resultPath)
                             {
-                                // A result already at the target is returned as is. Otherwise it
-                                // is converted to a JPEG of at most 10 MB at the target, and the
-                                // source file is removed when it differs from the final path.
-                                if (string.Equals(Path.GetFullPath(resultPath), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
-                                    return target;
-                                List<string> attempts = new List<string>();
-                                if (!string.IsNullOrWhiteSpace(target))
-                                    attempts.Add(target);
-                                if (!string.IsNullOrWhiteSpace(resultPath) && !string.Equals(resultPath, target, StringComparison.OrdinalIgnoreCase))
-                                    attempts.Add(resultPath);
-                                string finalized = ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
-                                if (!SamePath(resultPath, finalized))
-                                    CleanupGeneratedTempFile(state, resultPath, finalized);
-                                return finalized;
+                                return FinalizeGeneratedImage(state, resultPath, target);
                             });
                             ended++;
                             EndApiCall();
@@ -1359,11 +1346,23 @@ namespace AIModelStudioWpf
                 return SafeGenerateImageForTaskAsync(state, pageLine, inputPaths, pagePrompt.PixelSize, pagePrompt.Ratio, targetPath, true, index, pagePrompt.ApiName, false, pagePrompt);
             }, target, delegate(string resultPath)
             {
-                if (SamePath(resultPath, target)) return target;
-                string finalized = ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
-                CleanupGeneratedTempFile(state, resultPath, finalized);
-                return finalized;
+                return FinalizeGeneratedImage(state, resultPath, target);
             });
+        }
+
+        /// <summary>
+        /// A result already at the target is returned as is. Otherwise it is converted to a JPEG
+        /// of at most 10 MB at the target, and the source file is removed when it differs from the
+        /// final path.
+        /// </summary>
+        private static string FinalizeGeneratedImage(GenerationState state, string resultPath, string target)
+        {
+            if (string.Equals(Path.GetFullPath(resultPath), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
+                return target;
+            string finalized = ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
+            if (!SamePath(resultPath, finalized))
+                CleanupGeneratedTempFile(state, resultPath, finalized);
+            return finalized;
         }
 
         /// <summary>
