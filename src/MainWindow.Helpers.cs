@@ -1398,10 +1398,13 @@ namespace AIModelStudioWpf
         /// </summary>
         private static string RouteRatio(string ratio, string pixelSize, string taskRatio)
         {
-            if (System.Text.RegularExpressions.Regex.IsMatch(ratio ?? "", @"^\s*\d+\s*:\s*\d+\s*$")) return ratio.Trim();
+            int width, height;
+            if (TryParseRatio(ratio, out width, out height)) return width + ":" + height;
             System.Text.RegularExpressions.Match size = System.Text.RegularExpressions.Regex.Match(pixelSize ?? "", @"(\d+)\s*[x×]\s*(\d+)");
             if (!size.Success) return taskRatio;
-            int width = int.Parse(size.Groups[1].Value), height = int.Parse(size.Groups[2].Value), divisor = width, rest = height;
+            width = int.Parse(size.Groups[1].Value);
+            height = int.Parse(size.Groups[2].Value);
+            int divisor = width, rest = height;
             while (rest != 0) { int next = divisor % rest; divisor = rest; rest = next; }
             return width / divisor + ":" + height / divisor;
         }
