@@ -531,7 +531,6 @@ namespace AIModelStudioWpf {
                             if (shotIndex == 0 && _videoGridSlot != null) _videoGridSlot.SetPath(outputPath);
                             // The result is applied whether or not verification passed. Only the
                             // status wording differs.
-                            SetVideoStatus(verified ? T("") : T(""));
                             SetVideoStatus(verified ? T("") + (shotIndex + 1) : T("") + (shotIndex + 1));
                             _operationPage.Children.Remove(overlay);
                         });
