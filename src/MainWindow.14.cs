@@ -272,7 +272,8 @@ namespace AIModelStudioWpf
 							this.Dispatcher.BeginInvoke(new Action(delegate
 							{
 								MainWindow.CleanupDirectoryQuiet(submitStashDir);
-								new xl.xn { aoi = new xl.xm { aoe = submission, videoStage = videoStage }, aoj = submission, submissionError = submissionError, refundSucceeded = refundSucceeded }.aok();
+								stage.videoStage = videoStage;
+								new xl.xn { aoi = stage, aoj = submission, submissionError = submissionError, refundSucceeded = refundSucceeded }.aok();
 							}), new object[0]);
 						}
 					}
