@@ -87,7 +87,7 @@ namespace AIModelStudioWpf
             Field(MainImageCountTemplate, _countBox, 730, 584, 150);
             _backCountBox = Input(DetailOneTemplate);
             Field(DetailTwoTemplate, _backCountBox, 898, 584, 150);
-            _ratioBox = Combo(new[] { Square, Portrait, Landscape, "2:3", PhysicalTwo, PhysicalThree, PhysicalFour }, (_config.DefaultRatio ?? "").Split(' ')[0]);
+            _ratioBox = Combo(new[] { Square, Portrait, Landscape, "2:3", PhysicalTwo, PhysicalThree, PhysicalFour }, DefaultOperationRatio());
             Field("比例", _ratioBox, 364, 656, 150);
             _apiBox = Combo(new[] { BackupApi, NextApi, PackageApi }, _config.DefaultApi);
             Field("生成接口", _apiBox, 548, 656, 150);

@@ -900,11 +900,19 @@ namespace AIModelStudioWpf
             _config.DefaultCount = config.DefaultCount;
             _config.RememberConfig = config.RememberConfig;
             _config.EnableSound = config.EnableSound;
-            // The operation page combos follow the new defaults immediately; the ratio combo holds
-            // the "W:H" that leads each settings item, such as "9:16" of "9:16 竖版".
+            // The operation page combos follow the new defaults immediately.
             SelectCombo(_apiBox, Convert.ToString(_defaultApiBox.SelectedItem));
-            SelectCombo(_ratioBox, Convert.ToString(_defaultRatioBox.SelectedItem).Split(' ')[0]);
+            SelectCombo(_ratioBox, DefaultOperationRatio());
             MessageBox.Show(Tx.Txt(UiText.SettingsSaved), Tx.Txt(UiText.AppTitle));
+        }
+
+        /// <summary>
+        /// The operation page's ratio combo holds the "W:H" that leads the saved settings item,
+        /// such as "9:16" of "9:16 竖版".
+        /// </summary>
+        private string DefaultOperationRatio()
+        {
+            return (_config.DefaultRatio ?? "").Split(' ')[0];
         }
 
         private AppConfig CurrentConfig()

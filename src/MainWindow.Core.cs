@@ -380,7 +380,7 @@ namespace AIModelStudioWpf
             // The count is reset to at least 1, even when the configured default is 0 or negative.
             _countBox.Text = Math.Max(1, _config.DefaultCount).ToString();
             _backCountBox.Text = "0";
-            SelectCombo(_ratioBox, (_config.DefaultRatio ?? "").Split(' ')[0]);
+            SelectCombo(_ratioBox, DefaultOperationRatio());
             SelectCombo(_apiBox, _config.DefaultApi);
             SelectCombo(_styleBox, "纯色墙面背景、结合实景");
             if (_modelSkuBox != null) _modelSkuBox.Text = "";
