@@ -371,7 +371,6 @@ namespace AIModelStudioWpf
                 ShowAccountOverlay("\u8bf7\u5148\u767b\u5f55\u6216\u6ce8\u518c\u3002");
                 throw new Exception("\u672a\u767b\u5f55");
             }
-            string deviceId = GetOrCreateDeviceId();
             AccountChargeResult result = await AccountClient.AuthorizeTaskAsync(_config.AuthToken, credentialType, credentialType, featureName, 0, Guid.NewGuid().ToString("N"), localTaskId, 1, vg.abn.Rw());
             if (result.Pending) ApiDebugLogger.Log("account", "\u4efb\u52a1\u67e5\u8be2\u5171\u4eab\u7533\u8bf7\u5df2\u63d0\u4ea4\uff0c\u7b49\u5f85\u53e6\u4e00\u53f0\u673a\u5668\u9009\u62e9\uff1a" + featureName + "\uff0c\u7533\u8bf7ID=" + result.SharedPaymentId);
             ApplyAccountBalances(result);
