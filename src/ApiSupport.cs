@@ -177,7 +177,7 @@ namespace AIModelStudioWpf
     internal static class AuthGate
     {
         /// <summary>The version the window reports to the services (MainWindow.AppVersion).</summary>
-        public const string AppVersion = "1.0.83";
+        public const string AppVersion = MainWindow.AppVersion;
 
         public static string ReadSavedAuthToken()
         {

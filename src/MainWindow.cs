@@ -30,7 +30,7 @@ namespace AIModelStudioWpf
         private const double W = 1448;
         private const double H = 1320;
         private const int VideoReferenceShotCount = 6;
-        private const string AppVersion = "1.0.83";
+        internal const string AppVersion = "1.0.83";
         private readonly AppConfig _config;
         private readonly Dictionary<string, GenerationState> _tasks = new Dictionary<string, GenerationState>();
         private readonly Dictionary<string, ModelTaskStash> _modelTaskStashes = new Dictionary<string, ModelTaskStash>();

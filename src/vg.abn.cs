@@ -9,7 +9,7 @@ namespace vg
         // The updater exe that ConfirmStartupUpdateAsync looks for; LaunchUpdater starts "updater.exe".
         public static string Bf() { return "updater.exe"; }
         // The running version sent to UpdateClient.CheckAsync and the account calls: MainWindow.AppVersion.
-        public static string Rw() { return "1.0.83"; }
+        public static string Rw() { return AIModelStudioWpf.MainWindow.AppVersion; }
         public static string RX() { return "RX"; }
         public static string RZ() { return "RZ"; }
         // The empty fallback of text boxes, paths and fields.
