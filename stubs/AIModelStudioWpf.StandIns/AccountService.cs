@@ -82,8 +82,7 @@ namespace AIModelStudioWpf.StandIns
                     Write(context, 200, _files[path].Key, _files[path].Value);
                     return;
                 }
-                string text = ReadText(context);
-                Dictionary<string, object> body = (string.IsNullOrWhiteSpace(text) ? null : Json.DeserializeObject(text) as Dictionary<string, object>) ?? new Dictionary<string, object>();
+                Dictionary<string, object> body = ReadJson(context);
                 if (path == "/video-key/verify") VerifyVideoKey(context, body);
                 else if (path == "/SK") WriteJson(context, 200, new Dictionary<string, object> { { "SN", VideoModel }, { "SP", ForcedBananaModel }, { "Sq", ForcedPromptModel }, { "SS", ForcedGptImageModel } });
                 else if (!path.StartsWith("/Cl/")) Fail(context, 404, "not_found", "no such route");
@@ -141,7 +140,7 @@ namespace AIModelStudioWpf.StandIns
             bool repeated = charge != null;
             if (charge == null)
             {
-                double amount = Convert.ToDouble(body.ContainsKey("IN") ? body["IN"] : 0);
+                double amount = Convert.ToDouble(Field(body, "IN"));
                 string refusal = TryCharge(user, username, Str(body, "In"), Str(body, "Iq"), amount, requestId, out charge);
                 if (refusal != null) { Fail(context, amount < 0 ? 400 : 402, "unpaid", refusal); return; }
             }
@@ -193,8 +192,8 @@ namespace AIModelStudioWpf.StandIns
 
         private void UploadUrls(HttpListenerContext context, Dictionary<string, object> body)
         {
-            object[] extensions = body.ContainsKey("sA") ? body["sA"] as object[] : null;
-            int count = Convert.ToInt32(body.ContainsKey("Qf") ? body["Qf"] : 0);
+            object[] extensions = Field(body, "sA") as object[];
+            int count = Convert.ToInt32(Field(body, "Qf"));
             List<Dictionary<string, object>> items = new List<Dictionary<string, object>>();
             for (int i = 0; i < count; i++)
             {
@@ -215,7 +214,7 @@ namespace AIModelStudioWpf.StandIns
         {
             string username;
             Charge charge = null;
-            double amount = Convert.ToDouble(body.ContainsKey("amount") ? body["amount"] : 0);
+            double amount = Convert.ToDouble(Field(body, "amount"));
             if (!_keys.TryGetValue(Str(body, "token"), out username) || TryCharge(_users[username], username, "VIDEO", "video-key", amount, "", out charge) != null)
             {
                 WriteJson(context, 200, new Dictionary<string, object> { { "error", "not_found" } });
@@ -266,12 +265,6 @@ namespace AIModelStudioWpf.StandIns
             Version v, m;
             if (Version.TryParse(version.Trim().TrimStart('v', 'V'), out v) && Version.TryParse(minimum.Trim().TrimStart('v', 'V'), out m)) return v < m;
             return string.Compare(version, minimum, StringComparison.OrdinalIgnoreCase) < 0;
-        }
-
-        private static string Str(Dictionary<string, object> body, string key)
-        {
-            object value;
-            return body.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : "";
         }
 
         private static void Fail(HttpListenerContext context, int status, string code, string message)

@@ -55,19 +55,19 @@ namespace AIModelStudioWpf.StandIns
             string bearer = AuthorizationKey(request);
             if (path == "/proxy/generateContent")
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
-                if (!Allowed(context, _accounts.IsSession(Str(Field(body, "authToken"))))) return;
+                var body = ReadJson(context);
+                if (!Allowed(context, _accounts.IsSession(Str(body, "authToken")))) return;
                 GenerateContent(context, List(Field(body, "parts")), Field(body, "generationConfig"), "proxy");
             }
             else if (path.StartsWith("/v1beta/models/") && path.EndsWith(":generateContent"))
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
+                var body = ReadJson(context);
                 if (!Allowed(context, _accounts.IsIssuedKey(request.QueryString["key"] ?? ""))) return;
                 GenerateContent(context, List(Field(List(Field(body, "contents")).FirstOrDefault(), "parts")), Field(body, "generationConfig"), "generateContent");
             }
             else if (path == "/v1/chat/completions")
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
+                var body = ReadJson(context);
                 if (!Allowed(context, _accounts.IsIssuedKey(bearer)) || Failing(context, "chat")) return;
                 var text = new StringBuilder();
                 var images = new List<byte[]>();
@@ -77,8 +77,8 @@ namespace AIModelStudioWpf.StandIns
                     if (content is string) text.AppendLine((string)content);
                     foreach (object item in List(content))
                     {
-                        text.AppendLine(Str(Field(item, "text")));
-                        string url = Str(Field(Field(item, "image_url"), "url"));
+                        text.AppendLine(Str(item, "text"));
+                        string url = Str(Field(item, "image_url"), "url");
                         if (url.StartsWith("http://127.0.0.1")) using (var web = new WebClient()) images.Add(web.DownloadData(url));
                     }
                 }
@@ -90,14 +90,14 @@ namespace AIModelStudioWpf.StandIns
             else if (path == "/v1/images/edits")
             {
                 if (!Allowed(context, _accounts.IsIssuedKey(bearer))) return;
-                Dictionary<string, string> fields = MultipartFields(request.ContentType, ReadBody(context));
-                WriteImage(context, Get(fields, "prompt"), Get(fields, "size"), Get(fields, "response_format"));
+                Dictionary<string, object> fields = MultipartFields(request.ContentType, ReadBody(context));
+                WriteImage(context, Str(fields, "prompt"), Str(fields, "size"), Str(fields, "response_format"));
             }
             else if (path == "/v1/images/generations")
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
+                var body = ReadJson(context);
                 if (!Allowed(context, _accounts.IsIssuedKey(bearer))) return;
-                WriteImage(context, Str(Field(body, "prompt")), Str(Field(body, "size")), Str(Field(body, "response_format")));
+                WriteImage(context, Str(body, "prompt"), Str(body, "size"), Str(body, "response_format"));
             }
             else
                 WriteJson(context, 404, new { error = "not found: " + path });
@@ -123,14 +123,14 @@ namespace AIModelStudioWpf.StandIns
             var images = new List<byte[]>();
             foreach (object part in parts)
             {
-                text.AppendLine(Str(Field(part, "text")));
-                string data = Str(Field(Field(part, "inline_data") ?? Field(part, "inlineData"), "data"));
+                text.AppendLine(Str(part, "text"));
+                string data = Str(Field(part, "inline_data") ?? Field(part, "inlineData"), "data");
                 if (data.Length > 0) images.Add(Convert.FromBase64String(data));
             }
             Dictionary<string, object> answer;
             if (List(Field(generationConfig, "responseModalities")).Contains("IMAGE"))
             {
-                int[] size = Shape(Str(Field(Field(generationConfig, "imageConfig"), "aspectRatio")));
+                int[] size = Shape(Str(Field(generationConfig, "imageConfig"), "aspectRatio"));
                 answer = new Dictionary<string, object> { { "inlineData", new Dictionary<string, object> { { "mimeType", "image/png" }, { "data", Convert.ToBase64String(Png(text.ToString(), size)) } } } };
             }
             else
@@ -271,9 +271,9 @@ namespace AIModelStudioWpf.StandIns
         }
 
         /// <summary>The text fields of a multipart/form-data body; file parts are left out.</summary>
-        private static Dictionary<string, string> MultipartFields(string contentType, byte[] body)
+        private static Dictionary<string, object> MultipartFields(string contentType, byte[] body)
         {
-            var fields = new Dictionary<string, string>();
+            var fields = new Dictionary<string, object>();
             string boundary = "--" + Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)").Groups[1].Value;
             Encoding latin1 = Encoding.GetEncoding(28591);
             foreach (string part in latin1.GetString(body).Split(new[] { boundary }, StringSplitOptions.None))
@@ -288,27 +288,9 @@ namespace AIModelStudioWpf.StandIns
             return fields;
         }
 
-        private static object Field(object node, string key)
-        {
-            var dict = node as Dictionary<string, object>;
-            object value;
-            return dict != null && dict.TryGetValue(key, out value) ? value : null;
-        }
-
         private static List<object> List(object value)
         {
             return value is object[] ? new List<object>((object[])value) : new List<object>();
-        }
-
-        private static string Str(object value)
-        {
-            return value == null ? "" : Convert.ToString(value);
-        }
-
-        private static string Get(Dictionary<string, string> fields, string key)
-        {
-            string value;
-            return fields.TryGetValue(key, out value) ? value : "";
         }
     }
 }

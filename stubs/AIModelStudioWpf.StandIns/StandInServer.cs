@@ -1,6 +1,7 @@
 // Stand-in infrastructure: a small HTTP server on 127.0.0.1 that each stand-in for an outside
 // service builds on. It is not part of the program.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -85,6 +86,28 @@ namespace AIModelStudioWpf.StandIns
         protected static string ReadText(HttpListenerContext context)
         {
             return Encoding.UTF8.GetString(ReadBody(context));
+        }
+
+        /// <summary>The JSON object of the body; an empty object when the body is blank or no object.</summary>
+        protected static Dictionary<string, object> ReadJson(HttpListenerContext context)
+        {
+            string text = ReadText(context);
+            return (string.IsNullOrWhiteSpace(text) ? null : Json.DeserializeObject(text) as Dictionary<string, object>) ?? new Dictionary<string, object>();
+        }
+
+        /// <summary>The value under key when node is a JSON object that has it, else null.</summary>
+        protected static object Field(object node, string key)
+        {
+            var dict = node as Dictionary<string, object>;
+            object value;
+            return dict != null && dict.TryGetValue(key, out value) ? value : null;
+        }
+
+        /// <summary>Field as text; "" when it is missing or null.</summary>
+        protected static string Str(object node, string key)
+        {
+            object value = Field(node, key);
+            return value == null ? "" : Convert.ToString(value);
         }
 
         protected static void WriteJson(HttpListenerContext context, int status, object value)

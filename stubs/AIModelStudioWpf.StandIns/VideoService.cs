@@ -53,7 +53,7 @@ namespace AIModelStudioWpf.StandIns
             else if (!_accounts.IsIssuedKey(bearer))
                 WriteJson(context, 401, new { error = new { message = "invalid api key" } });
             else if (path == "/v1/video/submit")
-                Submit(context, Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>);
+                Submit(context, ReadJson(context));
             else
                 Query(context, request.QueryString["id"] ?? "");
         }
@@ -65,7 +65,7 @@ namespace AIModelStudioWpf.StandIns
             {
                 Model = Str(body, "model"), Prompt = Str(body, "VideoRequestParamPrompt"), Ratio = Str(body, "VideoRequestParamRatio"),
                 Quality = Str(body, "VideoRequestParamLength"), Duration = Str(body, "duration"),
-                References = ((Get(body, "VideoRequestParamReferenceImageURLs") as object[]) ?? new object[0]).Select(Convert.ToString).ToList()
+                References = ((Field(body, "VideoRequestParamReferenceImageURLs") as object[]) ?? new object[0]).Select(Convert.ToString).ToList()
             };
             string problem = task.Prompt.Trim().Length == 0 ? "prompt is empty" : task.References.Count == 0 ? "no reference images"
                 : !Regex.IsMatch(task.Ratio, @"^\d+:\d+$") ? "invalid ratio: " + task.Ratio : "";
@@ -135,18 +135,6 @@ namespace AIModelStudioWpf.StandIns
             output.Write(new[] { (byte)(size >> 24), (byte)(size >> 16), (byte)(size >> 8), (byte)size }, 0, 4);
             output.Write(Encoding.ASCII.GetBytes(type), 0, 4);
             output.Write(content, 0, content.Length);
-        }
-
-        private static object Get(Dictionary<string, object> body, string key)
-        {
-            object value;
-            return body != null && body.TryGetValue(key, out value) ? value : null;
-        }
-
-        private static string Str(Dictionary<string, object> body, string key)
-        {
-            object value = Get(body, key);
-            return value == null ? "" : Convert.ToString(value);
         }
     }
 }
