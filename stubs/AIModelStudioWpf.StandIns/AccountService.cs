@@ -32,7 +32,6 @@ namespace AIModelStudioWpf.StandIns
         private readonly Dictionary<string, Charge> _charges = new Dictionary<string, Charge>();
         private readonly Dictionary<string, string> _keys = new Dictionary<string, string>();
         private readonly Dictionary<string, string> _uploadSlots = new Dictionary<string, string>();
-        private readonly Dictionary<string, KeyValuePair<string, byte[]>> _files = new Dictionary<string, KeyValuePair<string, byte[]>>();
         private string _minimumVersion = "";
 
         /// <summary>Model names the config call gives; a blank forced model means none.</summary>
@@ -73,13 +72,8 @@ namespace AIModelStudioWpf.StandIns
             {
                 if (context.Request.HttpMethod == "PUT" && _uploadSlots.ContainsKey(path))
                 {
-                    _files[_uploadSlots[path]] = new KeyValuePair<string, byte[]>(context.Request.ContentType ?? "application/octet-stream", ReadBody(context));
+                    Serve(_uploadSlots[path], context.Request.ContentType ?? "application/octet-stream", ReadBody(context));
                     WriteJson(context, 200, new Dictionary<string, object>());
-                    return;
-                }
-                if (context.Request.HttpMethod == "GET" && _files.ContainsKey(path))
-                {
-                    Write(context, 200, _files[path].Key, _files[path].Value);
                     return;
                 }
                 Dictionary<string, object> body = ReadJson(context);

@@ -25,7 +25,6 @@ namespace AIModelStudioWpf.StandIns
     public sealed class AiService : StandInServer
     {
         private readonly AccountService _accounts;
-        private readonly ConcurrentDictionary<string, byte[]> _files = new ConcurrentDictionary<string, byte[]>();
         private readonly ConcurrentDictionary<string, bool> _failing = new ConcurrentDictionary<string, bool>();
 
         public AiService(AccountService accounts)
@@ -46,12 +45,6 @@ namespace AIModelStudioWpf.StandIns
         {
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
-            byte[] file;
-            if (request.HttpMethod == "GET" && path.StartsWith("/files/") && _files.TryGetValue(path.Substring(7), out file))
-            {
-                Write(context, 200, "image/png", file);
-                return;
-            }
             string bearer = AuthorizationKey(request);
             if (path == "/proxy/generateContent")
             {
@@ -150,11 +143,7 @@ namespace AIModelStudioWpf.StandIns
             byte[] png = Png(prompt, Shape(size));
             object item;
             if (responseFormat == "url")
-            {
-                string id = Guid.NewGuid().ToString("N") + ".png";
-                _files[id] = png;
-                item = new Dictionary<string, object> { { "url", BaseUrl + "/files/" + id } };
-            }
+                item = new Dictionary<string, object> { { "url", Serve("/files/" + Guid.NewGuid().ToString("N") + ".png", "image/png", png) } };
             else item = new Dictionary<string, object> { { "b64_json", Convert.ToBase64String(png) } };
             WriteJson(context, 200, new Dictionary<string, object> { { "created", DateTime.UtcNow.Ticks }, { "data", new[] { item } } });
         }

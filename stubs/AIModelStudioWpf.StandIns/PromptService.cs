@@ -3,7 +3,6 @@
 // answers serves templates.json, with the other stand-ins' addresses filled in, encrypted in the
 // layout the client decrypts.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -15,7 +14,6 @@ namespace AIModelStudioWpf.StandIns
     public sealed class PromptService : StandInServer
     {
         private readonly Dictionary<string, string> _addresses;
-        private readonly ConcurrentDictionary<string, byte[]> _bundles = new ConcurrentDictionary<string, byte[]>();
 
         public PromptService(Dictionary<string, string> addresses)
         {
@@ -25,7 +23,6 @@ namespace AIModelStudioWpf.StandIns
         protected override void Handle(HttpListenerContext context)
         {
             string path = context.Request.Url.AbsolutePath;
-            byte[] bundle;
             if (path == "/getPrompt")
             {
                 RSAParameters publicKey = ReadPublicKey(context.Request.Headers["X-AIP-RSA-Public-Key"] ?? "");
@@ -38,19 +35,16 @@ namespace AIModelStudioWpf.StandIns
                     wrapped = rsa.Encrypt(contentKey, true);
                 }
                 byte[] plain = Encoding.UTF8.GetBytes(Templates());
-                string id = Guid.NewGuid().ToString("N");
-                _bundles[id] = Seal(plain, contentKey);
+                string bundleUrl = Serve("/bundle/" + Guid.NewGuid().ToString("N"), "application/octet-stream", Seal(plain, contentKey));
                 string version;
                 using (var sha = SHA256.Create()) version = BitConverter.ToString(sha.ComputeHash(plain), 0, 4).Replace("-", "").ToLowerInvariant();
                 WriteJson(context, 200, new Dictionary<string, object>
                 {
-                    { "encryptedBundleUrl", BaseUrl + "/bundle/" + id },
+                    { "encryptedBundleUrl", bundleUrl },
                     { "encryptedKey", Convert.ToBase64String(wrapped) },
                     { "version", version }
                 });
             }
-            else if (path.StartsWith("/bundle/") && _bundles.TryGetValue(path.Substring(8), out bundle))
-                Write(context, 200, "application/octet-stream", bundle);
             else
                 WriteJson(context, 404, new { error = "not found: " + path });
         }

@@ -1,6 +1,7 @@
 // Stand-in infrastructure: a small HTTP server on 127.0.0.1 that each stand-in for an outside
 // service builds on. It is not part of the program.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
@@ -12,12 +13,14 @@ using System.Web.Script.Serialization;
 namespace AIModelStudioWpf.StandIns
 {
     /// <summary>
-    /// Binds 127.0.0.1 on a free port and hands each request to Handle on a pool thread.
-    /// An exception in Handle answers 500 with a JSON error body.
+    /// Binds 127.0.0.1 on a free port and hands each request to Handle on a pool thread, except a
+    /// GET of a path given to Serve, which it answers itself. An exception in Handle answers 500
+    /// with a JSON error body.
     /// </summary>
     public abstract class StandInServer : IDisposable
     {
         protected static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        private readonly ConcurrentDictionary<string, KeyValuePair<string, byte[]>> _served = new ConcurrentDictionary<string, KeyValuePair<string, byte[]>>();
         private HttpListener _listener;
 
         /// <summary>The address with no trailing slash, e.g. http://127.0.0.1:50123.</summary>
@@ -40,6 +43,13 @@ namespace AIModelStudioWpf.StandIns
 
         protected abstract void Handle(HttpListenerContext context);
 
+        /// <summary>Answers a GET of path with body from now on; returns the full address.</summary>
+        protected string Serve(string path, string contentType, byte[] body)
+        {
+            _served[path] = new KeyValuePair<string, byte[]>(contentType, body);
+            return BaseUrl + path;
+        }
+
         private void Loop()
         {
             while (_listener != null && _listener.IsListening)
@@ -49,7 +59,12 @@ namespace AIModelStudioWpf.StandIns
                 catch { return; }
                 ThreadPool.QueueUserWorkItem(delegate
                 {
-                    try { Handle(context); }
+                    KeyValuePair<string, byte[]> file;
+                    try
+                    {
+                        if (context.Request.HttpMethod == "GET" && _served.TryGetValue(context.Request.Url.AbsolutePath, out file)) Write(context, 200, file.Key, file.Value);
+                        else Handle(context);
+                    }
                     catch (Exception ex)
                     {
                         try { WriteJson(context, 500, new { error = ex.Message }); } catch { }

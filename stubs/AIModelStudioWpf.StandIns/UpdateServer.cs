@@ -8,13 +8,12 @@ namespace AIModelStudioWpf.StandIns
 {
     /// <summary>
     /// GET /update/version.json answers the manifest (the query string is ignored);
-    /// GET /update/package/&lt;version&gt; answers the package bytes.
+    /// GET /update/package/&lt;version&gt; answers the bytes of each package published.
     /// </summary>
     public sealed class UpdateServer : StandInServer
     {
         private readonly object _gate = new object();
         private string _version;
-        private byte[] _package;
         private string _statedSha256;
 
         public UpdateServer()
@@ -32,10 +31,10 @@ namespace AIModelStudioWpf.StandIns
         {
             byte[] package = Encoding.UTF8.GetBytes("update package " + version);
             string hash = Sha256(wrongHash ? Encoding.UTF8.GetBytes("not the package " + version) : package);
+            Serve("/update/package/" + version, "application/octet-stream", package);
             lock (_gate)
             {
                 _version = version;
-                _package = package;
                 _statedSha256 = hash;
             }
         }
@@ -44,21 +43,15 @@ namespace AIModelStudioWpf.StandIns
         {
             string path = context.Request.Url.AbsolutePath;
             string version;
-            byte[] package;
             string hash;
             lock (_gate)
             {
                 version = _version;
-                package = _package;
                 hash = _statedSha256;
             }
             if (path == "/update/version.json")
             {
                 WriteJson(context, 200, new { version = version, packageUrl = BaseUrl + "/update/package/" + version, sha256 = hash, force = false, notes = "" });
-            }
-            else if (path == "/update/package/" + version)
-            {
-                Write(context, 200, "application/octet-stream", package);
             }
             else
             {

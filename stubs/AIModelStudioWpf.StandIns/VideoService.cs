@@ -30,7 +30,6 @@ namespace AIModelStudioWpf.StandIns
 
         private readonly AccountService _accounts;
         private readonly ConcurrentDictionary<string, VideoTask> _tasks = new ConcurrentDictionary<string, VideoTask>();
-        private readonly ConcurrentDictionary<string, byte[]> _files = new ConcurrentDictionary<string, byte[]>();
 
         public VideoService(AccountService accounts)
         {
@@ -41,12 +40,6 @@ namespace AIModelStudioWpf.StandIns
         {
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
-            byte[] file;
-            if (request.HttpMethod == "GET" && path.StartsWith("/videos/") && _files.TryGetValue(path.Substring(8), out file))
-            {
-                Write(context, 200, "video/mp4", file);
-                return;
-            }
             string bearer = AuthorizationKey(request);
             if (path != "/v1/video/submit" && path != "/v1/video/query")
                 WriteJson(context, 404, new { error = "not found: " + path });
@@ -124,9 +117,8 @@ namespace AIModelStudioWpf.StandIns
             {
                 Box(output, "ftyp", Encoding.ASCII.GetBytes("isom\0\0\u0002\0isomiso2mp41"));
                 Box(output, "free", text);
-                _files[id + ".mp4"] = output.ToArray();
+                task.VideoUrl = Serve("/videos/" + id + ".mp4", "video/mp4", output.ToArray());
             }
-            task.VideoUrl = BaseUrl + "/videos/" + id + ".mp4";
         }
 
         private static void Box(Stream output, string type, byte[] content)
