@@ -96,12 +96,6 @@ namespace AIModelStudioWpf.StandIns
                 WriteJson(context, 404, new { error = "not found: " + path });
         }
 
-        private static bool Allowed(HttpListenerContext context, bool allowed)
-        {
-            if (!allowed) WriteJson(context, 401, new { error = new { message = "invalid api key" } });
-            return allowed;
-        }
-
         private bool Failing(HttpListenerContext context, string route)
         {
             bool failing;

@@ -89,6 +89,13 @@ namespace AIModelStudioWpf.StandIns
             return authorization.Substring(authorization.IndexOf(' ') + 1);
         }
 
+        /// <summary>Answers 401 when the key check failed; returns whether it passed.</summary>
+        protected static bool Allowed(HttpListenerContext context, bool allowed)
+        {
+            if (!allowed) WriteJson(context, 401, new { error = new { message = "invalid api key" } });
+            return allowed;
+        }
+
         protected static byte[] ReadBody(HttpListenerContext context)
         {
             using (MemoryStream buffer = new MemoryStream())

@@ -40,11 +40,10 @@ namespace AIModelStudioWpf.StandIns
         {
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
-            string bearer = AuthorizationKey(request);
             if (path != "/v1/video/submit" && path != "/v1/video/query")
                 WriteJson(context, 404, new { error = "not found: " + path });
-            else if (!_accounts.IsIssuedKey(bearer))
-                WriteJson(context, 401, new { error = new { message = "invalid api key" } });
+            else if (!Allowed(context, _accounts.IsIssuedKey(AuthorizationKey(request))))
+                return;
             else if (path == "/v1/video/submit")
                 Submit(context, ReadJson(context));
             else
