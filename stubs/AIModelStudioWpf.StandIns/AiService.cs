@@ -211,7 +211,7 @@ namespace AIModelStudioWpf.StandIns
                 }
             return new Dictionary<string, object>
             {
-                { "StyleName", "style " + Hash(text).Substring(0, 6) }, { "Color", color }, { "Fabric", fabric },
+                { "StyleName", "style " + Sha256(Encoding.UTF8.GetBytes(text)).Substring(0, 6).ToUpperInvariant() }, { "Color", color }, { "Fabric", fabric },
                 { "Highlights", images.Count + " reference images" }, { "SizeInfo", sizeInfo },
                 { "SizeDetail", "size " + sizeInfo }
             };
@@ -246,11 +246,6 @@ namespace AIModelStudioWpf.StandIns
                 byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(prompt ?? ""));
                 return Color.FromArgb(hash[0], hash[1], hash[2]);
             }
-        }
-
-        private static string Hash(string text)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "");
         }
 
         /// <summary>The text fields of a multipart/form-data body; file parts are left out.</summary>

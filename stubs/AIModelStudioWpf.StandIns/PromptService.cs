@@ -36,13 +36,11 @@ namespace AIModelStudioWpf.StandIns
                 }
                 byte[] plain = Encoding.UTF8.GetBytes(Templates());
                 string bundleUrl = Serve("/bundle/" + Guid.NewGuid().ToString("N"), "application/octet-stream", Seal(plain, contentKey));
-                string version;
-                using (var sha = SHA256.Create()) version = BitConverter.ToString(sha.ComputeHash(plain), 0, 4).Replace("-", "").ToLowerInvariant();
                 WriteJson(context, 200, new Dictionary<string, object>
                 {
                     { "encryptedBundleUrl", bundleUrl },
                     { "encryptedKey", Convert.ToBase64String(wrapped) },
-                    { "version", version }
+                    { "version", Sha256(plain).Substring(0, 8) }
                 });
             }
             else

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -94,6 +95,17 @@ namespace AIModelStudioWpf.StandIns
         {
             if (!allowed) WriteJson(context, 401, new { error = new { message = "invalid api key" } });
             return allowed;
+        }
+
+        /// <summary>The SHA-256 of data in lower-case hex.</summary>
+        protected static string Sha256(byte[] data)
+        {
+            using (SHA256 sha = SHA256.Create())
+            {
+                StringBuilder sb = new StringBuilder();
+                foreach (byte b in sha.ComputeHash(data)) sb.Append(b.ToString("x2"));
+                return sb.ToString();
+            }
         }
 
         protected static byte[] ReadBody(HttpListenerContext context)

@@ -1,7 +1,6 @@
 // Stands in for the update server: the version manifest that UpdateClient reads, and the update
 // package it names, whose SHA-256 the manifest states.
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace AIModelStudioWpf.StandIns
@@ -56,16 +55,6 @@ namespace AIModelStudioWpf.StandIns
             else
             {
                 WriteJson(context, 404, new { error = "not found: " + path });
-            }
-        }
-
-        private static string Sha256(byte[] data)
-        {
-            using (SHA256 sha = SHA256.Create())
-            {
-                StringBuilder sb = new StringBuilder();
-                foreach (byte b in sha.ComputeHash(data)) sb.Append(b.ToString("x2"));
-                return sb.ToString();
             }
         }
     }
