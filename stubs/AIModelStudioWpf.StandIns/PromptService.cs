@@ -92,12 +92,12 @@ namespace AIModelStudioWpf.StandIns
         }
 
         /// <summary>
-        /// Reads a PEM SubjectPublicKeyInfo whose line breaks are real, written as the two
-        /// characters \n, or left out.
+        /// Reads a PEM SubjectPublicKeyInfo whose line breaks are written as the two characters \n
+        /// or left out, as a header value carries it.
         /// </summary>
         private static RSAParameters ReadPublicKey(string pem)
         {
-            string body = pem.Replace("\\n", "").Replace("\r", "").Replace("\n", "")
+            string body = pem.Replace("\\n", "")
                 .Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----", "").Trim();
             byte[] der = Convert.FromBase64String(body);
             int pos = 0;
