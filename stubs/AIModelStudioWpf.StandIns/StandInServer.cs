@@ -18,7 +18,7 @@ namespace AIModelStudioWpf.StandIns
     /// GET of a path given to Serve, which it answers itself. An exception in Handle answers 500
     /// with a JSON error body.
     /// </summary>
-    public abstract class StandInServer : IDisposable
+    public abstract class StandInServer
     {
         protected static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private readonly ConcurrentDictionary<string, KeyValuePair<string, byte[]>> _served = new ConcurrentDictionary<string, KeyValuePair<string, byte[]>>();
@@ -35,11 +35,6 @@ namespace AIModelStudioWpf.StandIns
             _listener.Prefixes.Add(BaseUrl + "/");
             _listener.Start();
             new Thread(Loop) { IsBackground = true, Name = GetType().Name }.Start();
-        }
-
-        public void Dispose()
-        {
-            try { if (_listener != null) _listener.Close(); } catch { }
         }
 
         protected abstract void Handle(HttpListenerContext context);
