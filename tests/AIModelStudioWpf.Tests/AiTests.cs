@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -18,18 +17,9 @@ namespace AIModelStudioWpf.Tests
         private readonly StandInSet _set = StandIns.Shared;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-ai-" + Guid.NewGuid().ToString("N"));
 
-
         private string Reference(Color color)
         {
-            Directory.CreateDirectory(_dir);
-            string path = Path.Combine(_dir, "ref-" + Guid.NewGuid().ToString("N") + ".png");
-            using (Bitmap bitmap = new Bitmap(30, 40))
-            using (Graphics g = Graphics.FromImage(bitmap))
-            {
-                g.Clear(color);
-                bitmap.Save(path, ImageFormat.Png);
-            }
-            return path;
+            return StandIns.SaveImage(Path.Combine(_dir, "ref-" + Guid.NewGuid().ToString("N") + ".png"), 30, 40, g => g.Clear(color));
         }
 
         private void AssertImage(string path, int ratioWidth, int ratioHeight)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Threading.Tasks;
 using AIModelStudioWpf.StandIns;
@@ -18,15 +17,7 @@ namespace AIModelStudioWpf.Tests
 
         private string Image(int width, int height, Action<Graphics> draw)
         {
-            Directory.CreateDirectory(_dir);
-            string path = Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".png");
-            using (Bitmap bitmap = new Bitmap(width, height))
-            using (Graphics g = Graphics.FromImage(bitmap))
-            {
-                draw(g);
-                bitmap.Save(path, ImageFormat.Png);
-            }
-            return path;
+            return StandIns.SaveImage(Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".png"), width, height, draw);
         }
 
         private string Plain(Color color)

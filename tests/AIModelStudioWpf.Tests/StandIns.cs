@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Threading.Tasks;
 using AIModelStudioWpf.StandIns;
 
@@ -19,6 +22,19 @@ namespace AIModelStudioWpf.Tests
         });
 
         public static StandInSet Shared { get { return Set.Value; } }
+
+        /// <summary>Draws a width x height image and saves it at path (JPEG for .jpg, else PNG), making its folder.</summary>
+        public static string SaveImage(string path, int width, int height, Action<Graphics> draw)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (Bitmap bitmap = new Bitmap(width, height))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                draw(g);
+                bitmap.Save(path, path.EndsWith(".jpg") ? ImageFormat.Jpeg : ImageFormat.Png);
+            }
+            return path;
+        }
 
         /// <summary>
         /// Registers and logs in a new user, gives it a balance of that type and charges amount

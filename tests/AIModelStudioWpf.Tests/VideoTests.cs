@@ -20,23 +20,9 @@ namespace AIModelStudioWpf.Tests
         private readonly StandInSet _set = StandIns.Shared;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-video-" + Guid.NewGuid().ToString("N"));
 
-
         private List<string> Shots(int count)
         {
-            Directory.CreateDirectory(_dir);
-            var paths = new List<string>();
-            for (int i = 0; i < count; i++)
-            {
-                string path = Path.Combine(_dir, "shot_0" + (i + 1) + ".jpg");
-                using (Bitmap bitmap = new Bitmap(36, 64))
-                using (Graphics g = Graphics.FromImage(bitmap))
-                {
-                    g.Clear(Color.FromArgb(40 * i, 90, 160));
-                    bitmap.Save(path, ImageFormat.Jpeg);
-                }
-                paths.Add(path);
-            }
-            return paths;
+            return Enumerable.Range(0, count).Select(i => StandIns.SaveImage(Path.Combine(_dir, "shot_0" + (i + 1) + ".jpg"), 36, 64, g => g.Clear(Color.FromArgb(40 * i, 90, 160)))).ToList();
         }
 
         private static async Task<List<VideoTaskResult>> QueryUntilDoneAsync(string apiKey, string taskId)
