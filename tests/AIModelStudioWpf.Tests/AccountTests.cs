@@ -14,17 +14,10 @@ namespace AIModelStudioWpf.Tests
         private const string Version = "1.0.83";
         private readonly AccountService _account = StandIns.Shared.Account;
 
-        private static async Task<AccountSessionResult> NewUserAsync(string password = "secret1")
-        {
-            string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
-            await AccountClient.RegisterAsync(user, password, user, "dev-1", Version);
-            return await AccountClient.LoginAsync(user, password, "dev-1", Version);
-        }
-
         [Fact]
         public async Task RegisterLogInAndKeepTheSessionUntilLogout()
         {
-            AccountSessionResult session = await NewUserAsync();
+            AccountSessionResult session = await StandIns.NewUserAsync();
 
             Assert.False(string.IsNullOrWhiteSpace(session.Token));
             Assert.True(session.ImageAvailable && session.HasBalances);
@@ -37,7 +30,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task WrongPasswordIsRefused()
         {
-            AccountSessionResult session = await NewUserAsync();
+            AccountSessionResult session = await StandIns.NewUserAsync();
 
             Exception ex = await Assert.ThrowsAsync<Exception>(() => AccountClient.LoginAsync(session.Username, "wrong-one", "dev-1", Version));
 
@@ -48,7 +41,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task ChargeNeedsABalanceAndARefundRestoresIt()
         {
-            AccountSessionResult session = await NewUserAsync();
+            AccountSessionResult session = await StandIns.NewUserAsync();
             Exception unpaid = await Assert.ThrowsAsync<Exception>(() => AccountClient.AuthorizeTaskAsync(session.Token, Seg.EZ(), "poster", 1.5, "r1", "t1", 1, Version));
             Assert.Equal("insufficient balance", unpaid.Message);
 
@@ -67,7 +60,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public async Task FilePutToASignedUrlIsServedAtItsPublicUrl()
         {
-            AccountSessionResult session = await NewUserAsync();
+            AccountSessionResult session = await StandIns.NewUserAsync();
             string path = Path.Combine(Path.GetTempPath(), "aims-upload.png");
             File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71, 1, 2, 3 });
 

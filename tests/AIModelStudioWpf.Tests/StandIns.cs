@@ -36,16 +36,22 @@ namespace AIModelStudioWpf.Tests
             return path;
         }
 
-        /// <summary>
-        /// Registers and logs in a new user, gives it a balance of that type and charges amount
-        /// of it for feature: the session token and the key of the paid charge.
-        /// </summary>
-        public static async Task<string[]> PaidKeyAsync(string balanceType, double balance, string feature, double amount)
+        /// <summary>Registers a new user (password "secret1") and logs it in.</summary>
+        public static async Task<AccountSessionResult> NewUserAsync()
         {
             string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
             await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", AuthGate.AppVersion);
-            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", AuthGate.AppVersion);
-            Shared.Account.GiveBalance(user, balanceType, balance);
+            return await AccountClient.LoginAsync(user, "secret1", "dev-1", AuthGate.AppVersion);
+        }
+
+        /// <summary>
+        /// Makes a new user, gives it a balance of that type and charges amount of it for
+        /// feature: the session token and the key of the paid charge.
+        /// </summary>
+        public static async Task<string[]> PaidKeyAsync(string balanceType, double balance, string feature, double amount)
+        {
+            AccountSessionResult session = await NewUserAsync();
+            Shared.Account.GiveBalance(session.Username, balanceType, balance);
             AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, balanceType, feature, amount, Guid.NewGuid().ToString("N"), "t1", 1, AuthGate.AppVersion);
             return new[] { session.Token, charge.ApiKey };
         }
