@@ -11,7 +11,7 @@ namespace AIModelStudioWpf.Tests
     [Collection("Program state")]
     public class AccountTests
     {
-        private const string Version = "1.0.83";
+        private const string Version = AuthGate.AppVersion;
         private readonly AccountService _account = StandIns.Shared.Account;
 
         [Fact]

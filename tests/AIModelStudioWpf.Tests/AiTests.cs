@@ -13,7 +13,7 @@ namespace AIModelStudioWpf.Tests
     [Collection("Program state")]
     public class AiTests
     {
-        private const string Version = "1.0.83";
+        private const string Version = AuthGate.AppVersion;
         private readonly StandInSet _set = StandIns.Shared;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-ai-" + Guid.NewGuid().ToString("N"));
 

@@ -83,8 +83,8 @@ namespace AIModelStudioWpf.Tests
             // RefreshUsageAsync's mapping from the key-type combo item to the balance type.
             string video = Localization.UsageKeyOptionSession == Tx.Txt(UiText.VideoKeyType) ? Tx.T327680() : Tx.T393216();
 
-            AccountUsageResult videoUsage = await AccountClient.QueryUsageAsync(token, video, "1.0.83");
-            AccountUsageResult imageUsage = await AccountClient.QueryUsageAsync(token, Tx.T393216(), "1.0.83");
+            AccountUsageResult videoUsage = await AccountClient.QueryUsageAsync(token, video, AuthGate.AppVersion);
+            AccountUsageResult imageUsage = await AccountClient.QueryUsageAsync(token, Tx.T393216(), AuthGate.AppVersion);
 
             Assert.Equal(new[] { "clip" }, videoUsage.Records.Select(r => r.ModelName).ToArray());
             Assert.Empty(imageUsage.Records);
