@@ -61,8 +61,7 @@ namespace AIModelStudioWpf.Tests
         public async Task FilePutToASignedUrlIsServedAtItsPublicUrl()
         {
             AccountSessionResult session = await StandIns.NewUserAsync();
-            string path = Path.Combine(Path.GetTempPath(), "aims-upload.png");
-            File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71, 1, 2, 3 });
+            string path = StandIns.TempImage("upload");
 
             AccountUploadUrlItem item = (await AccountClient.CreateVideoShotUploadUrlsAsync(session.Token, "task-1", 1, Version)).Single();
             await AccountClient.UploadFileToSignedUrlAsync(item, path, "image/png");

@@ -1,22 +1,14 @@
 using System.Collections.Generic;
-using System.IO;
 using Xunit;
 
 namespace AIModelStudioWpf.Tests
 {
     public class BuilderTests
     {
-        private static string TempImage(string name)
-        {
-            string path = Path.Combine(Path.GetTempPath(), "aims-" + name + ".png");
-            File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71 });
-            return path;
-        }
-
         [Fact]
         public void MainImagePromptsFollowRowsRatiosTagsAndCopy()
         {
-            string first = TempImage("ref1"), second = TempImage("ref2");
+            string first = StandIns.TempImage("ref1"), second = StandIns.TempImage("ref2");
             var draft = new MainImageDraft
             {
                 ReferenceImages = new List<string> { first, second },

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -65,9 +64,7 @@ namespace AIModelStudioWpf.Tests
         [Fact]
         public void DetailBoardsAreBuiltFromTheDraft()
         {
-            string front = Path.Combine(Path.GetTempPath(), "aims-front.png"), back = Path.Combine(Path.GetTempPath(), "aims-back.png");
-            File.WriteAllBytes(front, new byte[] { 1 });
-            File.WriteAllBytes(back, new byte[] { 2 });
+            string front = StandIns.TempImage("front"), back = StandIns.TempImage("back");
             var draft = new DetailDraft { StyleName = "Coat A", Requirement = "wool coat", Color = "navy", Sku = "C-100", SizeInfo = "S,M", SizeDetail = "S 60cm" };
             var boards = new List<DetailBoardSelection>
             {

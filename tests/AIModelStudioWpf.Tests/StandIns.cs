@@ -36,6 +36,14 @@ namespace AIModelStudioWpf.Tests
             return path;
         }
 
+        /// <summary>A file aims-&lt;name&gt;.png in the temp folder that starts as a PNG; where only its being there counts.</summary>
+        public static string TempImage(string name)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "aims-" + name + ".png");
+            File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71 });
+            return path;
+        }
+
         /// <summary>Registers a new user (password "secret1") and logs it in.</summary>
         public static async Task<AccountSessionResult> NewUserAsync()
         {
