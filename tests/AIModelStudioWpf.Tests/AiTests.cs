@@ -93,7 +93,7 @@ namespace AIModelStudioWpf.Tests
             Exception ex = await Assert.ThrowsAsync<Exception>(() => ApiClient.GenerateGptImageRouteAsync("not-issued", new List<string> { Reference(Color.Green) }, "main image", "1:1", _dir, 1));
 
             Assert.StartsWith("API 返回错误 #401", ex.Message);
-            Assert.False(Directory.GetFiles(_dir).Any(f => !Path.GetFileName(f).StartsWith("ref-")));
+            Assert.DoesNotContain(Directory.GetFiles(_dir), f => !Path.GetFileName(f).StartsWith("ref-"));
         }
 
         [Fact]
