@@ -25,7 +25,6 @@ namespace AIModelStudioWpf.StandIns
     public sealed class AiService : StandInServer
     {
         private readonly AccountService _accounts;
-        private readonly ConcurrentDictionary<string, byte[]> _files = new ConcurrentDictionary<string, byte[]>();
         private readonly ConcurrentDictionary<string, bool> _failing = new ConcurrentDictionary<string, bool>();
 
         public AiService(AccountService accounts)
@@ -46,28 +45,22 @@ namespace AIModelStudioWpf.StandIns
         {
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
-            byte[] file;
-            if (request.HttpMethod == "GET" && path.StartsWith("/files/") && _files.TryGetValue(path.Substring(7), out file))
-            {
-                Write(context, 200, "image/png", file);
-                return;
-            }
             string bearer = AuthorizationKey(request);
             if (path == "/proxy/generateContent")
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
-                if (!Allowed(context, _accounts.IsSession(Str(Field(body, "authToken"))))) return;
+                var body = ReadJson(context);
+                if (!Allowed(context, _accounts.IsSession(Str(body, "authToken")))) return;
                 GenerateContent(context, List(Field(body, "parts")), Field(body, "generationConfig"), "proxy");
             }
             else if (path.StartsWith("/v1beta/models/") && path.EndsWith(":generateContent"))
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
+                var body = ReadJson(context);
                 if (!Allowed(context, _accounts.IsIssuedKey(request.QueryString["key"] ?? ""))) return;
                 GenerateContent(context, List(Field(List(Field(body, "contents")).FirstOrDefault(), "parts")), Field(body, "generationConfig"), "generateContent");
             }
             else if (path == "/v1/chat/completions")
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
+                var body = ReadJson(context);
                 if (!Allowed(context, _accounts.IsIssuedKey(bearer)) || Failing(context, "chat")) return;
                 var text = new StringBuilder();
                 var images = new List<byte[]>();
@@ -77,8 +70,8 @@ namespace AIModelStudioWpf.StandIns
                     if (content is string) text.AppendLine((string)content);
                     foreach (object item in List(content))
                     {
-                        text.AppendLine(Str(Field(item, "text")));
-                        string url = Str(Field(Field(item, "image_url"), "url"));
+                        text.AppendLine(Str(item, "text"));
+                        string url = Str(Field(item, "image_url"), "url");
                         if (url.StartsWith("http://127.0.0.1")) using (var web = new WebClient()) images.Add(web.DownloadData(url));
                     }
                 }
@@ -90,23 +83,17 @@ namespace AIModelStudioWpf.StandIns
             else if (path == "/v1/images/edits")
             {
                 if (!Allowed(context, _accounts.IsIssuedKey(bearer))) return;
-                Dictionary<string, string> fields = MultipartFields(request.ContentType, ReadBody(context));
-                WriteImage(context, Get(fields, "prompt"), Get(fields, "size"), Get(fields, "response_format"));
+                Dictionary<string, object> fields = MultipartFields(request.ContentType, ReadBody(context));
+                WriteImage(context, Str(fields, "prompt"), Str(fields, "size"), Str(fields, "response_format"));
             }
             else if (path == "/v1/images/generations")
             {
-                var body = Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>;
+                var body = ReadJson(context);
                 if (!Allowed(context, _accounts.IsIssuedKey(bearer))) return;
-                WriteImage(context, Str(Field(body, "prompt")), Str(Field(body, "size")), Str(Field(body, "response_format")));
+                WriteImage(context, Str(body, "prompt"), Str(body, "size"), Str(body, "response_format"));
             }
             else
                 WriteJson(context, 404, new { error = "not found: " + path });
-        }
-
-        private static bool Allowed(HttpListenerContext context, bool allowed)
-        {
-            if (!allowed) WriteJson(context, 401, new { error = new { message = "invalid api key" } });
-            return allowed;
         }
 
         private bool Failing(HttpListenerContext context, string route)
@@ -123,14 +110,14 @@ namespace AIModelStudioWpf.StandIns
             var images = new List<byte[]>();
             foreach (object part in parts)
             {
-                text.AppendLine(Str(Field(part, "text")));
-                string data = Str(Field(Field(part, "inline_data") ?? Field(part, "inlineData"), "data"));
+                text.AppendLine(Str(part, "text"));
+                string data = Str(Field(part, "inline_data") ?? Field(part, "inlineData"), "data");
                 if (data.Length > 0) images.Add(Convert.FromBase64String(data));
             }
             Dictionary<string, object> answer;
             if (List(Field(generationConfig, "responseModalities")).Contains("IMAGE"))
             {
-                int[] size = Shape(Str(Field(Field(generationConfig, "imageConfig"), "aspectRatio")));
+                int[] size = Shape(Str(Field(generationConfig, "imageConfig"), "aspectRatio"));
                 answer = new Dictionary<string, object> { { "inlineData", new Dictionary<string, object> { { "mimeType", "image/png" }, { "data", Convert.ToBase64String(Png(text.ToString(), size)) } } } };
             }
             else
@@ -150,11 +137,7 @@ namespace AIModelStudioWpf.StandIns
             byte[] png = Png(prompt, Shape(size));
             object item;
             if (responseFormat == "url")
-            {
-                string id = Guid.NewGuid().ToString("N") + ".png";
-                _files[id] = png;
-                item = new Dictionary<string, object> { { "url", BaseUrl + "/files/" + id } };
-            }
+                item = new Dictionary<string, object> { { "url", Serve("/files/" + Guid.NewGuid().ToString("N") + ".png", "image/png", png) } };
             else item = new Dictionary<string, object> { { "b64_json", Convert.ToBase64String(png) } };
             WriteJson(context, 200, new Dictionary<string, object> { { "created", DateTime.UtcNow.Ticks }, { "data", new[] { item } } });
         }
@@ -228,7 +211,7 @@ namespace AIModelStudioWpf.StandIns
                 }
             return new Dictionary<string, object>
             {
-                { "StyleName", "style " + Hash(text).Substring(0, 6) }, { "Color", color }, { "Fabric", fabric },
+                { "StyleName", "style " + Sha256(Encoding.UTF8.GetBytes(text)).Substring(0, 6).ToUpperInvariant() }, { "Color", color }, { "Fabric", fabric },
                 { "Highlights", images.Count + " reference images" }, { "SizeInfo", sizeInfo },
                 { "SizeDetail", "size " + sizeInfo }
             };
@@ -265,15 +248,10 @@ namespace AIModelStudioWpf.StandIns
             }
         }
 
-        private static string Hash(string text)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "");
-        }
-
         /// <summary>The text fields of a multipart/form-data body; file parts are left out.</summary>
-        private static Dictionary<string, string> MultipartFields(string contentType, byte[] body)
+        private static Dictionary<string, object> MultipartFields(string contentType, byte[] body)
         {
-            var fields = new Dictionary<string, string>();
+            var fields = new Dictionary<string, object>();
             string boundary = "--" + Regex.Match(contentType ?? "", "boundary=\"?([^\";]+)").Groups[1].Value;
             Encoding latin1 = Encoding.GetEncoding(28591);
             foreach (string part in latin1.GetString(body).Split(new[] { boundary }, StringSplitOptions.None))
@@ -288,27 +266,9 @@ namespace AIModelStudioWpf.StandIns
             return fields;
         }
 
-        private static object Field(object node, string key)
-        {
-            var dict = node as Dictionary<string, object>;
-            object value;
-            return dict != null && dict.TryGetValue(key, out value) ? value : null;
-        }
-
         private static List<object> List(object value)
         {
             return value is object[] ? new List<object>((object[])value) : new List<object>();
-        }
-
-        private static string Str(object value)
-        {
-            return value == null ? "" : Convert.ToString(value);
-        }
-
-        private static string Get(Dictionary<string, string> fields, string key)
-        {
-            string value;
-            return fields.TryGetValue(key, out value) ? value : "";
         }
     }
 }

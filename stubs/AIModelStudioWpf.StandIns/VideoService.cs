@@ -30,7 +30,6 @@ namespace AIModelStudioWpf.StandIns
 
         private readonly AccountService _accounts;
         private readonly ConcurrentDictionary<string, VideoTask> _tasks = new ConcurrentDictionary<string, VideoTask>();
-        private readonly ConcurrentDictionary<string, byte[]> _files = new ConcurrentDictionary<string, byte[]>();
 
         public VideoService(AccountService accounts)
         {
@@ -41,19 +40,12 @@ namespace AIModelStudioWpf.StandIns
         {
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
-            byte[] file;
-            if (request.HttpMethod == "GET" && path.StartsWith("/videos/") && _files.TryGetValue(path.Substring(8), out file))
-            {
-                Write(context, 200, "video/mp4", file);
-                return;
-            }
-            string bearer = AuthorizationKey(request);
             if (path != "/v1/video/submit" && path != "/v1/video/query")
                 WriteJson(context, 404, new { error = "not found: " + path });
-            else if (!_accounts.IsIssuedKey(bearer))
-                WriteJson(context, 401, new { error = new { message = "invalid api key" } });
+            else if (!Allowed(context, _accounts.IsIssuedKey(AuthorizationKey(request))))
+                return;
             else if (path == "/v1/video/submit")
-                Submit(context, Json.DeserializeObject(ReadText(context)) as Dictionary<string, object>);
+                Submit(context, ReadJson(context));
             else
                 Query(context, request.QueryString["id"] ?? "");
         }
@@ -65,7 +57,7 @@ namespace AIModelStudioWpf.StandIns
             {
                 Model = Str(body, "model"), Prompt = Str(body, "VideoRequestParamPrompt"), Ratio = Str(body, "VideoRequestParamRatio"),
                 Quality = Str(body, "VideoRequestParamLength"), Duration = Str(body, "duration"),
-                References = ((Get(body, "VideoRequestParamReferenceImageURLs") as object[]) ?? new object[0]).Select(Convert.ToString).ToList()
+                References = ((Field(body, "VideoRequestParamReferenceImageURLs") as object[]) ?? new object[0]).Select(Convert.ToString).ToList()
             };
             string problem = task.Prompt.Trim().Length == 0 ? "prompt is empty" : task.References.Count == 0 ? "no reference images"
                 : !Regex.IsMatch(task.Ratio, @"^\d+:\d+$") ? "invalid ratio: " + task.Ratio : "";
@@ -124,9 +116,8 @@ namespace AIModelStudioWpf.StandIns
             {
                 Box(output, "ftyp", Encoding.ASCII.GetBytes("isom\0\0\u0002\0isomiso2mp41"));
                 Box(output, "free", text);
-                _files[id + ".mp4"] = output.ToArray();
+                task.VideoUrl = Serve("/videos/" + id + ".mp4", "video/mp4", output.ToArray());
             }
-            task.VideoUrl = BaseUrl + "/videos/" + id + ".mp4";
         }
 
         private static void Box(Stream output, string type, byte[] content)
@@ -135,18 +126,6 @@ namespace AIModelStudioWpf.StandIns
             output.Write(new[] { (byte)(size >> 24), (byte)(size >> 16), (byte)(size >> 8), (byte)size }, 0, 4);
             output.Write(Encoding.ASCII.GetBytes(type), 0, 4);
             output.Write(content, 0, content.Length);
-        }
-
-        private static object Get(Dictionary<string, object> body, string key)
-        {
-            object value;
-            return body != null && body.TryGetValue(key, out value) ? value : null;
-        }
-
-        private static string Str(Dictionary<string, object> body, string key)
-        {
-            object value = Get(body, key);
-            return value == null ? "" : Convert.ToString(value);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -14,22 +13,13 @@ namespace AIModelStudioWpf.Tests
     [Collection("Program state")]
     public class AiTests
     {
-        private const string Version = "1.0.83";
+        private const string Version = AuthGate.AppVersion;
         private readonly StandInSet _set = StandIns.Shared;
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "aims-ai-" + Guid.NewGuid().ToString("N"));
 
-
         private string Reference(Color color)
         {
-            Directory.CreateDirectory(_dir);
-            string path = Path.Combine(_dir, "ref-" + Guid.NewGuid().ToString("N") + ".png");
-            using (Bitmap bitmap = new Bitmap(30, 40))
-            using (Graphics g = Graphics.FromImage(bitmap))
-            {
-                g.Clear(color);
-                bitmap.Save(path, ImageFormat.Png);
-            }
-            return path;
+            return StandIns.SaveImage(Path.Combine(_dir, "ref-" + Guid.NewGuid().ToString("N") + ".png"), 30, 40, g => g.Clear(color));
         }
 
         private void AssertImage(string path, int ratioWidth, int ratioHeight)
@@ -103,7 +93,7 @@ namespace AIModelStudioWpf.Tests
             Exception ex = await Assert.ThrowsAsync<Exception>(() => ApiClient.GenerateGptImageRouteAsync("not-issued", new List<string> { Reference(Color.Green) }, "main image", "1:1", _dir, 1));
 
             Assert.StartsWith("API 返回错误 #401", ex.Message);
-            Assert.False(Directory.GetFiles(_dir).Any(f => !Path.GetFileName(f).StartsWith("ref-")));
+            Assert.DoesNotContain(Directory.GetFiles(_dir), f => !Path.GetFileName(f).StartsWith("ref-"));
         }
 
         [Fact]

@@ -1,4 +1,7 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Threading.Tasks;
 using AIModelStudioWpf.StandIns;
 
@@ -20,16 +23,43 @@ namespace AIModelStudioWpf.Tests
 
         public static StandInSet Shared { get { return Set.Value; } }
 
-        /// <summary>
-        /// Registers and logs in a new user, gives it a balance of that type and charges amount
-        /// of it for feature: the session token and the key of the paid charge.
-        /// </summary>
-        public static async Task<string[]> PaidKeyAsync(string balanceType, double balance, string feature, double amount)
+        /// <summary>Draws a width x height image and saves it at path (JPEG for .jpg, else PNG), making its folder.</summary>
+        public static string SaveImage(string path, int width, int height, Action<Graphics> draw)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (Bitmap bitmap = new Bitmap(width, height))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                draw(g);
+                bitmap.Save(path, path.EndsWith(".jpg") ? ImageFormat.Jpeg : ImageFormat.Png);
+            }
+            return path;
+        }
+
+        /// <summary>A file aims-&lt;name&gt;.png in the temp folder that starts as a PNG; where only its being there counts.</summary>
+        public static string TempImage(string name)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "aims-" + name + ".png");
+            File.WriteAllBytes(path, new byte[] { 137, 80, 78, 71 });
+            return path;
+        }
+
+        /// <summary>Registers a new user (password "secret1") and logs it in.</summary>
+        public static async Task<AccountSessionResult> NewUserAsync()
         {
             string user = "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
             await AccountClient.RegisterAsync(user, "secret1", user, "dev-1", AuthGate.AppVersion);
-            AccountSessionResult session = await AccountClient.LoginAsync(user, "secret1", "dev-1", AuthGate.AppVersion);
-            Shared.Account.GiveBalance(user, balanceType, balance);
+            return await AccountClient.LoginAsync(user, "secret1", "dev-1", AuthGate.AppVersion);
+        }
+
+        /// <summary>
+        /// Makes a new user, gives it a balance of that type and charges amount of it for
+        /// feature: the session token and the key of the paid charge.
+        /// </summary>
+        public static async Task<string[]> PaidKeyAsync(string balanceType, double balance, string feature, double amount)
+        {
+            AccountSessionResult session = await NewUserAsync();
+            Shared.Account.GiveBalance(session.Username, balanceType, balance);
             AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, balanceType, feature, amount, Guid.NewGuid().ToString("N"), "t1", 1, AuthGate.AppVersion);
             return new[] { session.Token, charge.ApiKey };
         }
