@@ -1,8 +1,8 @@
 // Stands in for the account service (sign-in and billing) that AccountClient calls: register,
-// login, session, heartbeat, logout, charges and task authorizations, refunds, usage, signed
-// upload URLs with the files put to them, the config call naming the models, and the one-time
-// video key of VideoKeyManager. Everything lives in memory. The wire names are the values of
-// the program's Seg table.
+// login, session, heartbeat, logout, task authorizations, refunds, usage, signed upload URLs
+// with the files put to them, and the config call naming the models. Every user is a trial
+// account with no balance until a test's own call says otherwise. Everything lives in memory.
+// The wire names are the values of the program's Seg table.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,6 +16,7 @@ namespace AIModelStudioWpf.StandIns
         {
             public string Password;
             public double Image, Video;
+            public bool Full;
             public readonly List<Dictionary<string, object>> Records = new List<Dictionary<string, object>>();
         }
 
@@ -47,13 +48,19 @@ namespace AIModelStudioWpf.StandIns
             }
         }
 
+        /// <summary>Makes one user a full (non-trial) account.</summary>
+        public void MakeFullAccount(string username)
+        {
+            lock (_gate) _users[username].Full = true;
+        }
+
         /// <summary>Clients that send an older app version are refused; blank allows every version.</summary>
         public void SetMinimumVersion(string version)
         {
             lock (_gate) _minimumVersion = version ?? "";
         }
 
-        /// <summary>True for an API key that a charge, an authorization or a video key request gave out.</summary>
+        /// <summary>True for an API key that an authorization gave out.</summary>
         public bool IsIssuedKey(string apiKey)
         {
             lock (_gate) return !string.IsNullOrEmpty(apiKey) && _keys.ContainsKey(apiKey);
@@ -77,8 +84,7 @@ namespace AIModelStudioWpf.StandIns
                     return;
                 }
                 Dictionary<string, object> body = ReadJson(context);
-                if (path == "/video-key/verify") VerifyVideoKey(context, body);
-                else if (path == "/SK") WriteJson(context, 200, new Dictionary<string, object> { { "SN", VideoModel }, { "SP", ForcedBananaModel }, { "Sq", ForcedPromptModel }, { "SS", ForcedGptImageModel } });
+                if (path == "/SK") WriteJson(context, 200, new Dictionary<string, object> { { "SN", VideoModel }, { "SP", ForcedBananaModel }, { "Sq", ForcedPromptModel }, { "SS", ForcedGptImageModel } });
                 else if (!path.StartsWith("/Cl/")) Fail(context, 404, "not_found", "no such route");
                 else if (body.ContainsKey("Su") && IsOlder(Str(body, "Su"), _minimumVersion)) Fail(context, 426, "hz", "app version too old");
                 else Act(context, path.Substring(4), body);
@@ -108,8 +114,7 @@ namespace AIModelStudioWpf.StandIns
                 WriteJson(context, 200, Session(newToken, username));
                 return;
             }
-            string header = context.Request.Headers["Authorization"] ?? "";
-            string token = header.StartsWith("Bearer ") ? header.Substring(7).Trim() : "";
+            string token = AuthorizationKey(context.Request);
             if (!_sessions.TryGetValue(token, out username)) { Fail(context, 401, "no_session", "not signed in"); return; }
             User user = _users[username];
             switch (action)
@@ -117,11 +122,9 @@ namespace AIModelStudioWpf.StandIns
                 case "II": WriteJson(context, 200, Session(token, username)); break;
                 case "Sv": WriteJson(context, 200, new Dictionary<string, object>()); break;
                 case "SW": _sessions.Remove(token); WriteJson(context, 200, new Dictionary<string, object>()); break;
-                case "hV":
                 case "IE": ChargeAction(context, user, username, body); break;
                 case "Ir": Refund(context, user, username, Str(body, "Im")); break;
                 case "Sy": Usage(context, user, Str(body, "In")); break;
-                case "Sz":
                 case "sa": UploadUrls(context, body); break;
                 default: Fail(context, 404, "not_found", "no such action"); break;
             }
@@ -142,7 +145,7 @@ namespace AIModelStudioWpf.StandIns
             answer["IO"] = repeated;
             answer["Io"] = "auth-" + charge.Id;
             answer["IP"] = charge.ApiKey;
-            answer["IM"] = false;
+            answer["IM"] = !user.Full;
             WriteJson(context, 200, answer);
         }
 
@@ -200,23 +203,6 @@ namespace AIModelStudioWpf.StandIns
             WriteJson(context, 200, new Dictionary<string, object> { { "If", items.ToArray() } });
         }
 
-        /// <summary>
-        /// VideoKeyManager's request: the token is a key this service issued, and the amount comes
-        /// off its owner's video balance. An unknown key or too little balance answers not_found.
-        /// </summary>
-        private void VerifyVideoKey(HttpListenerContext context, Dictionary<string, object> body)
-        {
-            string username;
-            Charge charge = null;
-            double amount = Convert.ToDouble(Field(body, "amount"));
-            if (!_keys.TryGetValue(Str(body, "token"), out username) || TryCharge(_users[username], username, "VIDEO", "video-key", amount, "", out charge) != null)
-            {
-                WriteJson(context, 200, new Dictionary<string, object> { { "error", "not_found" } });
-                return;
-            }
-            WriteJson(context, 200, new Dictionary<string, object> { { "oneTimeKey", charge.ApiKey }, { "deducted", amount }, { "remainingBalance", _users[username].Video } });
-        }
-
         private Dictionary<string, object> Session(string token, string username)
         {
             return new Dictionary<string, object>
@@ -224,7 +210,7 @@ namespace AIModelStudioWpf.StandIns
                 { "Ii", token },
                 { "IJ", new Dictionary<string, object> { { "Ij", username } } },
                 { "IK", Balances(_users[username]) },
-                { "Il", new Dictionary<string, object> { { "IMAGE", true }, { "VIDEO", true }, { "IM", false } } }
+                { "Il", new Dictionary<string, object> { { "IMAGE", true }, { "VIDEO", true }, { "IM", !_users[username].Full } } }
             };
         }
 
@@ -232,7 +218,7 @@ namespace AIModelStudioWpf.StandIns
         {
             return new Dictionary<string, object>
             {
-                { "hV", new Dictionary<string, object> { { "Im", charge.Id }, { "IN", charge.Amount }, { "In", charge.Type }, { "IM", false } } },
+                { "hV", new Dictionary<string, object> { { "Im", charge.Id }, { "IN", charge.Amount }, { "In", charge.Type }, { "IM", !user.Full } } },
                 { "IK", Balances(user) }
             };
         }

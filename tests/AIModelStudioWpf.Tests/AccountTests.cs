@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using AIModelStudioWpf.StandIns;
 using Xunit;
@@ -20,8 +18,12 @@ namespace AIModelStudioWpf.Tests
             AccountSessionResult session = await StandIns.NewUserAsync();
 
             Assert.False(string.IsNullOrWhiteSpace(session.Token));
-            Assert.True(session.ImageAvailable && session.HasBalances);
-            Assert.Equal(session.Username, (await AccountClient.MeAsync(session.Token, "dev-1", Version)).Username);
+            Assert.True(session.ImageAvailable && session.HasBalances && session.Trial);
+            _account.MakeFullAccount(session.Username);
+            AccountSessionResult me = await AccountClient.MeAsync(session.Token, "dev-1", Version);
+            Assert.Equal(session.Username, me.Username);
+            Assert.False(me.Trial);
+            Assert.True((await StandIns.NewUserAsync()).Trial);
             await AccountClient.HeartbeatAsync(session.Token, "dev-1", Version);
             await AccountClient.LogoutAsync(session.Token);
             await Assert.ThrowsAsync<Exception>(() => AccountClient.MeAsync(session.Token, "dev-1", Version));
@@ -55,19 +57,6 @@ namespace AIModelStudioWpf.Tests
             AccountUsageResult usage = await AccountClient.QueryUsageAsync(session.Token, Seg.EZ(), Version);
             Assert.Equal(0, usage.UsedAmount);
             Assert.Equal(new[] { "poster", "poster" + Seg.Ee() }, usage.Records.Select(r => r.ModelName).ToArray());
-        }
-
-        [Fact]
-        public async Task FilePutToASignedUrlIsServedAtItsPublicUrl()
-        {
-            AccountSessionResult session = await StandIns.NewUserAsync();
-            string path = StandIns.TempImage("upload");
-
-            AccountUploadUrlItem item = (await AccountClient.CreateVideoShotUploadUrlsAsync(session.Token, "task-1", 1, Version)).Single();
-            await AccountClient.UploadFileToSignedUrlAsync(item, path, "image/png");
-
-            using (HttpClient client = new HttpClient())
-                Assert.Equal(File.ReadAllBytes(path), await client.GetByteArrayAsync(item.PublicUrl));
         }
 
         [Fact]
