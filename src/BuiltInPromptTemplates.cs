@@ -6,14 +6,14 @@ namespace AIModelStudioWpf
     /// </summary>
     internal static class BuiltInPromptTemplates
     {
-        public const string Template1 = "DETAIL_TEMPLATE_1";
-        public const string Template2 = "DETAIL_TEMPLATE_2";
-        public const string Template3 = "DETAIL_TEMPLATE_3";
-        public const string Template4 = "DETAIL_TEMPLATE_4";
-        public const string Template5 = "DETAIL_TEMPLATE_5";
-        public const string Template6 = "DETAIL_TEMPLATE_6";
-        public const string Template7 = "DETAIL_TEMPLATE_7";
-        public const string Template8 = "DETAIL_TEMPLATE_8";
+        public const string Template1 = "Template1";
+        public const string Template2 = "Template2";
+        public const string Template3 = "Template3";
+        public const string Template4 = "Template4";
+        public const string Template5 = "Template5";
+        public const string Template6 = "Template6";
+        public const string Template7 = "Template7";
+        public const string Template8 = "Template8";
     }
 
     /// <summary>

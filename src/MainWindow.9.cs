@@ -335,7 +335,7 @@ namespace AIModelStudioWpf {
             string improvement = revise ? GetInputText(_videoGridImproveText) : T("");
             string outputDir = CreateVideoTempDir(T("grid_"));
             Directory.CreateDirectory(outputDir);
-            string outputPath = Path.Combine(outputDir, "grid.jpg");
+            string outputPath = Path.Combine(outputDir, T("grid.jpg"));
             string ratio = VideoGridRatio();
             SetVideoStatus(revise ? T("...") : T("..."));
             // The job charges, makes the grid for the script version captured here and refunds on

@@ -48,7 +48,7 @@ namespace AIModelStudioWpf
         public const string ApiResponseFieldTaskIDSnakeCase = "ApiResponseFieldTaskIDSnakeCase";
         public const string LogVideoTaskCreateException = "LogVideoTaskCreateException";
         public const string LogApiExceptionSeparator = "LogApiExceptionSeparator";
-        public const string VideoQueryIDQueryParameter = "?id=";
+        public const string VideoQueryIDQueryParameter = "VideoQueryIDQueryParameter";
         public const string LogVideoTaskQuery = "LogVideoTaskQuery";
         public const string LogVideoTaskQueryMethodSuffix = "LogVideoTaskQueryMethodSuffix";
         public const string LogVideoTaskQueryResponse = "LogVideoTaskQueryResponse";

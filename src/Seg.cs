@@ -2,7 +2,7 @@ namespace AIModelStudioWpf
 {
     /// <summary>
     /// String table of AccountClient. Each member returns its own name, except those whose use needs
-    /// a working value (a path, media type, header, scheme, format or the empty string).
+    /// a working value (a path, media type, format or the empty string).
     /// </summary>
     internal static class Seg
     {
@@ -15,8 +15,7 @@ namespace AIModelStudioWpf
         public static string Sj() { return "Sj"; }
         /// <summary>Media type of the JSON bodies.</summary>
         public static string Sa() { return "application/json"; }
-        /// <summary>Header that carries the media type on the config call.</summary>
-        public static string Sk() { return "Accept"; }
+        public static string Sk() { return "Sk"; }
         public static string SL() { return "SL"; }
         public static string r() { return "r"; }
         public static string Sl() { return "Sl"; }
@@ -95,8 +94,7 @@ namespace AIModelStudioWpf
         public static string sE() { return "sE"; }
         public static string se() { return "se"; }
         public static string cx() { return "cx"; }
-        /// <summary>Authorization scheme of the session token.</summary>
-        public static string sF() { return "Bearer"; }
+        public static string sF() { return "sF"; }
         public static string sf() { return "sf"; }
         public static string sG() { return "sG"; }
         public static string sg() { return "sg"; }

@@ -16,11 +16,13 @@ using System.Text.RegularExpressions;
 namespace AIModelStudioWpf.StandIns
 {
     /// <summary>
-    /// POST /v1/video/submit and GET /v1/video/query?id= (key after the auth scheme); GET /videos/&lt;id&gt;.mp4
-    /// serves the finished videos.
+    /// POST /v1/video/submit and GET /v1/video/queryVideoQueryIDQueryParameter&lt;id&gt; (key after the
+    /// auth scheme); GET /videos/&lt;id&gt;.mp4 serves the finished videos.
     /// </summary>
     public sealed class VideoService : StandInServer
     {
+        private const string QueryPath = "/v1/video/queryVideoQueryIDQueryParameter";
+
         private sealed class VideoTask
         {
             public string Model, Prompt, Ratio, Quality, Duration, Error = "", VideoUrl = "";
@@ -40,14 +42,14 @@ namespace AIModelStudioWpf.StandIns
         {
             HttpListenerRequest request = context.Request;
             string path = request.Url.AbsolutePath;
-            if (path != "/v1/video/submit" && path != "/v1/video/query")
+            if (path != "/v1/video/submit" && !path.StartsWith(QueryPath))
                 WriteJson(context, 404, new { error = "not found: " + path });
             else if (!Allowed(context, _accounts.IsIssuedKey(AuthorizationKey(request))))
                 return;
             else if (path == "/v1/video/submit")
                 Submit(context, ReadJson(context));
             else
-                Query(context, request.QueryString["id"] ?? "");
+                Query(context, Uri.UnescapeDataString(path.Substring(QueryPath.Length)));
         }
 
         /// <summary>A task needs a prompt, at least one reference image and a W:H ratio.</summary>
