@@ -411,6 +411,7 @@ namespace AIModelStudioWpf
             row.ReferenceTag = NoneTemplate;
             row.RatioTag = Square;
             row.AiCopy = false;
+            SyncMainImageRowTags();
             _mainImageRows.Add(row);
             RebuildMainImageRows();
             SaveOperationStateSafe();

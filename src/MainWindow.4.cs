@@ -400,6 +400,7 @@ namespace AIModelStudioWpf
             // 3:4 ratio.
             row.Index = _physicalImageRows.Count + 1;
             row.RatioTag = "3:4";
+            SyncPhysicalImageRows();
             _physicalImageRows.Add(row);
             RebuildPhysicalImageRows();
             SaveOperationStateSafe();
@@ -547,6 +548,7 @@ namespace AIModelStudioWpf
                     throw new System.IO.FileNotFoundException("Le fond n'a pas pu être supprimé automatiquement.", processedPath);
 
                 if (modelImage) row.ModelImage = processedPath; else row.ClothingImage = processedPath;
+                SyncPhysicalImageRows();
                 RebuildPhysicalImageRows();
                 SaveOperationStateSafe();
             }
