@@ -522,7 +522,12 @@ namespace AIModelStudioWpf {
             string currentShot = _videoShotPaths[shotIndex];
             if (string.IsNullOrWhiteSpace(currentShot) || !File.Exists(currentShot)) {
                 OpenFileDialog dialog = new OpenFileDialog { Filter = "Images|*.png;*.jpg;*.jpeg;*.webp;*.bmp;*.gif" };
-                if (dialog.ShowDialog() == true) _videoPreviewSlots[shotIndex].SetPath(dialog.FileName);
+                if (dialog.ShowDialog() != true) return;
+                _videoPreviewSlots[shotIndex].SetPath(dialog.FileName);
+                // Preview slots and reference slots are matched by position, so a shot image
+                // picked here also becomes the reference image at the same index. There are five
+                // reference slots and six preview slots, so the sixth shot has none.
+                if (shotIndex < _videoSlots.Count) _videoSlots[shotIndex].SetPath(dialog.FileName);
                 return;
             }
             if (!IsVideoGridForCurrentScript()) {

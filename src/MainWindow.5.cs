@@ -164,14 +164,8 @@ namespace AIModelStudioWpf
             int shotIndex = _videoPreviewSlots.Count;
             slot.PathChanged += delegate
             {
-                // Preview slots and reference slots are matched by position, so a shot image
-                // picked here also becomes the reference image at the same index; a cleared
-                // preview leaves the reference image as it is.
-                // BuildVideoGeneratorCenter adds five reference slots and six preview slots, so
-                // the sixth preview slot never reaches this line. Both guards keep a slot from
-                // writing past the end of a shorter list.
+                // The guard keeps a slot from writing past the end of a shorter list.
                 if (shotIndex < _videoShotPaths.Count) _videoShotPaths[shotIndex] = slot.Path;
-                if (shotIndex < _videoSlots.Count && !string.IsNullOrWhiteSpace(slot.Path)) _videoSlots[shotIndex].SetPath(slot.Path);
                 SaveOperationStateSafe();
             };
             _videoPreviewSlots.Add(slot);
