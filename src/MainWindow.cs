@@ -443,16 +443,21 @@ namespace AIModelStudioWpf
                 DraftFolder.EnsureDefaults(_config.SaveDir);
                 // A throwaway draft is used to test that the output directory can be created and
                 // written. Its folder is removed straight after, and SaveDir is captured before
-                // removal for the message.
-                var probeDraft = DraftFolder.New(_config.SaveDir, vg.abn.t());
-                var outputTest = await probeDraft.EnsureAsync();
-                var outputDir = probeDraft.SaveDir ?? String.Empty;
-                probeDraft.Remove();
+                // removal for the message. It runs only when both earlier checks passed, the only
+                // case in which its result is used, so a save folder that no path can hold never
+                // reaches it.
+                if (String.IsNullOrWhiteSpace(configBlockedReason) && String.IsNullOrWhiteSpace(loginBlockedReason))
+                {
+                    var probeDraft = DraftFolder.New(_config.SaveDir, vg.abn.t());
+                    var outputTest = await probeDraft.EnsureAsync();
+                    var outputDir = probeDraft.SaveDir ?? String.Empty;
+                    probeDraft.Remove();
+                    // The output-directory result blocks login when the code is 20. The message
+                    // then shows the directory path on its own line.
+                    if (outputTest.Code == 20)
+                        loginBlockedReason = outputDir + "\r\n" + outputTest.Message;
+                }
                 var imageUrlTest = await BackendClient.ValidateImageUrlAsync();
-                // The output-directory result blocks login only when both earlier checks passed
-                // and the code is 20. The message then shows the directory path on its own line.
-                if (String.IsNullOrWhiteSpace(configBlockedReason) && String.IsNullOrWhiteSpace(loginBlockedReason) && outputTest.Code == 20)
-                    loginBlockedReason = outputDir + "\r\n" + outputTest.Message;
                 // Normalised so the stored reason is never null.
                 if (loginBlockedReason == null) loginBlockedReason = String.Empty;
                 Dispatcher.Invoke(delegate
