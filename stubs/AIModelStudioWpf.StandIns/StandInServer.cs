@@ -93,7 +93,7 @@ namespace AIModelStudioWpf.StandIns
         }
 
         /// <summary>The SHA-256 of data in lower-case hex.</summary>
-        protected static string Sha256(byte[] data)
+        public static string Sha256(byte[] data)
         {
             using (SHA256 sha = SHA256.Create())
             {

@@ -29,12 +29,17 @@ namespace AIModelStudioWpf.StandIns
         public void Publish(string version, bool wrongHash)
         {
             byte[] package = Encoding.UTF8.GetBytes("update package " + version);
-            string hash = Sha256(wrongHash ? Encoding.UTF8.GetBytes("not the package " + version) : package);
+            Publish(version, package, Sha256(wrongHash ? Encoding.UTF8.GetBytes("not the package " + version) : package));
+        }
+
+        /// <summary>Publishes a version whose package is these bytes; the manifest states sha256.</summary>
+        public void Publish(string version, byte[] package, string sha256)
+        {
             Serve("/update/package/" + version, "application/octet-stream", package);
             lock (_gate)
             {
                 _version = version;
-                _statedSha256 = hash;
+                _statedSha256 = sha256;
             }
         }
 
