@@ -12,37 +12,31 @@ namespace AIModelStudioWpf
     /// </summary>
     internal sealed class AppConfig
     {
-        public string SaveDir { get; set; }
-        public string Api { get; set; }
-        public string Key { get; set; }
-        public string ApiKey { get; set; }
-        public string VideoApiKey { get; set; }
-        public List<ExtraApiEntry> ExtraApis { get; set; }
-        public string DefaultApi { get; set; }
-        public string DefaultRatio { get; set; }
-        public int DefaultCount { get; set; }
-        public int ModelCount { get; set; }
-        public bool RememberConfig { get; set; }
-        public bool EnableSound { get; set; }
-        public string AuthToken { get; set; }
-        public string AuthUsername { get; set; }
-        public string AuthDeviceId { get; set; }
-        public bool AuthRememberLogin { get; set; }
-        public bool HasAccountBalances { get; set; }
-        public double ImageBalance { get; set; }
-        public double VideoBalance { get; set; }
-
-        public AppConfig()
-        {
-            ExtraApis = new List<ExtraApiEntry>();
-        }
+        public string SaveDir;
+        public string Api;
+        public string Key;
+        public string ApiKey;
+        public string VideoApiKey;
+        public List<ExtraApiEntry> ExtraApis = new List<ExtraApiEntry>();
+        public string DefaultApi;
+        public string DefaultRatio;
+        public int DefaultCount;
+        public bool RememberConfig;
+        public bool EnableSound;
+        public string AuthToken;
+        public string AuthUsername;
+        public string AuthDeviceId;
+        public bool AuthRememberLogin;
+        public bool HasAccountBalances;
+        public double ImageBalance;
+        public double VideoBalance;
     }
 
     /// <summary>One more API route in the settings, picked by its model name.</summary>
     internal sealed class ExtraApiEntry
     {
-        public string ModelName { get; set; }
-        public string Key { get; set; }
+        public string ModelName;
+        public string Key;
     }
 
     /// <summary>

@@ -15,7 +15,42 @@ using System.Web.Script.Serialization;
 
 namespace AIModelStudioWpf {
     internal sealed partial class MainWindow : Window {
+        /// <summary>
+        /// WPF tries these families in order, so each glyph comes from the first installed family
+        /// that has it.
+        /// </summary>
+        internal static readonly System.Windows.Media.FontFamily AppleChineseFont =
+            new System.Windows.Media.FontFamily("PingFang SC, Hiragino Sans GB, Heiti SC, Microsoft YaHei UI, Microsoft YaHei, Segoe UI");
         private static readonly object OutputArchiveLock = new object();
+        /// <summary>
+        /// Does nothing unless the button's RenderTransform is already a ScaleTransform. A new
+        /// BeginAnimation replaces the running one, so quick hover and press changes continue from
+        /// the current value.
+        /// </summary>
+        private static void AnimateButton(System.Windows.Controls.Button button, double scale, double opacity) {
+            var transform = button.RenderTransform as ScaleTransform;
+            if (transform == null) return;
+            var duration = new Duration(TimeSpan.FromMilliseconds(120));
+            transform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(scale, duration));
+            transform.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(scale, duration));
+            button.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(opacity, duration));
+        }
+
+        private static ControlTemplate RoundedButtonTemplate(double radius) {
+            var template = new ControlTemplate(typeof(System.Windows.Controls.Button));
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
+            border.SetValue(UIElement.SnapsToDevicePixelsProperty, true);
+            border.SetBinding(Border.BackgroundProperty, new Binding("Background") { RelativeSource = RelativeSource.TemplatedParent });
+            border.SetBinding(Border.BorderBrushProperty, new Binding("BorderBrush") { RelativeSource = RelativeSource.TemplatedParent });
+            border.SetBinding(Border.BorderThicknessProperty, new Binding("BorderThickness") { RelativeSource = RelativeSource.TemplatedParent });
+            var content = new FrameworkElementFactory(typeof(ContentPresenter));
+            content.SetValue(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            content.SetValue(FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            border.AppendChild(content);
+            template.VisualTree = border;
+            return template;
+        }
 
         private static ControlTemplate RoundedTextBoxTemplate(double radius, bool multiline) {
             var template = new ControlTemplate(typeof(System.Windows.Controls.TextBox));
@@ -437,6 +472,13 @@ namespace AIModelStudioWpf {
             _accountLoginBlockedReason = "账号服务忙，请稍后重试";
             ShowAccountOverlay(_accountLoginBlockedReason);
             SetLoginStatus(_accountLoginBlockedReason);
+        }
+    }
+
+    /// <summary>The font families of the window's text, for controls built outside it.</summary>
+    internal static class FontNames {
+        public static string Ui() {
+            return MainWindow.AppleChineseFont.Source;
         }
     }
 }

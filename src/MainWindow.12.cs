@@ -114,6 +114,10 @@ namespace AIModelStudioWpf
                 {
                     _accountBusy = true;
                     SetLoginStatus(register ? vg.abn.rb() : vg.abn.rB());
+                    string remember = _rememberLoginToggle != null && _rememberLoginToggle.IsChecked == true ? "1" : "0";
+                    // The log records the username but only whether a password was entered, never the
+                    // password itself.
+                    ApiDebugLogger.Log("account", (register ? "\u5f00\u59cb\u6ce8\u518c" : "\u5f00\u59cb\u767b\u5f55") + "\uff1a\u8bb0\u4f4f\u5bc6\u7801=" + remember + "\uff0c\u8d26\u53f7=" + (user.Length == 0 ? "\u7a7a" : user) + "\uff0c\u5bc6\u7801=" + (String.IsNullOrEmpty(pass) ? "\u7a7a" : "\u5df2\u586b\u5199"));
                     try
                     {
                         AccountSessionResult session;

@@ -9,19 +9,19 @@ namespace AIModelStudioWpf
     /// </summary>
     internal sealed class OperationState
     {
-        public string ActiveGenerator { get; set; }
-        public int DraftSerial { get; set; }
-        public DraftTask Current { get; set; }
-        public DetailDraft DetailCurrent { get; set; }
-        public MainImageDraft MainImageCurrent { get; set; }
-        public PhysicalImageDraft PhysicalImageCurrent { get; set; }
-        public VideoDraft VideoCurrent { get; set; }
-        public List<DraftTask> Drafts { get; set; }
-        public List<DetailDraft> DetailDrafts { get; set; }
-        public List<MainImageDraft> MainImageDrafts { get; set; }
-        public List<PhysicalImageDraft> PhysicalImageDrafts { get; set; }
-        public List<VideoDraft> VideoDrafts { get; set; }
-        public List<TaskSnapshot> Tasks { get; set; }
+        public string ActiveGenerator;
+        public int DraftSerial;
+        public DraftTask Current;
+        public DetailDraft DetailCurrent;
+        public MainImageDraft MainImageCurrent;
+        public PhysicalImageDraft PhysicalImageCurrent;
+        public VideoDraft VideoCurrent;
+        public List<DraftTask> Drafts;
+        public List<DetailDraft> DetailDrafts;
+        public List<MainImageDraft> MainImageDrafts;
+        public List<PhysicalImageDraft> PhysicalImageDrafts;
+        public List<VideoDraft> VideoDrafts;
+        public List<TaskSnapshot> Tasks;
     }
 
     /// <summary>
@@ -29,23 +29,23 @@ namespace AIModelStudioWpf
     /// </summary>
     internal sealed class VideoDraft
     {
-        public string Title { get; set; }
-        public DateTime CreatedAt { get; set; }
-        public string Sku { get; set; }
-        public List<string> MaterialImages { get; set; }
-        public string Requirement { get; set; }
-        public string Ratio { get; set; }
-        public string Resolution { get; set; }
-        public string Mode { get; set; }
-        public string ScriptText { get; set; }
-        public string ScriptImprove { get; set; }
-        public string GridImprove { get; set; }
-        public string GridPrompt { get; set; }
-        public string ScriptJson { get; set; }
-        public string GridPath { get; set; }
-        public string ScriptVersionId { get; set; }
-        public string GridScriptVersionId { get; set; }
-        public List<string> ShotPaths { get; set; }
-        public string StatusText { get; set; }
+        public string Title;
+        public DateTime CreatedAt;
+        public string Sku;
+        public List<string> MaterialImages;
+        public string Requirement;
+        public string Ratio;
+        public string Resolution;
+        public string Mode;
+        public string ScriptText;
+        public string ScriptImprove;
+        public string GridImprove;
+        public string GridPrompt;
+        public string ScriptJson;
+        public string GridPath;
+        public string ScriptVersionId;
+        public string GridScriptVersionId;
+        public List<string> ShotPaths;
+        public string StatusText;
     }
 }

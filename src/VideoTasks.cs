@@ -15,17 +15,17 @@ namespace AIModelStudioWpf
     /// </summary>
     internal sealed class VideoTaskRecord
     {
-        public string LocalTaskId { get; set; }
-        public string RemoteTaskId { get; set; }
-        public string Folder { get; set; }
-        public string Resolution { get; set; }
-        public DateTime SubmittedAt { get; set; }
-        public bool Delivered { get; set; }
-        public DateTime DeliveredAt { get; set; }
-        public string BillingChargeId { get; set; }
-        public double BillingAmount { get; set; }
-        public string VideoUrl { get; set; }
-        public string VideoPath { get; set; }
+        public string LocalTaskId;
+        public string RemoteTaskId;
+        public string Folder;
+        public string Resolution;
+        public DateTime SubmittedAt;
+        public bool Delivered;
+        public DateTime DeliveredAt;
+        public string BillingChargeId;
+        public double BillingAmount;
+        public string VideoUrl;
+        public string VideoPath;
     }
 
     /// <summary>
@@ -117,14 +117,14 @@ namespace AIModelStudioWpf
     /// </summary>
     internal sealed class VideoSubmitStash
     {
-        public string TaskId { get; set; }
-        public string Folder { get; set; }
-        public string GridPath { get; set; }
-        public string Ratio { get; set; }
-        public string Resolution { get; set; }
-        public string Mode { get; set; }
-        public string Script { get; set; }
-        public List<string> ShotPaths { get; set; }
+        public string TaskId;
+        public string Folder;
+        public string GridPath;
+        public string Ratio;
+        public string Resolution;
+        public string Mode;
+        public string Script;
+        public List<string> ShotPaths;
     }
 
     /// <summary>

@@ -23,7 +23,6 @@ namespace vg
         public static string rc() { return "rc"; }
         public static string rd() { return "rd"; }
         public static string rD() { return "rD"; }
-        public static string rE() { return "rE"; }
         public static string Ry() { return "Ry"; }
         public static string Rx() { return "Rx"; }
         public static string RY() { return "RY"; }
