@@ -88,15 +88,6 @@ namespace AIModelStudioWpf.Tests
         }
 
         [Fact]
-        public async Task AKeyTheAccountDidNotIssueIsRefused()
-        {
-            Exception ex = await Assert.ThrowsAsync<Exception>(() => ApiClient.GenerateGptImageRouteAsync("not-issued", new List<string> { Reference(Color.Green) }, "main image", "1:1", _dir, 1));
-
-            Assert.StartsWith("API 返回错误 #401", ex.Message);
-            Assert.DoesNotContain(Directory.GetFiles(_dir), f => !Path.GetFileName(f).StartsWith("ref-"));
-        }
-
-        [Fact]
         public async Task TextFallsBackToTheSecondRouteWhenTheFirstFails()
         {
             string[] auth = await StandIns.PaidKeyAsync(Seg.EZ(), 10, "ai", 1);

@@ -14,8 +14,8 @@ namespace AIModelStudioWpf.Tests
                 ReferenceImages = new List<string> { first, second },
                 Rows = new List<MainImageRowDraft>
                 {
-                    new MainImageRowDraft { Index = 1, ReferenceMode = "<<<[2]>>>", Ratios = "3:4;1:1;4:5", CopyText = "夏季新品" },
-                    new MainImageRowDraft { Index = 2, ReferenceMode = "<<<[1]>>>;<<<[2]>>>", Ratios = "2:3", AiCopy = true }
+                    new MainImageRowDraft { Index = 1, ReferenceMode = "Image 2", Ratios = "3:4;1:1;4:5", CopyText = "夏季新品" },
+                    new MainImageRowDraft { Index = 2, ReferenceMode = "Image 1;Image 2", Ratios = "2:3", AiCopy = true }
                 }
             };
 

@@ -86,22 +86,6 @@ namespace AIModelStudioWpf.Tests
         }
 
         [Fact]
-        public void MainImageRowsAsTheWindowWritesThemPickTheirImagesAndRatios()
-        {
-            string first = Plain(Color.Red), second = Plain(Color.Green), third = Plain(Color.Blue);
-            var draft = new MainImageDraft
-            {
-                ReferenceImages = new List<string> { first, second, third },
-                Rows = new List<MainImageRowDraft> { new MainImageRowDraft { Index = 1, ReferenceMode = "Image 1;Image 3", Ratios = "2:3;1:1" } }
-            };
-
-            List<PromptItem> items = MainImagePromptBuilder.Build(draft, new List<string> { second });
-
-            Assert.Equal(new[] { "1:1", "2:3" }, items.ConvertAll(i => i.Ratio).ToArray());
-            Assert.Equal(new List<string> { first, third }, items[0].ImagePaths);
-        }
-
-        [Fact]
         public void DetailBoardsTakeTheReferencesTheirButtonsName()
         {
             string model1 = Plain(Color.Red), model2 = Plain(Color.Green), front = Plain(Color.Blue), back = Plain(Color.Gray), detail = Plain(Color.Black);

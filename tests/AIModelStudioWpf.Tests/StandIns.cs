@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Threading.Tasks;
 using AIModelStudioWpf.StandIns;
+using Xunit;
 
 namespace AIModelStudioWpf.Tests
 {
@@ -63,5 +65,37 @@ namespace AIModelStudioWpf.Tests
             AccountChargeResult charge = await AccountClient.AuthorizeTaskAsync(session.Token, balanceType, feature, amount, Guid.NewGuid().ToString("N"), "t1", 1, AuthGate.AppVersion);
             return new[] { session.Token, charge.ApiKey };
         }
+    }
+
+    /// <summary>
+    /// The files of the user's app-data folder that the tests write: read before the group's
+    /// first test, and put back (or removed, if they weren't there) after its last.
+    /// </summary>
+    public sealed class AppDataFiles : IDisposable
+    {
+        private readonly Dictionary<string, byte[]> _found = new Dictionary<string, byte[]>();
+
+        public AppDataFiles()
+        {
+            foreach (string name in new[] { "config.json", "last-session.json", "last-session.json.bak", "video-tasks.json", Path.Combine("aistudio-billing", "billing_usage.json") })
+            {
+                string path = Path.Combine(ConfigStore.ConfigDir, name);
+                _found[path] = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (KeyValuePair<string, byte[]> file in _found)
+            {
+                if (file.Value != null) File.WriteAllBytes(file.Key, file.Value);
+                else if (File.Exists(file.Key)) File.Delete(file.Key);
+            }
+        }
+    }
+
+    [CollectionDefinition("Program state")]
+    public sealed class ProgramState : ICollectionFixture<AppDataFiles>
+    {
     }
 }

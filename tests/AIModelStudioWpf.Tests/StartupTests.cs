@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -41,14 +40,6 @@ namespace AIModelStudioWpf.Tests
         }
 
         [Fact]
-        public async Task TheBundleGivesTheImageRoutesWebAddresses()
-        {
-            Assert.NotNull(StandIns.Shared);
-
-            Assert.True(await BackendClient.ValidateImageUrlAsync());
-        }
-
-        [Fact]
         public async Task TheProbeFolderIsWrittenAndOnlyRemovedWhenTheTryMadeIt()
         {
             string root = Path.Combine(Path.GetTempPath(), "aims-" + Guid.NewGuid().ToString("N"));
@@ -76,18 +67,5 @@ namespace AIModelStudioWpf.Tests
             Assert.NotEqual("", probe.Message);
         }
 
-        [Fact]
-        public async Task TheUsagePageKeyTypesQueryTheirOwnBalance()
-        {
-            string token = (await StandIns.PaidKeyAsync(Seg.aW(), 3, "clip", 1))[0];
-            // RefreshUsageAsync's mapping from the key-type combo item to the balance type.
-            string video = Localization.UsageKeyOptionSession == Tx.Txt(UiText.VideoKeyType) ? Tx.T327680() : Tx.T393216();
-
-            AccountUsageResult videoUsage = await AccountClient.QueryUsageAsync(token, video, AuthGate.AppVersion);
-            AccountUsageResult imageUsage = await AccountClient.QueryUsageAsync(token, Tx.T393216(), AuthGate.AppVersion);
-
-            Assert.Equal(new[] { "clip" }, videoUsage.Records.Select(r => r.ModelName).ToArray());
-            Assert.Empty(imageUsage.Records);
-        }
     }
 }

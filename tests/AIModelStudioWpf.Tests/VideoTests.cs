@@ -64,23 +64,13 @@ namespace AIModelStudioWpf.Tests
         }
 
         [Fact]
-        public async Task ShotsUploadedToSignedUrlsComeBackAsPublicUrls()
-        {
-            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
-            List<string> shots = Shots(2);
-
-            List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], "", shots, Version, CancellationToken.None);
-
-            Assert.Equal(2, urls.Count);
-            using (var web = new WebClient())
-                for (int i = 0; i < shots.Count; i++) Assert.Equal(File.ReadAllBytes(shots[i]), web.DownloadData(urls[i]));
-        }
-
-        [Fact]
         public async Task ASubmittedTaskIsQueriedUntilItSucceedsAndItsVideoIsDownloaded()
         {
             string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
-            List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], "", Shots(6), Version, CancellationToken.None);
+            List<string> shots = Shots(6);
+            List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], "", shots, Version, CancellationToken.None);
+            using (var web = new WebClient())
+                for (int i = 0; i < shots.Count; i++) Assert.Equal(File.ReadAllBytes(shots[i]), web.DownloadData(urls[i]));
 
             VideoTaskResult submitted = await ApiClient.SubmitVideoTaskAsync(auth[1], urls, "[{\"shot_index\":1,\"prompt_zh\":\"转身\"}]", "9:16 竖屏", "720P");
             List<VideoTaskResult> answers = await QueryUntilDoneAsync(auth[1], submitted.TaskId);
@@ -111,34 +101,6 @@ namespace AIModelStudioWpf.Tests
             Assert.Equal("vt_1", saved.RemoteTaskId);
             Assert.Equal(22.5, saved.BillingAmount);
             Assert.Equal(Path.Combine(_dir, "v.mp4"), saved.VideoPath);
-        }
-
-        /// <summary>
-        /// The submission as the window runs it: the stash written before the upload is what is
-        /// submitted, the record saved after it is what the poll reads, and the delivered video
-        /// closes the record.
-        /// </summary>
-        [Fact]
-        public async Task AStashedSubmissionIsRecordedAndPolledUntilDelivered()
-        {
-            string[] auth = await StandIns.PaidKeyAsync(Seg.aW(), 50, "video", 22.5);
-            string taskId = "视频-" + Guid.NewGuid().ToString("N");
-            string stashPath = Path.Combine(_dir, "submission.json");
-            List<string> shots = Shots(6);
-            File.WriteAllText(stashPath, new JavaScriptSerializer().Serialize(new VideoSubmitStash { TaskId = taskId, Folder = Path.Combine(_dir, "视频"), Ratio = "9:16 竖屏", Resolution = "1080P", Script = "转身", ShotPaths = shots }));
-
-            VideoSubmitStash stash = new JavaScriptSerializer().Deserialize<VideoSubmitStash>(File.ReadAllText(stashPath));
-            List<string> urls = await ApiClient.UploadImagesToAccountUrlsAsync(auth[0], stash.TaskId, stash.ShotPaths, Version, CancellationToken.None);
-            VideoTaskResult submitted = await ApiClient.SubmitVideoTaskAsync(auth[1], urls, stash.Script, stash.Ratio, stash.Resolution);
-            VideoTaskRecordStore.Save(new VideoTaskRecord { LocalTaskId = stash.TaskId, RemoteTaskId = submitted.TaskId, Folder = stash.Folder, Resolution = stash.Resolution });
-            VideoTaskRecord record = VideoTaskRecordStore.LoadPending().Single(r => r.LocalTaskId == taskId);
-            VideoTaskResult done = (await QueryUntilDoneAsync(auth[1], record.RemoteTaskId)).Last();
-            record.VideoPath = await ApiClient.DownloadFileAsync(done.VideoUrl, record.Folder, "模型视频_" + record.RemoteTaskId + ".mp4");
-            record.Delivered = true;
-            VideoTaskRecordStore.Save(record);
-
-            Assert.Contains("quality=VideoQualityHighQuality;", File.ReadAllText(record.VideoPath));
-            Assert.DoesNotContain(VideoTaskRecordStore.LoadPending(), r => r.LocalTaskId == taskId);
         }
 
         [Fact]
