@@ -560,6 +560,9 @@ namespace AIModelStudioWpf
             {
                 DateTime now = DateTime.Now;
                 List<VideoUsageRecord> records = LoadUnsafe();
+                // A file that cannot be read now is left as it is rather than rewritten with the
+                // new record alone.
+                if (records == null) return;
                 records.Insert(0, new VideoUsageRecord
                 {
                     Time = now,
@@ -579,13 +582,13 @@ namespace AIModelStudioWpf
         {
             lock (SaveLock)
             {
-                return LoadUnsafe();
+                return LoadUnsafe() ?? new List<VideoUsageRecord>();
             }
         }
 
         /// <summary>
-        /// Callers must hold SaveLock. A missing, unreadable or malformed file yields an empty
-        /// list, so the next Add rewrites the file with just the new record.
+        /// Callers must hold SaveLock. A missing file yields an empty list, and an unreadable or
+        /// malformed one null.
         /// </summary>
         private static List<VideoUsageRecord> LoadUnsafe()
         {
@@ -598,7 +601,7 @@ namespace AIModelStudioWpf
             }
             catch
             {
-                return new List<VideoUsageRecord>();
+                return null;
             }
         }
     }

@@ -447,7 +447,11 @@ namespace AIModelStudioWpf
             // The response is logged only after redaction. The login and session bodies are hidden
             // entirely, and the authorize body is masked by pattern.
             ApiDebugLogger.Log(Seg.sH(), Seg.sG() + action + Seg.sj() + (int)resp.StatusCode + Seg.g() + sw.ElapsedMilliseconds + Seg.RP() + RedactAccountResponse(action, respText));
-            Dictionary<string, object> root = Json.DeserializeObject(string.IsNullOrWhiteSpace(respText) ? Seg.Sm() : respText) as Dictionary<string, object>;
+            Dictionary<string, object> root;
+            // A body that is no JSON, such as a gateway's HTML error page, leaves root null as a
+            // non-object body does, so the status check below still reports the status.
+            try { root = Json.DeserializeObject(string.IsNullOrWhiteSpace(respText) ? Seg.Sm() : respText) as Dictionary<string, object>; }
+            catch (ArgumentException) { root = null; }
             // For login and session calls, only whether the two Seg.sK() fields are non-blank is
             // logged, not their values.
             if (IsKeyFetchAction(action))
@@ -474,8 +478,8 @@ namespace AIModelStudioWpf
                 // status, so a 500 with no message yields Seg.sP() followed by 500.
                 throw new Exception(string.IsNullOrWhiteSpace(friendly) ? Seg.sP() + (int)resp.StatusCode : friendly);
             }
-            // The response succeeded, but the body was not a JSON object, or was blank and
-            // replaced by Seg.Sm(). Callers rely on a non-null root, so this throws.
+            // The response succeeded, but the body was not a JSON object or no JSON at all, or was
+            // blank and replaced by Seg.Sm(). Callers rely on a non-null root, so this throws.
             if (root == null) throw new Exception(Seg.sp());
             return root;
         }

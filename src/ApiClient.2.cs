@@ -1070,8 +1070,8 @@ namespace AIModelStudioWpf
 
         private static string DetectImageExtension(byte[] bytes, string fallback)
         {
-            // Fewer than 4 bytes always gives the fallback, and an empty fallback means ".png".
-            if (bytes == null || bytes.Length < 4) return string.IsNullOrWhiteSpace(fallback) ? ".png" : fallback;
+            // Fewer than 4 bytes always gives the fallback; an empty fallback means "not an image".
+            if (bytes == null || bytes.Length < 4) return fallback;
             // Formats are recognized from leading signature bytes only, and each test checks the
             // length it reads first.
             if (bytes.Length >= 3 && bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF) return ".jpg";
@@ -1079,7 +1079,7 @@ namespace AIModelStudioWpf
             if (bytes.Length >= 12 && bytes[0] == 0x52 && bytes[1] == 0x49 && bytes[2] == 0x46 && bytes[3] == 0x46 && bytes[8] == 0x57 && bytes[9] == 0x45 && bytes[10] == 0x42 && bytes[11] == 0x50) return ".webp";
             if (bytes.Length >= 6 && bytes[0] == 0x47 && bytes[1] == 0x49 && bytes[2] == 0x46 && bytes[3] == 0x38) return ".gif";
             if (bytes.Length >= 2 && bytes[0] == 0x42 && bytes[1] == 0x4D) return ".bmp";
-            return string.IsNullOrWhiteSpace(fallback) ? ".png" : fallback;
+            return fallback;
         }
     }
 }

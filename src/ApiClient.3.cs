@@ -72,7 +72,7 @@ namespace AIModelStudioWpf
                     // For the image subtask, cancellation is reported as a subtask timeout instead
                     // of the exception text. Any other failure keeps the exception message.
                     string forcedError = cancellationToken.IsCancellationRequested && logPrefix == "图片子任务"
-                        ? "子任务超时 " + 5 + " 分钟"
+                        ? "子任务超时 " + subtaskTimeoutMinutes + " 分钟"
                         : forcedEx.Message;
                     ApiDebugLogger.Log(
                         logPrefix + " 强制模型路线失败",
@@ -121,7 +121,7 @@ namespace AIModelStudioWpf
                     if (cancellationToken.IsCancellationRequested)
                     {
                         string timeoutMessage = logPrefix == "图片子任务"
-                            ? "子任务超时 " + 5 + " 分钟"
+                            ? "子任务超时 " + subtaskTimeoutMinutes + " 分钟"
                             : "用户已中断";
                         errors.Add(apiName + " 失败：" + timeoutMessage);
                         ApiDebugLogger.Log(

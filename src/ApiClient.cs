@@ -298,10 +298,10 @@ namespace AIModelStudioWpf
         static bool IsMale(string gender)
         {
             var value = gender ?? string.Empty;
-            // The gender text counts as male if it contains "男", or "male" in any letter case,
-            // anywhere in the string.
+            // The gender text counts as male if it contains "男", or the word "male" in any letter
+            // case, so "female" does not.
             return value.IndexOf("男", StringComparison.Ordinal) >= 0
-                || value.IndexOf("male", StringComparison.OrdinalIgnoreCase) >= 0;
+                || Regex.IsMatch(value, "\\bmale\\b", RegexOptions.IgnoreCase);
         }
 
         static int ParseAgeYears(string age)

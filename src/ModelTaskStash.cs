@@ -59,21 +59,23 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
-        /// Follows the same order and existence checks as GenerationImages.
+        /// Follows the same order, existence checks and skipping of repeated paths as
+        /// GenerationImages, so each label stands at its image's position.
         /// </summary>
         public List<string> GenerationImageLabels(bool isBack)
         {
             List<string> labels = new List<string>();
+            List<string> paths = new List<string>();
             if (!LowerBodyMode)
             {
-                AddImageLabelIfExists(labels, ModelFront, "模特正面照");
-                AddImageLabelIfExists(labels, ModelSide, "模特侧面照");
+                AddImageLabelIfExists(labels, paths, ModelFront, "模特正面照");
+                AddImageLabelIfExists(labels, paths, ModelSide, "模特侧面照");
             }
-            AddImageLabelIfExists(labels, ClothingFront, "衣物正面图");
+            AddImageLabelIfExists(labels, paths, ClothingFront, "衣物正面图");
             // isBack changes only this label. The back image is listed either way.
-            AddImageLabelIfExists(labels, ClothingBack, isBack ? "衣物背面图" : "衣物背面待生成");
-            AddImageLabelIfExists(labels, Detail, "细节局部图");
-            AddImageLabelIfExists(labels, Scene, "场景参考图");
+            AddImageLabelIfExists(labels, paths, ClothingBack, isBack ? "衣物背面图" : "衣物背面待生成");
+            AddImageLabelIfExists(labels, paths, Detail, "细节局部图");
+            AddImageLabelIfExists(labels, paths, Scene, "场景参考图");
             return labels;
         }
 
@@ -114,9 +116,13 @@ namespace AIModelStudioWpf
             if (!string.IsNullOrWhiteSpace(path) && File.Exists(path) && !paths.Contains(path)) paths.Add(path);
         }
 
-        private static void AddImageLabelIfExists(List<string> labels, string path, string label)
+        private static void AddImageLabelIfExists(List<string> labels, List<string> paths, string path, string label)
         {
-            if (!string.IsNullOrWhiteSpace(path) && File.Exists(path)) labels.Add(label);
+            if (!string.IsNullOrWhiteSpace(path) && File.Exists(path) && !paths.Contains(path))
+            {
+                paths.Add(path);
+                labels.Add(label);
+            }
         }
 
         private static void AddPoseIfExists(List<PoseImageInput> list, string path, string label)

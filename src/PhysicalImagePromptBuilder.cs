@@ -60,7 +60,7 @@ namespace AIModelStudioWpf
             // SKU, spec and colour go into the prompt as identification only. A later line asks
             // for them not to be rendered.
             string identity = "衣物正反两面图案识别为款号为 " + (sku ?? "").Trim() + " 规格为 " + (spec ?? "").Trim() + " 颜色为 " + (color ?? "").Trim();
-            lines.Add("画布比例必须严格为 " + ratio + "；画面要有拍摄视角变化，人物和镜头都可以变化；不要生成 1:1 比例");
+            lines.Add("画布比例必须严格为 " + ratio + "；画面要有拍摄视角变化，人物和镜头都可以变化" + (ratio == "1:1" ? "" : "；不要生成 1:1 比例"));
             lines.Add("基于上传的两张工程图片，分别是模特展示图衣物参考图");
             lines.Add("然后和衣物图片里面的衣物款式衣服纹路等进行合并融合");
             lines.Add("按照模特展示模特以及动作穿着衣服是图片的姿势，展示参考图中的衣物");

@@ -75,10 +75,10 @@ namespace AIModelStudioWpf
                     continue;
                 }
                 string prompt = templates[index - 1];
-                if (index == 6)
+                if (index == 7)
                 {
-                    // Added after filling and before Clean, so the size detail is not treated as a
-                    // template field.
+                    // The product specification board carries the size table. Added after filling
+                    // and before Clean, so the size detail is not treated as a template field.
                     prompt = prompt + "。表格必尊严格尺寸表，并且根据给出的尺寸表判断每个产品适配的尺寸" + Field(product.SizeDetail);
                 }
                 List<string> imagePaths = BoardImages(index, selections[i].ReferenceMode, allImages, clothingImages, modelImages);

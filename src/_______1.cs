@@ -64,6 +64,9 @@ namespace AIModelStudioWpf
             {
                 DateTime now = DateTime.Now;
                 List<BillingUsageRecord> rows = LoadUnsafe();
+                // A file that cannot be read now is left as it is rather than rewritten with the
+                // new record alone.
+                if (rows == null) return;
                 rows.Insert(0, new BillingUsageRecord
                 {
                     Time = now,
@@ -85,7 +88,7 @@ namespace AIModelStudioWpf
         {
             string scope = string.Equals(balanceType, "IMAGE", StringComparison.OrdinalIgnoreCase) ? "IMAGE" : "VIDEO";
             List<BillingUsageRecord> rows = new List<BillingUsageRecord>();
-            foreach (BillingUsageRecord row in LoadUnsafe())
+            foreach (BillingUsageRecord row in LoadUnsafe() ?? new List<BillingUsageRecord>())
             {
                 if (row != null && string.Equals(row.BalanceType, scope, StringComparison.OrdinalIgnoreCase)) rows.Add(row);
             }
@@ -101,7 +104,7 @@ namespace AIModelStudioWpf
                 List<BillingUsageRecord> rows = Json.Deserialize<List<BillingUsageRecord>>(raw);
                 return rows ?? new List<BillingUsageRecord>();
             }
-            catch { return new List<BillingUsageRecord>(); }
+            catch { return null; }
         }
     }
 

@@ -16,7 +16,7 @@ namespace AIModelStudioWpf.StandIns
         {
             public string Password;
             public double Image, Video;
-            public bool Full;
+            public bool Full, GatewayDown;
             public readonly List<Dictionary<string, object>> Records = new List<Dictionary<string, object>>();
         }
 
@@ -52,6 +52,12 @@ namespace AIModelStudioWpf.StandIns
         public void MakeFullAccount(string username)
         {
             lock (_gate) _users[username].Full = true;
+        }
+
+        /// <summary>Answers the signed-in calls of one user with a gateway's HTML error page (502).</summary>
+        public void SetGatewayDown(string username)
+        {
+            lock (_gate) _users[username].GatewayDown = true;
         }
 
         /// <summary>Clients that send an older app version are refused; blank allows every version.</summary>
@@ -117,6 +123,7 @@ namespace AIModelStudioWpf.StandIns
             string token = AuthorizationKey(context.Request);
             if (!_sessions.TryGetValue(token, out username)) { Fail(context, 401, "no_session", "not signed in"); return; }
             User user = _users[username];
+            if (user.GatewayDown) { Write(context, 502, "text/html", System.Text.Encoding.UTF8.GetBytes("<html><body><h1>502 Bad Gateway</h1></body></html>")); return; }
             switch (action)
             {
                 case "II": WriteJson(context, 200, Session(token, username)); break;

@@ -38,6 +38,10 @@ namespace AIModelStudioWpf.Tests
 
             Assert.Equal("wrong username or password", AccountClient.CleanErrorMessage(ex));
             Assert.False(AccountClient.IsVersionTooOldException(ex));
+
+            _account.SetGatewayDown(session.Username);
+            Exception down = await Assert.ThrowsAsync<Exception>(() => AccountClient.HeartbeatAsync(session.Token, "dev-1", Version));
+            Assert.Equal(Seg.sP() + 502, down.Message);
         }
 
         [Fact]

@@ -41,6 +41,10 @@ namespace AIModelStudioWpf.Tests
             Assert.Equal(new[] { "back", "front", "front" }, plans.Select(p => p.view).ToArray());
             Assert.Equal(new[] { 1, 2, 3 }, prompts.Select(p => p.Index).ToArray());
             Assert.Contains("front pose 3", prompts[2].Prompt);
+
+            string[] adultFemale = { "温柔浅笑", "自信从容", "放松自然", "安静优雅" };
+            List<PosePlan> female = await ApiClient.GeneratePosePlansAsync(auth[1], auth[0], Version, images, 2, 0, "female", "30", "", "", "连衣裙", "", "电商", false, false, false);
+            Assert.All(female, p => Assert.Contains(adultFemale, e => p.action_expression.EndsWith(", " + e)));
         }
 
         [Fact]

@@ -39,15 +39,19 @@ namespace AIModelStudioWpf.Tests
                 {
                     new PhysicalImageRowDraft { Index = 1, ModelImage = "m.png", ClothingImage = "c.png", Ratios = "3:4", Sku = "A1", Spec = "XL", Color = "红" },
                     new PhysicalImageRowDraft { Index = 2, ModelImage = "m.png", ClothingImage = "" },
-                    new PhysicalImageRowDraft { Index = 3, ModelImage = "m2.png", ClothingImage = "c2.png", Ratios = "4:5" }
+                    new PhysicalImageRowDraft { Index = 3, ModelImage = "m2.png", ClothingImage = "c2.png", Ratios = "4:5" },
+                    new PhysicalImageRowDraft { Index = 4, ModelImage = "m3.png", ClothingImage = "c3.png", Ratios = "1:1" }
                 }
             };
 
             List<PromptItem> items = PhysicalImagePromptBuilder.Build(draft);
 
-            Assert.Equal(2, items.Count);
+            Assert.Equal(3, items.Count);
             Assert.Equal("3:4", items[0].Ratio);
             Assert.Equal("2:3", items[1].Ratio);
+            Assert.Contains("不要生成 1:1 比例", items[1].Prompt);
+            Assert.Contains("画布比例必须严格为 1:1", items[2].Prompt);
+            Assert.DoesNotContain("不要生成 1:1 比例", items[2].Prompt);
             Assert.Contains("款号为 A1 规格为 XL 颜色为 红", items[0].Prompt);
             Assert.Equal(new List<string> { "m.png", "c.png" }, items[0].ImagePaths);
             Assert.Equal("A1", PhysicalImagePromptBuilder.FirstSku(draft));

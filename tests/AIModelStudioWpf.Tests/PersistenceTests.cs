@@ -64,6 +64,11 @@ namespace AIModelStudioWpf.Tests
             Assert.Contains(images, r => r.ChargeId == "c-image" && r.Amount == 2.5);
             Assert.DoesNotContain(images, r => r.ChargeId == "c-video");
             Assert.Contains(videos, r => r.ChargeId == "c-video");
+
+            string file = Path.Combine(ConfigStore.ConfigDir, "aistudio-billing", "billing_usage.json");
+            File.WriteAllText(file, "[{\"ChargeId\":\"c-old\",\"Amount\":2},{\"ChargeId\":\"c-bad\",\"Amount\":\"two\"}]");
+            BillingUsageRecordStore.Add("image", "model-b", 1, 9, true, "charge", "c-new");
+            Assert.Contains("c-old", File.ReadAllText(file));
         }
     }
 }

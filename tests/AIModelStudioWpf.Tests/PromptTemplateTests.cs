@@ -78,10 +78,11 @@ namespace AIModelStudioWpf.Tests
             Assert.Equal(2, items.Count);
             Assert.Contains("style Coat A, product wool coat", items[0].Prompt);
             Assert.Contains("item number C-100, sizes S,M", items[0].Prompt);
-            Assert.EndsWith("S 60cm。", items[0].Prompt);
+            Assert.DoesNotContain("S 60cm", items[0].Prompt);
             Assert.Equal(new List<string> { front, back }, items[0].ImagePaths);
             Assert.Equal(2, items[1].Index);
             Assert.Contains("a model wearing wool coat", items[1].Prompt);
+            Assert.EndsWith("S 60cm。", items[1].Prompt);
             Assert.Empty(items[1].ImagePaths);
         }
     }
