@@ -252,7 +252,8 @@ namespace AIModelStudioWpf
 
         /// <summary>
         /// Returns a new bitmap in both branches, and the caller disposes it. Example: width 1000
-        /// at 3:4 needs 1333 rows, and a source that tall or taller is only copied.
+        /// at 3:4 needs 1333 rows, and a source that tall or taller is only copied; a shorter one
+        /// is centred at its own size on a white canvas of that height.
         /// </summary>
         private static Bitmap PrepareForRatio(Bitmap source, int rw, int rh)
         {
@@ -264,7 +265,7 @@ namespace AIModelStudioWpf
             {
                 ApplyArchiveDrawingQuality(g);
                 g.Clear(System.Drawing.Color.White);
-                g.DrawImage(source, new System.Drawing.Rectangle(0, 0, canvas.Width, canvas.Height));
+                g.DrawImage(source, new System.Drawing.Rectangle(0, (canvas.Height - source.Height) / 2, source.Width, source.Height));
             }
             return canvas;
         }

@@ -401,7 +401,7 @@ namespace AIModelStudioWpf
 											downloadFailed++;
 											Action action3 = delegate
 											{
-												this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusSucceeded, FixedPricingModel.ValueNotAvailable, "任务ID=" + currentRecord.LocalTaskId + "；未下载成功");
+												this.UpdateVideoTaskQueryRow(currentRecord, FixedPricingModel.QueryStatusSucceeded, "任务ID=" + currentRecord.LocalTaskId + "；未下载成功", "");
 											};
 											this.Dispatcher.BeginInvoke(action3, new object[0]);
 											Action action4 = delegate

@@ -26,6 +26,9 @@ namespace AIModelStudioWpf
             _restore = restore;
             _delete = delete;
             UpdateDraft(draft);
+            // Releasing the left button anywhere on the tile restores the draft, read from Draft
+            // at that moment. Attached once here, as UpdateDraft may run again.
+            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         /// <summary>
@@ -106,10 +109,6 @@ namespace AIModelStudioWpf
             // In a custom format ":" is the culture's time separator, so this text can vary with
             // culture; "-" is literal.
             canvas.Children.Add(Label("\u4FDD\u5B58\u65F6\u95F4 " + draft.CreatedAt.ToString("yyyy-MM-dd HH:mm"), 36, 198, 190, 22, 10.5, FontWeights.Normal, Colors.Muted));
-
-            // Releasing the left button anywhere on the tile restores the draft, read from Draft
-            // at that moment.
-            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         /// <summary>
@@ -157,6 +156,7 @@ namespace AIModelStudioWpf
             _restore = restore;
             _delete = delete;
             UpdateDraft(draft);
+            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         public void UpdateDraft(DetailDraft draft)
@@ -216,8 +216,6 @@ namespace AIModelStudioWpf
             AddPair(canvas, "\u5C3A\u5BF8", draft.SizeInfo, 36, 136);
             // Shows the enabled count followed by a unit suffix.
             AddPair(canvas, "\u5DF2\u542F\u7528", CountEnabled(draft.BoardEnabled).ToString() + " \u5F20", 36, 162);
-
-            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         /// <summary>
@@ -282,6 +280,7 @@ namespace AIModelStudioWpf
             _restore = restore;
             _delete = delete;
             UpdateDraft(draft);
+            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         public void UpdateDraft(MainImageDraft draft)
@@ -340,8 +339,6 @@ namespace AIModelStudioWpf
             AddPair(canvas, "\u4EA7\u7269\u6570", (draft.Rows == null ? 0 : draft.Rows.Count).ToString() + " \u4E2A", 36, 110);
             AddPair(canvas, "\u9884\u8BA1\u53F0\u6570", CountImages(draft).ToString() + " \u5F20", 36, 136);
             canvas.Children.Add(Label("\u4FDD\u5B58\u65F6\u95F4 " + draft.CreatedAt.ToString("yyyy-MM-dd HH:mm"), 36, 168, 190, 22, 10.5, FontWeights.Normal, Colors.Muted));
-
-            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         /// <summary>
@@ -413,6 +410,7 @@ namespace AIModelStudioWpf
             _restore = restore;
             _delete = delete;
             UpdateDraft(draft);
+            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         public void UpdateDraft(PhysicalImageDraft draft)
@@ -471,8 +469,6 @@ namespace AIModelStudioWpf
             AddPair(canvas, "\u56FE\u7247\u6570", (draft != null && draft.Rows != null ? draft.Rows.Count : 0).ToString() + " \u4E2A", 36, 110);
             AddPair(canvas, "\u9884\u8BA1\u53F0\u6570", CountImages(draft).ToString() + " \u5F20", 36, 136);
             canvas.Children.Add(Label("\u4FDD\u5B58\u65F6\u95F4 " + draft.CreatedAt.ToString("yyyy-MM-dd HH:mm"), 36, 168, 190, 22, 10.5, FontWeights.Normal, Colors.Muted));
-
-            MouseLeftButtonUp += delegate { if (_restore != null) _restore(Draft); };
         }
 
         /// <summary>

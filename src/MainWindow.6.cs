@@ -211,6 +211,7 @@ namespace AIModelStudioWpf
             string[] rows = text.Split(new char[] { '\n' }, StringSplitOptions.None);
             int columnCount = 7;
             int start = 0;
+            int skip = 0;
             if (rows.Length > 0)
             {
                 string[] first = rows[0].Split(new char[] { '\t', '|', ',' }, StringSplitOptions.None);
@@ -218,9 +219,12 @@ namespace AIModelStudioWpf
                 // writing starts at index 7, the first data row, and the header cells keep their
                 // text. Otherwise the first text row overwrites the header cells.
                 if (first.Length > 0 && LooksLikeSizeValue(first[0])) start = columnCount;
+                // A header line, as DetailSizeTableText writes first, is not written again: the
+                // data rows under it fill the table from its first data row.
+                if (first.Length > 0 && Regex.IsMatch(first[0].Trim(), @"^(尺码|平铺测量|cm|CM)$")) skip = 1;
             }
             int index = start;
-            for (int r = 0; r < rows.Length && index < _detailSizeCells.Count; r++)
+            for (int r = skip; r < rows.Length && index < _detailSizeCells.Count; r++)
             {
                 string[] cols = rows[r].Split(new char[] { '\t', '|', ',' }, StringSplitOptions.None);
                 for (int c = 0; c < cols.Length && c < columnCount && index < _detailSizeCells.Count; c++)
@@ -230,7 +234,7 @@ namespace AIModelStudioWpf
                 }
                 // Each text row restarts at its own 7-cell block. A short row leaves the rest of
                 // its cells as they were, and fields past the seventh are dropped.
-                index = start + (r + 1) * columnCount;
+                index = start + (r + 1 - skip) * columnCount;
             }
         }
 

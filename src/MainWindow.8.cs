@@ -884,9 +884,9 @@ namespace AIModelStudioWpf
         }
 
         /// <summary>
-        /// CurrentConfig carries the API keys and login fields over from _config, so saving
-        /// settings never changes them. Only the settings fields are copied back, and other _config
-        /// fields keep their in-memory values.
+        /// CurrentConfig carries the API keys, login fields and cached balances over from _config,
+        /// so saving settings never changes them. Only the settings fields are copied back, and
+        /// other _config fields keep their in-memory values.
         /// </summary>
         private void SaveSettings()
         {
@@ -937,7 +937,10 @@ namespace AIModelStudioWpf
                 AuthToken = _config.AuthToken,
                 AuthUsername = _config.AuthUsername,
                 AuthDeviceId = _config.AuthDeviceId,
-                AuthRememberLogin = _config.AuthRememberLogin
+                AuthRememberLogin = _config.AuthRememberLogin,
+                HasAccountBalances = _config.HasAccountBalances,
+                ImageBalance = _config.ImageBalance,
+                VideoBalance = _config.VideoBalance
             };
         }
 

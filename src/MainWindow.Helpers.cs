@@ -1022,7 +1022,8 @@ namespace AIModelStudioWpf
                 Description = item.Description,
                 Gender = item.Gender,
                 Age = item.Age,
-                Label = item.Label
+                Label = item.Label,
+                IsResultPrompt = item.IsResultPrompt
             };
         }
 

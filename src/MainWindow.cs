@@ -196,6 +196,7 @@ namespace AIModelStudioWpf
         private Border _inputBlocker;
         private bool _operationInputBlocked;
         private int _operationStateSaveSerial;
+        private readonly object _operationStateSaveLock = new object();
         private Border _accountOverlay;
         private TextBox _loginUserBox;
         private PasswordBox _loginPasswordBox;

@@ -293,15 +293,19 @@ namespace AIModelStudioWpf
                 OperationState state = CaptureOperationState();
                 // Each request takes a new serial. A background save whose serial is no longer the
                 // latest returns without writing, so a burst of changes writes only the most
-                // recent capture.
+                // recent capture. The check and the write share one lock, so an older capture
+                // cannot pass the check and then write over a newer one.
                 int serial = Interlocked.Increment(ref _operationStateSaveSerial);
                 Task.Run(delegate
                 {
-                    if (Volatile.Read(ref _operationStateSaveSerial) != serial)
+                    lock (_operationStateSaveLock)
                     {
-                        return;
+                        if (Volatile.Read(ref _operationStateSaveSerial) != serial)
+                        {
+                            return;
+                        }
+                        OperationStateStore.Save(state);
                     }
-                    OperationStateStore.Save(state);
                 });
             }
             catch
@@ -319,8 +323,11 @@ namespace AIModelStudioWpf
             {
                 // Bumping the serial makes any queued background save drop out before this
                 // synchronous write happens.
-                Interlocked.Increment(ref _operationStateSaveSerial);
-                OperationStateStore.Save(CaptureOperationState());
+                lock (_operationStateSaveLock)
+                {
+                    Interlocked.Increment(ref _operationStateSaveSerial);
+                    OperationStateStore.Save(CaptureOperationState());
+                }
             }
             catch
             {

@@ -24,6 +24,8 @@ namespace AIModelStudioWpf
             _restore = restore;
             _delete = delete;
             UpdateDraft(draft);
+            // Attached once here, as UpdateDraft may run again.
+            MouseLeftButtonUp += (_, __) => _restore?.Invoke(Draft);
         }
 
         /// <summary>
@@ -93,7 +95,6 @@ namespace AIModelStudioWpf
             // Counts as set when either the plain text or the JSON form of the script has content.
             AddPair(canvas, "脚本：", !string.IsNullOrWhiteSpace(draft.ScriptText) || !string.IsNullOrWhiteSpace(draft.ScriptJson) ? "已设置" : "无", 36, 136);
             AddPair(canvas, "分镜数量：", CountPaths(draft.ShotPaths) + " 张", 36, 162);
-            MouseLeftButtonUp += (_, __) => _restore?.Invoke(Draft);
         }
 
         /// <summary>
