@@ -118,11 +118,9 @@ namespace AIModelStudioWpf
 
         private static void AddImageLabelIfExists(List<string> labels, List<string> paths, string path, string label)
         {
-            if (!string.IsNullOrWhiteSpace(path) && File.Exists(path) && !paths.Contains(path))
-            {
-                paths.Add(path);
-                labels.Add(label);
-            }
+            int count = paths.Count;
+            AddIfExists(paths, path);
+            if (paths.Count > count) labels.Add(label);
         }
 
         private static void AddPoseIfExists(List<PoseImageInput> list, string path, string label)
