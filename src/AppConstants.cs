@@ -9,7 +9,3 @@ namespace AIModelStudioWpf
     }
 }
 
-// ApiClient.6.cs imports this namespace; nothing is used from it.
-namespace AIModelStudioWpf.AppText
-{
-}

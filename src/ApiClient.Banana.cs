@@ -5,7 +5,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using AIModelStudioWpf.AppText;
 
 namespace AIModelStudioWpf
 {
