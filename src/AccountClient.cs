@@ -322,13 +322,13 @@ namespace AIModelStudioWpf
         private static string NormalizeRefundReason(string reason)
         {
             if (string.IsNullOrWhiteSpace(reason)) return Seg.a();
-            string values = reason.Trim();
-            Match idMatch = Regex.Match(values, Seg.IC(), RegexOptions.IgnoreCase);
+            string trimmed = reason.Trim();
+            Match idMatch = Regex.Match(trimmed, Seg.IC(), RegexOptions.IgnoreCase);
             if (idMatch.Success) return Seg.Ic() + idMatch.Groups[1].Value;
-            idMatch = Regex.Match(values, Seg.ID(), RegexOptions.IgnoreCase);
+            idMatch = Regex.Match(trimmed, Seg.ID(), RegexOptions.IgnoreCase);
             if (idMatch.Success) return Seg.Ic() + idMatch.Groups[1].Value;
-            if (Regex.IsMatch(values, Seg.Id())) return Seg.Ic() + values;
-            return values.Length > 80 ? values.Substring(0, 80) : values;
+            if (Regex.IsMatch(trimmed, Seg.Id())) return Seg.Ic() + trimmed;
+            return trimmed.Length > 80 ? trimmed.Substring(0, 80) : trimmed;
         }
 
         /// <summary>

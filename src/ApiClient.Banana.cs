@@ -104,7 +104,7 @@ namespace AIModelStudioWpf
 
             // Fall back only when the primary failed within 30000 ms (30 s). A failure at 12000 ms
             // tries the backup; one at 45000 ms is rethrown without a retry.
-            if (primaryFailure.ElapsedMs <= 30000L)
+            if (primaryFailure.ElapsedMs <= BananaFastRetryThresholdMs)
             {
                 ApiDebugLogger.Log(UiText.BananaFallbackTag(), UiText.IndexPrefix() + index +
                     UiText.FallbackPrimaryLabel() + primaryModel +

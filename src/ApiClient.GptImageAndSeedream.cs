@@ -148,7 +148,6 @@ namespace AIModelStudioWpf
                 images.Add("data:" + mime + ";base64," + base64);
             }
 
-            var serializer = Json;
             // The service is asked for a link, but the base64 fallback below still applies if it
             // returns embedded data instead.
             var bodyObject = new Dictionary<string, object>
@@ -162,7 +161,7 @@ namespace AIModelStudioWpf
                 { "size", size },
                 { "watermark", false }
             };
-            var bodyText = serializer.Serialize(bodyObject);
+            var bodyText = Json.Serialize(bodyObject);
 
             ApiDebugLogger.Log("api route", "第 " + index + " 张: " + SeedreamGenerationUrl + ", size=" + size + ", outputDir=" + outputDir + ", refs=" + ApiDebugLogger.DescribeFiles(imagePaths) + ", rawJson=" + bodyText);
             var request = new HttpRequestMessage(HttpMethod.Post, SeedreamGenerationUrl);

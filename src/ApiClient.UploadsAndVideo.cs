@@ -154,7 +154,7 @@ namespace AIModelStudioWpf
         {
             // Returns outputPath, not the value GenerateBananaAsync produced.
             string filePath = await GenerateBananaAsync(apiKey, imagePaths, prompt, ratio, outputDir, 1);
-            SaveImageAsJpeNoSizeLimit(filePath, outputPath);
+            SaveImageAsJpegNoSizeLimit(filePath, outputPath);
             return outputPath;
         }
 
@@ -169,7 +169,7 @@ namespace AIModelStudioWpf
             // so the current directory is used instead.
             if (string.IsNullOrWhiteSpace(outputDir)) outputDir = Directory.GetCurrentDirectory();
 
-            string imageBase64 = await GenerateBananaAsync(
+            string generatedPath = await GenerateBananaAsync(
                 apiKey,
                 imagePaths,
                 prompt,
@@ -179,7 +179,7 @@ namespace AIModelStudioWpf
                 PrivateSecrets.BananaFastScenePose,
                 null);
             // 10485760 bytes is 10 × 1024 × 1024, a 10 MiB cap on the saved JPEG.
-            SaveImageAsJpeUnderLimit(imageBase64, outputPath, 10485760L);
+            SaveImageAsJpegUnderLimit(generatedPath, outputPath, 10485760L);
             return outputPath;
         }
 
@@ -215,8 +215,7 @@ namespace AIModelStudioWpf
             payload.Add(PrivateSecrets.VideoRequestParamLength, string.Equals(resolution, PrivateSecrets.VideoQualityStandard, StringComparison.OrdinalIgnoreCase) || string.Equals(resolution, PrivateSecrets.VideoQualityStandardDisplay, StringComparison.OrdinalIgnoreCase) ? PrivateSecrets.VideoQualityStandardDisplay : PrivateSecrets.VideoQualityHighQuality);
             payload.Add(PrivateSecrets.VideoRequestParamRatio, NormalizeSeedanceAspectRatio(aspectRatio));
 
-            Dictionary<string, object> payloadMap = payload;
-            string payloadJson = Json.Serialize(payloadMap);
+            string payloadJson = Json.Serialize(payload);
             ApiDebugLogger.Log(PrivateSecrets.LogVideoTaskRequest, PrivateSecrets.LogVideoTaskRequestUrlPrefix + VideoSubmitUrl + PrivateSecrets.LogVideoTaskRequestBodyPrefix + payloadJson);
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, VideoSubmitUrl);
             request.Headers.Authorization = new AuthenticationHeaderValue(PrivateSecrets.ApiAuthorizationScheme, apiKey);

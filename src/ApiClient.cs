@@ -665,7 +665,7 @@ namespace AIModelStudioWpf
         /// first, and transparent areas come out white. The output size matches the source pixel
         /// for pixel.
         /// </summary>
-        static void SaveImageAsJpeNoSizeLimit(string sourcePath, string targetPath)
+        static void SaveImageAsJpegNoSizeLimit(string sourcePath, string targetPath)
         {
             if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath)) throw new FileNotFoundException("图片文件不存在。", sourcePath);
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
@@ -686,7 +686,7 @@ namespace AIModelStudioWpf
         /// Same white flattening as above; ModelDetailReferenceProcessor then chooses the encoding
         /// that fits maxBytes.
         /// </summary>
-        static void SaveImageAsJpeUnderLimit(string sourcePath, string targetPath, long maxBytes)
+        static void SaveImageAsJpegUnderLimit(string sourcePath, string targetPath, long maxBytes)
         {
             if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath)) throw new FileNotFoundException("图片文件不存在。", sourcePath);
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
@@ -813,7 +813,7 @@ namespace AIModelStudioWpf
             Directory.CreateDirectory(outputDir);
             var path = Path.Combine(outputDir, "主图生成(" + (index + 1) + ").png");
             File.WriteAllBytes(path, bytes);
-            SaveImageAsJpeNoSizeLimit(path, Path.ChangeExtension(path, ".jpg"));
+            SaveImageAsJpegNoSizeLimit(path, Path.ChangeExtension(path, ".jpg"));
             return path;
         }
 

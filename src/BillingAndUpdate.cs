@@ -52,7 +52,7 @@ namespace AIModelStudioWpf
 
     internal static class BillingUsageRecordStore
     {
-        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private static readonly object SaveLock = new object();
 
         private static string Dir { get { return Path.Combine(ConfigStore.ConfigDir, "aistudio-billing"); } }
@@ -143,7 +143,7 @@ namespace AIModelStudioWpf
     {
         private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("AIMS_UPDATE_MANIFEST_URL") ?? Hidden(104, 116, 116, 112, 115, 58, 47, 47, 117, 112, 100, 97, 116, 101, 115, 46, 101, 120, 97, 109, 112, 108, 101, 47, 117, 112, 100, 97, 116, 101, 47, 118, 101, 114, 115, 105, 111, 110, 46, 106, 115, 111, 110);
         private static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromSeconds(45) };
-        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         public static async Task<UpdateManifest> CheckAsync(string currentVersion)
         {
@@ -197,8 +197,8 @@ namespace AIModelStudioWpf
 
         private static bool IsNewer(string remote, string current)
         {
-            Version r, c;
-            if (Version.TryParse(NormalizeVersion(remote), out r) && Version.TryParse(NormalizeVersion(current), out c)) return r > c;
+            Version remoteVersion, currentVersion;
+            if (Version.TryParse(NormalizeVersion(remote), out remoteVersion) && Version.TryParse(NormalizeVersion(current), out currentVersion)) return remoteVersion > currentVersion;
             return string.Compare(remote ?? "", current ?? "", StringComparison.OrdinalIgnoreCase) > 0;
         }
 

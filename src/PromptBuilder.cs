@@ -808,9 +808,9 @@ namespace AIModelStudioWpf
             {
                 // Next(5) == 0 holds for one draw in five, so about 20% of fallback cases take a
                 // still pose.
-                bool standingStillAtMost5Percent = Rng.Next(5) == 0;
+                bool standingStill = Rng.Next(5) == 0;
 
-                if (standingStillAtMost5Percent)
+                if (standingStill)
                 {
                     string[] poses = new string[]
                     {
@@ -1072,9 +1072,7 @@ namespace AIModelStudioWpf
 
         private static string BuildGenericLimbText(string first, string second)
         {
-            string a = StripLimbSide(CleanActionText(first));
-            string b = StripLimbSide(CleanActionText(second));
-            return JoinShort(a, b);
+            return JoinShort(StripLimbSide(CleanActionText(first)), StripLimbSide(CleanActionText(second)));
         }
 
         private static string BuildFaceText(string faceDirection, string eyeDirection, string mouth, string eyes)
@@ -1371,12 +1369,10 @@ namespace AIModelStudioWpf
         {
             if (string.IsNullOrWhiteSpace(extra)) return string.Empty;
 
-            string text = extra
+            return extra
                 .Replace(PT_BOUND_190, string.Empty)
                 .Replace(CB_TAG_3, string.Empty)
                 .Trim(CHAR_TRIM_LIST_2);
-
-            return text;
         }
 
         /// <summary>
@@ -1435,10 +1431,9 @@ namespace AIModelStudioWpf
                 if (isBack)
                 {
                     List<PoseSpec> backPoses = new List<PoseSpec>();
-                    PoseSpec[] all = source;
-                    for (int i = 0; i < all.Length; i++)
+                    for (int i = 0; i < source.Length; i++)
                     {
-                        PoseSpec item = all[i];
+                        PoseSpec item = source[i];
                         if (item.Full.Contains(PT_BOUND_202) || item.Full.Contains(PT_BOUND_271))
                         {
                             backPoses.Add(item);
@@ -1451,10 +1446,9 @@ namespace AIModelStudioWpf
                 }
 
                 List<PoseSpec> normalPoses = new List<PoseSpec>();
-                PoseSpec[] allPoses = source;
-                for (int i = 0; i < allPoses.Length; i++)
+                for (int i = 0; i < source.Length; i++)
                 {
-                    PoseSpec item = allPoses[i];
+                    PoseSpec item = source[i];
                     if (!item.Full.Contains(PT_BOUND_202) && !item.Full.Contains(PT_BOUND_271))
                     {
                         normalPoses.Add(item);
@@ -1493,8 +1487,7 @@ namespace AIModelStudioWpf
         {
             if (cropMode == CropMode.Lower)
             {
-                string baseProfile = NormalizeStyleName(style);
-                return baseProfile + PT_BOUND_203;
+                return NormalizeStyleName(style) + PT_BOUND_203;
             }
             return ResolveStyleProfile(style);
         }

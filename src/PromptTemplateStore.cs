@@ -72,10 +72,10 @@ namespace AIModelStudioWpf
         private static void LoadFromCloud()
         {
             var total = Stopwatch.StartNew();
-            var client = LoadOrCreateClientRsa();
+            var clientRsa = LoadOrCreateClientRsa();
             // Header values cannot hold line breaks. AppendLine writes \r\n on Windows, so the PEM
             // lines are joined directly. Any bare \n left over becomes a two-character escape.
-            var publicPem = ToRsaPublicKeyPem(client.ExportParameters(false)).Replace("\r\n", "").Replace("\n", "\\n");
+            var publicPem = ToRsaPublicKeyPem(clientRsa.ExportParameters(false)).Replace("\r\n", "").Replace("\n", "\\n");
             var request = new HttpRequestMessage(HttpMethod.Get, "/getPrompt");
             request.Headers.TryAddWithoutValidation("X-AIP-RSA-Public-Key", publicPem);
             ApiDebugLogger.Log("Prompt", "请求开始 method=GET url=/getPrompt");
@@ -102,7 +102,7 @@ namespace AIModelStudioWpf
             var decryptStopwatch = Stopwatch.StartNew();
             // The true flag selects OAEP padding, so the service has to encrypt the content key
             // with this public key using OAEP.
-            var contentKey = client.Decrypt(Convert.FromBase64String(encryptedKey), true);
+            var contentKey = clientRsa.Decrypt(Convert.FromBase64String(encryptedKey), true);
             var plainBytes = DecryptBundle(bundleBytes, contentKey);
             // GetString keeps a leading BOM as a character, so it is trimmed to let the parser
             // start at '{'.
