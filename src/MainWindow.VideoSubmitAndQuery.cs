@@ -176,7 +176,7 @@ namespace AIModelStudioWpf
 				// survives a restart during the upload.
 				this._tasks[taskId] = generationState;
 				this.SaveOperationStateSafe();
-				// The closures of the compiled form (MainWindow.13.cs) move the card rows, save the
+				// The closures in MainWindow.BackgroundJobs.cs move the card rows, save the
 				// task record and show a failure.
 				xl submission = new xl { videoCharge = videoCharge, taskId = taskId, folder = folder, savedGridPath = savedGridPath, submitStash = submitStash, submitStashDir = submitStashDir, card = card, aoc = this };
 				xl.xm stage = new xl.xm { aoe = submission };
