@@ -21,9 +21,9 @@ using System.Windows.Threading;
 namespace AIModelStudioWpf
 {
 internal sealed partial class MainWindow : Window {
-private sealed partial class wq
+private sealed partial class UsageRefresh
 {
-    internal partial struct wt : IAsyncStateMachine
+    internal partial struct UsageRefreshStateMachine : IAsyncStateMachine
     {
         void IAsyncStateMachine.MoveNext()
         {
@@ -31,26 +31,26 @@ private sealed partial class wq
             {
                 try
                 {
-                    wr state;
+                    UsageRefreshResult state;
                     TaskAwaiter<AccountUsageResult> awaiter;
                     // Any state other than 0 is a fresh entry. State 0 means resuming after the
                     // usage query was suspended, so the saved state object and awaiter are
                     // restored instead of querying again.
-                    if (ama != 0)
+                    if (machineState != 0)
                     {
-                        amd = new wr();
-                        amd.alw = amc;
-                        state = amd;
-                        awaiter = AccountClient.QueryUsageAsync(amc.token, amc.balanceType, vg.abn.Rw()).GetAwaiter();
+                        success = new UsageRefreshResult();
+                        success.refresh = refresh;
+                        state = success;
+                        awaiter = AccountClient.QueryUsageAsync(refresh.token, refresh.balanceType, vg.abn.Rw()).GetAwaiter();
                         if (!awaiter.IsCompleted)
                         {
                             // The state object and awaiter are stored in fields before suspending,
                             // because this struct's locals do not survive the return below.
                             // MoveNext runs again when the query completes.
-                            amf = state;
-                            ama = 0;
-                            ame = awaiter;
-                            amb.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                            pendingSuccess = state;
+                            machineState = 0;
+                            pendingAwaiter = awaiter;
+                            builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                             return;
                         }
                     }
@@ -59,44 +59,44 @@ private sealed partial class wq
                         // Both fields are cleared once restored so that the finished awaiter and
                         // state object are not held after resuming. Setting -1 marks the machine
                         // as running.
-                        state = (wr)amf;
-                        amf = null;
-                        awaiter = ame;
-                        ame = default(TaskAwaiter<AccountUsageResult>);
-                        ama = -1;
+                        state = (UsageRefreshResult)pendingSuccess;
+                        pendingSuccess = null;
+                        awaiter = pendingAwaiter;
+                        pendingAwaiter = default(TaskAwaiter<AccountUsageResult>);
+                        machineState = -1;
                     }
-                    // The result must be stored on the state object before alx is queued, because
-                    // alx runs later on the UI thread and reads it from there.
+                    // The result must be stored on the state object before Show is queued, because
+                    // Show runs later on the UI thread and reads it from there.
                     state.result = awaiter.GetResult();
-                    amc.alu.Dispatcher.BeginInvoke(new Action(amd.alx));
+                    refresh.owner.Dispatcher.BeginInvoke(new Action(success.Show));
                 }
                 catch (Exception ex)
                 {
-                    ws failure = new ws();
-                    failure.aly = amc;
+                    UsageRefreshFailure failure = new UsageRefreshFailure();
+                    failure.refresh = refresh;
                     failure.ex = ex;
-                    amc.alu.Dispatcher.BeginInvoke(new Action(failure.alz));
+                    refresh.owner.Dispatcher.BeginInvoke(new Action(failure.Show));
                 }
             }
             catch (Exception ex)
             {
                 // -2 marks the machine finished on both the faulted path and the normal path.
-                ama = -2;
-                amb.SetException(ex);
+                machineState = -2;
+                builder.SetException(ex);
                 return;
             }
-            ama = -2;
-            amb.SetResult();
+            machineState = -2;
+            builder.SetResult();
         }
         [DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            amb.SetStateMachine(stateMachine);
+            builder.SetStateMachine(stateMachine);
         }
     }
 }
 
-private sealed partial class wq
+private sealed partial class UsageRefresh
 {
     public string keyLabel;
 
@@ -104,50 +104,50 @@ private sealed partial class wq
 
     public string balanceType;
 
-    public MainWindow alu;
+    public MainWindow owner;
 
-    internal sealed class wr
+    internal sealed class UsageRefreshResult
     {
-        public wq alw;
+        public UsageRefresh refresh;
         public AccountUsageResult result;
         /// <summary>
         /// Runs on the UI thread once the query has answered. The loading flag is cleared only
         /// after the result is shown, so a new refresh cannot start before it.
         /// </summary>
-        public void alx()
+        public void Show()
         {
-            alw.alu.ApplyAccountUsageResult(alw.keyLabel, result);
-            alw.alu._usageLoading = false;
+            refresh.owner.ApplyAccountUsageResult(refresh.keyLabel, result);
+            refresh.owner._usageLoading = false;
         }
     }
 
-    internal sealed class ws
+    internal sealed class UsageRefreshFailure
     {
-        public wq aly;
+        public UsageRefresh refresh;
         public Exception ex;
         /// <summary>
         /// A failed query shows the local billing records instead, as RefreshUsageAsync does.
         /// </summary>
-        public void alz()
+        public void Show()
         {
-            aly.alu.ApplyBillingUsageResult(aly.keyLabel);
-            aly.alu._usageLoading = false;
+            refresh.owner.ApplyBillingUsageResult(refresh.keyLabel);
+            refresh.owner._usageLoading = false;
         }
     }
 
-    internal partial struct wt
+    internal partial struct UsageRefreshStateMachine
     {
-        public int ama;
+        public int machineState;
 
-        public AsyncTaskMethodBuilder amb;
+        public AsyncTaskMethodBuilder builder;
 
-        public wq amc;
+        public UsageRefresh refresh;
 
-        private wr amd;
+        private UsageRefreshResult success;
 
-        private TaskAwaiter<AccountUsageResult> ame;
+        private TaskAwaiter<AccountUsageResult> pendingAwaiter;
 
-        private object amf;
+        private object pendingSuccess;
     }
 }
 
@@ -438,7 +438,7 @@ private sealed class VideoGridJob
     }
 }
 
-private sealed partial class xl
+private sealed partial class VideoSubmission
 {
     public AccountChargeResult videoCharge;
     public string taskId;
@@ -447,98 +447,98 @@ private sealed partial class xl
     public VideoSubmitStash submitStash;
     public string submitStashDir;
     public TaskProgressCard card;
-    public MainWindow aoc;
+    public MainWindow owner;
 
     [DebuggerStepThrough]
-    [AsyncStateMachine(typeof(xp))]
-    public Task aod()
+    [AsyncStateMachine(typeof(VideoSubmissionStateMachine))]
+    public Task RunAsync()
     {
         // The state machine starts at -1, meaning not yet run, and the caller receives the
         // builder's task.
-        xp a = default(xp);
-        a.aor = this;
-        a.aoq = AsyncTaskMethodBuilder.Create();
-        a.aop = -1;
-        AsyncTaskMethodBuilder b = a.aoq;
-        b.Start(ref a);
-        return a.aoq.Task;
+        VideoSubmissionStateMachine machine = default(VideoSubmissionStateMachine);
+        machine.submission = this;
+        machine.builder = AsyncTaskMethodBuilder.Create();
+        machine.machineState = -1;
+        AsyncTaskMethodBuilder builder = machine.builder;
+        builder.Start(ref machine);
+        return machine.builder.Task;
     }
 
-    internal sealed class xm
+    internal sealed class VideoSubmitProgress
     {
-        public xl aoe;
+        public VideoSubmission submission;
         /// <summary>
         /// This records how far submission got. The failure handler uses it to decide which rows to
         /// mark failed.
         /// </summary>
         public int videoStage;
-        public void aof()
+        public void ShowPreparing()
         {
-            aoe.card.UpdateRow(1, vg.abn.Fq(), vg.abn.VB(), vg.abn.a());
+            submission.card.UpdateRow(1, vg.abn.Fq(), vg.abn.VB(), vg.abn.a());
         }
         /// <summary>
-        /// Row 1 is marked done and shows the saved grid path, and row 2 starts. aoh advances the
-        /// same way from row 2 to row 3.
+        /// Row 1 is marked done and shows the saved grid path, and row 2 starts. ShowSubmitting
+        /// advances the same way from row 2 to row 3.
         /// </summary>
-        public void aog()
+        public void ShowUploading()
         {
-            aoe.card.UpdateRow(1, vg.abn.hL(), vg.abn.a(), aoe.savedGridPath);
-            aoe.card.UpdateRow(2, vg.abn.Fq(), vg.abn.a(), vg.abn.a());
-            aoe.aoc.SetVideoStatus(vg.abn.Vb());
+            submission.card.UpdateRow(1, vg.abn.hL(), vg.abn.a(), submission.savedGridPath);
+            submission.card.UpdateRow(2, vg.abn.Fq(), vg.abn.a(), vg.abn.a());
+            submission.owner.SetVideoStatus(vg.abn.Vb());
         }
-        public void aoh()
+        public void ShowSubmitting()
         {
-            aoe.card.UpdateRow(2, vg.abn.hL(), vg.abn.a(), vg.abn.a());
-            aoe.card.UpdateRow(3, vg.abn.Fq(), vg.abn.a(), vg.abn.a());
-            aoe.aoc.SetVideoStatus(vg.abn.VC());
+            submission.card.UpdateRow(2, vg.abn.hL(), vg.abn.a(), vg.abn.a());
+            submission.card.UpdateRow(3, vg.abn.Fq(), vg.abn.a(), vg.abn.a());
+            submission.owner.SetVideoStatus(vg.abn.VC());
         }
     }
-    internal sealed class xn {
-        public xm aoi; public xl aoj; public Exception submissionError; public bool refundSucceeded;
+    internal sealed class VideoSubmitFailure {
+        public VideoSubmitProgress progress; public VideoSubmission submission; public Exception submissionError; public bool refundSucceeded;
         /// <summary>
         /// Stage 1 or lower fails rows 1 through 4, stage 2 fails rows 2 through 4, and stage 3
         /// fails rows 3 and 4. Rows before the failing stage keep their state. For any higher stage
         /// only the status, billing and saved state change. The refund note is appended only when
         /// refundSucceeded is true.
         /// </summary>
-        public void aok() { if (aoi.videoStage <= 1) { aoj.card.UpdateRow(1, vg.abn.gC(), submissionError.Message, vg.abn.a()); aoj.card.UpdateRow(2, vg.abn.gC(), vg.abn.Vc(), vg.abn.a()); aoj.card.UpdateRow(3, vg.abn.gC(), vg.abn.VD(), vg.abn.a()); aoj.card.UpdateRow(4, vg.abn.gC(), vg.abn.VD(), vg.abn.a()); } else if (aoi.videoStage == 2) { aoj.card.UpdateRow(2, vg.abn.gC(), submissionError.Message, vg.abn.a()); aoj.card.UpdateRow(3, vg.abn.gC(), vg.abn.Vd(), vg.abn.a()); aoj.card.UpdateRow(4, vg.abn.gC(), vg.abn.VD(), vg.abn.a()); } else if (aoi.videoStage == 3) { aoj.card.UpdateRow(3, vg.abn.gC(), submissionError.Message, vg.abn.a()); aoj.card.UpdateRow(4, vg.abn.gC(), vg.abn.VE(), vg.abn.a()); } aoj.aoc.SetVideoStatus(vg.abn.Ve() + submissionError.Message + (refundSucceeded ? vg.abn.rQ() : vg.abn.a())); aoj.aoc.ApplyBillingUsageResult(vg.abn.dr()); aoj.aoc.SaveOperationStateSafe(); }
+        public void Show() { if (progress.videoStage <= 1) { submission.card.UpdateRow(1, vg.abn.gC(), submissionError.Message, vg.abn.a()); submission.card.UpdateRow(2, vg.abn.gC(), vg.abn.Vc(), vg.abn.a()); submission.card.UpdateRow(3, vg.abn.gC(), vg.abn.VD(), vg.abn.a()); submission.card.UpdateRow(4, vg.abn.gC(), vg.abn.VD(), vg.abn.a()); } else if (progress.videoStage == 2) { submission.card.UpdateRow(2, vg.abn.gC(), submissionError.Message, vg.abn.a()); submission.card.UpdateRow(3, vg.abn.gC(), vg.abn.Vd(), vg.abn.a()); submission.card.UpdateRow(4, vg.abn.gC(), vg.abn.VD(), vg.abn.a()); } else if (progress.videoStage == 3) { submission.card.UpdateRow(3, vg.abn.gC(), submissionError.Message, vg.abn.a()); submission.card.UpdateRow(4, vg.abn.gC(), vg.abn.VE(), vg.abn.a()); } submission.owner.SetVideoStatus(vg.abn.Ve() + submissionError.Message + (refundSucceeded ? vg.abn.rQ() : vg.abn.a())); submission.owner.ApplyBillingUsageResult(vg.abn.dr()); submission.owner.SaveOperationStateSafe(); }
     }
-    internal sealed class xo {
-        public xn aol; public xm aom; public xl aon; public VideoTaskResult result;
+    internal sealed class VideoSubmitSuccess {
+        public VideoSubmitFailure failure; public VideoSubmitProgress progress; public VideoSubmission submission; public VideoTaskResult result;
         /// <summary>
         /// The record starts as not delivered and stamps local time. With no video charge, the
         /// charge id is left empty and the amount is 0.
         /// </summary>
-        public void aoo() { if (aon.aoc._videoTaskIdBox != null) aon.aoc._videoTaskIdBox.Text = result.TaskId; aon.card.UpdateRow(3, vg.abn.hL(), vg.abn.a(), vg.abn.a()); aon.card.UpdateRow(4, vg.abn.Gz(), vg.abn.VF(), vg.abn.a()); VideoTaskRecordStore.Save(new VideoTaskRecord{ LocalTaskId = aon.taskId, RemoteTaskId = result.TaskId, Folder = aon.folder, Resolution = aon.submitStash.Resolution, SubmittedAt = DateTime.Now, Delivered = false, BillingChargeId = aon.videoCharge == null ? vg.abn.a() : aon.videoCharge.ChargeId, BillingAmount = aon.videoCharge == null ? 0d : aon.videoCharge.Amount }); aon.aoc.SetVideoStatus(vg.abn.Vf()); aon.aoc.SaveOperationStateSafe(); }
+        public void RecordSubmitted() { if (submission.owner._videoTaskIdBox != null) submission.owner._videoTaskIdBox.Text = result.TaskId; submission.card.UpdateRow(3, vg.abn.hL(), vg.abn.a(), vg.abn.a()); submission.card.UpdateRow(4, vg.abn.Gz(), vg.abn.VF(), vg.abn.a()); VideoTaskRecordStore.Save(new VideoTaskRecord{ LocalTaskId = submission.taskId, RemoteTaskId = result.TaskId, Folder = submission.folder, Resolution = submission.submitStash.Resolution, SubmittedAt = DateTime.Now, Delivered = false, BillingChargeId = submission.videoCharge == null ? vg.abn.a() : submission.videoCharge.ChargeId, BillingAmount = submission.videoCharge == null ? 0d : submission.videoCharge.Amount }); submission.owner.SetVideoStatus(vg.abn.Vf()); submission.owner.SaveOperationStateSafe(); }
     }
     [StructLayout(LayoutKind.Auto)]
-    internal partial struct xp : IAsyncStateMachine
+    internal partial struct VideoSubmissionStateMachine : IAsyncStateMachine
     {
-        public int aop;
+        public int machineState;
 
-        public AsyncTaskMethodBuilder aoq;
+        public AsyncTaskMethodBuilder builder;
 
-        public xl aor;
+        public VideoSubmission submission;
 
-        public string aos;
+        public string uploadDir;
 
-        public List<string> aot;
+        public List<string> shotPaths;
 
-        public List<string> aou;
-        public xo aov;
-        public xn aow;
-        public Action aox;
-        public Action aoy;
-        public Action aoz;
-        public xm apa;
+        public List<string> urls;
+        public VideoSubmitSuccess success;
+        public VideoSubmitFailure failure;
+        public Action showPreparing;
+        public Action showUploading;
+        public Action showSubmitting;
+        public VideoSubmitProgress progress;
 
-        private TaskAwaiter<List<string>> apb;
+        private TaskAwaiter<List<string>> pendingUpload;
 
-        private object apc;
+        private object error;
 
-        private TaskAwaiter<VideoTaskResult> apd;
+        private TaskAwaiter<VideoTaskResult> pendingSubmit;
 
-        private TaskAwaiter ape;
+        private TaskAwaiter pendingRefund;
 
         /// <summary>
         /// State -1 is the first entry, 0 resumes after the upload, 1 after the submit and 2 after
@@ -547,157 +547,157 @@ private sealed partial class xl
         /// </summary>
         void IAsyncStateMachine.MoveNext()
         {
-            int num = aop;
+            int resumeState = machineState;
             try
             {
-                if (num < 0 || num > 2)
+                if (resumeState < 0 || resumeState > 2)
                 {
-                    apa = new xm();
-                    apa.aoe = aor;
-                    aow = new xn();
-                    aow.aoi = apa;
-                    aow.aoj = aor;
-                    aor.aoc.BeginApiCalls(1);
-                    apa.videoStage = 1;
+                    progress = new VideoSubmitProgress();
+                    progress.submission = submission;
+                    failure = new VideoSubmitFailure();
+                    failure.progress = progress;
+                    failure.submission = submission;
+                    submission.owner.BeginApiCalls(1);
+                    progress.videoStage = 1;
                 }
                 try
                 {
-                    if (num != 2)
+                    if (resumeState != 2)
                     {
                         try
                         {
                             TaskAwaiter<VideoTaskResult> submitAwaiter;
-                            if (num != 1)
+                            if (resumeState != 1)
                             {
                                 TaskAwaiter<List<string>> uploadAwaiter;
-                                if (num != 0) aos = CreateVideoTempDir("视频上传");
+                                if (resumeState != 0) uploadDir = CreateVideoTempDir("视频上传");
                                 try
                                 {
-                                    if (num != 0)
+                                    if (resumeState != 0)
                                     {
-                                        aox = new Action(apa.aof);
-                                        aor.aoc.Dispatcher.BeginInvoke(aox);
+                                        showPreparing = new Action(progress.ShowPreparing);
+                                        submission.owner.Dispatcher.BeginInvoke(showPreparing);
                                         // A complete shot set is copied for upload; otherwise the saved
                                         // grid is split into six. Any other count ends the submission.
-                                        aot = HasCompleteVideoShotSet(aor.submitStash.ShotPaths, 6) ? CopyVideoShotsForUpload(aor.submitStash.ShotPaths, aos, 6) : aor.aoc.SplitVideoGrid(aor.submitStash.GridPath, aos, 6);
-                                        if (aot == null || aot.Count != 6) throw new Exception("未能获取完整的 6 张视频图片");
-                                        apa.videoStage = 2;
-                                        aoy = new Action(apa.aog);
-                                        aor.aoc.Dispatcher.BeginInvoke(aoy);
-                                        uploadAwaiter = ApiClient.UploadImagesToAccountUrlsAsync(aor.aoc._config.AuthToken, aor.taskId, aot, vg.abn.Rw(), System.Threading.CancellationToken.None).GetAwaiter();
+                                        shotPaths = HasCompleteVideoShotSet(submission.submitStash.ShotPaths, VideoReferenceShotCount) ? CopyVideoShotsForUpload(submission.submitStash.ShotPaths, uploadDir, VideoReferenceShotCount) : submission.owner.SplitVideoGrid(submission.submitStash.GridPath, uploadDir, VideoReferenceShotCount);
+                                        if (shotPaths == null || shotPaths.Count != VideoReferenceShotCount) throw new Exception("未能获取完整的 6 张视频图片");
+                                        progress.videoStage = 2;
+                                        showUploading = new Action(progress.ShowUploading);
+                                        submission.owner.Dispatcher.BeginInvoke(showUploading);
+                                        uploadAwaiter = ApiClient.UploadImagesToAccountUrlsAsync(submission.owner._config.AuthToken, submission.taskId, shotPaths, vg.abn.Rw(), System.Threading.CancellationToken.None).GetAwaiter();
                                         if (!uploadAwaiter.IsCompleted)
                                         {
-                                            aop = num = 0;
-                                            apb = uploadAwaiter;
-                                            aoq.AwaitUnsafeOnCompleted(ref uploadAwaiter, ref this);
+                                            machineState = resumeState = 0;
+                                            pendingUpload = uploadAwaiter;
+                                            builder.AwaitUnsafeOnCompleted(ref uploadAwaiter, ref this);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        uploadAwaiter = apb;
-                                        apb = default(TaskAwaiter<List<string>>);
-                                        aop = num = -1;
+                                        uploadAwaiter = pendingUpload;
+                                        pendingUpload = default(TaskAwaiter<List<string>>);
+                                        machineState = resumeState = -1;
                                     }
-                                    aou = uploadAwaiter.GetResult();
+                                    urls = uploadAwaiter.GetResult();
                                 }
                                 finally
                                 {
                                     // The upload folder is removed whether preparing or uploading
                                     // threw, but not while the machine waits for the upload.
-                                    if (num < 0) CleanupDirectoryQuiet(aos);
+                                    if (resumeState < 0) CleanupDirectoryQuiet(uploadDir);
                                 }
-                                apa.videoStage = 3;
-                                aoz = new Action(apa.aoh);
-                                aor.aoc.Dispatcher.BeginInvoke(aoz);
-                                submitAwaiter = ApiClient.SubmitVideoTaskAsync(aor.videoCharge.ApiKey, aou, aor.submitStash.Script, aor.submitStash.Ratio, aor.submitStash.Resolution).GetAwaiter();
+                                progress.videoStage = 3;
+                                showSubmitting = new Action(progress.ShowSubmitting);
+                                submission.owner.Dispatcher.BeginInvoke(showSubmitting);
+                                submitAwaiter = ApiClient.SubmitVideoTaskAsync(submission.videoCharge.ApiKey, urls, submission.submitStash.Script, submission.submitStash.Ratio, submission.submitStash.Resolution).GetAwaiter();
                                 if (!submitAwaiter.IsCompleted)
                                 {
-                                    aop = num = 1;
-                                    apd = submitAwaiter;
-                                    aoq.AwaitUnsafeOnCompleted(ref submitAwaiter, ref this);
+                                    machineState = resumeState = 1;
+                                    pendingSubmit = submitAwaiter;
+                                    builder.AwaitUnsafeOnCompleted(ref submitAwaiter, ref this);
                                     return;
                                 }
                             }
                             else
                             {
-                                submitAwaiter = apd;
-                                apd = default(TaskAwaiter<VideoTaskResult>);
-                                aop = num = -1;
+                                submitAwaiter = pendingSubmit;
+                                pendingSubmit = default(TaskAwaiter<VideoTaskResult>);
+                                machineState = resumeState = -1;
                             }
-                            aov = new xo();
-                            aov.aol = aow;
-                            aov.aom = apa;
-                            aov.aon = aor;
-                            aov.result = submitAwaiter.GetResult();
+                            success = new VideoSubmitSuccess();
+                            success.failure = failure;
+                            success.progress = progress;
+                            success.submission = submission;
+                            success.result = submitAwaiter.GetResult();
                             // Without the service's task id the task could never be queried, so it
                             // fails and is refunded.
-                            if (string.IsNullOrWhiteSpace(aov.result.TaskId)) throw new Exception("未能获取千问任务ID，视频任务未进入查询队列");
-                            aor.aoc.Dispatcher.BeginInvoke(new Action(aov.aoo));
+                            if (string.IsNullOrWhiteSpace(success.result.TaskId)) throw new Exception("未能获取千问任务ID，视频任务未进入查询队列");
+                            submission.owner.Dispatcher.BeginInvoke(new Action(success.RecordSubmitted));
                         }
                         catch (Exception ex)
                         {
-                            apc = ex;
-                            aow.submissionError = ex;
+                            error = ex;
+                            failure.submissionError = ex;
                         }
                     }
-                    if (num == 2 || aow.submissionError != null)
+                    if (resumeState == 2 || failure.submissionError != null)
                     {
                         try
                         {
                             TaskAwaiter refundAwaiter;
-                            if (num != 2)
+                            if (resumeState != 2)
                             {
-                                aow.refundSucceeded = false;
-                                refundAwaiter = aor.aoc.RefundChargeAsync(aor.videoCharge, "生成图片", aow.submissionError.Message).GetAwaiter();
+                                failure.refundSucceeded = false;
+                                refundAwaiter = submission.owner.RefundChargeAsync(submission.videoCharge, "生成图片", failure.submissionError.Message).GetAwaiter();
                                 if (!refundAwaiter.IsCompleted)
                                 {
-                                    aop = num = 2;
-                                    ape = refundAwaiter;
-                                    aoq.AwaitUnsafeOnCompleted(ref refundAwaiter, ref this);
+                                    machineState = resumeState = 2;
+                                    pendingRefund = refundAwaiter;
+                                    builder.AwaitUnsafeOnCompleted(ref refundAwaiter, ref this);
                                     return;
                                 }
                             }
                             else
                             {
-                                refundAwaiter = ape;
-                                ape = default(TaskAwaiter);
-                                aop = num = -1;
+                                refundAwaiter = pendingRefund;
+                                pendingRefund = default(TaskAwaiter);
+                                machineState = resumeState = -1;
                             }
                             refundAwaiter.GetResult();
-                            aow.refundSucceeded = true;
+                            failure.refundSucceeded = true;
                         }
                         catch (Exception ex)
                         {
                             // A refund error is only logged; the failure is still shown.
-                            ApiDebugLogger.Log("退款失败-视频提交", "任务ID=" + aor.taskId + " 错误=" + ex);
+                            ApiDebugLogger.Log("退款失败-视频提交", "任务ID=" + submission.taskId + " 错误=" + ex);
                         }
-                        aor.aoc.Dispatcher.BeginInvoke(new Action(aow.aok));
+                        submission.owner.Dispatcher.BeginInvoke(new Action(failure.Show));
                     }
                 }
                 finally
                 {
-                    if (num < 0)
+                    if (resumeState < 0)
                     {
-                        aor.aoc.EndApiCall();
-                        CleanupDirectoryQuiet(aor.submitStashDir);
+                        submission.owner.EndApiCall();
+                        CleanupDirectoryQuiet(submission.submitStashDir);
                     }
                 }
             }
             catch (Exception ex)
             {
-                aop = -2;
-                aoq.SetException(ex);
+                machineState = -2;
+                builder.SetException(ex);
                 return;
             }
-            aop = -2;
-            aoq.SetResult();
+            machineState = -2;
+            builder.SetResult();
         }
 
         [DebuggerHidden]
         void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
         {
-            aoq.SetStateMachine(stateMachine);
+            builder.SetStateMachine(stateMachine);
         }
     }
 }

@@ -55,7 +55,7 @@ namespace AIModelStudioWpf
 			// 720P costs 22.5 and 1080P costs 37.5.
 			double videoCost = string.Equals(effectiveResolution, "720P", StringComparison.OrdinalIgnoreCase) ? 22.5 : 37.5;
 			AccountChargeResult videoCharge = null;
-			// The finally at 70 calls EndApiCall even when charging throws. A failed charge
+			// The finally below calls EndApiCall even when charging throws. A failed charge
 			// returns before any folder, stash or task is created.
 			this.BeginApiCalls(1);
 			try
@@ -73,7 +73,8 @@ namespace AIModelStudioWpf
 				this.EndApiCall();
 			}
 			// The account is charged from here on, so every failure path below must refund: the
-			// catch at 114 through the branch at 253, and background failures through 225.
+			// registration's catch through the else branch, and background failures through their
+			// own catch.
 			string taskId = MainWindow.NewTaskId("视频");
 			string folder = "";
 			List<string> shotPaths = null;
@@ -91,7 +92,7 @@ namespace AIModelStudioWpf
 				shotPaths = this.CurrentVideoShotPaths();
 				// With all six shots present, the grid is rebuilt from them. Otherwise the
 				// existing grid is copied into the output folder.
-				savedGridPath = MainWindow.HasCompleteVideoShotSet(shotPaths, 6) ? MainWindow.BuildVideoGridFromShots(shotPaths, Path.Combine(folder, "拼图.jpg")) : MainWindow.CopyVideoGridToOutput(this._videoGridPath, folder);
+				savedGridPath = MainWindow.HasCompleteVideoShotSet(shotPaths, VideoReferenceShotCount) ? MainWindow.BuildVideoGridFromShots(shotPaths, Path.Combine(folder, "拼图.jpg")) : MainWindow.CopyVideoGridToOutput(this._videoGridPath, folder);
 				ratio = this._videoRatioBox == null ? "9:16" : Convert.ToString(this._videoRatioBox.SelectedItem);
 				submitStash = new VideoSubmitStash
 				{
@@ -105,7 +106,7 @@ namespace AIModelStudioWpf
 					ShotPaths = new List<string>(shotPaths)
 				};
 				// The submission is written to disk before any upload so it can be recovered if
-				// the upload or submit is interrupted. The directory is deleted at 247 or 264 once
+				// the upload or submit is interrupted. The directory is deleted in the background task once
 				// the attempt ends, whether it succeeded or failed.
 				submitStashDir = MainWindow.CreateVideoTempDir("提交兜底");
 				string stashPath = Path.Combine(submitStashDir, "submission.json");
@@ -118,24 +119,23 @@ namespace AIModelStudioWpf
 					"任务ID=",
 					taskId,
 					" 已写入图片上传前提交兜底 分片上传=",
-					MainWindow.HasCompleteVideoShotSet(shotPaths, 6)
+					MainWindow.HasCompleteVideoShotSet(shotPaths, VideoReferenceShotCount)
 				}));
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
 				ApiDebugLogger.Log("视频生成-提交前登记失败", string.Concat(new object[]
 				{
 					"任务ID=",
 					taskId,
 					" 错误=",
-					ex2
+					ex
 				}));
-				submitError = ex2;
+				submitError = ex;
 			}
 			if (submitError == null)
 			{
-				// Row titles 1 to 4 match the PromptItem indexes set at 153.
+				// Row titles 1 to 4 match the PromptItem indexes set below.
 				TaskProgressCard card = new TaskProgressCard(taskId, "视频生成", 4, folder, delegate(string unused)
 				{
 				}, delegate(string unusedTask, int unusedIndex, string unusedPrompt)
@@ -178,8 +178,8 @@ namespace AIModelStudioWpf
 				this.SaveOperationStateSafe();
 				// The closures in MainWindow.BackgroundJobs.cs move the card rows, save the
 				// task record and show a failure.
-				xl submission = new xl { videoCharge = videoCharge, taskId = taskId, folder = folder, savedGridPath = savedGridPath, submitStash = submitStash, submitStashDir = submitStashDir, card = card, aoc = this };
-				xl.xm stage = new xl.xm { aoe = submission };
+				VideoSubmission submission = new VideoSubmission { videoCharge = videoCharge, taskId = taskId, folder = folder, savedGridPath = savedGridPath, submitStash = submitStash, submitStashDir = submitStashDir, card = card, owner = this };
+				VideoSubmission.VideoSubmitProgress stage = new VideoSubmission.VideoSubmitProgress { submission = submission };
 				// Runs off the UI thread, so every status or card update goes through
 				// Dispatcher.BeginInvoke.
 				Task.Run(async delegate
@@ -199,23 +199,23 @@ namespace AIModelStudioWpf
 							try
 							{
 								ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 开始上传前六张图片");
-								this.Dispatcher.BeginInvoke(new Action(stage.aof), new object[0]);
+								this.Dispatcher.BeginInvoke(new Action(stage.ShowPreparing), new object[0]);
 								this.Dispatcher.BeginInvoke(new Action(delegate
 								{
 									this.SetVideoStatus("正在上传前六张图片...");
 								}), new object[0]);
-								// Makes the same choice as at 87. A complete shot set is copied
+								// Makes the same choice as the grid above. A complete shot set is copied
 								// for upload, and otherwise the saved grid is split into six.
-								List<string> videoShotPaths = MainWindow.HasCompleteVideoShotSet(submitStash.ShotPaths, 6) ? MainWindow.CopyVideoShotsForUpload(submitStash.ShotPaths, videoTempDir, 6) : this.SplitVideoGrid(submitStash.GridPath, videoTempDir, 6);
+								List<string> videoShotPaths = MainWindow.HasCompleteVideoShotSet(submitStash.ShotPaths, VideoReferenceShotCount) ? MainWindow.CopyVideoShotsForUpload(submitStash.ShotPaths, videoTempDir, VideoReferenceShotCount) : this.SplitVideoGrid(submitStash.GridPath, videoTempDir, VideoReferenceShotCount);
 								// Exactly six images are required. Null or any other count aborts
 								// the submission and refunds the charge.
-								if (videoShotPaths == null || videoShotPaths.Count != 6)
+								if (videoShotPaths == null || videoShotPaths.Count != VideoReferenceShotCount)
 								{
 									throw new Exception("未能获取完整的 6 张视频图片");
 								}
 								ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 前六张图片已准备 数量=" + videoShotPaths.Count.ToString());
 								videoStage = 2;
-								this.Dispatcher.BeginInvoke(new Action(stage.aog), new object[0]);
+								this.Dispatcher.BeginInvoke(new Action(stage.ShowUploading), new object[0]);
 								this.Dispatcher.BeginInvoke(new Action(delegate
 								{
 									this.SetVideoStatus("前六张图片上传完成，正在准备视频生成...");
@@ -231,7 +231,7 @@ namespace AIModelStudioWpf
 								MainWindow.CleanupDirectoryQuiet(videoTempDir);
 							}
 							videoStage = 3;
-							this.Dispatcher.BeginInvoke(new Action(stage.aoh), new object[0]);
+							this.Dispatcher.BeginInvoke(new Action(stage.ShowSubmitting), new object[0]);
 							this.Dispatcher.BeginInvoke(new Action(delegate
 							{
 								this.SetVideoStatus("前六张图片上传完成，正在调用视频生成接口...此过程时间较长，请耐心等待");
@@ -247,12 +247,12 @@ namespace AIModelStudioWpf
 							ApiDebugLogger.Log("视频生成-图片上传", "任务ID=" + taskId + " 提交成功 阿里任务ID=" + submitResult.TaskId);
 							this.Dispatcher.BeginInvoke(new Action(delegate
 							{
-								new xl.xo { aom = stage, aon = submission, result = submitResult }.aoo();
+								new VideoSubmission.VideoSubmitSuccess { progress = stage, submission = submission, result = submitResult }.RecordSubmitted();
 							}), new object[0]);
 						}
-						catch (Exception ex3)
+						catch (Exception ex)
 						{
-							submissionError = ex3;
+							submissionError = ex;
 						}
 						// Any exception from preparing, uploading or submitting refunds the
 						// charge. A refund error is only logged, and the failure is still
@@ -265,15 +265,15 @@ namespace AIModelStudioWpf
 								await this.RefundChargeAsync(videoCharge, "生成图片", submissionError.Message);
 								refundSucceeded = true;
 							}
-							catch (Exception ex4)
+							catch (Exception refundEx)
 							{
-								ApiDebugLogger.Log("退款失败-视频提交", "任务ID=" + taskId + " 错误=" + ex4);
+								ApiDebugLogger.Log("退款失败-视频提交", "任务ID=" + taskId + " 错误=" + refundEx);
 							}
 							this.Dispatcher.BeginInvoke(new Action(delegate
 							{
 								MainWindow.CleanupDirectoryQuiet(submitStashDir);
 								stage.videoStage = videoStage;
-								new xl.xn { aoi = stage, aoj = submission, submissionError = submissionError, refundSucceeded = refundSucceeded }.aok();
+								new VideoSubmission.VideoSubmitFailure { progress = stage, submission = submission, submissionError = submissionError, refundSucceeded = refundSucceeded }.Show();
 							}), new object[0]);
 						}
 					}
@@ -294,9 +294,8 @@ namespace AIModelStudioWpf
 					await this.RefundChargeAsync(videoCharge, "生成图片", submitError.Message);
 					refunded = true;
 				}
-				catch (Exception ex6)
+				catch (Exception refundEx)
 				{
-					Exception refundEx = ex6;
 					ApiDebugLogger.Log("退款失败-视频提交", "任务ID=" + taskId + " 错误=" + refundEx);
 				}
 				MainWindow.CleanupDirectoryQuiet(submitStashDir);
@@ -328,7 +327,7 @@ namespace AIModelStudioWpf
 				System.Windows.MessageBox.Show("请填写模型权限 Token");
 				return;
 			}
-			// Disabled to stop overlapping refreshes. The finally at 446 re-enables it even if the
+			// Disabled to stop overlapping refreshes. The finally below re-enables it even if the
 			// query throws.
 			if (this._videoQueryAllButton != null)
 			{
@@ -362,9 +361,8 @@ namespace AIModelStudioWpf
 					};
 					try
 					{
-						foreach (VideoTaskRecord videoTaskRecord in records)
+						foreach (VideoTaskRecord currentRecord in records)
 						{
-							VideoTaskRecord currentRecord = videoTaskRecord;
 							// Records without a provider task ID are counted as pending and never
 							// sent to the provider.
 							if (string.IsNullOrWhiteSpace(currentRecord.RemoteTaskId))
@@ -474,9 +472,8 @@ namespace AIModelStudioWpf
 										this.Dispatcher.BeginInvoke(action6, new object[0]);
 									}
 								}
-								catch (Exception ex2)
+								catch (Exception ex)
 								{
-									Exception ex = ex2;
 									queryFailed++;
 									Action action7 = delegate
 									{
@@ -490,14 +487,13 @@ namespace AIModelStudioWpf
 						// been handled.
 						this.Dispatcher.BeginInvoke(updateStatus, new object[0]);
 					}
-					catch (Exception ex3)
+					catch (Exception ex)
 					{
-						Exception ex2 = ex3;
 						Action action8 = delegate
 						{
-							this.SetVideoStatus("视频队列查询失败：" + ex2.Message);
+							this.SetVideoStatus("视频队列查询失败：" + ex.Message);
 							this.SaveOperationStateSafe();
-							System.Windows.MessageBox.Show("视频队列查询失败：" + ex2.Message, "视频队列查询失败");
+							System.Windows.MessageBox.Show("视频队列查询失败：" + ex.Message, "视频队列查询失败");
 						};
 						this.Dispatcher.BeginInvoke(action8, new object[0]);
 					}
