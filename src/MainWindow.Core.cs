@@ -413,7 +413,7 @@ namespace AIModelStudioWpf
         {
             AppConfig cfg = CurrentConfig();
             int n = ParseTextBox(_countBox, 1);
-            int hasBackCount = ParseTextBox(_backCountBox, 0);
+            int backCount = ParseTextBox(_backCountBox, 0);
             bool lowerOnly = IsLowerBodyRequest(GetInputText(_extraText));
             bool hasWhite = HasWhiteBackgroundSelection();
             bool hasCountImages = hasWhite || HasDetailSelection();
@@ -471,13 +471,13 @@ namespace AIModelStudioWpf
                 MessageBox.Show("模特图数量为 0 时，白底商品图不能为空。", "白底图不能为空");
                 return false;
             }
-            if (hasBackCount < 0)
+            if (backCount < 0)
             {
                 MessageBox.Show("背眼神提示词数量不能小于 0", "数量错误");
                 return false;
             }
             // The back count can never exceed the model count, so with n = 0 it must also be 0.
-            if (hasBackCount > n)
+            if (backCount > n)
             {
                 MessageBox.Show("背眼神提示词数量不能大于总共生成图片数量", "数量错误");
                 return false;
@@ -494,7 +494,7 @@ namespace AIModelStudioWpf
             // Validation has already rejected negative counts. The clamp only guards the index
             // arithmetic below.
             int n = Math.Max(0, ParseTextBox(_countBox, 1));
-            int hasBackCount = Math.Max(0, ParseTextBox(_backCountBox, 0));
+            int backCount = Math.Max(0, ParseTextBox(_backCountBox, 0));
             bool hasScene = !string.IsNullOrWhiteSpace(_sceneSlot.PathValue);
             string outfit = GetInputText(_clothingText);
             // Keeps the text as typed, because the next line replaces outfit with the resolved
@@ -514,7 +514,7 @@ namespace AIModelStudioWpf
             // same second apart, e.g. 模特图_20240101_093000_3f9a1c2.
             string outDir = System.IO.Path.Combine(folder, "模特图", "模特图_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N").Substring(0, 7));
             Directory.CreateDirectory(outDir);
-            ApiDebugLogger.Log("模特图任务已创建", "任务=" + taskId + " | 模特图数量=" + n + " | 背眼神提示词数量=" + hasBackCount + " | 已选场景图=" + hasScene + " | 保存目录=" + outDir + " | 模特细节图=" + string.Join(",", ModelDetailPaths().ToArray()));
+            ApiDebugLogger.Log("模特图任务已创建", "任务=" + taskId + " | 模特图数量=" + n + " | 背眼神提示词数量=" + backCount + " | 已选场景图=" + hasScene + " | 保存目录=" + outDir + " | 模特细节图=" + string.Join(",", ModelDetailPaths().ToArray()));
             string detailReference = PrepareModelDetailReference();
             ApiDebugLogger.Log("模特生图详情参考已准备", "任务=" + taskId + " | 参考图=" + detailReference);
             string gender = Convert.ToString(_genderBox.SelectedItem);
@@ -526,7 +526,7 @@ namespace AIModelStudioWpf
             bool hasSecondModel = !string.IsNullOrWhiteSpace(_modelSideSlot == null ? "" : _modelSideSlot.PathValue);
             ModelTaskStash stash = CaptureModelTaskStash(taskId, extra);
             stash.Count = n;
-            stash.BackCount = hasBackCount;
+            stash.BackCount = backCount;
             stash.Gender = gender;
             stash.Age = age;
             stash.Gender2 = gender2;
@@ -606,7 +606,7 @@ namespace AIModelStudioWpf
             // prompt generation, which is given the stash.
             if (n > 0)
             {
-                GenerateModelPromptsAsync(state, n, hasBackCount, gender, age, gender2, age2, ratio, outfit, extra, photoStyle, hasScene, hasSecondModel, stash);
+                GenerateModelPromptsAsync(state, n, backCount, gender, age, gender2, age2, ratio, outfit, extra, photoStyle, hasScene, hasSecondModel, stash);
             }
             else
             {

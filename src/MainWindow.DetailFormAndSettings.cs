@@ -256,9 +256,9 @@ namespace AIModelStudioWpf
             {
                 // Boards 1–6 go in the left column and 7–12 in the right, 38 px apart starting at
                 // y 970. For example, board 8 is row 1 at x 714, y 1008.
-                int dot = i <= 6 ? 0 : 1;
+                int column = i <= 6 ? 0 : 1;
                 int row = (i - 1) % 6;
-                double x = dot == 0 ? 354 : 714;
+                double x = column == 0 ? 354 : 714;
                 double y = 970 + row * 38;
                 Text(_detailGeneratorCenter, i.ToString(CultureInfo.InvariantCulture), x, y + 1, 32, 26, 14, FontWeights.SemiBold, Colors.Muted);
                 CheckBox check = OptionBox("");

@@ -369,7 +369,7 @@ namespace AIModelStudioWpf {
             SetVideoStatus(T("") + records.Count + T(""));
             // Each pending record is queried once; a finished video is downloaded into its folder and
             // a failed task is refunded.
-            Task poll = PollVideoRecordsOnceAsync();
+            PollVideoRecordsOnceAsync();
         }
 
         private void UpdateVideoTaskQueryRow(VideoTaskRecord record, string status, string error, string path) {

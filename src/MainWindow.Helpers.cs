@@ -779,10 +779,10 @@ namespace AIModelStudioWpf
                                 item.Prompt = item.Description;
                                 item.ImagePaths = new List<string>();
                                 item.ImageLabels = new List<string>();
-                                string flexibleModelPath = string.IsNullOrWhiteSpace(state.ModelImagePath) ? state.Primary : state.ModelImagePath;
-                                if (!replaceAnotherModel && !string.IsNullOrWhiteSpace(flexibleModelPath))
+                                string modelReferencePath = string.IsNullOrWhiteSpace(state.ModelImagePath) ? state.Primary : state.ModelImagePath;
+                                if (!replaceAnotherModel && !string.IsNullOrWhiteSpace(modelReferencePath))
                                 {
-                                    item.ImagePaths.Add(flexibleModelPath);
+                                    item.ImagePaths.Add(modelReferencePath);
                                     item.ImageLabels.Add("模特参考此图，保持面部一致");
                                 }
                                 else if (replaceAnotherModel)
@@ -824,10 +824,10 @@ namespace AIModelStudioWpf
                                 // keeps them; a plan item without any gets the model photo.
                                 item.ImagePaths = item.ImagePaths ?? new List<string>();
                                 item.ImageLabels = item.ImageLabels ?? new List<string>();
-                                string flexibleModelPath = string.IsNullOrWhiteSpace(state.ModelImagePath) ? item.Primary : state.ModelImagePath;
-                                if (!replaceAnotherModel && item.ImagePaths.Count == 0 && !string.IsNullOrWhiteSpace(flexibleModelPath))
+                                string modelReferencePath = string.IsNullOrWhiteSpace(state.ModelImagePath) ? item.Primary : state.ModelImagePath;
+                                if (!replaceAnotherModel && item.ImagePaths.Count == 0 && !string.IsNullOrWhiteSpace(modelReferencePath))
                                 {
-                                    item.ImagePaths.Add(flexibleModelPath);
+                                    item.ImagePaths.Add(modelReferencePath);
                                     item.ImageLabels.Add("模特参考此图，保持面部一致");
                                 }
                                 else if (replaceAnotherModel)
@@ -1360,7 +1360,7 @@ namespace AIModelStudioWpf
         {
             if (string.Equals(Path.GetFullPath(resultPath), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
                 return target;
-            string finalized = ConvertImageToJpeUnderLimit(resultPath, target, 10L * 1024 * 1024);
+            string finalized = ConvertImageToJpegUnderLimit(resultPath, target, 10L * 1024 * 1024);
             if (!SamePath(resultPath, finalized))
                 CleanupGeneratedTempFile(state, resultPath, finalized);
             return finalized;

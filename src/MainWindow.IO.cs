@@ -97,7 +97,7 @@ namespace AIModelStudioWpf
         /// transparent areas come out white. SaveJpegUnderLimit enforces the byte cap. Throws
         /// FileNotFoundException when the source is blank or missing.
         /// </summary>
-        private static string ConvertImageToJpeUnderLimit(string sourcePath, string targetPath, long maxBytes)
+        private static string ConvertImageToJpegUnderLimit(string sourcePath, string targetPath, long maxBytes)
         {
             if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
                 throw new FileNotFoundException("未找到待转换的图片。", sourcePath);
@@ -121,7 +121,7 @@ namespace AIModelStudioWpf
         /// Same white flattening as the sized version, but saved with the default JPEG encoder and
         /// no byte cap.
         /// </summary>
-        private static string ConvertImageToJpeNoSizeLimit(string sourcePath, string targetPath)
+        private static string ConvertImageToJpegNoSizeLimit(string sourcePath, string targetPath)
         {
             if (string.IsNullOrWhiteSpace(sourcePath) || !File.Exists(sourcePath))
                 throw new FileNotFoundException("未找到待转换的图片。", sourcePath);
@@ -146,7 +146,7 @@ namespace AIModelStudioWpf
             // For example, index 3 gives "shot_03.jpg". The cap is 10 × 1024 × 1024 = 10,485,760
             // bytes.
             string target = Path.Combine(folder, "shot_" + index.ToString("00") + ".jpg");
-            return ConvertImageToJpeUnderLimit(sourcePath, target, 10L * 1024 * 1024);
+            return ConvertImageToJpegUnderLimit(sourcePath, target, 10L * 1024 * 1024);
         }
 
         private static bool HasCompleteVideoShotSet(List<string> paths, int count)
@@ -154,7 +154,7 @@ namespace AIModelStudioWpf
             // Only the first min(count, 6) entries are checked. A count of 8 with six existing
             // files still returns true, and null or count <= 0 returns false.
             if (paths == null || count <= 0) return false;
-            for (int i = 0; i < count && i < 6; i++)
+            for (int i = 0; i < count && i < VideoReferenceShotCount; i++)
             {
                 if (i >= paths.Count || string.IsNullOrWhiteSpace(paths[i]) || !File.Exists(paths[i]))
                     return false;
@@ -170,7 +170,7 @@ namespace AIModelStudioWpf
         {
             List<string> result = new List<string>();
             Directory.CreateDirectory(folder);
-            for (int i = 0; i < count && i < 6; i++)
+            for (int i = 0; i < count && i < VideoReferenceShotCount; i++)
             {
                 result.Add(CopyVideoShotToJpg(paths[i], folder, i + 1));
             }
@@ -187,7 +187,7 @@ namespace AIModelStudioWpf
             if (shotPaths == null || shotPaths.Count == 0)
                 throw new Exception("没有可用于拼接宫格的镜头。");
             List<string> valid = new List<string>();
-            for (int i = 0; i < shotPaths.Count && i < 6; i++)
+            for (int i = 0; i < shotPaths.Count && i < VideoReferenceShotCount; i++)
             {
                 if (!string.IsNullOrWhiteSpace(shotPaths[i]) && File.Exists(shotPaths[i]))
                     valid.Add(shotPaths[i]);
@@ -211,7 +211,7 @@ namespace AIModelStudioWpf
                     graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                     graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
                     graphics.Clear(System.Drawing.Color.White);
-                    for (int i = 0; i < bitmaps.Count && i < 6; i++)
+                    for (int i = 0; i < bitmaps.Count && i < VideoReferenceShotCount; i++)
                     {
                         int col = i % 3;
                         int row = i / 3;
@@ -257,7 +257,7 @@ namespace AIModelStudioWpf
                 int rows = 2;
                 int width = grid.Width / cols;
                 int height = grid.Height / rows;
-                for (int index = 0; index < count && index < 6; index++)
+                for (int index = 0; index < count && index < VideoReferenceShotCount; index++)
                 {
                     int col = index % cols;
                     int row = index / cols;
@@ -283,13 +283,13 @@ namespace AIModelStudioWpf
                 // Existing split shots are reused only when consecutive shot_01, shot_02 and so on
                 // exist. The scan stops at the first gap, and a partial set falls through to a
                 // fresh split.
-                for (int i = 0; i < count && i < 6; i++)
+                for (int i = 0; i < count && i < VideoReferenceShotCount; i++)
                 {
                     string target = Path.Combine(shotFolder, "shot_" + (i + 1).ToString("00") + ".jpg");
                     if (File.Exists(target)) result.Add(target);
                     else break;
                 }
-                if (result.Count == count || result.Count == 6) return result;
+                if (result.Count == count || result.Count == VideoReferenceShotCount) return result;
             }
             if (string.IsNullOrWhiteSpace(gridPath) || !File.Exists(gridPath))
                 throw new Exception("未找到分镜宫格图。");
@@ -311,7 +311,7 @@ namespace AIModelStudioWpf
             // The compare is case-insensitive on the path strings as given. When gridPath already
             // is grid.jpg, the target is returned without conversion.
             if (!string.Equals(gridPath, target, StringComparison.OrdinalIgnoreCase))
-                ConvertImageToJpeNoSizeLimit(gridPath, target);
+                ConvertImageToJpegNoSizeLimit(gridPath, target);
             return target;
         }
 
@@ -325,7 +325,7 @@ namespace AIModelStudioWpf
             string folder = CreateVideoTempDir("PreviewShots");
             _videoPreviewTempDir = folder;
             Directory.CreateDirectory(folder);
-            List<string> shotPaths = SplitVideoGrid(gridPath, folder, 6);
+            List<string> shotPaths = SplitVideoGrid(gridPath, folder, VideoReferenceShotCount);
             for (int i = 0; i < _videoPreviewSlots.Count; i++)
             {
                 if (i < shotPaths.Count) _videoPreviewSlots[i].SetPath(shotPaths[i]);

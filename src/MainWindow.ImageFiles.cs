@@ -189,7 +189,7 @@ namespace AIModelStudioWpf
             return ext == ".jpg" || ext == ".jpeg" || ext == ".png" || ext == ".webp";
         }
 
-        private static void SaveMainImageJpeExactRatio(string sourcePath, string targetPath, string ratio)
+        private static void SaveMainImageJpegExactRatio(string sourcePath, string targetPath, string ratio)
         {
             int rw;
             int rh;
@@ -310,7 +310,7 @@ namespace AIModelStudioWpf
         /// most 1500, or two halves otherwise. Returns the path of the single file, or of the first
         /// half only.
         /// </summary>
-        private static string SaveDetailJpeAndSplitIfNeeded(string sourcePath, string folder, string baseName)
+        private static string SaveDetailJpegAndSplitIfNeeded(string sourcePath, string folder, string baseName)
         {
             using (Bitmap original = new Bitmap(sourcePath))
             using (Bitmap normalized = ResizeToShortEdge(original, 1024))
@@ -400,7 +400,7 @@ namespace AIModelStudioWpf
             }
         }
 
-        private static void SaveJpeCopy(string sourcePath, string targetPath)
+        private static void SaveJpegCopy(string sourcePath, string targetPath)
         {
             using (Bitmap source = new Bitmap(sourcePath))
             using (Bitmap board = ToRgbBitmap(source))
@@ -440,7 +440,7 @@ namespace AIModelStudioWpf
         /// Fits the whole source inside an 800x800 white square without cropping. The result is
         /// then stored at between 38912 and 307200 bytes (38 KiB to 300 KiB).
         /// </summary>
-        private static void SaveWhiteJpe800(string sourcePath, string targetPath)
+        private static void SaveWhiteJpeg800(string sourcePath, string targetPath)
         {
             using (Bitmap source = new Bitmap(sourcePath))
             using (Bitmap canvas = new Bitmap(800, 800, PixelFormat.Format24bppRgb))

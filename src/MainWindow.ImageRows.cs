@@ -32,7 +32,7 @@ namespace AIModelStudioWpf
             const double referenceX = cardX + 170;
             const double ratioX = cardX + 278;
             const double copyX = cardX + 392;
-            const double openSizeX = cardX + 558;
+            const double aiCopyX = cardX + 558;
 
             for (int i = 0; i < _mainImageRows.Count; i++)
             {
@@ -44,9 +44,7 @@ namespace AIModelStudioWpf
                 // renumbers all the rows after it.
                 row.Index = rowIndex + 1;
 
-                double cardY = (double)rowIndex * rowHeight;
-
-                int rowDataIndex = rowIndex;
+                double cardY = rowIndex * rowHeight;
 
                 var reset = GlassButton("−", 0, cardY + 2, 30, 30, false);
                 reset.FontSize = 16;
@@ -57,7 +55,7 @@ namespace AIModelStudioWpf
                     // row before clearing, so edits that exist only in the controls are not lost
                     // when the rows change.
                     SyncMainImageRowTags();
-                    RemoveMainImageRow(rowDataIndex);
+                    RemoveMainImageRow(rowIndex);
                 };
                 _mainImageRowsCanvas.Children.Add(reset);
 
@@ -127,7 +125,7 @@ namespace AIModelStudioWpf
                     row.AiCopy = false;
                     UpdateOptionsSummaryText();
                 };
-                Place(_mainImageRowsCanvas, row.AiCopyBox, openSizeX, cardY + 4, 116, 24);
+                Place(_mainImageRowsCanvas, row.AiCopyBox, aiCopyX, cardY + 4, 116, 24);
             }
         }
 
@@ -360,9 +358,9 @@ namespace AIModelStudioWpf
 
             // This button starts a new draft through NewPhysicalImageDraftTask; it does not close
             // the screen.
-            var cancel = GlassButton("Brouillon de ligne", 394, 1198, 220, 48, false);
-            cancel.Click += (_, __) => NewPhysicalImageDraftTask();
-            _physicalImageGeneratorCenter.Children.Add(cancel);
+            var newDraft = GlassButton("Brouillon de ligne", 394, 1198, 220, 48, false);
+            newDraft.Click += (_, __) => NewPhysicalImageDraftTask();
+            _physicalImageGeneratorCenter.Children.Add(newDraft);
 
             var generate = GlassButton("Générer des images avec fonds", 646, 1198, 300, 48, true);
             // Empêche le bouton de prendre le focus ou de déclencher plusieurs fois l'action par clavier/tab.

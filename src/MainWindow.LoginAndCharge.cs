@@ -29,8 +29,8 @@ namespace AIModelStudioWpf
             {
                 string baseDir = AppDomain.CurrentDomain.BaseDirectory;
                 // The updater executable must exist before any network check is made.
-                string currentExe = Path.Combine(baseDir, vg.abn.Bf());
-                if (!File.Exists(currentExe))
+                string updaterExe = Path.Combine(baseDir, vg.abn.Bf());
+                if (!File.Exists(updaterExe))
                 {
                     Dispatcher.BeginInvoke(new Action(OnUpdaterExecutableMissing));
                     return;

@@ -22,11 +22,11 @@ namespace AIModelStudioWpf
         {
             Border setup = Glass(38, 136, 276, 1100, 24); _operationPage.Children.Add(setup);
             Text(_operationPage, "AI 模特图生成器", 66, 162, 170, 32, 21, FontWeights.Bold, Colors.Text);
-            Button refresh = GlassButton("↻", 256, 150, 44, 44, false);
+            Button newDraft = GlassButton("↻", 256, 150, 44, 44, false);
             // The reset targets the active generator. Any value not matched here, including the
             // model generator, falls through to a new model draft.
-            refresh.Click += delegate { if (_activeGenerator == NormalTemplate) NewDetailDraftTask(); else if (_activeGenerator == MainImageTemplate) NewMainImageDraftTask(); else if (_activeGenerator == PhysicalImageTemplate) NewPhysicalImageDraftTask(); else if (_activeGenerator == VideoTemplate) NewVideoDraftTask(); else NewDraftTask(); };
-            _operationPage.Children.Add(refresh);
+            newDraft.Click += delegate { if (_activeGenerator == NormalTemplate) NewDetailDraftTask(); else if (_activeGenerator == MainImageTemplate) NewMainImageDraftTask(); else if (_activeGenerator == PhysicalImageTemplate) NewPhysicalImageDraftTask(); else if (_activeGenerator == VideoTemplate) NewVideoDraftTask(); else NewDraftTask(); };
+            _operationPage.Children.Add(newDraft);
 
             _draftScroller = HiddenScroller(240, 922);
             Canvas.SetLeft(_draftScroller, 56);

@@ -776,7 +776,7 @@ namespace AIModelStudioWpf
                         // image. Any other title, including a blank one, saves as the front image.
                         string prefix = (item.Title ?? "").IndexOf("背面图", StringComparison.OrdinalIgnoreCase) >= 0 || item.Title == "Back" ? "背面图" : "正面图";
                         string whitePath = Path.Combine(whiteDir, prefix + ".jpg");
-                        SaveWhiteJpe800(sourcePath, whitePath);
+                        SaveWhiteJpeg800(sourcePath, whitePath);
                         ValidateFinalGeneratedImage(whitePath, state.TaskId, index, "白底图JPG最终保存");
                         return whitePath;
                     }
@@ -785,7 +785,7 @@ namespace AIModelStudioWpf
                         string mainRatioDir = MainImageRatioFolder(root, ratio);
                         Directory.CreateDirectory(mainRatioDir);
                         string mainPath = NextSequentialPath(mainRatioDir, ".jpg");
-                        SaveMainImageJpeExactRatio(sourcePath, mainPath, ratio);
+                        SaveMainImageJpegExactRatio(sourcePath, mainPath, ratio);
                         ValidateFinalGeneratedImage(mainPath, state.TaskId, index, "主图JPG最终保存");
                         return mainPath;
                     }
@@ -807,7 +807,7 @@ namespace AIModelStudioWpf
                         string detailDir = ProductSubfolder(root, "细节图");
                         Directory.CreateDirectory(detailDir);
                         string detailName = DetailBoardFileName(item, index);
-                        string savedDetail = SaveDetailJpeAndSplitIfNeeded(sourcePath, detailDir, detailName);
+                        string savedDetail = SaveDetailJpegAndSplitIfNeeded(sourcePath, detailDir, detailName);
                         ValidateFinalGeneratedImage(savedDetail, state.TaskId, index, "细节图JPG最终保存");
                         return savedDetail;
                     }

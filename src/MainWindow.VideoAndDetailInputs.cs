@@ -99,10 +99,10 @@ namespace AIModelStudioWpf
             _videoScriptImproveText = Input(vg.abn.a());
             ApplySingleLineHint(_videoScriptImproveText, vg.abn.ca());
             Place(_videoGeneratorCenter, _videoScriptImproveText, 486, 604, 352, 34);
-            Button videoScriptGenerateButton = GlassButton(vg.abn.cB(), 360, 604, 112, 34, true);
-            videoScriptGenerateButton.FontSize = 12;
-            videoScriptGenerateButton.Click += delegate { GenerateVideoGridFromUi(false); };
-            _videoGeneratorCenter.Children.Add(videoScriptGenerateButton);
+            Button videoGridGenerateButton = GlassButton(vg.abn.cB(), 360, 604, 112, 34, true);
+            videoGridGenerateButton.FontSize = 12;
+            videoGridGenerateButton.Click += delegate { GenerateVideoGridFromUi(false); };
+            _videoGeneratorCenter.Children.Add(videoGridGenerateButton);
             Button videoScriptImproveButton = GlassButton(vg.abn.cb(), 858, 604, 174, 34, false);
             videoScriptImproveButton.FontSize = 12;
             videoScriptImproveButton.Click += delegate { GenerateVideoScriptFromUi(true); };
@@ -124,10 +124,10 @@ namespace AIModelStudioWpf
             AddVideoPreviewSlot(vg.abn.cd(), 880, 930);
             _videoGridSlot = new ImageSlot(vg.abn.cE(), 1, 1) { Visibility = Visibility.Collapsed };
             AddSlot(_videoGeneratorCenter, _videoGridSlot, 0, 0);
-            _videoGridButton = GlassButton(vg.abn.ce(), 360, 1202, 112, 34, true);
-            _videoGridButton.FontSize = 12;
-            _videoGridButton.Click += delegate { SubmitConfirmedVideo(); };
-            _videoGeneratorCenter.Children.Add(_videoGridButton);
+            _videoSubmitButton = GlassButton(vg.abn.ce(), 360, 1202, 112, 34, true);
+            _videoSubmitButton.FontSize = 12;
+            _videoSubmitButton.Click += delegate { SubmitConfirmedVideo(); };
+            _videoGeneratorCenter.Children.Add(_videoSubmitButton);
             _videoGridImproveText = Input(vg.abn.a());
             ApplySingleLineHint(_videoGridImproveText, vg.abn.cF());
             Place(_videoGeneratorCenter, _videoGridImproveText, 486, 1202, 352, 34);
@@ -152,9 +152,9 @@ namespace AIModelStudioWpf
             AddSlot(_videoGeneratorCenter, slot, x, y);
         }
 
-        private void AddVideoPreviewSlot(string index, double x, double y)
+        private void AddVideoPreviewSlot(string label, double x, double y)
         {
-            ImageSlot slot = new ImageSlot(index, 150, 200);
+            ImageSlot slot = new ImageSlot(label, 150, 200);
             // Clicking a shot only opens a preview. Shot images are chosen through the select
             // button below.
             slot.AllowChooseOnClick = false;

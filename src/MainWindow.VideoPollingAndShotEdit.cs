@@ -131,12 +131,11 @@ namespace AIModelStudioWpf {
                             }));
                             // The file name depends only on the remote task id, so every attempt
                             // for one task writes the same name inside its folder.
-                            string finalOutputPath = await ApiClient.DownloadFileAsync(
+                            string outputPath = await ApiClient.DownloadFileAsync(
                                 videoUrl,
                                 savePath,
                                 "模型视频_" + currentRecord.RemoteTaskId + ".mp4"
                             );
-                            string outputPath = finalOutputPath;
                             currentRecord.Delivered = true;
                             currentRecord.DeliveredAt = DateTime.Now;
                             currentRecord.VideoPath = outputPath;
@@ -188,21 +187,21 @@ namespace AIModelStudioWpf {
             overlay.SetBinding(Canvas.WidthProperty, new Binding("ActualWidth") { Source = _operationPage });
             overlay.SetBinding(Canvas.HeightProperty, new Binding("ActualHeight") { Source = _operationPage });
 
-            Border menu = new Border();
-            menu.Width = 720;
-            menu.CornerRadius = new CornerRadius(16);
-            menu.Background = new SolidColorBrush(Color.FromRgb(255, 255, 255));
-            menu.BorderBrush = new SolidColorBrush(Color.FromRgb(229, 237, 242));
-            menu.BorderThickness = new Thickness(1);
-            Canvas.SetLeft(menu, 360);
-            Canvas.SetTop(menu, 220);
-            overlay.Children.Add(menu);
+            Border dialog = new Border();
+            dialog.Width = 720;
+            dialog.CornerRadius = new CornerRadius(16);
+            dialog.Background = new SolidColorBrush(Color.FromRgb(255, 255, 255));
+            dialog.BorderBrush = new SolidColorBrush(Color.FromRgb(229, 237, 242));
+            dialog.BorderThickness = new Thickness(1);
+            Canvas.SetLeft(dialog, 360);
+            Canvas.SetTop(dialog, 220);
+            overlay.Children.Add(dialog);
 
             Grid box = new Grid();
             box.Margin = new Thickness(18);
             box.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             box.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            menu.Child = box;
+            dialog.Child = box;
 
             TextBlock title = new TextBlock();
             // shotIndex is zero-based and shown one-based.
@@ -366,8 +365,8 @@ namespace AIModelStudioWpf {
             // Centers the dialog once layout has run, using 480 as its rough height and keeping at
             // least 20 and 40 pixels of margin. For example, a 1600x1000 overlay puts it at 440,
             // 260.
-            Canvas.SetLeft(menu, Math.Max(20, (overlay.ActualWidth - menu.Width) / 2));
-            Canvas.SetTop(menu, Math.Max(40, (overlay.ActualHeight - 480) / 2));
+            Canvas.SetLeft(dialog, Math.Max(20, (overlay.ActualWidth - dialog.Width) / 2));
+            Canvas.SetTop(dialog, Math.Max(40, (overlay.ActualHeight - 480) / 2));
         }
 
         private void ShowVideoScriptEditDialog() {

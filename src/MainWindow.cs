@@ -98,7 +98,7 @@ namespace AIModelStudioWpf
         private Border _videoScriptProgressFill;
         private Button _videoScriptStatusButton;
         private Button _videoScriptButton;
-        private Button _videoGridButton;
+        private Button _videoSubmitButton;
         private Button _videoQueryButton;
         private Button _videoQueryAllButton;
         private ImageSlot _videoGridSlot;
@@ -453,9 +453,9 @@ namespace AIModelStudioWpf
                     var outputTest = await probeDraft.EnsureAsync();
                     var outputDir = probeDraft.SaveDir ?? String.Empty;
                     probeDraft.Remove();
-                    // The output-directory result blocks login when the code is 20. The message
-                    // then shows the directory path on its own line.
-                    if (outputTest.Code == 20)
+                    // The output-directory result blocks login when the folder is not writable. The
+                    // message then shows the directory path on its own line.
+                    if (outputTest.Code == DraftFolder.NotWritable)
                         loginBlockedReason = outputDir + "\r\n" + outputTest.Message;
                 }
                 var imageUrlTest = await BackendClient.ValidateImageUrlAsync();

@@ -48,8 +48,8 @@ namespace AIModelStudioWpf
             Effect = MainWindow.PanelShadow();
             _canvas = new Canvas();
             Child = _canvas;
-            Add(_canvas, taskId, 20, 18, 142, 22, 13, FontWeights.Bold, Colors.Text);
-            Add(_canvas, api, 184, 18, 56, 20, 11, FontWeights.Normal, Colors.Muted);
+            AddLabel(_canvas, taskId, 20, 18, 142, 22, 13, FontWeights.Bold, Colors.Text);
+            AddLabel(_canvas, api, 184, 18, 56, 20, 11, FontWeights.Normal, Colors.Muted);
             _progressText = new TextBlock { FontSize = 28, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Colors.Primary) };
             Canvas.SetLeft(_progressText, 20); Canvas.SetTop(_progressText, 48); _canvas.Children.Add(_progressText);
             _statusPill = new Border { Width = 68, Height = 28, CornerRadius = new CornerRadius(8), BorderBrush = new SolidColorBrush(Colors.Border), BorderThickness = new Thickness(1), Effect = null };
@@ -70,7 +70,7 @@ namespace AIModelStudioWpf
             Canvas.SetLeft(_rowsPanel, 19); Canvas.SetTop(_rowsPanel, 178); _canvas.Children.Add(_rowsPanel);
             // Every index starts as waiting. Each row's retry passes this task's id along with the
             // row's own index and append value.
-            for (int i = 1; i <= total; i++) { _statuses[i] = "等待生成..."; int idx = i; var row = new SubTaskRow(idx, (index, append) => retryOne(_taskId, index, append)); _rows[i] = row; _rowsPanel.Children.Add(row); }
+            for (int i = 1; i <= total; i++) { _statuses[i] = "等待生成..."; var row = new SubTaskRow(i, (index, append) => retryOne(_taskId, index, append)); _rows[i] = row; _rowsPanel.Children.Add(row); }
             // Clicks that land on a button, text box or image inside the card are left to that
             // element and do not toggle the details.
             MouseLeftButtonUp += (sender, e) => { if (IsInteractive(e.OriginalSource as DependencyObject)) return; ToggleExpanded(); };
@@ -100,7 +100,7 @@ namespace AIModelStudioWpf
             Height = _expanded ? 190 + _total * 122 : 185;
             _detailsButton.Content = _expanded ? "收起" : "详情";
         }
-        private static void Add(Canvas canvas, string text, double x, double y, double w, double h, double size, FontWeight weight, Color color) { TextBlock tb = new TextBlock { Text = text, Width = w, Height = h, FontSize = size, FontWeight = weight, FontFamily = new FontFamily(FontNames.Ui()), Foreground = new SolidColorBrush(color) }; Canvas.SetLeft(tb, x); Canvas.SetTop(tb, y); canvas.Children.Add(tb); }
+        private static void AddLabel(Canvas canvas, string text, double x, double y, double w, double h, double size, FontWeight weight, Color color) { TextBlock tb = new TextBlock { Text = text, Width = w, Height = h, FontSize = size, FontWeight = weight, FontFamily = new FontFamily(FontNames.Ui()), Foreground = new SolidColorBrush(color) }; Canvas.SetLeft(tb, x); Canvas.SetTop(tb, y); canvas.Children.Add(tb); }
         /// <summary>
         /// The status is stored even when no row exists for the index, and it then takes part in
         /// the counts.
